@@ -5,6 +5,12 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
+namespace UnityEngine
+{
+    // Unity's UnityEngine.AudioType: the kinds a web request can decode to an AudioClip.
+    public enum AudioType { UNKNOWN = 0, MPEG = 13, WAV = 20 }
+}
+
 namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
@@ -173,7 +179,7 @@ namespace UnityEngine.Networking
                 if (body.Length < 44 || body[0] != 'R' || body[8] != 'W') return "Failed to decode the audio";
                 channels = BitConverter.ToInt16(body, 22);
                 rate = BitConverter.ToInt32(body, 24);
-                int bytesPerFrame = Math.Max(1, BitConverter.ToInt16(body, 32));
+                int bytesPerFrame = Math.Max(1, (int)BitConverter.ToInt16(body, 32));
                 samples = (body.Length - 44) / bytesPerFrame;
             }
             audioClip = AudioClip.Create(_name, samples, channels, rate, streamAudio);

@@ -1,0 +1,113 @@
+// Stand-in for Unity's UnityEngine.UI layout, scaling, masking and scrolling components: settings kept, no layout pass is run.
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class LayoutElement : UIBehaviour
+    {
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public static class LayoutRebuilder
+    {
+        // No layout pass exists in the stand-in; positions stay as the code set them.
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        public float matchWidthOrHeight { get; set; }
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : UIBehaviour { }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class RectMask2D : UIBehaviour { }
+
+    // The normalized positions are computed from the content and viewport rects, as in Unity.
+    [RequireComponent(typeof(RectTransform))]
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public class ScrollRectEvent : UnityEvent<Vector2> { }
+
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+
+        RectTransform View => viewport != null ? viewport : transform as RectTransform;
+
+        // 1 = top of the content in view, 0 = bottom; the content is a child of the viewport.
+        float ContentMin => content.localPosition.y + content.rect.yMin;
+        public float verticalNormalizedPosition
+        {
+            get
+            {
+                if (content == null) return 0f;
+                float hidden = content.rect.height - View.rect.height;
+                if (hidden <= 0f) return View.rect.yMin > ContentMin ? 1f : 0f;
+                return (View.rect.yMin - ContentMin) / hidden;
+            }
+            set
+            {
+                if (content == null) return;
+                float hidden = Mathf.Max(0f, content.rect.height - View.rect.height);
+                float shift = View.rect.yMin - Mathf.Clamp01(value) * hidden - ContentMin;
+                if (Mathf.Approximately(shift, 0f)) return;
+                content.anchoredPosition += new Vector2(0f, shift);
+                onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+            }
+        }
+    }
+}
