@@ -98,16 +98,8 @@ static class Program
     {
         GameObject go = Find(name);
         if (go == null) { Console.WriteLine("NO_SUCH_OBJECT " + name); return; }
-        for (Transform t = go.transform; t != null; t = t.parent)
-        {
-            IPointerClickHandler[] handlers = t.GetComponents<IPointerClickHandler>();
-            if (handlers.Length == 0) continue;
-            var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, pointerPress = t.gameObject };
-            foreach (IPointerClickHandler h in handlers) h.OnPointerClick(e);
-            Console.WriteLine("CLICK " + name);
-            return;
-        }
-        Console.WriteLine("NOT_CLICKABLE " + name);
+        var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, pointerPress = go };
+        Console.WriteLine((ExecuteEvents.ExecuteHierarchy(go, e, ExecuteEvents.pointerClickHandler) != null ? "CLICK " : "NOT_CLICKABLE ") + name);
     }
 
     // The plain-text view: active texts, fields, buttons and toggles in hierarchy order, indented under each other.
@@ -134,7 +126,7 @@ static class Program
         string name = t.gameObject.name;
         var input = t.GetComponent<InputField>();
         if (input != null && input.enabled)
-            return $"[input {name}] \"{Clip(input.text)}\"" + (input.text.Length == 0 && input.placeholder is Text ph ? $" ({Clip(ph.text)})" : "");
+            return $"[input {name}] \"{Clip(input.textComponent != null ? input.textComponent.text : input.text)}\"" + (input.text.Length == 0 && input.placeholder is Text ph ? $" ({Clip(ph.text)})" : "");
         var toggle = t.GetComponent<Toggle>();
         if (toggle != null && toggle.enabled) return $"[{(toggle.isOn ? "x" : " ")}] {name} {Label(t)}";
         var button = t.GetComponent<Button>();

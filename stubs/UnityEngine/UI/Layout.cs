@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI layout, scaling, masking and scrolling components: settings kept, no layout pass is run.
+// Stand-in for Unity's UnityEngine.UI layout, scaling, masking and scrolling components: settings kept, canvas scale set, no layout pass is run.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -63,6 +63,19 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
+
+        // Each frame the root canvas gets its scale: with ScaleWithScreenSize the screen-to-reference
+        // ratio of width and height, mixed in log space by matchWidthOrHeight; 1 otherwise.
+        void Update()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas == null || !canvas.isRootCanvas) return;
+            float s = 1f;
+            if (uiScaleMode == ScaleMode.ScaleWithScreenSize)
+                s = Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(Screen.width / referenceResolution.x, 2f), Mathf.Log(Screen.height / referenceResolution.y, 2f), matchWidthOrHeight));
+            canvas.scaleFactor = s;
+            transform.localScale = new Vector3(s, s, s);
+        }
     }
 
     [RequireComponent(typeof(Canvas))]

@@ -42,10 +42,10 @@ namespace UnityEngine.UI
     }
 
     // Setting text applies the line type, content type and character limit, shows the value in
-    // textComponent (placeholder only while empty) and fires onValueChanged when it changed.
+    // textComponent (masked for passwords; placeholder only while empty) and fires onValueChanged when it changed.
     public class InputField : Selectable
     {
-        public enum ContentType { Standard = 0, IntegerNumber = 2 }
+        public enum ContentType { Standard = 0, IntegerNumber = 2, EmailAddress = 6, Password = 7 }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
@@ -76,7 +76,7 @@ namespace UnityEngine.UI
                 if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
                 if (v == _text) return;
                 _text = v;
-                if (textComponent != null) textComponent.text = v;
+                if (textComponent != null) textComponent.text = contentType == ContentType.Password ? new string('*', v.Length) : v;
                 if (placeholder != null) placeholder.enabled = v.Length == 0;
                 onValueChanged.Invoke(v);
             }
