@@ -31,6 +31,19 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
     }
 
+    [System.Serializable]
+    public class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;

@@ -64,7 +64,19 @@ namespace UnityEngine
         {
             if (!ImageSize(data, out int w, out int h)) return false;
             Reinitialize(w, h);
+            isReadable = !markNonReadable;
             return true;
+        }
+        public bool isReadable { get; private set; } = true;
+
+        // Copies a block of RenderTexture.active into this texture at (destX, destY).
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            RenderTexture rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt.Pixel((int)source.x + x, (int)source.y + y));
         }
 
         internal static bool ImageSize(byte[] d, out int w, out int h)
@@ -102,11 +114,44 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
     }
 
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+
+    // Holds pixels so Graphics.Blit + Texture2D.ReadPixels copy a texture.
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        internal Color[] _pixels;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
+        public static void ReleaseTemporary(RenderTexture temp) { }
+        internal Color Pixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : Color.clear;
         public void Release() { }
         public bool Create() => true;
+    }
+
+    public static class Graphics
+    {
+        // Copies the source texture's pixels into dest (nearest sample when sizes differ).
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (!(source is Texture2D src) || dest == null) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest._pixels[y * dest.width + x] = src.GetPixel(x * src.width / Math.Max(dest.width, 1), y * src.height / Math.Max(dest.height, 1));
+        }
+    }
+
+    public struct SortingLayer
+    {
+        public int id { get; private set; }
+        public string name { get; private set; }
+        public int value => 0;
+        // Only the Default layer exists (no project settings here).
+        public static SortingLayer[] layers => new[] { new SortingLayer { id = 0, name = "Default" } };
+        public static int NameToID(string name) => 0;
+        public static string IDToName(int id) => id == 0 ? "Default" : "<unknown layer>";
+        public static int GetLayerValueFromID(int id) => 0;
     }
 
     public class Sprite : Object
@@ -146,7 +191,10 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 14;
         public bool dynamic => true;
+        public Material material => _material ??= new Material((Shader)null) { name = name };
+        Material _material;
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
         public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
@@ -183,12 +231,35 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteTileMode { Continuous, Adaptive }
+
     public sealed class SpriteRenderer : Renderer
     {
+        public SpriteDrawMode drawMode { get; set; }
+        public SpriteTileMode tileMode { get; set; }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
         public Vector2 size { get; set; }
     }
+
+    public sealed class MeshRenderer : Renderer { }
+
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public float lineSpacing { get; set; } = 1f;
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool richText { get; set; } = true;
+    }
+
+    public enum TextAlignment { Left, Center, Right }
 }

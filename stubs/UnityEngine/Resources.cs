@@ -71,6 +71,11 @@ namespace UnityEngine
             return r;
         }
 
+        // Built-in assets: only the default fonts exist.
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+        public static Object GetBuiltinResource(Type type, string path)
+            => type == typeof(Font) && (path == "LegacyRuntime.ttf" || path == "Arial.ttf") ? new Font(Path.GetFileNameWithoutExtension(path)) : null;
+
         public static void UnloadAsset(Object asset) { }
         public static AsyncOperation UnloadUnusedAssets() { _cache.Clear(); var op = new AsyncOperation(); op.Complete(); return op; }
 

@@ -45,6 +45,18 @@ namespace UnityEngine
         }
     }
 
+    public class Display
+    {
+        public static Display main { get; } = new Display();
+        public static Display[] displays => new[] { main };
+        public int systemWidth => 1920;
+        public int systemHeight => 1080;
+        public int renderingWidth => Screen.width;
+        public int renderingHeight => Screen.height;
+        public bool active => true;
+        public void Activate() { }
+    }
+
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
