@@ -5,12 +5,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
-namespace UnityEngine
-{
-    // Unity's UnityEngine.AudioType: the kinds a web request can decode to an AudioClip.
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, WAV = 20 }
-}
-
 namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
