@@ -102,7 +102,7 @@ static class Program
         Console.WriteLine((ExecuteEvents.ExecuteHierarchy(go, e, ExecuteEvents.pointerClickHandler) != null ? "CLICK " : "NOT_CLICKABLE ") + name);
     }
 
-    // The plain-text view: active texts, fields, buttons and toggles in hierarchy order, indented under each other.
+    // The plain-text view: active texts, fields, sliders, buttons and toggles in hierarchy order, indented under each other.
     static void PrintScreen()
     {
         Console.WriteLine("SCREEN");
@@ -129,6 +129,8 @@ static class Program
             return $"[input {name}] \"{Clip(input.textComponent != null ? input.textComponent.text : input.text)}\"" + (input.text.Length == 0 && input.placeholder is Text ph ? $" ({Clip(ph.text)})" : "");
         var toggle = t.GetComponent<Toggle>();
         if (toggle != null && toggle.enabled) return $"[{(toggle.isOn ? "x" : " ")}] {name} {Label(t)}";
+        var slider = t.GetComponent<Slider>();
+        if (slider != null && slider.enabled) return $"[slider {name}] {slider.value:0.##} ({slider.minValue:0.##}..{slider.maxValue:0.##})";
         var button = t.GetComponent<Button>();
         if (button != null && button.enabled) return $"[button {name}{(button.interactable ? "" : ", off")}] {Label(t)}";
         ownsChildren = false;
