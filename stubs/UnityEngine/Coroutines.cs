@@ -1,4 +1,4 @@
-// Stand-in for Unity's coroutine types (Coroutine, yield instructions, AsyncOperation) and the scheduler that runs them and Invoke.
+// Stand-in for Unity's coroutine types (Coroutine, yield instructions, AsyncOperation) and the scheduler that runs them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,7 +25,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { _seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -78,8 +77,6 @@ namespace UnityEngine
 
         public bool isDone => _done;
         public float progress => _done ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
             add { if (_done) value?.Invoke(this); else _completed += value; }
@@ -172,11 +169,10 @@ namespace UnityEngine
             }
         }
 
-        internal static void Stop(MonoBehaviour owner, Coroutine routine, IEnumerator e, string method)
+        internal static void Stop(MonoBehaviour owner, Coroutine routine, IEnumerator e)
         {
             foreach (Coroutine co in Running.ToArray())
-                if (co._owner == owner && (co == routine || (e != null && co._root == e) || (method != null && co._root.GetType().Name.Contains("<" + method + ">"))))
-                    Finish(co);
+                if (ReferenceEquals(co._owner, owner) && (co == routine || e != null && co._root == e)) Finish(co);
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -186,33 +182,5 @@ namespace UnityEngine
         }
 
         internal static void Clear() => Running.Clear();
-    }
-
-    internal static class Invoker
-    {
-        sealed class Entry { public MonoBehaviour Owner; public string Method; public float Due, Repeat; }
-        static readonly List<Entry> Entries = new List<Entry>();
-
-        internal static void Add(MonoBehaviour owner, string method, float delay, float repeat)
-            => Entries.Add(new Entry { Owner = owner, Method = method, Due = Time.time + delay, Repeat = repeat });
-
-        internal static void Cancel(MonoBehaviour owner, string method)
-            => Entries.RemoveAll(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-
-        internal static bool Has(MonoBehaviour owner, string method)
-            => Entries.Exists(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-
-        internal static void Run()
-        {
-            foreach (Entry e in Entries.ToArray())
-            {
-                if (e.Owner == null) { Entries.Remove(e); continue; }
-                if (Time.time < e.Due) continue;
-                if (e.Repeat < 0f) Entries.Remove(e); else e.Due += Math.Max(e.Repeat, 0.0001f);
-                StandInEngine.Call(e.Owner, e.Method, null);
-            }
-        }
-
-        internal static void Clear() => Entries.Clear();
     }
 }

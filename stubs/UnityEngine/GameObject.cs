@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.GameObject (engine stand-in: components, activation, tags, Find).
 using System;
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -30,8 +29,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
-        public Scene scene => SceneManager.GetActiveScene();
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
@@ -56,9 +53,6 @@ namespace UnityEngine
 
         internal Component AddComponentRaw(Type t)
         {
-            foreach (RequireComponent rq in t.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { rq.m_Type0, rq.m_Type1, rq.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(t, true);
             c._gameObject = this;
             _components.Add(c);
@@ -89,50 +83,25 @@ namespace UnityEngine
                 if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in _components)
-                if (!c._destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var r = new List<T>(); Collect(this, typeof(T), r, false, false, true); return r.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(this, typeof(T), results, false, false, true); }
-        public Component[] GetComponents(Type type) { var r = new List<Component>(); Collect(this, type, r, false, false, true); return r.ToArray(); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            var r = new List<Component>();
-            Collect(this, type, r, true, includeInactive, false);
-            return r.Count > 0 ? r[0] : null;
+            var r = new List<T>();
+            Collect(this, typeof(T), r, true, includeInactive, false);
+            return r.Count > 0 ? r[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { var r = new List<T>(); Collect(this, typeof(T), r, true, includeInactive, true); return r.ToArray(); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(this, typeof(T), results, true, includeInactive, true); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { var r = new List<Component>(); Collect(this, type, r, true, includeInactive, true); return r.ToArray(); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var r = new List<T>(); Collect(this, typeof(T), r, true, includeInactive, true); return r.ToArray(); }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = _transform; t != null; t = t._parent)
                 if (includeInactive || t.gameObject.activeInHierarchy)
                 {
-                    Component c = t.gameObject.GetComponent(type);
-                    if (c != null) return c;
+                    Component c = t.gameObject.GetComponent(typeof(T));
+                    if (c != null) return (T)(object)c;
                 }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var r = new List<T>();
-            for (Transform t = _transform; t != null; t = t._parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) Collect(t.gameObject, typeof(T), r, false, true, true);
-            return r.ToArray();
+            return default;
         }
 
         // Depth-first over this object (and its children when deep); inactive children skipped unless asked.
@@ -153,48 +122,6 @@ namespace UnityEngine
             }
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Component c in _components.ToArray())
-                if (c is MonoBehaviour mb) StandInEngine.Call(mb, methodName, value);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in StandInEngine.Objects())
-                if (go.activeInHierarchy && Matches(go, name)) return go;
-            return null;
-        }
-        static bool Matches(GameObject go, string path)
-        {
-            if (!path.Contains("/")) return go.name == path;
-            string[] parts = path.TrimStart('/').Split('/');
-            Transform t = go._transform;
-            for (int i = parts.Length - 1; i >= 0; i--, t = t._parent)
-                if (t == null || t.gameObject.name != parts[i]) return false;
-            return !path.StartsWith("/") || t == null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in StandInEngine.Objects())
-                if (go.activeInHierarchy && go.tag == tag) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var r = new List<GameObject>();
-            foreach (GameObject go in StandInEngine.Objects())
-                if (go.activeInHierarchy && go.tag == tag) r.Add(go);
-            return r.ToArray();
-        }
-
-        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
-
         internal override void DestroyNow() => StandInEngine.DestroyGameObject(this);
     }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 }

@@ -28,7 +28,6 @@ namespace UnityEngine
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public TouchPhase phase { get; set; }
     }
 
@@ -36,21 +35,16 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> _pending = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
         static Vector3? _pendingMouse;
+        static readonly object _lock = new object();
 
         public static Vector3 mousePosition { get; private set; }
-        public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool mousePresent => true;
-        public static int touchCount => 0;
+        public static Vector2 mouseScrollDelta => Vector2.zero;
+        // No touch screen here.
         public static bool touchSupported => false;
-        public static bool multiTouchEnabled { get; set; }
+        public static int touchCount => 0;
         public static Touch GetTouch(int index) => throw new System.ArgumentException("Index out of bounds.");
-        public static Touch[] touches => new Touch[0];
-        public static bool anyKey => _held.Count > 0;
         public static bool anyKeyDown => _down.Count > 0;
         public static string inputString { get; private set; } = "";
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
@@ -59,26 +53,13 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => _down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => _up.Contains(KeyCode.Mouse0 + button);
 
-        // Axes follow the tapped arrow/WASD keys; mouse axes stay 0.
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static float GetAxisRaw(string axisName)
-        {
-            switch (axisName)
-            {
-                case "Horizontal": return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
-                case "Vertical": return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
-                case "Mouse ScrollWheel": return mouseScrollDelta.y;
-                default: return 0f;
-            }
-        }
-
-        internal static void Tap(KeyCode key) { lock (_pending) _pending.Add(key); }
-        internal static void Click(float x, float y) { lock (_pending) { _pendingMouse = new Vector3(x, y, 0f); _pending.Add(KeyCode.Mouse0); } }
+        internal static void Tap(KeyCode key) { lock (_lock) _pending.Add(key); }
+        internal static void Click(float x, float y) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pending.Add(KeyCode.Mouse0); } }
 
         // Called at the start of each frame: last frame's keys go up, the keys tapped since come down.
         internal static void NextFrame()
         {
-            lock (_pending)
+            lock (_lock)
             {
                 _up = _held;
                 _down = _pending;
@@ -98,11 +79,9 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            lock (_pending) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; }
+            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; }
             mousePosition = Vector3.zero;
             inputString = "";
         }
     }
-
-    public enum IMECompositionMode { Auto, On, Off }
 }

@@ -1,6 +1,5 @@
-// Stand-in for Unity's textures, sprites, fonts, materials and 2D renderers (values kept, nothing drawn).
+// Stand-in for Unity's textures, sprites, fonts, materials, sorting layers and 2D renderers (pixels and values kept, nothing drawn).
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -8,6 +7,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum SpriteMeshType { FullRect, Tight }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 
     public class Texture : Object
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -24,62 +23,33 @@ namespace UnityEngine
         int _w, _h;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { _w = width; _h = height; format = textureFormat; _pixels = new Color[width * height]; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Reinitialize(width, height); format = textureFormat; }
 
         public override int width { get => _w; set { } }
         public override int height { get => _h; set { } }
         public TextureFormat format { get; private set; }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.white)); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.black)); return t; } }
-        static Color[] Fill(int n, Color c) { var a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
+        public bool isReadable { get; private set; } = true;
 
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < _w && y < _h) _pixels[y * _w + x] = c; }
         public Color GetPixel(int x, int y) => _pixels.Length == 0 ? Color.clear : _pixels[Mathf.Clamp(y, 0, _h - 1) * _w + Mathf.Clamp(x, 0, _w - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * _w), (int)(v * _h));
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, _pixels.Length); i++) _pixels[i] = colors[i]; }
         public Color32[] GetPixels32() { var r = new Color32[_pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = _pixels[i]; return r; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         public bool Reinitialize(int width, int height) { _w = width; _h = height; _pixels = new Color[width * height]; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         // Reads only the image's size from its PNG or JPEG header (no decoding); pixels become blank.
-        public bool LoadImage(byte[] data) => LoadImage(data, false);
-        public bool LoadImage(byte[] data, bool markNonReadable)
+        public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
             if (!ImageSize(data, out int w, out int h)) return false;
             Reinitialize(w, h);
             isReadable = !markNonReadable;
             return true;
         }
-        public bool isReadable { get; private set; } = true;
 
-        // Copies a block of RenderTexture.active into this texture at (destX, destY).
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            RenderTexture rt = RenderTexture.active;
-            if (rt == null) return;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                    SetPixel(destX + x, destY + y, rt.Pixel((int)source.x + x, (int)source.y + y));
-        }
-
-        internal static bool ImageSize(byte[] d, out int w, out int h)
+        static bool ImageSize(byte[] d, out int w, out int h)
         {
             w = h = 0;
             if (d == null || d.Length < 24) return false;
@@ -94,40 +64,37 @@ namespace UnityEngine
             {
                 if (d[i] != 0xFF) { i++; continue; }
                 byte m = d[i + 1];
-                int len = d[i + 2] << 8 | d[i + 3];
                 if (m >= 0xC0 && m <= 0xCF && m != 0xC4 && m != 0xC8 && m != 0xCC)
                 {
                     h = d[i + 5] << 8 | d[i + 6];
                     w = d[i + 7] << 8 | d[i + 8];
                     return true;
                 }
-                i += 2 + len;
+                i += 2 + (d[i + 2] << 8 | d[i + 3]);
             }
             return false;
         }
 
-        public byte[] EncodeToPNG() => Array.Empty<byte>();
+        // Copies a block of RenderTexture.active into this texture at (destX, destY).
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt.Pixel((int)source.x + x, (int)source.y + y));
+        }
     }
-
-    public static class ImageConversion
-    {
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
-    }
-
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
 
     // Holds pixels so Graphics.Blit + Texture2D.ReadPixels copy a texture.
     public class RenderTexture : Texture
     {
-        internal Color[] _pixels;
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
+        internal readonly Color[] _pixels;
+        RenderTexture(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
         public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height);
         public static void ReleaseTemporary(RenderTexture temp) { }
         internal Color Pixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : Color.clear;
-        public void Release() { }
-        public bool Create() => true;
     }
 
     public static class Graphics
@@ -142,93 +109,72 @@ namespace UnityEngine
         }
     }
 
-    public struct SortingLayer
-    {
-        public int id { get; private set; }
-        public string name { get; private set; }
-        public int value => 0;
-        // Only the Default layer exists (no project settings here).
-        public static SortingLayer[] layers => new[] { new SortingLayer { id = 0, name = "Default" } };
-        public static int NameToID(string name) => 0;
-        public static string IDToName(int id) => id == 0 ? "Default" : "<unknown layer>";
-        public static int GetLayerValueFromID(int id) => 0;
-    }
-
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit));
+        // Local bounds in world units, the pivot at the origin.
+        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         // pivot is given normalised; kept in pixels as Sprite.pivot reports it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
     }
 
-    [Serializable]
     public struct Bounds
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; }
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents { get => size * 0.5f; set => size = value * 2f; }
+        public Vector3 extents => size * 0.5f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 
     public class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 14;
-        public bool dynamic => true;
-        public Material material => _material ??= new Material((Shader)null) { name = name };
         Material _material;
+        public Font(string name) { this.name = name; }
+        public int fontSize { get; private set; }
+        public Material material => _material ??= new Material { name = name };
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
-    }
+    public enum TextAlignment { Left, Center, Right }
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; }
+        internal Material() { }
+    }
+
+    public struct SortingLayer
+    {
+        public int id { get; private set; }
+        public string name { get; private set; }
+        // Only the Default layer exists (no project settings here); unknown names give 0 as in Unity.
+        public static SortingLayer[] layers => new[] { new SortingLayer { id = 0, name = "Default" } };
+        public static int NameToID(string name) => 0;
     }
 
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public Material material { get; set; }
-        public Material sharedMaterial { get => material; set => material = value; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Material sharedMaterial { get; set; }
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
@@ -236,13 +182,23 @@ namespace UnityEngine
 
     public sealed class SpriteRenderer : Renderer
     {
-        public SpriteDrawMode drawMode { get; set; }
-        public SpriteTileMode tileMode { get; set; }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public SpriteTileMode tileMode { get; set; }
         public Vector2 size { get; set; }
+        // World bounds of the sprite under this transform's position and scale (rotation ignored).
+        public override Bounds bounds
+        {
+            get
+            {
+                if (sprite == null) return base.bounds;
+                Bounds b = sprite.bounds;
+                Vector3 s = transform.lossyScale;
+                Vector3 size = drawMode == SpriteDrawMode.Simple || this.size == Vector2.zero ? b.size : new Vector3(this.size.x, this.size.y, 0f);
+                return new Bounds(transform.TransformPoint(b.center), new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), 0f));
+            }
+        }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -253,13 +209,9 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
         public FontStyle fontStyle { get; set; }
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
     }
-
-    public enum TextAlignment { Left, Center, Right }
 }

@@ -9,12 +9,10 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] _bytes;
-        public TextAsset() : this("") { }
         public TextAsset(string text) { _bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
         public string text => Encoding.UTF8.GetString(_bytes);
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 
@@ -52,32 +50,10 @@ namespace UnityEngine
             return null;
         }
 
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var r = new List<T>();
-            string dir = Path.Combine(RootPath, path);
-            if (Directory.Exists(dir))
-                foreach (string file in Directory.GetFiles(dir))
-                    if (!file.EndsWith(".meta") && FromFile(file, typeof(T)) is T o) r.Add(o);
-            return r.ToArray();
-        }
-        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
-
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var r = new ResourceRequest(Load(path, type));
-            return r;
-        }
-
-        // Built-in assets: only the default fonts exist.
-        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
-        public static Object GetBuiltinResource(Type type, string path)
-            => type == typeof(Font) && (path == "LegacyRuntime.ttf" || path == "Arial.ttf") ? new Font(Path.GetFileNameWithoutExtension(path)) : null;
-
-        public static void UnloadAsset(Object asset) { }
-        public static AsyncOperation UnloadUnusedAssets() { _cache.Clear(); var op = new AsyncOperation(); op.Complete(); return op; }
+        // Built-in assets: only the legacy runtime font exists (Arial.ttf is gone from current engines, so null).
+        static Font _legacyFont;
+        public static T GetBuiltinResource<T>(string path) where T : Object
+            => typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? (T)(Object)(_legacyFont ??= new Font("LegacyRuntime")) : null;
 
         // One file as the asked type: images as Texture2D/Sprite, text as TextAsset, .asset (JSON) as a ScriptableObject.
         static Object FromFile(string file, Type type)
@@ -91,6 +67,8 @@ namespace UnityEngine
                 tex.LoadImage(File.ReadAllBytes(file));
                 o = type == typeof(Sprite) ? Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f)) : (Object)tex;
             }
+ else if (ext == ".ttf" || ext == ".otf")
+                o = new Font(name);
             else if (ext == ".txt" || ext == ".json" || ext == ".bytes" || ext == ".csv" || ext == ".xml")
                 o = new TextAsset(File.ReadAllBytes(file));
             else if (ext == ".asset" && typeof(ScriptableObject).IsAssignableFrom(type) && type != typeof(ScriptableObject))
@@ -105,12 +83,5 @@ namespace UnityEngine
         }
 
         internal static void Reset() => _cache.Clear();
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        readonly Object _asset;
-        internal ResourceRequest(Object asset) { _asset = asset; Complete(); }
-        public Object asset => _asset;
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -12,8 +11,8 @@ namespace UnityEngine
         static readonly List<GameObject> _objects = new List<GameObject>();
         static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         static readonly List<KeyValuePair<Object, float>> _destroyQueue = new List<KeyValuePair<Object, float>>();
+        static readonly Dictionary<Type, int> _orders = new Dictionary<Type, int>();
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
-        static bool _quitSent;
 
         public static bool QuitRequested { get; internal set; }
 
@@ -30,7 +29,7 @@ namespace UnityEngine
             foreach (Type t in asm.GetTypes())
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is RuntimeInitializeOnLoadMethodAttribute a) found.Add((a.loadType, m));
-            foreach (var (kind, m) in found.OrderBy(f => f.Item1 == RuntimeInitializeLoadType.AfterSceneLoad ? 1 : 0))
+            foreach (var (_, m) in found.OrderBy(f => f.Item1 == RuntimeInitializeLoadType.BeforeSceneLoad ? 0 : 1))
             {
                 try { m.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
@@ -47,16 +46,10 @@ namespace UnityEngine
             foreach (MonoBehaviour b in _behaviours.ToArray())
                 if (b._started && b.isActiveAndEnabled) Send(b, "Update");
             Coroutines.Resume(false);
-            Invoker.Run();
             foreach (MonoBehaviour b in _behaviours.ToArray())
                 if (b._started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             Coroutines.Resume(true);
             RunDestroys();
-            if (QuitRequested && !_quitSent)
-            {
-                _quitSent = true;
-                foreach (MonoBehaviour b in _behaviours.ToArray()) Send(b, "OnApplicationQuit");
-            }
         }
 
         public static void TapKey(KeyCode key) => Input.Tap(key);
@@ -70,25 +63,38 @@ namespace UnityEngine
             _behaviours.Clear();
             _destroyQueue.Clear();
             Coroutines.Clear();
-            Invoker.Clear();
             AsyncOperation.Pending.Clear();
             Time.Reset();
             Input.Reset();
             PlayerPrefs.Reset();
+            Resources.Reset();
             QuitRequested = false;
-            _quitSent = false;
         }
 
         // ---- registry ----
         internal static void Register(GameObject go) => _objects.Add(go);
-        internal static void Track(MonoBehaviour mb) => _behaviours.Add(mb);
+        // Kept sorted by [DefaultExecutionOrder] (stable), the order Start/Update/LateUpdate run in.
+        internal static void Track(MonoBehaviour mb)
+        {
+            int order = Order(mb);
+            int i = _behaviours.Count;
+            while (i > 0 && Order(_behaviours[i - 1]) > order) i--;
+            _behaviours.Insert(i, mb);
+        }
+        static int Order(MonoBehaviour mb)
+        {
+            Type t = mb.GetType();
+            if (!_orders.TryGetValue(t, out int o)) _orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
         internal static IEnumerable<GameObject> Objects() => _objects.ToArray();
 
-        internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
+        // Active objects (or components of active objects) of the type.
+        internal static IEnumerable<Object> FindAll(Type type)
         {
             foreach (GameObject go in _objects.ToArray())
             {
-                if (go._destroyed || !includeInactive && !go.activeInHierarchy) continue;
+                if (go._destroyed || !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) { yield return go; continue; }
                 foreach (Component c in go._components.ToArray())
                     if (!c._destroyed && type.IsInstanceOfType(c)) yield return c;
@@ -96,33 +102,21 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        internal static MethodInfo FindMethod(Type t, string name)
+        // A message method: no parameters, public or private, declared on the script's class or a base script class.
+        static MethodInfo FindMethod(Type t, string name)
         {
             if (_methods.TryGetValue((t, name), out MethodInfo m)) return m;
             for (Type s = t; s != null && m == null && s != typeof(MonoBehaviour) && s != typeof(ScriptableObject); s = s.BaseType)
-                m = s.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                     .FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1);
+                m = s.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return _methods[(t, name)] = m;
         }
 
-        internal static void Send(Object b, string message) => Call(b, message, null);
-
-        internal static void Call(Object b, string message, object arg)
+        internal static void Send(Object target, string message)
         {
-            MethodInfo m = FindMethod(b.GetType(), message);
+            MethodInfo m = FindMethod(target.GetType(), message);
             if (m == null) return;
-            try
-            {
-                object r = m.Invoke(b, m.GetParameters().Length == 0 ? null : new[] { arg });
-                if (r is System.Collections.IEnumerator e && b is MonoBehaviour mb && mb.gameObject.activeInHierarchy) mb.StartCoroutine(e);
-            }
+            try { m.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-        }
-
-        internal static void SendApplication(string message, bool value)
-        {
-            foreach (MonoBehaviour b in _behaviours.ToArray())
-                if (b.isActiveAndEnabled) Call(b, message, value);
         }
 
         // ---- lifecycle ----
@@ -198,7 +192,6 @@ namespace UnityEngine
                 if (mb._enableSent) { mb._enableSent = false; Send(mb, "OnDisable"); }
                 if (mb._awoken) Send(mb, "OnDestroy");
                 Coroutines.StopAll(mb);
-                Invoker.Cancel(mb, null);
                 _behaviours.Remove(mb);
             }
             c._destroyed = true;
