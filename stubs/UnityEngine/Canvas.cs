@@ -6,7 +6,13 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        float _scaleFactor = 1f;
+        // A root canvas is scaled by its factor, so its world units stay screen pixels.
+        public float scaleFactor
+        {
+            get => _scaleFactor;
+            set { _scaleFactor = value; if (transform.parent == null) transform.localScale = new Vector3(value, value, value); }
+        }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";

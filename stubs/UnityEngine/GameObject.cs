@@ -53,6 +53,9 @@ namespace UnityEngine
 
         internal Component AddComponentRaw(Type t)
         {
+            foreach (RequireComponent rq in t.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type need in rq._types)
+                    if (GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(t, true);
             c._gameObject = this;
             _components.Add(c);
@@ -71,6 +74,7 @@ namespace UnityEngine
             foreach (Transform ch in rt._children) ch._parent = rt;
             _components[_components.IndexOf(old)] = rt;
             _transform = rt;
+            rt.localPosition = old._localPosition;
             old._destroyed = true;
         }
 

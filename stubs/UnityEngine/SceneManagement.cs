@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.SceneManagement (one scene at a time; LoadScene unloads objects not kept by DontDestroyOnLoad and fires sceneLoaded).
+// Stand-in for Unity's UnityEngine.SceneManagement (one scene at a time; LoadScene, on the next frame, unloads objects not kept by DontDestroyOnLoad and fires sceneLoaded).
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -20,11 +20,16 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => _active;
 
+        // As in Unity the load happens on the next frame (the frame loop polls the operation).
         public static void LoadScene(string sceneName)
         {
-            StandInEngine.UnloadScene();
-            _active = new Scene { _name = sceneName };
-            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
+            new AsyncOperation(() =>
+            {
+                StandInEngine.UnloadScene();
+                _active = new Scene { _name = sceneName };
+                sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
+                return true;
+            });
         }
     }
 }

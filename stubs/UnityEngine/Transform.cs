@@ -116,10 +116,11 @@ namespace UnityEngine
         public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
         public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
         public Vector2 pivot { get => _pivot; set => _pivot = value; }
-        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 sizeDelta { get => IsScreenCanvas ? rect.size : _sizeDelta; set => _sizeDelta = value; }
         public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
 
-        Canvas RootCanvas => _parent == null ? gameObject?.GetComponent<Canvas>() : null;
+        // A root canvas that is not world-space spans the screen (divided by its scale factor).
+        bool IsScreenCanvas => _parent == null && gameObject?.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace;
         Vector2 ParentSize => _parent is RectTransform p ? p.rect.size : Vector2.zero;
 
         // Size from the parent's rect, the anchors and sizeDelta; a root screen-space canvas spans the screen.
@@ -127,10 +128,8 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 size;
-                Canvas c = RootCanvas;
-                if (c != null && c.renderMode != RenderMode.WorldSpace) size = new Vector2(Screen.width, Screen.height) / Mathf.Max(c.scaleFactor, 0.0001f);
-                else size = Vector2.Scale(ParentSize, _anchorMax - _anchorMin) + _sizeDelta;
+                Vector2 size = IsScreenCanvas ? new Vector2(Screen.width, Screen.height) / Mathf.Max(gameObject.GetComponent<Canvas>().scaleFactor, 0.0001f)
+                    : Vector2.Scale(ParentSize, _anchorMax - _anchorMin) + _sizeDelta;
                 return new Rect(-Vector2.Scale(size, _pivot), size);
             }
         }
@@ -147,8 +146,7 @@ namespace UnityEngine
         {
             get
             {
-                Canvas c = RootCanvas;
-                if (c != null && c.renderMode != RenderMode.WorldSpace) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f);
+                if (IsScreenCanvas) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f);
                 Vector2 r = AnchorReference() + _anchoredPosition;
                 return new Vector3(r.x, r.y, _localPosition.z);
             }
