@@ -72,7 +72,7 @@ namespace UnityEngine.EventSystems
             if (group != null && group.enabled && !group.blocksRaycasts) return null;
             GameObject top = null;
             Graphic g = t.GetComponent<Graphic>();
-            if (g != null && g.isActiveAndEnabled && g.raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point, null)) top = t.gameObject;
+            if (g != null && g.isActiveAndEnabled && g.raycastTarget && RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, point, null, out Vector2 local) && g.rectTransform.rect.Contains(local)) top = t.gameObject;
             for (int i = 0; i < t.childCount; i++) top = TopIn(t.GetChild(i), point) ?? top;
             return top;
         }

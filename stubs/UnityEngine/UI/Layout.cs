@@ -56,12 +56,14 @@ namespace UnityEngine.UI
         void Update()
         {
             Canvas canvas = GetComponent<Canvas>();
-            if (canvas == null || !canvas.isRootCanvas) return;
+            if (canvas == null || transform.parent != null && transform.parent.GetComponentInParent<Canvas>() != null) return;
             float s = 1f;
             if (uiScaleMode == ScaleMode.ScaleWithScreenSize)
-                s = Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(Screen.width / referenceResolution.x, 2f), Mathf.Log(Screen.height / referenceResolution.y, 2f), matchWidthOrHeight));
+            {
+                float lw = Mathf.Log(Screen.width / referenceResolution.x), lh = Mathf.Log(Screen.height / referenceResolution.y);
+                s = Mathf.Pow(2f, Mathf.Lerp(lw, lh, matchWidthOrHeight) / Mathf.Log(2f));
+            }
             canvas.scaleFactor = s;
-            transform.localScale = new Vector3(s, s, s);
         }
     }
 
@@ -104,7 +106,7 @@ namespace UnityEngine.UI
                 if (content == null) return;
                 float hidden = Mathf.Max(0f, content.rect.height - View.rect.height);
                 float shift = View.rect.yMin - Mathf.Clamp01(value) * hidden - ContentMin;
-                if (Mathf.Approximately(shift, 0f)) return;
+                if (Mathf.Abs(shift) < 0.001f) return;
                 content.anchoredPosition += new Vector2(0f, shift);
                 onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
             }
