@@ -14,10 +14,10 @@ namespace UnityEngine.Networking
         readonly System.Collections.Generic.Dictionary<string, string> _headers = new System.Collections.Generic.Dictionary<string, string>();
         Task<(long code, byte[] body, Result result, string error)> _task;
 
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        readonly string _url, _method;
 
-        public string url { get; set; }
-        public string method { get; set; }
+        public UnityWebRequest(string url, string method) { _url = url; _method = method; }
+
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public int timeout { get; set; }
@@ -35,7 +35,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             _task = Task.Run(Transfer);
-            return new UnityWebRequestAsyncOperation(this, () =>
+            return new UnityWebRequestAsyncOperation(() =>
             {
                 if (!_task.IsCompleted) return false;
                 (responseCode, byte[] body, Result r, string err) = _task.Result;
@@ -49,9 +49,9 @@ namespace UnityEngine.Networking
 
         async Task<(long, byte[], Result, string)> Transfer()
         {
-            if (!url.Contains("://") || url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+            if (!_url.Contains("://") || _url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
             {
-                string path = url.Contains("://") ? new Uri(url).LocalPath : url;
+                string path = _url.Contains("://") ? new Uri(_url).LocalPath : _url;
                 if (!File.Exists(path)) return (0, null, Result.ConnectionError, "Cannot connect to destination host");
                 return (200, await File.ReadAllBytesAsync(path), Result.Success, null);
             }
@@ -59,7 +59,7 @@ namespace UnityEngine.Networking
             if (redirectLimit > 0) handler.MaxAutomaticRedirections = redirectLimit;
             using var client = new HttpClient(handler);
             client.Timeout = timeout > 0 ? TimeSpan.FromSeconds(timeout) : System.Threading.Timeout.InfiniteTimeSpan;
-            using var msg = new HttpRequestMessage(new HttpMethod(method), url);
+            using var msg = new HttpRequestMessage(new HttpMethod(_method), _url);
             if (uploadHandler != null)
             {
                 msg.Content = new ByteArrayContent(uploadHandler.data ?? Array.Empty<byte>());
@@ -100,8 +100,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request, Func<bool> poll) : base(poll) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
+        internal UnityWebRequestAsyncOperation(Func<bool> poll) : base(poll) { }
     }
 
     public static class UnityWebRequestTexture
