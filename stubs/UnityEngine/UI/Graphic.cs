@@ -41,14 +41,18 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
 
-        // No glyph metrics here: every character is taken as half the font size wide and a line as
-        // the font size tall; rich-text tags take no room.
-        string Shown => supportRichText ? System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "") : text ?? "";
+        // No glyph metrics here: every character is taken as half the font size wide; rich-text tags
+        // take no room.
         public float preferredWidth
         {
-            get { float w = 0f; foreach (string line in Shown.Split('\n')) w = Mathf.Max(w, line.Length * fontSize * 0.5f); return w; }
+            get
+            {
+                string shown = supportRichText ? System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "") : text ?? "";
+                float w = 0f;
+                foreach (string line in shown.Split('\n')) w = Mathf.Max(w, line.Length * fontSize * 0.5f);
+                return w;
+            }
         }
-        public float preferredHeight => Shown.Split('\n').Length * fontSize;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour { }

@@ -94,7 +94,6 @@ namespace UnityEngine.UI
             get => _isOn;
             set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); }
         }
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
@@ -112,19 +111,18 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        public float minValue { get => _min; set { _min = value; Set(_value, true); } }
-        public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
-        public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value, true); } }
-        public float value { get => _value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
+        public float minValue { get => _min; set { _min = value; Set(_value); } }
+        public float maxValue { get => _max; set { _max = value; Set(_value); } }
+        public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value); } }
+        public float value { get => _value; set => Set(value); }
 
-        void Set(float input, bool notify)
+        void Set(float input)
         {
             float v = Mathf.Clamp(input, _min, _max);
             if (_whole) v = Mathf.Round(v);
             if (v == _value) return;
             _value = v;
-            if (notify) onValueChanged.Invoke(v);
+            onValueChanged.Invoke(v);
         }
     }
 }
