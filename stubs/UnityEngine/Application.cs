@@ -12,7 +12,8 @@ namespace UnityEngine
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string unityVersion => "2022.3.0f1";
         public static string version => "1.0";
-        public static string absoluteURL => "";
+        // Empty outside a web player; tests set it.
+        public static string absoluteURL { get; set; } = "";
         public static bool isEditor => false;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isFocused => true;

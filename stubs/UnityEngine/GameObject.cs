@@ -126,6 +126,22 @@ namespace UnityEngine
             }
         }
 
+        // The first active object with this name, or with this path of names ("a/b", "/root/b").
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject go in StandInEngine.Objects())
+                if (go.activeInHierarchy && Matches(go, name)) return go;
+            return null;
+        }
+        static bool Matches(GameObject go, string path)
+        {
+            string[] parts = path.TrimStart('/').Split('/');
+            Transform t = go._transform;
+            for (int i = parts.Length - 1; i >= 0; i--, t = t._parent)
+                if (t == null || t.gameObject.name != parts[i]) return false;
+            return !path.StartsWith("/") || t == null;
+        }
+
         internal override void DestroyNow() => StandInEngine.DestroyGameObject(this);
     }
 }
