@@ -41,8 +41,13 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             Input.NextFrame();
             AsyncOperation.PollAll();
-            foreach (MonoBehaviour b in _behaviours.ToArray())
-                if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = true; Send(b, "Start"); }
+            // Start runs until none is pending, so objects made in a Start also start this frame.
+            for (bool again = true; again;)
+            {
+                again = false;
+                foreach (MonoBehaviour b in _behaviours.ToArray())
+                    if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = again = true; Send(b, "Start"); }
+            }
             foreach (MonoBehaviour b in _behaviours.ToArray())
                 if (b._started && b.isActiveAndEnabled) Send(b, "Update");
             Coroutines.Resume(false);
