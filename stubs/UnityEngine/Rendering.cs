@@ -203,6 +203,7 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer { }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
