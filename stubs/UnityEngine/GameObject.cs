@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> _components = new List<Component>();
         internal bool _activeSelf = true;
-        internal bool _dontDestroy;
         Transform _transform;
 
         public GameObject() : this("New Game Object") { }

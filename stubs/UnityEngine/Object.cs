@@ -9,7 +9,7 @@ namespace UnityEngine
     public class Object
     {
         static int _nextId;
-        readonly int _id = ++_nextId;
+        int _id = ++_nextId;
         string _name = "";
         internal bool _destroyed;
 
@@ -41,11 +41,8 @@ namespace UnityEngine
         }
         internal virtual void DestroyNow() { _destroyed = true; }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject._dontDestroy = true;
-        }
+        // Scenes here have no content and never unload, so every object already outlives a scene load.
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -63,7 +60,7 @@ namespace UnityEngine
             if (srcGo == null)
             {
                 Object copy = (Object)original.MemberwiseClone();
-                copy.ResetId();
+                copy._id = ++_nextId;
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -75,8 +72,6 @@ namespace UnityEngine
             if (parent != null) root.transform.SetParent(parent, false);
             return map[original];
         }
-
-        void ResetId() { typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, ++_nextId); }
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {

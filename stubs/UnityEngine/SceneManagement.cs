@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.SceneManagement (one scene at a time; LoadScene, on the next frame, unloads objects not kept by DontDestroyOnLoad and fires sceneLoaded).
+// Stand-in for Unity's UnityEngine.SceneManagement (one scene, no scene content; LoadScene switches the active scene's name and fires sceneLoaded).
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -20,12 +20,12 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => _active;
 
-        // As in Unity the load happens on the next frame (the frame loop polls the operation).
+        // There is no scene content here, so nothing is unloaded or loaded: on the next frame (as in Unity)
+        // the scene becomes active and sceneLoaded fires.
         public static void LoadScene(string sceneName)
         {
             new AsyncOperation(() =>
             {
-                StandInEngine.UnloadScene();
                 _active = new Scene { _name = sceneName };
                 sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
                 return true;

@@ -202,12 +202,5 @@ namespace UnityEngine
             c._destroyed = true;
             c.gameObject.RemoveComponent(c);
         }
-
-        // Scene change: every object not kept by DontDestroyOnLoad goes.
-        internal static void UnloadScene()
-        {
-            foreach (GameObject go in _objects.ToArray())
-                if (!go._destroyed && go.transform._parent == null && !go._dontDestroy) DestroyGameObject(go);
-        }
     }
 }
