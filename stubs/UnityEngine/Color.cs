@@ -49,28 +49,11 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        static readonly (string, Color)[] Named =
-        {
-            ("red", Color.red), ("cyan", new Color(0f, 1f, 1f)), ("blue", Color.blue), ("darkblue", new Color(0f, 0f, 160f / 255f)),
-            ("lightblue", new Color(173f / 255f, 216f / 255f, 230f / 255f)), ("purple", new Color(128f / 255f, 0f, 128f / 255f)),
-            ("yellow", new Color(1f, 1f, 0f)), ("lime", Color.green), ("fuchsia", new Color(1f, 0f, 1f)), ("magenta", new Color(1f, 0f, 1f)),
-            ("white", Color.white), ("silver", new Color(192f / 255f, 192f / 255f, 192f / 255f)), ("grey", new Color(128f / 255f, 128f / 255f, 128f / 255f)),
-            ("gray", new Color(128f / 255f, 128f / 255f, 128f / 255f)), ("black", Color.black), ("orange", new Color(1f, 165f / 255f, 0f)),
-            ("brown", new Color(165f / 255f, 42f / 255f, 42f / 255f)), ("maroon", new Color(128f / 255f, 0f, 0f)), ("green", new Color(0f, 128f / 255f, 0f)),
-            ("olive", new Color(128f / 255f, 128f / 255f, 0f)), ("navy", new Color(0f, 0f, 128f / 255f)), ("teal", new Color(0f, 128f / 255f, 128f / 255f)),
-            ("aqua", new Color(0f, 1f, 1f)),
-        };
-
-        // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or an HTML colour name.
+        // "#RGB", "#RGBA", "#RRGGBB" or "#RRGGBBAA" (the callers pass hex; colour names are not read here).
         public static bool TryParseHtmlString(string s, out Color color)
         {
             color = Color.black;
-            if (string.IsNullOrEmpty(s)) return false;
-            if (s[0] != '#')
-            {
-                foreach (var (n, c) in Named) if (string.Equals(n, s, StringComparison.OrdinalIgnoreCase)) { color = c; return true; }
-                return false;
-            }
+            if (string.IsNullOrEmpty(s) || s[0] != '#') return false;
             string h = s.Substring(1);
             if (h.Length == 3 || h.Length == 4)
             {
