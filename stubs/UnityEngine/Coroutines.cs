@@ -134,7 +134,6 @@ namespace UnityEngine
                 }
                 object y = top.Current;
                 if (y is IEnumerator nested) { co._stack.Push(nested); continue; }
-                if (y is Coroutine other && other._done) { co._wait = null; co._yieldFrame = Time.frameCount; return; }
                 co._wait = y;
                 co._yieldFrame = Time.frameCount;
                 if (y is WaitForSeconds ws) co._resumeAt = Time.time + ws._seconds;
@@ -157,13 +156,13 @@ namespace UnityEngine
                 if (co._owner == null) { Finish(co); continue; }
                 bool eof = co._wait is WaitForEndOfFrame;
                 if (eof != endOfFrame) continue;
-                bool ready = co._wait switch
+                // Other than end-of-frame waits, a coroutine resumes no earlier than the frame after it yielded.
+                bool ready = eof || co._yieldFrame < Time.frameCount && co._wait switch
                 {
-                    WaitForEndOfFrame _ => true,
-                    WaitForSeconds _ => Time.time >= co._resumeAt && co._yieldFrame < Time.frameCount,
+                    WaitForSeconds _ => Time.time >= co._resumeAt,
                     Coroutine c => c._done,
                     AsyncOperation op => op.isDone,
-                    _ => co._yieldFrame < Time.frameCount,
+                    _ => true,
                 };
                 if (ready) Step(co);
             }
