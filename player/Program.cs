@@ -128,11 +128,11 @@ static class Program
         if (input != null && input.enabled)
             return $"[input {name}] \"{Clip(input.textComponent != null ? input.textComponent.text : input.text)}\"" + (input.text.Length == 0 && input.placeholder is Text ph ? $" ({Clip(ph.text)})" : "");
         var toggle = t.GetComponent<Toggle>();
-        if (toggle != null && toggle.enabled) return $"[{(toggle.isOn ? "x" : " ")}] {name} {Label(t)}";
+        if (toggle != null && toggle.enabled) return $"[{(toggle.isOn ? "x" : " ")}] {name} {Label(t)}".TrimEnd();
         var slider = t.GetComponent<Slider>();
         if (slider != null && slider.enabled) return $"[slider {name}] {slider.value:0.##} ({slider.minValue:0.##}..{slider.maxValue:0.##})";
         var button = t.GetComponent<Button>();
-        if (button != null && button.enabled) return $"[button {name}{(button.interactable ? "" : ", off")}] {Label(t)}";
+        if (button != null && button.enabled) return $"[button {name}{(button.interactable ? "" : ", off")}] {Label(t)}".TrimEnd();
         ownsChildren = false;
         var text = t.GetComponent<Text>();
         if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text)) return $"{name}: \"{Clip(text.text)}\"";
