@@ -6,14 +6,13 @@ namespace VoltstroStudios.UnityWebBrowser.Core.Engines
     /// <summary>Engine configuration asset ("Cef Engine Configuration").</summary>
     public class Engine : ScriptableObject
     {
-        public string engineAppName;
     }
 }
 
 namespace VoltstroStudios.UnityWebBrowser.Communication
 {
     /// <summary>How the client talks to the engine process.</summary>
-    public abstract class CommunicationLayer : ScriptableObject
+    public class CommunicationLayer : ScriptableObject
     {
     }
 }

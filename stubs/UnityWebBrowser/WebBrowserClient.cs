@@ -7,6 +7,7 @@ using UnityEngine;
 using VoltstroStudios.UnityWebBrowser.Communication;
 using VoltstroStudios.UnityWebBrowser.Core.Engines;
 using VoltstroStudios.UnityWebBrowser.Shared;
+using Resolution = VoltstroStudios.UnityWebBrowser.Shared.Resolution;
 
 namespace VoltstroStudios.UnityWebBrowser.Core
 {
