@@ -1,0 +1,29 @@
+// Stand-in for Unity's audio types (AudioSource, AudioClip, AudioType): values kept, no sound output.
+namespace UnityEngine
+{
+    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+
+    public sealed class AudioClip : Object
+    {
+        public float length { get; private set; }
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
+    }
+
+    // Playing is tracked by time: isPlaying stays true for the clip's length unless looping or stopped.
+    public sealed class AudioSource : Behaviour
+    {
+        float _startedAt = -1f;
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isPlaying => _startedAt >= 0f && clip != null && (loop || Time.unscaledTime - _startedAt < clip.length);
+        public void Play() => _startedAt = Time.unscaledTime;
+        public void Stop() => _startedAt = -1f;
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+    }
+}
