@@ -6,10 +6,17 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        float _scaleFactor = 1f;
+        // A root canvas is scaled by its factor, so its world units stay screen pixels.
+        public float scaleFactor
+        {
+            get => _scaleFactor;
+            set { _scaleFactor = value; if (transform.parent == null) transform.localScale = new Vector3(value, value, value); }
+        }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public static void ForceUpdateCanvases() { }
     }
 
@@ -43,6 +50,11 @@ namespace UnityEngine
             Vector3 world = cam == null ? (Vector3)screenPoint : cam.ScreenToWorldPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z - cam.transform.position.z));
             localPoint = rect.InverseTransformPoint(world);
             return true;
+        }
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local);
+            return rect.rect.Contains(local);
         }
     }
 }

@@ -53,6 +53,9 @@ namespace UnityEngine
 
         internal Component AddComponentRaw(Type t)
         {
+            foreach (RequireComponent rq in t.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type need in rq._types)
+                    if (GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(t, true);
             c._gameObject = this;
             _components.Add(c);
@@ -71,6 +74,7 @@ namespace UnityEngine
             foreach (Transform ch in rt._children) ch._parent = rt;
             _components[_components.IndexOf(old)] = rt;
             _transform = rt;
+            rt.localPosition = old._localPosition;
             old._destroyed = true;
         }
 
@@ -120,6 +124,22 @@ namespace UnityEngine
                 Collect(ch.gameObject, type, into, true, includeInactive, all);
                 if (!all && into.Count > 0) return;
             }
+        }
+
+        // The first active object with this name, or with this path of names ("a/b", "/root/b").
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject go in StandInEngine.Objects())
+                if (go.activeInHierarchy && Matches(go, name)) return go;
+            return null;
+        }
+        static bool Matches(GameObject go, string path)
+        {
+            string[] parts = path.TrimStart('/').Split('/');
+            Transform t = go._transform;
+            for (int i = parts.Length - 1; i >= 0; i--, t = t._parent)
+                if (t == null || t.gameObject.name != parts[i]) return false;
+            return !path.StartsWith("/") || t == null;
         }
 
         internal override void DestroyNow() => StandInEngine.DestroyGameObject(this);
