@@ -48,7 +48,8 @@ namespace LordeZa.Tests.Launcher
             Environment.SetEnvironmentVariable("SEA_LAUNCHER_URL", url);
             LoadConfig(json);
             StandInEngine.RunInitializeMethods(typeof(WebViewManager).Assembly);
-            StandInEngine.Frame(0.016f);
+            StandInEngine.Frame(0.016f); // WebViewManager starts and builds the UI and browser
+            StandInEngine.Frame(0.016f); // the browser component starts its client
         }
 
         public void Dispose()
