@@ -249,7 +249,8 @@ namespace GameServer
                 {
                     if (item is int code)
                     {
-                        await ws.CloseOutputAsync((WebSocketCloseStatus)code, "", CancellationToken.None);
+                        if (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseReceived)
+                            await ws.CloseOutputAsync((WebSocketCloseStatus)code, "", CancellationToken.None);
                         return;
                     }
                     await ws.SendAsync(Encoding.UTF8.GetBytes((string)item), WebSocketMessageType.Text, true, CancellationToken.None);
@@ -298,6 +299,8 @@ namespace GameServer
                     Log($"ROOM {s.Room.Id} closed session={s.Id} ships={((JObject)s.Room.State["ships"]).Count}");
                 }
             }
+            // Answers a close the client started; ignored once the server closed first.
+            s.Out.Writer.TryWrite(1000);
             s.Out.Writer.TryComplete();
             try { await writer; } catch { }
             ws.Dispose();
