@@ -24,3 +24,11 @@ namespace VoltstroStudios.UnityWebBrowser.Shared
         A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 }
+
+namespace VoltstroStudios.UnityWebBrowser.Shared.GlobalInput
+{
+    // The game's scripts import this namespace without using anything from it; this keeps it present.
+    internal static class NamespaceAnchor
+    {
+    }
+}
