@@ -11,8 +11,6 @@ namespace VoltstroStudios.UnityWebBrowser.Shared
             Width = width;
             Height = height;
         }
-
-        public override string ToString() => Width + "x" + Height;
     }
 
     /// <summary>Windows virtual-key codes, the keys the input handler reports.</summary>

@@ -11,7 +11,6 @@ using Resolution = VoltstroStudios.UnityWebBrowser.Shared.Resolution;
 
 namespace VoltstroStudios.UnityWebBrowser.Core
 {
-    [Serializable]
     public class WebBrowserClient
     {
         public Engine engine;
