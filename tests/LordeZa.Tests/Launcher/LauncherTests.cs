@@ -48,8 +48,7 @@ namespace LordeZa.Tests.Launcher
             Environment.SetEnvironmentVariable("SEA_LAUNCHER_URL", url);
             LoadConfig(json);
             StandInEngine.RunInitializeMethods(typeof(WebViewManager).Assembly);
-            StandInEngine.Frame(0.016f); // WebViewManager starts and builds the UI and browser
-            StandInEngine.Frame(0.016f); // the browser component starts its client
+            StandInEngine.Frame(0.016f);
         }
 
         public void Dispose()
