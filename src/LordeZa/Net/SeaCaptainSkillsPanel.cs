@@ -171,7 +171,7 @@ namespace LordeZa.Net
             return btn;
         }
 
-        private static Text MkText(
+        internal static Text MkText(
             Transform parent, Font font, string text, int size, TextAnchor align, Color color)
         {
             var go = new GameObject("T");
@@ -187,7 +187,7 @@ namespace LordeZa.Net
             return t;
         }
 
-        private static void AddRowClick(GameObject row, Action onClick)
+        internal static void AddRowClick(GameObject row, Action onClick)
         {
             // Reuses an existing Button, and RemoveAllListeners clears any earlier handler, so
             // calling this twice on one row still fires only the latest action.

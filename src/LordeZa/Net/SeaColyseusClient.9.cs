@@ -10,7 +10,7 @@ namespace LordeZa.Net
 {
     public partial class SeaColyseusClient : MonoBehaviour
     {
-        static string[] VLabels()
+        internal static string[] VLabels()
         {
             if (_vLabels != null) return _vLabels;
             // The grid has 62 vertical labels: "A0", then "AA".."AZ", "BA".."BZ" and "CA".."CI" (1

@@ -62,8 +62,8 @@ namespace LordeZa.Net
         private bool _glitterAnimLogged;
         private bool _miniNavLogged;
         private bool _towerLogged;
-        private const float WORLD_W = 12710f;
-        private const float WORLD_H = 9300f;
+        internal const float WORLD_W = 12710f;
+        internal const float WORLD_H = 9300f;
         private const float WORLD_OFFX = 6355f;
         private ShipState _ownShip;
         private SeaEntityView _ownView;

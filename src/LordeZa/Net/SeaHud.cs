@@ -145,7 +145,7 @@ namespace LordeZa.Net
             return (bar, result);
         }
 
-        (GameObject row, Text label, Text value) MakeListRow(Transform parent, string labelText, string valueText, float h = 26f)
+        (GameObject row, Text name, Text val) MakeListRow(Transform parent, string labelText, string valueText, float h = 26f)
         {
             var row = new GameObject("Row");
             row.transform.SetParent(parent, false);
