@@ -292,6 +292,48 @@ namespace LordeZa.Net
         }
     }
 
+    // ═══════════════════════════════════════════════════════════════
+    // A4 — SeaMobileHud (virtual joystick visual, mobile only)
+    // ═══════════════════════════════════════════════════════════════
+
+    public class SeaMobileHud
+    {
+        private RectTransform _base;
+        private RectTransform _knob;
+
+        /// <summary>
+        /// Builds the joystick ring and knob at the bottom-left once, only on mobile platforms,
+        /// where SeaInputManager reads the left-side touch as a joystick.
+        /// </summary>
+        public void Ensure(Canvas canvas, Font font)
+        {
+            if (!Application.isMobilePlatform || _base != null || canvas == null) return;
+            var root = new GameObject("MobileJoystick");
+            root.transform.SetParent(canvas.transform, false);
+            _base = root.AddComponent<RectTransform>();
+            _base.anchorMin = _base.anchorMax = Vector2.zero;
+            _base.anchoredPosition = new Vector2(150f, 150f);
+            _base.sizeDelta = new Vector2(SeaInputManager.JoystickRadiusPx * 2f, SeaInputManager.JoystickRadiusPx * 2f);
+            var ring = root.AddComponent<Image>();
+            ring.color = new Color(1f, 1f, 1f, 0.12f);
+            ring.raycastTarget = false;
+            var knob = new GameObject("MobileJoystickKnob");
+            knob.transform.SetParent(root.transform, false);
+            _knob = knob.AddComponent<RectTransform>();
+            _knob.sizeDelta = new Vector2(70f, 70f);
+            var ki = knob.AddComponent<Image>();
+            ki.color = new Color(1f, 1f, 1f, 0.35f);
+            ki.raycastTarget = false;
+        }
+
+        /// <summary>The knob follows the joystick axis (-1..1 on each side) inside the ring.</summary>
+        public void UpdateJoystickVisual(Vector2 axis)
+        {
+            if (_knob == null) return;
+            _knob.anchoredPosition = Vector2.ClampMagnitude(axis, 1f) * SeaInputManager.JoystickRadiusPx;
+        }
+    }
+
     /// <summary>
     /// A5 — Responsive Canvas (referans 1024×768, Match Width Or Height).
     /// </summary>
