@@ -161,6 +161,7 @@ namespace LordeZa.Net
         public void PlayBuy()           => PlayAsync("buy",         SoundCat.Buy);
         public void PlayMenuOpen()      => PlayAsync("menuopen",    SoundCat.Menu);
         public void PlayMenuClose()     => PlayAsync("menuclose",   SoundCat.Menu);
+        public void PlayMenuButton()    => PlayAsync("mouseclick",  SoundCat.Menu);
 
         public void PlayImpact(float atten = 1f)
         {

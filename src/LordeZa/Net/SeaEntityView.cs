@@ -100,6 +100,35 @@ namespace LordeZa.Net
             transform.position = new Vector3(sx, sy, -2f);
         }
 
+        /// <summary>Hull outline in scene units around the view's centre (from ShipData.body.polygon).</summary>
+        public Vector2[] HullShape { get; private set; }
+        public string ThemeFile { get; private set; }
+
+        /// <summary>
+        /// Keeps the hull outline for the life of the view (map switches do not reload it); points
+        /// with fewer than two values are skipped.
+        /// </summary>
+        public void SetupPersistentShape(ShipData data, string themeFile)
+        {
+            ThemeFile = themeFile;
+            var poly = data?.body?.polygon;
+            if (poly == null) return;
+            var pts = new System.Collections.Generic.List<Vector2>(poly.Length);
+            foreach (var p in poly)
+                if (p != null && p.Length >= 2) pts.Add(new Vector2(p[0] * SeaCoordinates.SCALE, -p[1] * SeaCoordinates.SCALE));
+            HullShape = pts.ToArray();
+        }
+
+        /// <summary>Places the ship at its state position (a first call snaps there) with its moving flag.</summary>
+        public void RenderShip(ShipData data, ShipState ship, string label, int mapId)
+        {
+            if (ship == null) return;
+            IsMoving = ship.isMoving;
+            if (!_has) SnapToDisplay(ship.x, ship.y);
+            else PushServerPos(ship.x, ship.y);
+            Debug.Log($"SHIP_RENDERED map={mapId} pos=({ship.x:0},{ship.y:0}) hullPts={HullShape?.Length ?? 0} theme={ThemeFile ?? "-"}");
+        }
+
         /// <summary>
         /// Renders RenderDelayMs in the past. It interpolates between the two samples and, once
         /// past the newest one, extrapolates for at most 75 ms while moving.
