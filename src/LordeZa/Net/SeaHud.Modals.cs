@@ -396,16 +396,16 @@ namespace LordeZa.Net {
         for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length; i++)
             tabLabels[i] = Net.SeaMenuParity.RankingTabLabel(Net.SeaMenuParity.RankingTabIds[i]);
         var tabBarWrap = MakeTabBar(panel, -38f, 0f, tabLabels);
-        var tabButtons = tabBarWrap.buttons;
+        var tabButtons = tabBarWrap.Item2;
         _rankingTabButtons.Clear();
         // Each listener captures its own tabId copy, so every button requests its own tab and not
         // the last one in the loop.
         for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length && i < tabButtons.Count; i++)
         {
             string tabId = Net.SeaMenuParity.RankingTabIds[i];
-            var bt = tabButtons[i].button;
+            var bt = tabButtons[i].btn;
             _rankingTabButtons.Add(bt);
-            tabButtons[i].activeMark.SetActive(false);
+            tabButtons[i].content.SetActive(false);
             bt.onClick.AddListener(() => RequestRankingTab(tabId));
         }
 
