@@ -17,13 +17,13 @@ namespace LordeZa.Net
     {
         // ─── Server message handlers ───
 
-        void OnActionItemStateMsg(Dictionary<string, object> m)
+        void ApplyActionItemState(Dictionary<string, object> m)
         {
             _hud?.SetActionItemState(m);
             _hud?.RefreshOpenActionSubmenu();
         }
 
-        void OnActionItemErrorMsg(Dictionary<string, object> m)
+        void ApplyActionItemError(Dictionary<string, object> m)
         {
             if (GetBool(m, "silent")) return;
             var errKey = GetStr(m, "errorKey");
@@ -34,7 +34,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(msg, 3f);
         }
 
-        void OnActionItemUsedMsg(Dictionary<string, object> m)
+        void ApplyActionItemUsed(Dictionary<string, object> m)
         {
             string itemKey = GetStr(m, "itemKey");
             int cooldownMs = GetInt(m, "cooldownMs");
@@ -53,7 +53,7 @@ namespace LordeZa.Net
             _hud?.RefreshOpenActionSubmenu();
         }
 
-        void OnSpeedtonesUsedMsg(Dictionary<string, object> m)
+        void ApplySpeedtonesUsed(Dictionary<string, object> m)
         {
             string shipId = GetStr(m, "shipId");
             // An empty shipId is taken to mean our own ship, so the effect plays on the local
@@ -73,7 +73,7 @@ namespace LordeZa.Net
             Debug.Log($"SPEEDTONES_USED shipId={shipId} durationMs={dur}");
         }
 
-        void OnAsklepiosUsedMsg(Dictionary<string, object> m)
+        void ApplyAsklepiosUsed(Dictionary<string, object> m)
         {
             string shipId = GetStr(m, "shipId");
             if (shipId.Length == 0) shipId = _ownSessionId;
@@ -91,13 +91,13 @@ namespace LordeZa.Net
             Debug.Log($"ASKLEPIOS_USED shipId={shipId} heal={heal}");
         }
 
-        void OnSkyfireUsedMsg(Dictionary<string, object> m)
+        void ApplySkyfireUsed(Dictionary<string, object> m)
         {
             PlaySkyfireFx(m);
             Debug.Log($"SKYFIRE_USED shipId={GetStr(m, "shipId")} target={GetStr(m, "targetId")} variant={GetStr(m, "variant")}");
         }
 
-        void OnAfkWarningMsg(Dictionary<string, object> m)
+        void ShowAfkWarning(Dictionary<string, object> m)
         {
             // Clamping first makes the remaining time 1..60, so a missing or zero "remainingSec"
             // becomes 1 second, not 10; the check on the next line never fires because the value
@@ -113,13 +113,13 @@ namespace LordeZa.Net
             Debug.Log($"AFK_WARNING remainingSec={remainSec}");
         }
 
-        void OnAfkWarningCancelMsg(object _)
+        void DismissAfkWarning(object _)
         {
             if (_afkCoroutine != null) { StopCoroutine(_afkCoroutine); _afkCoroutine = null; }
             Debug.Log("AFK_WARNING_CANCEL");
         }
 
-        void OnServerResetWarningMsg(Dictionary<string, object> m)
+        void ShowServerResetWarning(Dictionary<string, object> m)
         {
             // Server restart tahmini: tier key (10m/5m/1m/10s) gelir, label preserved
             var tierKey = GetStr(m, "key");
@@ -140,7 +140,7 @@ namespace LordeZa.Net
             Debug.Log($"SERVER_RESET_WARNING key={tierKey}");
         }
 
-        void OnKintaRenameResult(Dictionary<string, object> m)
+        void OnRenameShipResult(Dictionary<string, object> m)
         {
             bool ok = GetBool(m, "ok");
             string name = GetStr(m, "displayName");
@@ -255,26 +255,26 @@ namespace LordeZa.Net
             Debug.Log($"CHAT ch={channel} nick='{nickname}' text='{text}'");
         }
 
-        void OnChatCoolDownMessage(Dictionary<string, object> msg)
+        void OnChatCommandResult(Dictionary<string, object> msg)
         {
             string msgText = GetStr(msg, "message");
             if (msgText.Length > 0)
                 _hud?.ShowToast(msgText, 3.5f);
         }
 
-        void OnChatReachedMuteMessage(Dictionary<string, object> msg)
+        void OnChatSystemNotice(Dictionary<string, object> msg)
         {
             string msgText = GetStr(msg, "message");
             if (msgText.Length > 0)
                 _hud?.ShowToast(msgText, 5f, true);
         }
 
-        void OnChatMuteStatusMessage(Dictionary<string, object> msg)
+        void OnPlayerMuteStatus(Dictionary<string, object> msg)
         {
             _hud?.SetMuteStatus(msg);
         }
 
-        void OnChatIgnoreListMessage(Dictionary<string, object> msg)
+        void OnChatIgnoreList(Dictionary<string, object> msg)
         {
             var ids = new HashSet<int>();
             if (msg.TryGetValue("ignoredPlayerIds", out var raw)
@@ -300,19 +300,19 @@ namespace LordeZa.Net
             _hud?.SetChatRoomState(msg);
         }
 
-        void OnChatRoomUsers(Dictionary<string, object> msg)
+        void OnChatRoomUsersResult(Dictionary<string, object> msg)
         {
             _hud?.SetChatRoomUsers(msg);
         }
 
-        void OnChatHistoryMessage(Dictionary<string, object> msg)
+        void OnChatHistory(Dictionary<string, object> msg)
         {
             _hud?.LoadChatHistory(msg);
             _p3ChatOK = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("CHAT_HISTORY_RECEIVED (gerçek server yanıtı)");
         }
 
-        void OnIslandLayoutMessage(Dictionary<string, object> msg)
+        void OnIslandLayout(Dictionary<string, object> msg)
         {
             _worldIslands?.ApplyLayout(msg);
             _hud?.SetIslandLayout(msg);
@@ -543,7 +543,7 @@ namespace LordeZa.Net
             if (SeaConnectionConfig.AutoVerify) Debug.Log("PLAYER_SINK_REWARD_REAL_EVENT (gerçek oyuncu kill ödülü)");
         }
 
-        void OnAdmiralAnnounceMessage(Dictionary<string, object> m)
+        void RelayAdmiralAnnounce(Dictionary<string, object> m)
         {
             string msg = GetStr(m, "message").Trim();
             string messageKey = GetStr(m, "messageKey").Trim();

@@ -71,7 +71,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(message, COMBAT_RETENTION, true);
         }
 
-        private void HandleTritonBlessing(Dictionary<string, object> m)
+        private void OnTritonBlessingUsed(Dictionary<string, object> m)
         {
             string shipId = GetStr(m, "shipId");
             if (shipId.Length == 0) return;
@@ -86,7 +86,7 @@ namespace LordeZa.Net
             Debug.Log("TRITON_BLESSING shipId=" + shipId);
         }
 
-        private void HandleBoardingResult(Dictionary<string, object> m)
+        private void OnBoardingResult(Dictionary<string, object> m)
         {
             bool ok = GetBool(m, "success");
             string target = GetStr(m, "targetName");
@@ -116,7 +116,7 @@ namespace LordeZa.Net
         /// dropped here too. Only "active" and "not_started" quests are kept; completed or claimed
         /// ones never reach the tracker.
         /// </summary>
-        private void HandleQuestState(Dictionary<string, object> m)
+        private void OnQuestState(Dictionary<string, object> m)
         {
             // The raw message is kept as it arrives, before any filtering.
             _lastQuestState = m;
@@ -179,7 +179,7 @@ namespace LordeZa.Net
         /// Shows a toast and clears the tracker only when the quest is still cached. An unknown or
         /// repeated id is just logged.
         /// </summary>
-        private void HandleQuestCompleted(Dictionary<string, object> m)
+        private void OnQuestCompleted(Dictionary<string, object> m)
         {
             string questId = GetStr(m, "questId");
             if (_activeQuests.TryGetValue(questId, out var quest))
@@ -194,7 +194,7 @@ namespace LordeZa.Net
             Debug.Log("QUEST_COMPLETED questId=" + questId);
         }
 
-        private void HandleQuestClaimed(Dictionary<string, object> m)
+        private void OnQuestClaimed(Dictionary<string, object> m)
         {
             double gold = GetFloat(m, "rewardGold");
             double pearls = GetFloat(m, "rewardPearls");
@@ -217,7 +217,7 @@ namespace LordeZa.Net
             Debug.Log($"QUEST_CLAIMED gold={gold} pearls={pearls} xp={xp} levelUp={levelUp} newLevel={newLevel}");
         }
 
-        private void HandleQuestCancelled(Dictionary<string, object> m)
+        private void OnQuestCancelled(Dictionary<string, object> m)
         {
             string questId = GetStr(m, "questId");
             // Removing an id that is not cached does nothing, but the tracker is still refreshed
@@ -227,7 +227,7 @@ namespace LordeZa.Net
             Debug.Log("QUEST_CANCELLED " + questId);
         }
 
-        private void HandleQuestError(Dictionary<string, object> m)
+        private void OnQuestError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length > 0)
@@ -235,7 +235,7 @@ namespace LordeZa.Net
             Debug.Log("QUEST_ERROR " + error);
         }
 
-        private void HandleGuildState(Dictionary<string, object> m)
+        private void OnGuildState(Dictionary<string, object> m)
         {
             _hud?.SetGuildState(m);
             _p3GuildOK = true;
@@ -243,7 +243,7 @@ namespace LordeZa.Net
                 Debug.Log("GUILD_STATE_RECEIVED (gerçek server yanıtı)");
         }
 
-        private void HandleGuildIslandWorldTags(object m)
+        private void OnGuildIslandWorldTags(object m)
         {
             // The payload may come as a dictionary or as a raw JSON string, so both forms are
             // accepted. If neither parses, d stays null and is still passed to the HUD.
@@ -257,13 +257,13 @@ namespace LordeZa.Net
             _hud?.SetGuildIslandWorldTags(d);
         }
 
-        private void HandleGuildSearchResults(Dictionary<string, object> m)
+        private void OnGuildSearchResults(Dictionary<string, object> m)
         {
             _hud?.SetGuildSearchResults(m);
             Debug.Log("GUILD_SEARCH_RESULTS received");
         }
 
-        private void HandleAllianceMessageCycleCore(Dictionary<string, object> m)
+        private void OnGuildFeedback(Dictionary<string, object> m)
         {
             string messageKey = GetStr(m, "messageKey").Trim();
             string shown;
@@ -287,7 +287,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(shown, 3.5f, false);
         }
 
-        private void HandleAllianceMessageReady(Dictionary<string, object> m)
+        private void OnGuildApplicationAccepted(Dictionary<string, object> m)
         {
             string guildName = GetStr(m, "guildName");
             if (guildName.Length == 0) guildName = SeaI18n.T("guild_unknown_fleet");
@@ -302,7 +302,7 @@ namespace LordeZa.Net
                 false);
         }
 
-        private void HandleAllianceMessageReadyRun(Dictionary<string, object> m)
+        private void OnGuildKickedNotice(Dictionary<string, object> m)
         {
             string guildName = GetStr(m, "guildName");
             if (guildName.Length == 0) guildName = SeaI18n.T("guild_unknown_fleet");
@@ -317,12 +317,12 @@ namespace LordeZa.Net
                 false);
         }
 
-        private void HandleAllianceRelations(Dictionary<string, object> m)
+        private void OnGuildMetadataChanged(Dictionary<string, object> m)
         {
             _hud?.RefreshGuildMeta(m);
         }
 
-        private void HandleAllianceRelationsUpdated(Dictionary<string, object> m)
+        private void OnGuildDiplomacyChanged(Dictionary<string, object> m)
         {
             string sourceTag = GetStr(m, "sourceGuildTag");
             string targetTag = GetStr(m, "targetGuildTag");
@@ -334,12 +334,12 @@ namespace LordeZa.Net
             _hud?.ShowToast($"[{sourceTag}] vs [{targetTag}]: {status} ({actorName})", 3.5f, false);
         }
 
-        private void HandleAllianceStatus(Dictionary<string, object> m)
+        private void OnGuildRelationsState(Dictionary<string, object> m)
         {
             _hud?.SetGuildRelations(m);
         }
 
-        private void HandleAllianceStatusMessage(Dictionary<string, object> m)
+        private void OnGuildError(Dictionary<string, object> m)
         {
             string messageKey = GetStr(m, "messageKey").Trim();
             string shown;
@@ -352,14 +352,14 @@ namespace LordeZa.Net
             _hud?.ShowToast(shown, 3.5f, false);
         }
 
-        private void HandleAllianceWorldTags(Dictionary<string, object> m)
+        private void OnGuildIslandOverview(Dictionary<string, object> m)
         {
             _hud?.SetGuildIslandOverview(m);
         }
 
         #region F-25 / F-26 / F-39 dom
 
-        private void HandleAlreadyInParty(object m)
+        private void OnGuildIslandActionResult(object m)
         {
             // Accepts an untyped payload. A payload that is not a dictionary gives an empty error,
             // so no toast is shown. "message" takes priority over "error".
@@ -370,7 +370,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(error, 4f, false);
         }
 
-        private void HandleCoastGuardBattleStart(Dictionary<string, object> m)
+        private void OnGuildIslandCaptured(Dictionary<string, object> m)
         {
             string attackerTag = GetStr(m, "attackerGuildTag");
             string islandName = GetStr(m, "islandName");
@@ -378,7 +378,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(message, 5.2f, true);
         }
 
-        private void HandleCoastGuardCaptured(Dictionary<string, object> m)
+        private void OnGuildIslandCaptureAnnouncement(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length == 0)
@@ -390,12 +390,12 @@ namespace LordeZa.Net
             _hud?.ShowToast(message, 5.2f, true);
         }
 
-        private void HandleCoastGuardProgress(Dictionary<string, object> m)
+        private void OnGuildIslandSiegeProgress(Dictionary<string, object> m)
         {
             _hud?.SetSiegeProgress(m);
         }
 
-        private void HandleCoastGuardSiegeAlert(Dictionary<string, object> m)
+        private void OnGuildSiegeAlert(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length > 0)
@@ -412,7 +412,7 @@ namespace LordeZa.Net
 
         #region F-27 / F-40 / F-41 mach
 
-        private void HandlePartyInvite(Dictionary<string, object> m)
+        private void OnPartyInvited(Dictionary<string, object> m)
         {
             string inviter = GetStr(m, "fromUsername");
             if (inviter.Length == 0) inviter = GetStr(m, "inviterName");
@@ -428,7 +428,7 @@ namespace LordeZa.Net
                 () => RejectPartyInvite(partyId));
         }
 
-        private void HandlePartyInviteSent(Dictionary<string, object> m)
+        private void OnPartyInviteSent(Dictionary<string, object> m)
         {
             string inviteeName = GetStr(m, "inviteeName");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_invite_sent"), ("name", inviteeName)), 3f, false);
@@ -444,7 +444,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(SeaI18n.T("party_invite_rejected"), 3f, false);
         }
 
-        private void HandlePartyMemberJoined(Dictionary<string, object> m)
+        private void DispatchPartyMemberJoined(Dictionary<string, object> m)
         {
             string memberName = GetStr(m, "memberName");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_member_joined"), ("member", memberName)), 3f, false);
@@ -465,13 +465,13 @@ namespace LordeZa.Net
             _hud?.ShowToast(SeaI18n.T("party_left"), 3f, false);
         }
 
-        private void HandlePartyLootModeChanged(Dictionary<string, object> m)
+        private void OnPartyLootModeChanged(Dictionary<string, object> m)
         {
             string mode = GetStr(m, "lootMode");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
         }
 
-        private void HandlePartyLootModeSet(Dictionary<string, object> m)
+        private void OnPartyLootModeSent(Dictionary<string, object> m)
         {
             string mode = GetStr(m, "lootMode");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
@@ -493,14 +493,14 @@ namespace LordeZa.Net
             _hud?.ShowToast(SeaI18n.T("party_invite_expired"), 3f, false);
         }
 
-        private void HandlePartyMessageInviteReady(Dictionary<string, object> m)
+        private void OnPartyError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length > 0)
                 _hud?.ShowToast(error, 3f, false);
         }
 
-        private void HandlePartyState(Dictionary<string, object> m)
+        private void OnPartyState(Dictionary<string, object> m)
         {
             // Returns before the cache is cleared when there is no HUD. In that case the cached
             // members and the loot mode keep their old values, and the ready flag stays unset.
@@ -527,7 +527,7 @@ namespace LordeZa.Net
                 Debug.Log("PARTY_STATE_RECEIVED (gerçek server yanıtı)");
         }
 
-        private void HandleLordeZaMessageReadyApi(Dictionary<string, object> m)
+        private void OnMarketState(Dictionary<string, object> m)
         {
             _hud?.ShowMarketModal(m);
             _p3MarketOK = true;
@@ -539,7 +539,7 @@ namespace LordeZa.Net
 
         #region F-21 Market/Depo/Arttırma
 
-        private void HandleLordeZaMessageReady(Dictionary<string, object> m)
+        private void OnMarketError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length == 0) error = GetStr(m, "message");
@@ -547,7 +547,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(error, 3.5f, false);
         }
 
-        private void HandleMarketBuyResult(Dictionary<string, object> m)
+        private void OnMarketBuyResult(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length == 0) message = SeaI18n.T("market_buy_default_ok");
@@ -565,7 +565,7 @@ namespace LordeZa.Net
             Debug.Log($"MARKET_BUY msg='{message}' cost={cost} cur={currency}");
         }
 
-        private void HandleMarketSellResult(Dictionary<string, object> m)
+        private void OnMarketSellResult(Dictionary<string, object> m)
         {
             bool ok = GetBool(m, "ok");
             string message = GetStr(m, "message");
@@ -576,7 +576,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(message, 3.5f, false);
         }
 
-        private void HandleAuctionState(Dictionary<string, object> m)
+        private void OnAuctionState(Dictionary<string, object> m)
         {
             _hud?.ApplyAuctionState(m);
             _p3AuctionOK = true;
@@ -584,7 +584,7 @@ namespace LordeZa.Net
                 Debug.Log("AUCTION_STATE_RECEIVED (gerçek server yanıtı)");
         }
 
-        private void HandleAuctionBidResult(Dictionary<string, object> m)
+        private void OnAuctionBidResult(Dictionary<string, object> m)
         {
             bool ok = GetBool(m, "ok");
             string message = GetStr(m, "message");
@@ -612,7 +612,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(shown, 3.5f, false);
         }
 
-        private void HandleAuctionWin(Dictionary<string, object> m)
+        private void OnAuctionWinNotification(Dictionary<string, object> m)
         {
             string itemName = GetStr(m, "itemName");
             if (itemName.Length == 0) itemName = "?";
@@ -626,7 +626,7 @@ namespace LordeZa.Net
             Debug.Log($"AUCTION_WIN item='{itemName}' qty={quantity} bid={bid}");
         }
 
-        private void HandleAuctionActionResult(Dictionary<string, object> m)
+        private void OnAuctionBuyNowResult(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length == 0) message = GetStr(m, "error");
@@ -634,7 +634,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(message, 3.5f, false);
         }
 
-        private void HandleDepotState(Dictionary<string, object> m)
+        private void OnDepotState(Dictionary<string, object> m)
         {
             _hud?.ApplyDepotState(m);
             _p3DepotOK = true;
@@ -642,7 +642,7 @@ namespace LordeZa.Net
                 Debug.Log("DEPOT_STATE_RECEIVED (gerçek server yanıtı)");
         }
 
-        private void HandleDepotError(Dictionary<string, object> m)
+        private void OnDepotError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length > 0)
@@ -655,7 +655,7 @@ namespace LordeZa.Net
 
         #endregion
 
-        private void HandleCodeRedeemResult(Dictionary<string, object> m)
+        private void OnCodeRedeemResult(Dictionary<string, object> m)
         {
             bool ok = GetBool(m, "ok");
             string message = GetStr(m, "message");
@@ -666,7 +666,7 @@ namespace LordeZa.Net
             Debug.Log($"CODE_REDEEM ok={ok} msg='{message}'");
         }
 
-        private void HandleCaptainSkillState(Dictionary<string, object> m)
+        private void OnCaptainSkillState(Dictionary<string, object> m)
         {
             Dictionary<string, object> playerState =
                 m != null && m.TryGetValue("playerState", out var pv) ? pv as Dictionary<string, object> : null;
@@ -680,7 +680,7 @@ namespace LordeZa.Net
             _hud?.UpdateCaptainSkillState(m);
         }
 
-        private void HandleCaptainSkillUpgraded(Dictionary<string, object> m)
+        private void OnCaptainSkillUpgraded(Dictionary<string, object> m)
         {
             string skillName = GetStr(m, "skillName");
             int newLevel = GetInt(m, "newLevel");
@@ -693,19 +693,19 @@ namespace LordeZa.Net
             Debug.Log($"CAPTAIN_SKILL_UPGRADED skill='{skillName}' level={newLevel}");
         }
 
-        private void HandleCaptainSkillReset(Dictionary<string, object> m)
+        private void OnCaptainSkillResetDone(Dictionary<string, object> m)
         {
             _hud?.ShowToast(SeaI18n.T("captain_skill_reset_done"), 3f, false);
         }
 
-        private void HandleCaptainSkillUpgradeError(Dictionary<string, object> m)
+        private void OnCaptainSkillError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length > 0)
                 _hud?.ShowToast(error, 3f, false);
         }
 
-        private void HandleCaptainSkillResetError(Dictionary<string, object> m)
+        private void OnBuyCrystalsError(Dictionary<string, object> m)
         {
             string error = GetStr(m, "error");
             if (error.Length > 0)

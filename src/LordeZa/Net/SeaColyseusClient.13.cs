@@ -47,7 +47,7 @@ namespace LordeZa.Net
                             Debug.Log("DAILY_LOGIN_STATE_RECEIVED (gerçek server yanıtı)");
                     }
 
-                    void OnDailyLoginClaim(Dictionary<string, object> m)
+                    void OnDailyLoginClaimResult(Dictionary<string, object> m)
                     {
                         string status = GetStr(m, "status");
                         // An empty status or "already_claimed" exits before the reward toast and
@@ -141,19 +141,19 @@ namespace LordeZa.Net
                         Debug.Log("RATE_LIMITED");
                     }
 
-                    void OnActionError(Dictionary<string, object> m)
+                    void OnPetError(Dictionary<string, object> m)
                     {
                         string err = GetStr(m, "error");
                         if (err.Length > 0) _hud?.ShowToast(err, 3f);
                     }
             
-            private void mirrorMapConfig(Dictionary<string, object> m)
+            private void OnShipCenterOffsetsResult(Dictionary<string, object> m)
             {
                 if (_assets != null && m != null && m.TryGetValue("config", out object cfgObj) && cfgObj is Dictionary<string, object> cfg)
                     _assets.SetShipGeometryConfig(cfg);
             }
 
-            private void mirrorCombatVisual(Dictionary<string, object> m)
+            private void OnCombatTargetMessage(Dictionary<string, object> m)
             {
                 _outId   = GetStr(m, "targetId");
                             _outKind = NormKind(GetStr(m, "targetType"));
@@ -210,7 +210,7 @@ namespace LordeZa.Net
                         if (crit) SpawnCritBursts(dx, dy);
                     }
 
-            private void mirrorError(int code, string message)
+            private void OnNetError(int code, string message)
                     {
                         Debug.LogError($"[SeaNet] Room.OnError {code} {message}");
                         // Errors during a map switch are expected while the old room closes, so no
@@ -221,7 +221,7 @@ namespace LordeZa.Net
                             () => { _hud?.HideDisconnectModal(); StartCoroutine(ReturnToLogin()); },
                             () => { _hud?.HideDisconnectModal(); StartCoroutine(ReturnToLogin()); });
                     }
-                    private void mirrorLeave(int code)
+                    private void OnSocketLeave(int code)
                     {
                         // Codes 4000, 4010 and 4011 return before the map-switch check and before
                         // logging, so they are silent in all states.
@@ -249,7 +249,7 @@ namespace LordeZa.Net
                         }
                     }
 
-                    private void mirrorWorldState(GameRoomState state, bool first)
+                    private void OnStateChange(GameRoomState state, bool first)
                     {
                         // A mapId of zero or less never replaces the current map.
                         if (state.mapId > 0 && state.mapId != _currentMapId)
@@ -275,6 +275,9 @@ namespace LordeZa.Net
                         }
                     }
             
+            void AcceptPartyInvite(string pid) => new PartyInviteHandler { pid = pid, owner = this }.Accept();
+            void RejectPartyInvite(string pid) => new PartyInviteHandler { pid = pid, owner = this }.Reject();
+
             private sealed class PartyInviteHandler
             {
                 public string pid;
@@ -294,37 +297,10 @@ namespace LordeZa.Net
                 }
             }
 
-            private IEnumerator mirrorMapConfigNet()
-                    {
-                        string url = SeaConnectionConfig.HttpBaseUrl + "/api/auth/public/ship-geometry";
-                        using var req = new UnityWebRequest(url, "GET");
-                        req.downloadHandler = new DownloadHandlerBuffer();
-                        req.SetRequestHeader("Accept", "application/json");
-                        yield return req.SendWebRequest();
-                        // On failure the ship geometry config is left as it was and no retry is
-                        // made.
-                        if (req.result != UnityWebRequest.Result.Success)
-                        {
-                            Debug.LogWarning($"[ShipGeometry] yüklenemedi ({req.responseCode}): {req.error} — pivot override'lar atlanıyor");
-                            yield break;
-                        }
-                        try
-                        {
-                            var root = SeaMiniJson.ParseObject(req.downloadHandler.text);
-                            // The response must be an object with a "config" object; the same
-                            // shape mirrorMapConfig reads from room messages.
-                            if (root != null && root.TryGetValue("config", out object cfg) && cfg is Dictionary<string, object> md)
-                                _assets?.SetShipGeometryConfig(md);
-                            else
-                                Debug.LogWarning("[ShipGeometry] yanıt beklenen biçimde değil ({config:...})");
-                        }
-                        catch (Exception e) { Debug.LogWarning("[ShipGeometry] JSON ayrıştırma hatası: " + e.Message); }
-                    }
-                    
             /// <summary>
             /// True only after every phase-3 reply flag has been set by its handler.
             /// </summary>
-            private bool AllPhase3Received()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
+            private bool IsP3AllOK()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
             private void OnLogoutCancelled()
                     {
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled"));
@@ -352,6 +328,7 @@ namespace LordeZa.Net
                 // countdown.
                 _logoutCountdownActive = false;
                 _logoutCoroutine = null;
+                SeaAudioManager.Instance?.PlayMenuButton();
                 _hud?.HideLogoutCountdownBanner();
                 if (_room != null)
                 {
@@ -364,32 +341,9 @@ namespace LordeZa.Net
                 yield return ReturnToLogin();
                 // The done modal is shown only after ReturnToLogin has finished.
                 _hud?.ShowLogoutDoneModal(() => { });
+                Debug.Log("LOGOUT_4_24_5s_SEA_COUNTDOWN_DONE (server exact-leave+persist; login ekranı)");
             }
         
-            private sealed partial class ConnectRoutine : IEnumerator<object>, IEnumerator, IDisposable
-            {
-                int state;
-                object current;
-                public bool skipLogin;
-                public SeaColyseusClient owner;
-                public int mapIdOverride;
-                public bool passSpawn;
-                public float spawnX;
-                public float spawnY;
-                private Task<Colyseus.Room<GameRoomState>> joinTask;
-                float phaseWaitStart;
-                float bindWaitStart;
-                private UnityEngine.Networking.UnityWebRequest request;
-
-                /// <summary>
-                /// initialState picks the step at which the routine begins.
-                /// </summary>
-                public ConnectRoutine(int initialState)
-                {
-                    state = initialState;
-                }
-            }
-            
             [System.Serializable]
             private sealed class StaticHandlers
             {

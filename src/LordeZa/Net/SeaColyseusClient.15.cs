@@ -36,7 +36,7 @@ namespace LordeZa.Net
         /// Posts the registration as hand-built JSON; values go through Quote so quotes in user
         /// input stay inside the string literals.
         /// </summary>
-        IEnumerator DoIosRegister(string u, string e, string p)
+        IEnumerator RunRegister(string u, string e, string p)
         {
             Debug.Log("REGISTER_ATTEMPT user='" + u + "'");
             string txt = null;

@@ -44,7 +44,7 @@ namespace LordeZa.Net
                     NpcState npc;
                     if (sr != null && _npcStates.TryGetValue(id, out npc))
                     {
-                        SeaEntityKind kind = isMon ? SeaEntityKind.Monster : SeaEntityKind.Npc;
+                        SeaEntityKind kind = isMon ? SeaEntityKind.Monster : SeaEntityKind.NpcShip;
                         Sprite sprite;
                         if (isMon)
                         {

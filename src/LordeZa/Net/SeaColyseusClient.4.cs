@@ -170,121 +170,28 @@ namespace LordeZa.Net
                 // Each dispose call has its own try block, so a failure in one still lets the
                 // other run and currentMap still gets cleared.
                 Debug.Log("[SeaNet] runtime_db_hot_reload_applied — dropping currentMap;");
-                try { DisposeAllEntities(); } catch (Exception e) { Debug.LogError($"[SeaNet] disposeEntities error: {e}"); }
-                try { DisposeAllPlayers(); } catch (Exception e) { Debug.LogError($"[SeaNet] disposePlayers error: {e}"); }
+                try { ClearAllEntities(); } catch (Exception e) { Debug.LogError($"[SeaNet] disposeEntities error: {e}"); }
                 // With currentMap null, the next MapState broadcast is treated as a fresh map and
                 // rebuilt.
-                currentMap = null;
+                _currentMapId = 0;
                 Debug.Log("[SeaNet] waiting for next MapState via normal broadcast");
             });
 
             _room.OnMessage<Dictionary<string, object>>("afk_warning", _ => ShowAfkWarning(_));
-            _room.OnMessage<object>("afk_warning_cancel", _ => DismissAfkWarning());
+            _room.OnMessage<object>("afk_warning_cancel", _ => DismissAfkWarning(_));
 
             _room.OnMessage<Dictionary<string, object>>("server_reset_warning", _ => ShowServerResetWarning(_));
 
             // server → client rename result.
             _room.OnMessage<Dictionary<string, object>>("rename_ship_result", _ => OnRenameShipResult(_));
-            _room.OnMessage<Dictionary<string, object>>("nav_grid", d => UpdateNavGridOverlay(d));
+            _room.OnMessage<Dictionary<string, object>>("nav_grid", d => StaticHandlers.Instance.OnNavGrid(d));
             _room.OnMessage<Dictionary<string, object>>("player_sunk", _ => OnPlayerSunk(_));
-            _room.OnMessage<Dictionary<string, object>>("kill", d => ApplyKill(d));
-            _room.OnMessage<Dictionary<string, object>>("respawned", d => FinalizeRespawn(d));
+            _room.OnMessage<Dictionary<string, object>>("kill", d => StaticHandlers.Instance.OnKill(d));
+            _room.OnMessage<Dictionary<string, object>>("respawned", d => OnRespawned(d));
 
-            _room.OnMessage<Dictionary<string, object>>("map_change", d =>
-            {
-                var targetMap = SeaMessageRouter.GetInt(d, "targetMapId");
-                var label = SeaMessageRouter.GetString(d, "label");
-                var x = SeaMessageRouter.GetFloat(d, "x");
-                var y = SeaMessageRouter.GetFloat(d, "y");
-                var toServer = SeaMessageRouter.GetString(d, "toServer", "sea");
-                var travelCost = Math.Max(0, SeaMessageRouter.GetInt(d, "travelFuelCost"));
-                // Prefer server-controlled destination when `map_change` carries
-                // world coordinates; otherwise keep the transit coordinates.
-                if (d.ContainsKey("worldSeaX") && d.ContainsKey("worldSeaY"))
-                {
-                    x = SeaMessageRouter.GetFloat(d, "worldSeaX");
-                    y = SeaMessageRouter.GetFloat(d, "worldSeaY");
-                }
-                Debug.Log($"[SeaNet] map_change → mapId={targetMap} fuelCost={travelCost} target=({x},{y}) label={label} server={toServer}");
-                _isSwitchingMap = true;
-                // The banner stays suppressed only when the target map equals the current one.
-                // Every path that aborts the switch below resets this flag together with
-                // _isSwitchingMap.
-                _suppressMapBannerUntilAway = currentMap == targetMap;
-                // Shared fuel is applied from the message before the fuel check, so the comparison
-                // below sees the server's value.
-                ApplySharedFuelFromTransit(d);
-                ShowSpecialMapBanner(targetMap);
-
-                // A negative travelFuelCost was clamped to 0 above, so a missing or bogus cost
-                // never blocks the switch.
-                if (fuel < travelCost)
-                {
-                    Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {fuel}, need {travelCost})");
-                    _isSwitchingMap = false;
-                    _suppressMapBannerUntilAway = false;
-                    return;
-                }
-
-
-
-                // This must run before the gameplay sockets close, while the room can still send.
-                SendDeferredCapturePassthroughIfArmed("map_change");
-
-                // Teardown order matters. Close sockets, then dispose entities and players, then
-                // clear currentMap and the render flags. The next RunConnect waits on
-                // _playerRendered, so that flag has to be false before the new join starts.
-                CloseGameplayWebSockets("map_change");
-                DisposeAllEntities();
-                DisposeAllPlayers();
-                currentMap = null;
-                _playerRendered = false;
-                _cameraFollowed = false;
-                // A lobby target with a positive parsed id does a full reconnect that logs in
-                // again. Every other target reuses the token and passes the transit coordinates as
-                // the spawn point.
-                var id = ParseLobbyMapId(targetMap);
-                if (string.Equals(toServer, "lobby", StringComparison.OrdinalIgnoreCase)
-                    && id.HasValue && id.Value > 0)
-                {
-                    SeaConnectionConfig.SetMapOverride(id.Value);
-                    StartCoroutine(RunConnect());
-                }
-                else
-                {
-                    // Spawn coordinates are forwarded only when both are strictly positive; see
-                    // the passSpawn check in RunConnect. A spawn at 0 on either axis lets the
-                    // server choose.
-                    StartCoroutine(RunConnect(targetMap, x, y, passSpawn: true, skipLogin: true));
-                }
-            });
-
-            // A denial resets only the switch flags. The current room and entities stay untouched,
-            // because the teardown in map_change has not run yet.
-            _room.OnMessage<Dictionary<string, object>>("map_change_denied", d =>
-            {
-                var needed = SeaMessageRouter.GetInt(d, "needed");
-                var have   = SeaMessageRouter.GetInt(d, "have");
-                var label  = SeaMessageRouter.GetString(d, "label");
-                Debug.Log($"[SeaNet] map_change_denied → need {needed} fuel, have {have} ({label})");
-                _isSwitchingMap = false;
-                _suppressMapBannerUntilAway = false;
-            });
-            _room.OnMessage<Dictionary<string, object>>("map_change_rejected", d =>
-            {
-                // A rejection also clears the move, fire and remote-target state. A pending click
-                // or fire aimed at the old map cannot then fire on the map the server kept.
-                SendDeferredCapturePassthroughIfArmed();
-                SendClientSceneChallenge();
-                Debug.Log($"[SeaNet] map_change_rejected reason={SeaMessageRouter.GetString(d, "reason")} clientMap={SeaMessageRouter.GetString(d, "clientMap")} serverMap={SeaMessageRouter.GetString(d, "serverMap")} nearMapId={SeaMessageRouter.GetString(d, "nearMapId")} compositeId={SeaMessageRouter.GetString(d, "compositeId")}");
-                _isSwitchingMap = false;
-                _suppressMapBannerUntilAway = false;
-                lastClickMoveSent = 0f;
-                lastFireSent = 0f;
-                // -1 marks that no fire request is tied to a map.
-                fireRequestMapId = -1;
-                RemoteTargetActive = false;
-            });
+            _room.OnMessage<Dictionary<string, object>>("map_change", OnMapChangeMsg);
+            _room.OnMessage<Dictionary<string, object>>("map_change_denied", OnMapChangeDenied);
+            _room.OnMessage<Dictionary<string, object>>("map_change_rejected", OnMapChangeRejected);
 
             _room.OnMessage<Dictionary<string, object>>("chat_message", d => OnChatMessage(d));
             _room.OnMessage<Dictionary<string, object>>("chat_command_result", d => OnChatCommandResult(d));
@@ -297,16 +204,11 @@ namespace LordeZa.Net
 
             _room.OnMessage<Dictionary<string, object>>("island_layout", d => OnIslandLayout(d));
 
-            _room.OnMessage<object>("session_replaced", _ =>
-            {
-                // Disconnect runs before the scene reload, so the replaced session's room does not
-                // keep delivering messages into the new scene.
-                Disconnect();
-                SceneManager.LoadScene("SampleScene");
-            });
+            _room.OnMessage<object>("session_replaced", OnSessionReplaced);
 
             _room.OnMessage<object>("ui_layout_state", _ =>
             {
+                OnSupporterHudScaleMessage(_);
                 Debug.Log("[SeaNet] ui_layout_state received — requesting fresh island_layout");
                 // A failed refresh request is swallowed on purpose. The layout is only a display
                 // refresh.
@@ -324,37 +226,37 @@ namespace LordeZa.Net
 
             // All spy messages share one dispatcher, which receives the full payload whatever the
             // message type.
-            _room.OnMessage<Dictionary<string, object>>("spy_config", DispatchSpyConfig);
-            _room.OnMessage<Dictionary<string, object>>("spy_list_state", DispatchSpyConfig);
-            _room.OnMessage<Dictionary<string, object>>("spy_search_result", DispatchSpyConfig);
-            _room.OnMessage<Dictionary<string, object>>("spy_locate_result", DispatchSpyConfig);
-            _room.OnMessage<Dictionary<string, object>>("spy_error", DispatchSpyConfig);
+            _room.OnMessage<Dictionary<string, object>>("spy_config", OnSpyConfigMessage);
+            _room.OnMessage<Dictionary<string, object>>("spy_list_state", OnSpyListStateMessage);
+            _room.OnMessage<Dictionary<string, object>>("spy_search_result", OnSpySearchResultsMessage);
+            _room.OnMessage<Dictionary<string, object>>("spy_locate_result", OnSpyLocateResultMessage);
+            _room.OnMessage<Dictionary<string, object>>("spy_error", OnSpyErrorMessage);
 
             // attacks, maps, items, PvP, guilds, market, captain skill, monster events.
-            _room.OnMessage<Dictionary<string, object>>("fire_error", d => LogRelayError("FIRE", d));
-            _room.OnMessage<Dictionary<string, object>>("repair_error", d => LogRelayError("REPAIR", d));
+            _room.OnMessage<Dictionary<string, object>>("fire_error", OnFireFeedbackMessage);
+            _room.OnMessage<Dictionary<string, object>>("repair_error", OnRepairErrorMessage);
             // Several reward and combat messages route to the same handler, which must accept each
             // payload shape.
-            _room.OnMessage<Dictionary<string, object>>("reward", OnFinalizeRewardMessage);
-            _room.OnMessage<Dictionary<string, object>>("glitter_loot", OnFinalizeRewardMessage);
-            _room.OnMessage<Dictionary<string, object>>("player_sink_reward", OnFinalizeRewardMessage);
+            _room.OnMessage<Dictionary<string, object>>("reward", OnNpcRewardMessage);
+            _room.OnMessage<Dictionary<string, object>>("glitter_loot", OnGlitterLootMessage);
+            _room.OnMessage<Dictionary<string, object>>("player_sink_reward", OnPlayerSinkRewardMessage);
             _room.OnMessage<Dictionary<string, object>>("admiral:announce", d => RelayAdmiralAnnounce(d));
-            _room.OnMessage<object>("admiral:spawned", _ => RefreshSpecialMapUi("admiral"));
-            _room.OnMessage<object>("elite_points_gained", _ => OnEarnedPointsGained("elite"));
-            _room.OnMessage<object>("battle_points_gained", _ => OnEarnedPointsGained("battle"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:state", _ => RefreshSpecialMapUi("specialMap:state"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:counterUpdate", _ => RefreshSpecialMapUi("specialMap:counterUpdate"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:bossSpawned", _ => RefreshSpecialMapUi("specialMap:bossSpawned"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:bossDamaged", _ => RefreshSpecialMapUi("specialMap:bossDamaged"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:bossKilled", _ => RefreshSpecialMapUi("specialMap:bossKilled"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:rewardReceived", _ => RefreshSpecialMapUi("specialMap:rewardReceived"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:error", _ => RefreshSpecialMapUi("specialMap:error"));
-            _room.OnMessage<Dictionary<string, object>>("specialMap:exitCancelled", _ => RefreshSpecialMapUi("specialMap:exitCancelled"));
-            _room.OnMessage<Dictionary<string, object>>("event_state", d => RefreshMonsterEventUi(d));
-            _room.OnMessage<Dictionary<string, object>>("event:boss:announce", d => RefreshMonsterEventUi(d));
-            _room.OnMessage<Dictionary<string, object>>("event:glitter:reward", d => RefreshMonsterEventUi(d));
-            _room.OnMessage<Dictionary<string, object>>("event:drop:announce", d => RefreshMonsterEventUi(d));
-            _room.OnMessage<Dictionary<string, object>>("event:drop:personal", d => RefreshMonsterEventUi(d));
+            _room.OnMessage<object>("admiral:spawned", _ => StaticHandlers.Instance.OnAdmiralSpawned(_));
+            _room.OnMessage<object>("elite_points_gained", _ => StaticHandlers.Instance.NoOp2(_));
+            _room.OnMessage<object>("battle_points_gained", _ => StaticHandlers.Instance.NoOp3(_));
+            _room.OnMessage<Dictionary<string, object>>("specialMap:state", OnSmMapStateMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:counterUpdate", OnSmCounterMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:bossSpawned", OnSmBossSpawnedMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:bossDamaged", OnSmBossHpMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:bossKilled", OnSmBossKilledMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:rewardReceived", OnSmRewardMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:error", OnSmExitReadyMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:exitCancelled", OnSmExitCancelledMsg);
+            _room.OnMessage<Dictionary<string, object>>("event_state", HandleEventState);
+            _room.OnMessage<Dictionary<string, object>>("event:boss:announce", HandleBossAnnounce);
+            _room.OnMessage<Dictionary<string, object>>("event:glitter:reward", HandleRewardClaimed);
+            _room.OnMessage<Dictionary<string, object>>("event:drop:announce", HandleNearEventMessage);
+            _room.OnMessage<Dictionary<string, object>>("event:drop:personal", HandleCombatBlockedMessage);
             _room.OnMessage<Dictionary<string, object>>("triton_blessing_used", d => OnTritonBlessingUsed(d));
             _room.OnMessage<Dictionary<string, object>>("boarding_result", d => OnBoardingResult(d));
             _room.OnMessage<Dictionary<string, object>>("quest_state", d => OnQuestState(d));
@@ -380,17 +282,17 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("guild_siege_alert", d => OnGuildSiegeAlert(d));
             _room.OnMessage<Dictionary<string, object>>("party_invited", d => OnPartyInvited(d));
             _room.OnMessage<Dictionary<string, object>>("party_invite_sent", d => OnPartyInviteSent(d));
-            _room.OnMessage<object>("party_joined", _ => DispatchPartyJoined());
-            _room.OnMessage<object>("party_invitation_rejected", _ => DispatchPartyDecitarImpactInvitation());
+            _room.OnMessage<object>("party_joined", _ => HandlePartyInviteAccepted(_));
+            _room.OnMessage<object>("party_invitation_rejected", _ => HandlePartyInviteRejected(_));
             _room.OnMessage<Dictionary<string, object>>("party_member_joined", d => DispatchPartyMemberJoined(d));
-            _room.OnMessage<object>("party_member_left", _ => OnPartyMemberLeft());
-            _room.OnMessage<object>("party_kicked", _ => DispatchPartyKickedFromParty());
-            _room.OnMessage<object>("party_left", _ => OnPartyLeft());
+            _room.OnMessage<object>("party_member_left", _ => HandlePartyMemberLeft(_));
+            _room.OnMessage<object>("party_kicked", _ => HandlePartyKicked(_));
+            _room.OnMessage<object>("party_left", _ => HandlePartyLeft(_));
             _room.OnMessage<Dictionary<string, object>>("party_loot_mode_changed", d => OnPartyLootModeChanged(d));
             _room.OnMessage<Dictionary<string, object>>("party_loot_mode_set", d => OnPartyLootModeSent(d));
-            _room.OnMessage<object>("party_leadership_transferred", _ => DispatchPartyLeadershipTransferred());
-            _room.OnMessage<object>("party_leader_changed", _ => DispatchPartyLeadershipChanged());
-            _room.OnMessage<object>("party_invitation_expired", _ => DispatchPartyInvitationExpired());
+            _room.OnMessage<object>("party_leadership_transferred", _ => HandlePartyUpdatedTransfer(_));
+            _room.OnMessage<object>("party_leader_changed", _ => HandlePartyLeaderSlotSet(_));
+            _room.OnMessage<object>("party_invitation_expired", _ => HandlePartyInviteExpired(_));
             _room.OnMessage<Dictionary<string, object>>("party_error", d => OnPartyError(d));
             _room.OnMessage<Dictionary<string, object>>("party_state", d => OnPartyState(d));
             _room.OnMessage<Dictionary<string, object>>("market_state", d => OnMarketState(d));
@@ -416,7 +318,7 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("logbook_entries", d => OnLogbookEntries(d));
             _room.OnMessage<Dictionary<string, object>>("talent_state", d => OnTalentState(d));
             _room.OnMessage<Dictionary<string, object>>("talent_upgraded", d => OnTalentUpgraded(d));
-            _room.OnMessage<object>("talent_reset_done", _ => OnTalentResetDone());
+            _room.OnMessage<object>("talent_reset_done", _ => OnTalentReset(_));
             _room.OnMessage<Dictionary<string, object>>("talent_error", d => OnTalentError(d));
             _room.OnMessage<Dictionary<string, object>>("elite_ship_saved", d => OnEliteShipSaved(d));
             _room.OnMessage<Dictionary<string, object>>("elite_ship_error", d => OnEliteShipError(d));
@@ -425,8 +327,8 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("pet_error", d => OnPetError(d));
             _room.OnMessage<Dictionary<string, object>>("ship_center_offsets_sync", d => OnShipCenterOffsetsResult(d));
             _room.OnMessage<Dictionary<string, object>>("combat_target", OnCombatTargetMessage);
-            _room.OnMessage<Dictionary<string, object>>("under_attack", OnFinalizeRewardMessage);
-            _room.OnMessage<Dictionary<string, object>>("damage_float", OnFinalizeRewardMessage);
+            _room.OnMessage<Dictionary<string, object>>("under_attack", mirrorUnderAttack);
+            _room.OnMessage<Dictionary<string, object>>("damage_float", mirrorDamageEvent);
 
             // Error and leave handlers are attached after the message handlers and before the
             // state wiring.

@@ -236,42 +236,10 @@ namespace LordeZa.Net
             if (!string.IsNullOrEmpty(reason)) _hud?.ShowToast(reason, 2f, false);
         }
 
-        private System.Collections.IEnumerator LogoutCountdownRoutine()
-        {
-            _playerActionPerformedDuringLogoutCountdown = false;
-            _logoutTickCountdownInitialized = false;
-            _logoutRemaining = 5;
-            _logoutCountdownActive = true;
-            _hud?.ShowLogoutCountdownBanner(_logoutRemaining);
-            float t = 0f;
-            // _logoutCountdownActive is the cancel signal. CancelLogoutCountdown clears it and the
-            // loop exits on the next frame.
-            while (_logoutCountdownActive && t < 5f)
-            {
-                t += Time.deltaTime;
-                // The displayed seconds count down in whole steps. For example, t = 2.3 gives 5 -
-                // 2 = 3.
-                int newRemaining = Mathf.Max(0, 5 - Mathf.FloorToInt(t));
-                if (newRemaining != _logoutRemaining)
-                {
-                    _logoutRemaining = newRemaining;
-                    _hud?.ShowLogoutCountdownBanner(_logoutRemaining);
-                }
-                yield return null;
-            }
-            // A cancel during the last frame must not show the logout done modal.
-            if (!_logoutCountdownActive) yield break; // cancel arada geldi
-            _logoutCountdownActive = false;
-            SeaAudioManager.Instance?.PlayMenuButton();
-            _hud?.HideLogoutCountdownBanner();
-            _hud?.ShowLogoutDoneModal();
-            Debug.Log("LOGOUT_4_24_5s_SEA_COUNTDOWN_DONE (server exact-leave+persist; login ekranı)");
-        }
-
         private System.Collections.IEnumerator LoadShipGeometry()
         {
             // StreamingAssets'taki ships.json'u lokal oyuncu geminin tipiyle eşle; ownView mount et.
-            int targetType = _ownShip != null ? _ownShip.type : 0;
+            int targetType = _ownShip != null ? _ownShip.activeShipTemplateId : 0;
             // The map id from the room state is preferred, because _currentMapId may already point
             // at a switch target.
             int actualMapId = _room?.State != null ? (int)_room.State.mapId : _currentMapId;

@@ -254,7 +254,7 @@ namespace LordeZa.Net
 
                 // Only the first view for the own session binds the camera. A repeated add for the
                 // same id does not rebind it.
-                if (isOwn && _ownView == null)
+                if (isOwn && _ownShip == null)
                 {
                     _ownShip = ship;
                     _ownView = sv;
@@ -312,7 +312,7 @@ namespace LordeZa.Net
                     return;
                 }
 
-                nv = CreateView("npc_" + id, null, npc.x, npc.y, 1f, SeaEntityKind.NpcShip, Color.white, false, skipLateRender: true);
+                nv = CreateView("npc_" + id, null, npc.x, npc.y, 1f, SeaEntityKind.NpcShip, Color.white, false, isNpc: true);
                 _entityMonster[nk] = false;
                 SpriteRenderer nvSr = nv.GetComponent<SpriteRenderer>();
                 if (nvSr != null) nvSr.enabled = false;
@@ -353,7 +353,7 @@ namespace LordeZa.Net
                 // session uses the same monster art.
                 int variant = Mathf.Abs(id.GetHashCode()) % _monsterVariants.Length;
                 SeaEntityView mv = CreateView("monster_" + id, _monsterVariants[variant], m.x, m.y,
-                    MONSTER_SCALE, SeaEntityKind.Monster, Color.white, skipLateRender: true);
+                    MONSTER_SCALE, SeaEntityKind.Monster, Color.white, isNpc: true);
                 lock (_lock)
                 {
                     _monsterStates[id] = m;
