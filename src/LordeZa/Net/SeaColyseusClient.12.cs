@@ -9,9 +9,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Colyseus;
 using Colyseus.Schema;
-using VoltstroStudios.UnityWebBrowser;
 using LordeZa;
-using LordeZa.Render;
 
 namespace LordeZa.Net
 {

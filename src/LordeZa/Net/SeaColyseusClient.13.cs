@@ -10,7 +10,6 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
 using UnityEngine.EventSystems;
-using LordeZa.Audio;
 namespace LordeZa.Net
 {
     public partial class SeaColyseusClient : MonoBehaviour
@@ -313,7 +312,7 @@ namespace LordeZa.Net
                 // The remaining count is set when the routine starts, so a VIP change during the
                 // countdown does not shorten or extend it.
                 _logoutRemaining = _playerIsVip ? 10 : 15;
-                _hud?.ShowLogoutCountdownBanner(() => CancelLogoutCountdown(SeaI18n.T("logout_cancelled")));
+                _hud?.ShowLogoutCountdownBanner(OnLogoutCancelled);
                 _hud?.UpdateLogoutCountdownLabel(_logoutRemaining);
                 while (_logoutRemaining > 0)
                 {

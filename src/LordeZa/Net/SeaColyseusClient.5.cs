@@ -10,9 +10,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using VoltstroStudios.UnityWebBrowser.Core;
-using VoltstroStudios.UnityWebBrowser.Input;
-using VoltstroStudios.UnityWebBrowser.Shared.GlobalInput;
 using Debug = UnityEngine.Debug;
 using Button = UnityEngine.UI.Button;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Colyseus;
 using Colyseus.Schema;
-using LordeZa.Audio;
-using LordeZa.UI;
 using UnityEngine;
 
 namespace LordeZa.Net
