@@ -166,8 +166,8 @@ namespace LordeZa.Net
             // island layout / world_regions reflects to the operator.
             _room.OnMessage<object>("runtime_db_hot_reload_applied", _ =>
             {
-                // Each dispose call has its own try block, so a failure in one still lets the
-                // other run and currentMap still gets cleared.
+                // The dispose call has its own try block, so a failure in it still lets
+                // currentMap get cleared.
                 Debug.Log("[SeaNet] runtime_db_hot_reload_applied — dropping currentMap;");
                 try { ClearAllEntities(); } catch (Exception e) { Debug.LogError($"[SeaNet] disposeEntities error: {e}"); }
                 // With currentMap null, the next MapState broadcast is treated as a fresh map and
@@ -223,8 +223,7 @@ namespace LordeZa.Net
                 Debug.Log("[SeaNet] pet_spawned received — player spawned a marauder pet.");
             });
 
-            // All spy messages share one dispatcher, which receives the full payload whatever the
-            // message type.
+            // Each spy message goes to its own handler with the full payload.
             _room.OnMessage<Dictionary<string, object>>("spy_config", OnSpyConfigMessage);
             _room.OnMessage<Dictionary<string, object>>("spy_list_state", OnSpyListStateMessage);
             _room.OnMessage<Dictionary<string, object>>("spy_search_result", OnSpySearchResultsMessage);
@@ -234,8 +233,7 @@ namespace LordeZa.Net
             // attacks, maps, items, PvP, guilds, market, captain skill, monster events.
             _room.OnMessage<Dictionary<string, object>>("fire_error", OnFireFeedbackMessage);
             _room.OnMessage<Dictionary<string, object>>("repair_error", OnRepairErrorMessage);
-            // Several reward and combat messages route to the same handler, which must accept each
-            // payload shape.
+            // Each reward and combat message goes to the handler that reads its payload shape.
             _room.OnMessage<Dictionary<string, object>>("reward", OnNpcRewardMessage);
             _room.OnMessage<Dictionary<string, object>>("glitter_loot", OnGlitterLootMessage);
             _room.OnMessage<Dictionary<string, object>>("player_sink_reward", OnPlayerSinkRewardMessage);
