@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace LordeZa.Net
 {
     /// <summary>Feature windows: chat, market/auction/depot, guild, spy, settings, talents,
-    /// daily login, logbook, and the state their refresh code reads.</summary>
+    /// and the state their refresh code reads.</summary>
     public partial class SeaHud : MonoBehaviour
     {
         // —— Market / auction / depot ——
@@ -85,10 +85,9 @@ namespace LordeZa.Net
         ShipState _cachedEliteShip;
         string _pendingSkinId, _pendingRankId, _pendingBadgeId;
 
-        // —— Talents / daily login / logbook ——
-        GameObject _talentOverlay, _dailyOverlay, _logbookOverlay;
-        RectTransform _talentContent, _dailyContent, _logbookContent;
-        Button _dailyClaimBtn;
+        // —— Talents ——
+        GameObject _talentOverlay;
+        RectTransform _talentContent;
 
         // —— Chat ——
         const int ChatMaxLines = 100;
@@ -313,8 +312,6 @@ namespace LordeZa.Net
             if (_marketOverlay == null) BuildMarketModal();
             _marketItems.Clear();
             _marketItems.AddRange(DictList(m, "items"));
-            if (m != null && m.ContainsKey("gold")) _marketGoldTxt.text = $"Altın: {GetInt(m, "gold"):N0}";
-            if (m != null && m.ContainsKey("pearls")) _marketPearlTxt.text = $"İnci: {GetInt(m, "pearls"):N0}";
             // A selection that is no longer offered is dropped, so a buy never names a stale item.
             if (_marketSelectedItem != null && !_marketItems.Exists(i => GetInt(i, "id") == GetInt(_marketSelectedItem, "id")))
                 SelectMarketItem(null);
@@ -834,7 +831,13 @@ namespace LordeZa.Net
 
         public void ShowTalentModal(Dictionary<string, object> m)
         {
-            if (_talentOverlay == null) (_talentOverlay, _, _talentContent) = BuildListModal("Talent", SeaI18n.T("talent_panel_title"), 560f, 460f);
+            if (_talentOverlay == null)
+            {
+                var (ov, panel) = MakeModalFrame("Talent", 560f, 460f);
+                _talentOverlay = ov;
+                MakeTitle(panel, SeaI18n.T("talent_panel_title"), -10f);
+                _talentContent = MkFillScroll(panel, new Vector2(10f, 10f), new Vector2(-10f, -60f));
+            }
             ClearChildren(_talentContent);
             MakeListRow(_talentContent, SeaI18n.T("talent_points"), GetInt(m, "talentPoints").ToString("N0"), 26f);
             MakeListRow(_talentContent, SeaI18n.T("crew_points"), GetInt(m, "crewPoints").ToString("N0"), 26f);
@@ -852,81 +855,6 @@ namespace LordeZa.Net
             }
             MkClickRow(_talentContent, "TalentReset", SeaI18n.T("talent_reset"), "↺", 26f, () => OnTalentReset?.Invoke());
             ShowOverlay(_talentOverlay);
-        }
-
-        /// <summary>A modal with a title and one scroll list, used by the talent, daily login
-        /// and logbook windows.</summary>
-        (GameObject, RectTransform, RectTransform) BuildListModal(string name, string title, float w, float h, float bottom = 10f)
-        {
-            var (ov, panel) = MakeModalFrame(name, w, h);
-            MakeTitle(panel, title, -10f);
-            return (ov, panel, MkFillScroll(panel, new Vector2(10f, bottom), new Vector2(-10f, -60f)));
-        }
-
-        // ───────────────────────── daily login / logbook ─────────────────────────
-
-        public void ShowDailyLoginModal(Dictionary<string, object> state, bool claimable)
-        {
-            if (_dailyOverlay == null)
-            {
-                RectTransform panel;
-                (_dailyOverlay, panel, _dailyContent) = BuildListModal("DailyLogin", SeaI18n.T("menu_daily"), 520f, 460f, 52f);
-                _dailyClaimBtn = MakeBtn(panel, SeaI18n.T("quest_claim_btn"), new Color(0.22f, 0.45f, 0.18f, 1f), 0f, 12f, 140f, 32f);
-                var bRt = _dailyClaimBtn.GetComponent<RectTransform>();
-                bRt.anchorMin = bRt.anchorMax = bRt.pivot = new Vector2(0.5f, 0f);
-                bRt.anchoredPosition = new Vector2(0f, 12f);
-                _dailyClaimBtn.onClick.AddListener(() =>
-                {
-                    // One claim per opening: the button hides until the next claimable state.
-                    _dailyClaimBtn.gameObject.SetActive(false);
-                    OnDailyLoginClaim?.Invoke();
-                    SeaAudioManager.Instance?.PlayClick();
-                });
-            }
-            ClearChildren(_dailyContent);
-            MakeListRow(_dailyContent, SeaI18n.T("menu_card_daily_desc"), GetInt(state, "streak").ToString(), 28f);
-            foreach (var d in DictList(state, "days"))
-            {
-                var rw = d.TryGetValue("reward", out var ro) ? ro as Dictionary<string, object> : null;
-                var (_, lbl, _) = MakeListRow(_dailyContent, $"#{GetInt(d, "day")}  {FormatDailyReward(rw)}", GetBool(d, "claimed") ? "✓" : "", 26f);
-                if (GetBool(d, "claimed")) lbl.color = SeaMenuTheme.TextMuted;
-            }
-            _dailyClaimBtn.gameObject.SetActive(claimable);
-            ShowOverlay(_dailyOverlay);
-        }
-
-        static string FormatDailyReward(Dictionary<string, object> rw)
-        {
-            var parts = new List<string>();
-            foreach (var (key, unit) in new[] { ("gold", "reward_unit_gold"), ("pearls", "reward_unit_pearls"), ("crystals", "reward_unit_crystals"), ("dp", "reward_unit_dp") })
-            {
-                int v = GetInt(rw, key);
-                if (v > 0) parts.Add($"{v:N0} {SeaI18n.T(unit)}");
-            }
-            return string.Join(", ", parts);
-        }
-
-        public void ShowLogbookModal(Dictionary<string, object> m)
-        {
-            if (_logbookOverlay == null) (_logbookOverlay, _, _logbookContent) = BuildListModal("Logbook", "Seyir Defteri", 620f, 480f);
-            SetLogbookEntries(m);
-            ShowOverlay(_logbookOverlay);
-        }
-
-        public void SetLogbookEntries(Dictionary<string, object> m)
-        {
-            if (_logbookContent == null) return;
-            ClearChildren(_logbookContent);
-            var entries = DictList(m, "entries");
-            if (entries.Count == 0) MakeListRow(_logbookContent, "-", "", 26f);
-            foreach (var e in entries)
-            {
-                string at = GetStr(e, "createdAt");
-                if (at.Length > 16) at = at.Substring(0, 16).Replace('T', ' ');
-                var (row, lbl, val) = MakeListRow(_logbookContent, GetStr(e, "text"), at, 26f);
-                lbl.horizontalOverflow = HorizontalWrapMode.Wrap;
-                val.color = SeaMenuTheme.TextMuted;
-            }
         }
     }
 }
