@@ -74,7 +74,7 @@ namespace LordeZa.Net
             }
             else
             {
-                ValueTuple<int, int> st;
+                System.ValueTuple<int, int> st;
                 if(_wmStair.TryGetValue(label, out st))
             {
                     gridR = st.Item1;
