@@ -466,6 +466,8 @@ namespace LordeZa.Net
 
         public void SetGuildState(Dictionary<string, object> m)
         {
+            // The state can arrive before the menu opened the window; the refresh needs its lists.
+            if (_guildOverlay == null) BuildGuildModal();
             _guildState = m;
             RefreshGuildModal();
         }
@@ -715,7 +717,7 @@ namespace LordeZa.Net
             go.transform.SetParent(r.Item1.transform, false);
             go.AddComponent<Image>().color = SeaMenuTheme.TabInactive;
             var rt = go.GetComponent<RectTransform>();
-            rt.anchorMin = new Vector2(0.5f, 0.3f); rt.anchorMax = new Vector2(0.88f, 0.7f);
+            rt.anchorMin = new Vector2(0.6f, 0.3f); rt.anchorMax = new Vector2(0.88f, 0.7f);
             rt.offsetMin = rt.offsetMax = Vector2.zero;
             var fill = MkImage(go.transform, "Fill", SeaMenuTheme.Teal);
             var frt = fill.rectTransform;
