@@ -313,7 +313,7 @@ namespace LordeZa.Net
             _marketItems.Clear();
             _marketItems.AddRange(DictList(m, "items"));
             // A selection that is no longer offered is dropped, so a buy never names a stale item.
-            if (_marketSelectedItem != null && !_marketItems.Exists(i => GetInt(i, "id") == GetInt(_marketSelectedItem, "id")))
+            if (_marketSelectedItem != null && !_marketItems.Exists(i => GetInt(i, "itemTypeId") == GetInt(_marketSelectedItem, "itemTypeId")))
                 SelectMarketItem(null);
             RefreshMarketCategories();
             RefreshMarketItemsTab();
@@ -350,7 +350,7 @@ namespace LordeZa.Net
                 string price = GetBool(item, "owned") ? SeaI18n.T("market_owned")
                     : gold <= 0 && pearls <= 0 ? SeaI18n.T("market_free")
                     : (gold > 0 ? $"{gold:N0}G" : "") + (gold > 0 && pearls > 0 ? " / " : "") + (pearls > 0 ? $"{pearls:N0}İ" : "");
-                bool sel = _marketSelectedItem != null && GetInt(_marketSelectedItem, "id") == GetInt(item, "id");
+                bool sel = _marketSelectedItem != null && GetInt(_marketSelectedItem, "itemTypeId") == GetInt(item, "itemTypeId");
                 var cap = item;
                 var (_, lbl, _) = MkClickRow(_marketContent, "Item_" + name, name, price, 26f, () => { SelectMarketItem(cap); RefreshMarketItemsTab(); });
                 if (sel) lbl.color = SeaMenuTheme.Brass;
@@ -380,9 +380,9 @@ namespace LordeZa.Net
             if (!int.TryParse((_marketBuyQtyInput != null ? _marketBuyQtyInput.text : "").Trim(), out int qty) || qty < 1)
                 qty = 1;
             if (_marketBuyQtyInput != null) _marketBuyQtyInput.text = qty.ToString();
-            OnMarketBuyPressed?.Invoke(GetStr(item, "category"), GetInt(item, "id"), qty, currency);
+            OnMarketBuyPressed?.Invoke(GetStr(item, "category"), GetInt(item, "itemTypeId"), qty, currency);
             SeaAudioManager.Instance?.PlayClick();
-            Debug.Log($"MARKET_BUY_PRESSED id={GetInt(item, "id")} qty={qty} cur={currency}");
+            Debug.Log($"MARKET_BUY_PRESSED id={GetInt(item, "itemTypeId")} qty={qty} cur={currency}");
         }
 
         public void ApplyAuctionState(Dictionary<string, object> m)
@@ -393,7 +393,7 @@ namespace LordeZa.Net
             if (listings.Count == 0) { MakeListRow(_marketAuctionContent, SeaI18n.T("menu_auction"), "-", 26f); return; }
             foreach (var l in listings)
             {
-                int id = GetInt(l, "id");
+                int id = GetInt(l, "listingId");
                 int bid = GetInt(l, "currentBid");
                 int buyNow = GetInt(l, "buyNowPrice");
                 // The next bid is the server's minimum when it sends one, else one above the current bid.
@@ -435,8 +435,8 @@ namespace LordeZa.Net
         /// to the other side.</summary>
         void RefreshDepotColumns(RectTransform shipCol, RectTransform depotCol, Dictionary<string, object> state)
         {
-            FillDepotColumn(shipCol, DictList(state, "shipItems"), "to_depot");
-            FillDepotColumn(depotCol, DictList(state, "depotItems"), "to_ship");
+            FillDepotColumn(shipCol, DictList(state, "ship"), "to_depot");
+            FillDepotColumn(depotCol, DictList(state, "depot"), "to_ship");
         }
 
         void FillDepotColumn(RectTransform col, List<Dictionary<string, object>> items, string dir)
