@@ -240,7 +240,7 @@ namespace LordeZa.Net
         private SpriteRenderer _ownRepairIcon;
         private bool _repairIconLoadReq;
         private bool _repairIconLogged;
-        private static readonly Dictionary<int, string> MAP_LABELS;
+        internal static readonly Dictionary<int, string> MAP_LABELS;
         private static readonly long[] EXP_THRESH;
         private static readonly long[] BP_THRESH;
         private static readonly long[] ELITE_THRESH;
