@@ -312,6 +312,9 @@ namespace LordeZa.Net
             if (_marketOverlay == null) BuildMarketModal();
             _marketItems.Clear();
             _marketItems.AddRange(DictList(m, "items"));
+            // The balance shown is the one the state carries; SetWallet keeps it current afterwards.
+            if (m != null && m.ContainsKey("gold")) _marketGoldTxt.text = $"Altın: {GetInt(m, "gold"):N0}";
+            if (m != null && m.ContainsKey("pearls")) _marketPearlTxt.text = $"İnci: {GetInt(m, "pearls"):N0}";
             // A selection that is no longer offered is dropped, so a buy never names a stale item.
             if (_marketSelectedItem != null && !_marketItems.Exists(i => GetInt(i, "itemTypeId") == GetInt(_marketSelectedItem, "itemTypeId")))
                 SelectMarketItem(null);
