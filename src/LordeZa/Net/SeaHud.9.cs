@@ -108,8 +108,8 @@ namespace LordeZa.Net
             foreach (Transform c in t) Destroy(c.gameObject);
         }
 
-        /// <summary>A scroll view stretched over its parent with the given insets.</summary>
-        /// <summary>x0/x1 limit it to a horizontal share of the parent (left or right column).</summary>
+        /// <summary>A scroll view stretched over its parent with the given insets; x0/x1 limit it
+        /// to a horizontal share of the parent (left or right column).</summary>
         RectTransform MkFillScroll(Transform parent, Vector2 offMin, Vector2 offMax, out ScrollRect scroll, float x0 = 0f, float x1 = 1f)
         {
             var (sv, content) = MakeScrollView(parent, offMin.x, offMin.y, 300f, 300f);
@@ -190,7 +190,6 @@ namespace LordeZa.Net
 
             _chatInput = MakeInputField(_chatPanel.transform, 4f, 4f, 300f, 26f, SeaI18n.T("menu_chat") + "…");
             _chatInput.gameObject.name = "ChatInput";
-            _chatInput.characterLimit = 200;
             // Submitting the field (Enter) sends, the same as the button.
             _chatInput.onEndEdit.AddListener(_ => SubmitChat());
             var send = MakeBtn(_chatPanel.transform, SeaI18n.T("btn_chat"), SeaMenuTheme.BtnPrimary, 308f, 4f, 68f, 26f);
