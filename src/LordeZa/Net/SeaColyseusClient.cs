@@ -62,8 +62,8 @@ namespace LordeZa.Net
         private bool _glitterAnimLogged;
         private bool _miniNavLogged;
         private bool _towerLogged;
-        private const float WORLD_W = 12710f;
-        private const float WORLD_H = 9300f;
+        internal const float WORLD_W = 12710f;
+        internal const float WORLD_H = 9300f;
         private const float WORLD_OFFX = 6355f;
         private ShipState _ownShip;
         private SeaEntityView _ownView;
@@ -240,7 +240,7 @@ namespace LordeZa.Net
         private SpriteRenderer _ownRepairIcon;
         private bool _repairIconLoadReq;
         private bool _repairIconLogged;
-        private static readonly Dictionary<int, string> MAP_LABELS;
+        internal static readonly Dictionary<int, string> MAP_LABELS;
         private static readonly long[] EXP_THRESH;
         private static readonly long[] BP_THRESH;
         private static readonly long[] ELITE_THRESH;
