@@ -41,8 +41,13 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             Input.NextFrame();
             AsyncOperation.PollAll();
-            foreach (MonoBehaviour b in _behaviours.ToArray())
-                if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = true; Send(b, "Start"); }
+            // Start runs until none is pending, so objects made in a Start also start this frame.
+            for (bool again = true; again;)
+            {
+                again = false;
+                foreach (MonoBehaviour b in _behaviours.ToArray())
+                    if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = again = true; Send(b, "Start"); }
+            }
             foreach (MonoBehaviour b in _behaviours.ToArray())
                 if (b._started && b.isActiveAndEnabled) Send(b, "Update");
             Coroutines.Resume(false);
@@ -196,13 +201,6 @@ namespace UnityEngine
             }
             c._destroyed = true;
             c.gameObject.RemoveComponent(c);
-        }
-
-        // Scene change: every object not kept by DontDestroyOnLoad goes.
-        internal static void UnloadScene()
-        {
-            foreach (GameObject go in _objects.ToArray())
-                if (!go._destroyed && go.transform._parent == null && !go._dontDestroy) DestroyGameObject(go);
         }
     }
 }
