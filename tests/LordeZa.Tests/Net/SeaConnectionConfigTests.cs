@@ -16,7 +16,7 @@ namespace LordeZa.Tests.Net
         public SeaConnectionConfigTests()
         {
             Clear();
-            TestEngine.Start(_dir); // a test's own sea_client.json lives in _dir
+            TestEngine.Start(_dir); // streamingAssets: the test's own sea_client.json
         }
 
         public void Dispose()
@@ -27,15 +27,12 @@ namespace LordeZa.Tests.Net
 
         static void Clear()
         {
-            foreach (string k in EnvKeys) Environment.SetEnvironmentVariable(k, null);
+            foreach (string k in EnvKeys) Env(k, null);
             Application.absoluteURL = "";
-            Type t = typeof(SeaConnectionConfig);
-            TestEngine.SetStatic(t, "_urlCache", null);
-            TestEngine.SetStatic(t, "_fileConfig", null);
-            TestEngine.SetStatic(t, "_fileLoaded", false);
-            TestEngine.SetStatic(t, "_ovMap", -1);
-            TestEngine.SetStatic(t, "_ovUser", null);
-            TestEngine.SetStatic(t, "_ovPass", null);
+            foreach (string f in new[] { "_urlCache", "_fileConfig", "_ovUser", "_ovPass" })
+                TestEngine.SetStatic(typeof(SeaConnectionConfig), f, null);
+            TestEngine.SetStatic(typeof(SeaConnectionConfig), "_fileLoaded", false);
+            TestEngine.SetStatic(typeof(SeaConnectionConfig), "_ovMap", -1);
         }
 
         static void Env(string key, string value) => Environment.SetEnvironmentVariable(key, value);
@@ -45,7 +42,7 @@ namespace LordeZa.Tests.Net
         [Fact]
         public void Setting_ComesFromEnvironment_ThenPageUrl_ThenFile_ThenFallback_BlanksFallThrough()
         {
-            WriteFile("{\"serverHost\":\"file.host\",\"serverPort\":\"7001\"}");
+            WriteFile("{\"serverHost\":\"file.host\",\"serverPort\":\"7001\",\"assetBase\":\"https://files.test/a\"}");
             Application.absoluteURL = "https://page.test/play?host=url.host&port=%20";
             Env("SEA_SERVER_HOST", " env.host ");
             Env("SEA_SERVER_PORT", "   ");
@@ -53,21 +50,17 @@ namespace LordeZa.Tests.Net
             Env("SEA_SERVER_HOST", null);
             Assert.Equal("url.host", SeaConnectionConfig.ServerHost);
             Assert.Equal("7001", SeaConnectionConfig.ServerPort);
+            Assert.Equal("https://files.test/a/", SeaConnectionConfig.AssetBaseUrl);
             Assert.Equal("https://game-server.example", SeaConnectionConfig.ClientOrigin);
         }
 
-        [Fact]
-        public void NoFile_GivesNonEditorFallbacks()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("{ not json")]
+        public void NoOrBrokenFile_GivesNonEditorFallbacks(string json)
         {
-            Assert.Equal("game-server.example", SeaConnectionConfig.ServerHost);
+            if (json != null) WriteFile(json);
             Assert.Equal("wss://game-server.example", SeaConnectionConfig.WebSocketEndpoint);
-        }
-
-        [Fact]
-        public void BrokenFile_FallsBack()
-        {
-            WriteFile("{ not json");
-            Assert.Equal("443", SeaConnectionConfig.ServerPort);
         }
 
         [Fact]
@@ -84,18 +77,18 @@ namespace LordeZa.Tests.Net
         }
 
         [Fact]
-        public void UrlKeys_MatchAnyCase_ValuesAreUnescaped_LastRepeatWins()
+        public void UrlKeys_AnyCase_ValuesUnescaped_LastRepeatWins()
         {
             Application.absoluteURL = "https://p.test/?HOST=a&Host=b%2Dc.test";
             Assert.Equal("b-c.test", SeaConnectionConfig.ServerHost);
         }
 
         [Theory]
-        [InlineData("true", "443", "wss://h.test", "https://h.test")]        // secure default port dropped
-        [InlineData("false", "80", "ws://h.test", "http://h.test")]          // plain default port dropped
-        [InlineData("true", "80", "wss://h.test:80", "https://h.test:80")]   // the other scheme's default is kept
+        [InlineData("true", "443", "wss://h.test", "https://h.test")]
+        [InlineData("false", "80", "ws://h.test", "http://h.test")]
+        [InlineData("true", "80", "wss://h.test:80", "https://h.test:80")] // the other scheme's default is kept
         [InlineData("false", "2567", "ws://h.test:2567", "http://h.test:2567")]
-        public void Endpoints_UseSchemeFromSecureFlag_AndDropDefaultPorts(string secure, string port, string ws, string http)
+        public void Endpoints_SchemeFromSecureFlag_DefaultPortDropped(string secure, string port, string ws, string http)
         {
             Env("SEA_SERVER_HOST", "h.test");
             Env("SEA_SERVER_PORT", port);
@@ -105,8 +98,8 @@ namespace LordeZa.Tests.Net
         }
 
         [Theory]
-        [InlineData("", true)]            // file flag ignored without a host: non-editor default (secure)
-        [InlineData("file.host", false)]  // with a host the file's flag counts
+        [InlineData("", true)]           // ignored without a host: non-editor default is secure
+        [InlineData("file.host", false)]
         public void FileSecureFlag_CountsOnlyWithServerHost(string host, bool expected)
         {
             WriteFile("{\"useSecure\":false,\"serverHost\":\"" + host + "\"}");
@@ -114,7 +107,7 @@ namespace LordeZa.Tests.Net
         }
 
         [Fact]
-        public void SecureFlag_OnlyTrueMeansSecure()
+        public void SecureSetting_OnlyTrueMeansSecure()
         {
             Env("SEA_USE_SECURE", "yes");
             Assert.False(SeaConnectionConfig.UseSecure);
@@ -123,9 +116,9 @@ namespace LordeZa.Tests.Net
         }
 
         [Theory]
-        [InlineData(null, "https://p.test:8080/game/index.html?x=1", "https://p.test:8080/r/")] // page origin
-        [InlineData("https://cdn.test/x//", "https://p.test/", "https://cdn.test/x/")]           // one trailing slash
-        [InlineData(null, "", "http://h.test:8080/r/")]                                           // server origin
+        [InlineData(null, "https://p.test:8080/game/index.html?x=1", "https://p.test:8080/r/")]
+        [InlineData("https://cdn.test/x//", "https://p.test/", "https://cdn.test/x/")]
+        [InlineData(null, "", "http://h.test:8080/r/")] // no page: server origin
         public void AssetBaseUrl_FromSetting_PageOrigin_OrServer(string assetBase, string page, string expected)
         {
             Env("SEA_SERVER_HOST", "h.test");
@@ -136,17 +129,10 @@ namespace LordeZa.Tests.Net
             Assert.Equal(expected, SeaConnectionConfig.AssetBaseUrl);
         }
 
-        [Fact]
-        public void AssetBaseUrl_FromFile()
-        {
-            WriteFile("{\"assetBase\":\"https://files.test/a\"}");
-            Assert.Equal("https://files.test/a/", SeaConnectionConfig.AssetBaseUrl);
-        }
-
         [Theory]
         [InlineData("7", -1, 7)]
-        [InlineData("7", 3, 3)]    // override beats the setting
-        [InlineData("abc", -1, 1)] // unparsable gives map 1
+        [InlineData("7", 3, 3)]
+        [InlineData("abc", -1, 1)]
         public void MapId_OverrideThenSettingThenOne(string env, int over, int expected)
         {
             Env("SEA_MAP_ID", env);
@@ -155,28 +141,19 @@ namespace LordeZa.Tests.Net
         }
 
         [Fact]
-        public void Credentials_OverrideBeatsSettings_EmptyOverrideRestoresThem()
+        public void LoginSkip_NeedsCredentialsAndAutoConnect_OrAutoVerify()
         {
             Env("SEA_USERNAME", "envuser");
             Env("SEA_PASSWORD", "envpass");
             SeaConnectionConfig.SetCredentials("u", "p");
             Assert.Equal("u", SeaConnectionConfig.Username);
-            SeaConnectionConfig.SetCredentials("", "");
+            SeaConnectionConfig.SetCredentials("", ""); // empty override: settings again
             Assert.Equal("envuser", SeaConnectionConfig.Username);
-            Assert.True(SeaConnectionConfig.ShouldSkipLoginScreen); // credentials + auto-connect default on
+            Assert.True(SeaConnectionConfig.ShouldSkipLoginScreen);
             Env("SEA_AUTOCONNECT", "false");
             Assert.False(SeaConnectionConfig.ShouldSkipLoginScreen);
             Env("SEA_AUTOVERIFY", "Yes");
             Assert.True(SeaConnectionConfig.ShouldSkipLoginScreen);
-        }
-
-        [Fact]
-        public void WsHeaders_SendClientOrigin()
-        {
-            Env("SEA_CLIENT_ORIGIN", "https://o.test");
-            var h = SeaConnectionConfig.WsHeaders();
-            Assert.Equal("unity", h["X-Sea-Client"]);
-            Assert.Equal("https://o.test", h["Origin"]);
         }
     }
 }

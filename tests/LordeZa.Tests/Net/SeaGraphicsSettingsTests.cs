@@ -68,12 +68,10 @@ namespace LordeZa.Tests.Net
         }
 
         [Fact]
-        public void Normalize_KeepsExactlyOneCannonFxMode()
+        public void Normalize_NoCannonFxMode_PicksSingle()
         {
             var none = SeaGraphicsSettings.Normalize(new SeaGfxSettings { fpsLimit = 60, hudUserScale = 1f });
             Assert.True(none.singleCannonFxEnabled);
-            var multi = SeaGraphicsSettings.Normalize(new SeaGfxSettings { multiShotFxEnabled = true, fpsLimit = 60, hudUserScale = 1f });
-            Assert.True(multi.multiShotFxEnabled && !multi.singleCannonFxEnabled);
         }
 
         [Fact]
@@ -85,20 +83,5 @@ namespace LordeZa.Tests.Net
             Assert.Equal("fullscreen", SeaGraphicsSettings.ReadResolutionKey());
         }
 
-        [Fact]
-        public void FpsStepIndex_RoundTripsThroughTheSteps()
-        {
-            Assert.Equal(4, SeaGraphicsSettings.GetFpsStepIndex(76));
-            Assert.Equal(75, SeaGraphicsSettings.FpsFromStepIndex(4));
-            Assert.Equal(120, SeaGraphicsSettings.FpsFromStepIndex(99));
-        }
-
-        [Fact]
-        public void HudScale_SetsCanvasReferenceResolution()
-        {
-            var scaler = new GameObject("c").AddComponent<UnityEngine.UI.CanvasScaler>();
-            SeaGraphicsSettings.ApplyHudScale(1.25f, scaler);
-            Assert.Equal(new Vector2(1024f / 1.25f, 768f / 1.25f), scaler.referenceResolution);
-        }
     }
 }

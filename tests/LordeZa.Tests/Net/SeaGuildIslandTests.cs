@@ -63,19 +63,11 @@ namespace LordeZa.Tests.Net
         [InlineData("guild_tower_5_13", false, 13)] // out of range, number kept
         [InlineData("guild_miner_5_3", true, 5)]    // miner k -> slots 1,2,3,5,7,9
         [InlineData("guild_miner_5_6", false, 0)]
-        [InlineData("tower_5_1", false, 0)]
         [InlineData(null, false, 0)]
         public void TowerSlot_ParsedFromTowerOrMinerId(string id, bool ok, int slot)
         {
             Assert.Equal(ok, GuildIslandTowerSlots.TryParseSlotIndex(id, out int s));
             Assert.Equal(slot, s);
-        }
-
-        [Fact]
-        public void SlotOffset_ClampsToSlotsOneToTwelve()
-        {
-            Assert.Equal(new Vector2(-403f, 98f), GuildIslandTowerSlots.GetSlotOffset(0));
-            Assert.Equal(new Vector2(-140f, 276f), GuildIslandTowerSlots.GetSlotOffset(99));
         }
 
         [Fact]

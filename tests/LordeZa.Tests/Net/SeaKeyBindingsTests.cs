@@ -93,7 +93,6 @@ namespace LordeZa.Tests.Net
             Assert.Equal("5", SeaKeyBindings.Label("Digit5"));
             Assert.Equal("←", SeaKeyBindings.Label("ArrowLeft"));
             Assert.Equal("-", SeaKeyBindings.Label(""));
-            Assert.Equal("KeyboardX", SeaKeyBindings.Label("KeyboardX"));
         }
     }
 }

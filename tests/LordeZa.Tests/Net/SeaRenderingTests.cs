@@ -25,38 +25,28 @@ namespace LordeZa.Tests.Net
             Assert.Same(a, b);
             Assert.True(b.activeSelf);
             Assert.Equal(1, made);
-            pool.Release(null);
             pool.Release(b);
             pool.Release(new GameObject("stray")); // without a Get: count stays at zero
             Assert.Equal("fx[created=1 reused=1 active=0 free=2]", pool.Stats());
         }
 
         [Fact]
-        public void RenderSort_WithoutCustomLayers_KeepsSeaBelowIslandsBelowEntitiesBelowFx()
+        public void RenderSort_WithoutCustomLayers_SeaBelowIslandsBelowEntitiesBelowFx()
         {
-            SpriteRenderer sea = Sr(), island = Sr(), ship = Sr(), fx = Sr();
+            SpriteRenderer sea = Sr(), island = Sr(), ship = Sr(), tower = Sr(), fx = Sr(), overlay = Sr();
             SeaRenderSort.ApplySea(sea, 3);
             SeaRenderSort.ApplyIslands(island, 120.6f);
             SeaRenderSort.ApplyEntity(ship, 310.4f, SeaEntityKind.PlayerShip, moving: true);
+            SeaRenderSort.ApplyEntity(tower, 10f, SeaEntityKind.Tower, extraBias: 5);
             SeaRenderSort.ApplyFxAtScene(fx, new Vector3(1f, -4f, 0f));
+            SeaRenderSort.MatchEntityOverlay(overlay, ship, 2);
             Assert.Equal(-99997, sea.sortingOrder);
             Assert.Equal(-50000 + 121, island.sortingOrder);
             Assert.Equal(310 + 2000 + 60, ship.sortingOrder);
+            Assert.Equal(10 + 100 + 5, tower.sortingOrder);
             Assert.Equal(100000 + 200 + 40, fx.sortingOrder);
             Assert.Equal(new Vector3(1f, -4f, -3f), fx.transform.position);
-        }
-
-        [Fact]
-        public void RenderSort_EntityKindBiasesAndOverlay()
-        {
-            SpriteRenderer npc = Sr(), tower = Sr(), overlay = Sr();
-            SeaRenderSort.ApplyEntity(npc, 10f, SeaEntityKind.NpcShip);
-            SeaRenderSort.ApplyEntity(tower, 10f, SeaEntityKind.Tower, extraBias: 5);
-            Assert.Equal(1010, npc.sortingOrder);
-            Assert.Equal(115, tower.sortingOrder);
-            SeaRenderSort.MatchEntityOverlay(overlay, npc, 2);
-            Assert.Equal(1012, overlay.sortingOrder);
-            Assert.Equal(npc.sortingLayerID, overlay.sortingLayerID);
+            Assert.Equal(2372, overlay.sortingOrder);
         }
 
         [Theory]

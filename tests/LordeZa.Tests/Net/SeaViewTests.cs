@@ -1,0 +1,67 @@
+using LordeZa.Net;
+using UnityEngine;
+using Xunit;
+
+namespace LordeZa.Tests.Net
+{
+    [Collection("StandInEngine")]
+    public class SeaViewTests
+    {
+        public SeaViewTests() => TestEngine.Start();
+
+        [Fact]
+        public void EntityView_GlidesBetweenServerPositions_AndSnapsOnTeleport()
+        {
+            var view = new GameObject("ship").AddComponent<SeaEntityView>();
+            StandInEngine.Frame(0.016f);
+            view.PushServerPos(0f, 0f);
+            Assert.Equal(new Vector3(0f, 0f, -2f), view.transform.position);
+            StandInEngine.Frame(0.05f);
+            view.PushServerPos(10f, 0f); // 0.2 scene units east
+            StandInEngine.Frame(0.016f);
+            float x = view.transform.position.x;
+            Assert.True(x > 0f && x < 0.2f, "x=" + x);
+            Assert.True(view.LastStepWasInterpolated);
+            view.PushServerPos(1000f, 500f); // 20 units away: a teleport
+            StandInEngine.Frame(0.016f);
+            Assert.Equal(new Vector3(20f, -10f, -2f), view.transform.position);
+        }
+
+        [Fact]
+        public void HealthBar_ShrinksFillFromTheRight()
+        {
+            var bar = new GameObject("hp").AddComponent<SeaHealthBar>();
+            bar.Build(null, 1f, 10);
+            bar.Set(0.5f);
+            var fill = bar.transform.Find("fill");
+            Assert.Equal(new Vector2(0.5f, 0.05f), fill.GetComponent<SpriteRenderer>().size);
+            Assert.Equal(new Vector3(-0.25f, 0f, 0f), fill.localPosition);
+            bar.Set(-1f);
+            Assert.Equal(0.001f, fill.GetComponent<SpriteRenderer>().size.x);
+        }
+
+        [Fact]
+        public void InputManager_FireCancelAndRepairKeys()
+        {
+            var input = new SeaInputManager();
+            StandInEngine.TapKey(KeyCode.F);
+            StandInEngine.TapKey(KeyCode.Escape);
+            StandInEngine.Frame(0.016f);
+            Assert.True(input.GetKeyFire());
+            Assert.True(input.GetKeyCancelAttack());
+            Assert.False(input.GetKeyRepair());
+        }
+
+        [Theory]
+        [InlineData(41, true)]  // storm
+        [InlineData(1, false)]  // clear
+        public void WeatherOverlay_ShownOnlyOnWeatherMaps(int map, bool shown)
+        {
+            var canvas = new GameObject("c").AddComponent<Canvas>();
+            var weather = new SeaWeatherOverlay();
+            weather.Ensure(canvas);
+            weather.SetMapId(map);
+            Assert.Equal(shown, canvas.transform.Find("WeatherOverlay").gameObject.activeSelf);
+        }
+    }
+}
