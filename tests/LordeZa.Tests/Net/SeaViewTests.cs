@@ -63,5 +63,54 @@ namespace LordeZa.Tests.Net
             weather.SetMapId(map);
             Assert.Equal(shown, canvas.transform.Find("WeatherOverlay").gameObject.activeSelf);
         }
+
+        [Fact]
+        public void FxFloat_RisesFadesAndHandsBackWhenDone()
+        {
+            var go = new GameObject("pop");
+            go.AddComponent<SpriteRenderer>().color = Color.red;
+            var fx = go.AddComponent<SeaFxFloat>();
+            GameObject done = null;
+            fx.onDone = g => done = g;
+            fx.Begin();
+            StandInEngine.Frame(0.5f);
+            Assert.Equal(0.5f, go.GetComponent<SpriteRenderer>().color.a, 3);
+            Assert.Equal(0.75f, go.transform.position.y, 3);
+            StandInEngine.Frame(0.6f);
+            Assert.Same(go, done);
+        }
+
+        [Fact]
+        public void AudioSettings_PersistAcrossRuns_SecondManagerRemovesItself()
+        {
+            var a = new GameObject("audio").AddComponent<SeaAudioManager>();
+            Assert.False(a.GetEnabled()); // sound starts off
+            a.SetEnabled(true);
+            a.SetVolume(1.5f);
+            a.SetCategory(SeaAudioManager.SoundCat.Cannon, false);
+            var b = new GameObject("audio2").AddComponent<SeaAudioManager>();
+            StandInEngine.Frame(0.016f);
+            Assert.True(b == null);
+            Assert.Same(a, SeaAudioManager.Instance);
+            StandInEngine.Reset();
+            var c = new GameObject("audio").AddComponent<SeaAudioManager>();
+            Assert.True(c.GetEnabled());
+            Assert.Equal(1f, c.GetVolume());
+            Assert.False(c.GetCategory(SeaAudioManager.SoundCat.Cannon));
+            Assert.True(c.GetCategory(SeaAudioManager.SoundCat.Heal));
+        }
+
+        [Fact]
+        public void ModalShell_StartsHidden_DimAndCloseButtonClose()
+        {
+            var canvas = new GameObject("c").AddComponent<Canvas>();
+            int closed = 0;
+            var (overlay, panel) = SeaMenuTheme.CreateModalShell(canvas.transform, null, null, "Shop", 400f, 300f, () => closed++);
+            Assert.False(overlay.activeSelf);
+            Assert.Equal("ShopPanel", panel.name);
+            overlay.transform.Find("Dim").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            panel.Find("Header/CloseBtn").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal(2, closed);
+        }
     }
 }
