@@ -12,7 +12,7 @@ namespace UnityEngine
         public float scaleFactor
         {
             get => _scaleFactor;
-            set { _scaleFactor = value; if (transform.parent == null) transform.localScale = new Vector3(value, value, value); }
+            set { _scaleFactor = value; if (isRootCanvas) transform.localScale = new Vector3(value, value, value); }
         }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }

@@ -119,8 +119,8 @@ namespace UnityEngine
         public Vector2 sizeDelta { get => IsScreenCanvas ? rect.size : _sizeDelta; set => _sizeDelta = value; }
         public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
 
-        // A root canvas that is not world-space spans the screen (divided by its scale factor).
-        bool IsScreenCanvas => _parent == null && gameObject?.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace;
+        // A root canvas (no Canvas above it) that is not world-space spans the screen (divided by its scale factor).
+        bool IsScreenCanvas => gameObject?.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace && c.isRootCanvas;
         Vector2 ParentSize => _parent is RectTransform p ? p.rect.size : Vector2.zero;
 
         // Size from the parent's rect, the anchors and sizeDelta; a root screen-space canvas spans the screen.
@@ -146,7 +146,7 @@ namespace UnityEngine
         {
             get
             {
-                if (IsScreenCanvas) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f);
+                if (IsScreenCanvas) { var sc = new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f); return _parent == null ? sc : _parent.InverseTransformPoint(sc); }
                 Vector2 r = AnchorReference() + _anchoredPosition;
                 return new Vector3(r.x, r.y, _localPosition.z);
             }
