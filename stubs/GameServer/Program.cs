@@ -375,6 +375,8 @@ namespace GameServer
             s.Post(new JObject { ["op"] = "joined", ["roomId"] = room.Id, ["sessionId"] = s.Id });
             s.Post(new JObject { ["op"] = "state", ["state"] = room.State.DeepClone() });
             Log($"ROOM {room.Id} join user={user} session={s.Id} pos=({ship["x"]},{ship["y"]}) ships={room.Sessions.Count}");
+            // What the room pushes on its own after a join (ammo, action items) is listed under "join".
+            OnMessage(s, "join", options);
         }
 
         private static void OnMessage(Session s, string type, JToken data)
@@ -495,16 +497,23 @@ namespace GameServer
 
         // ---------------------------------------------------------------- console
 
-        /// <summary>"send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms.</summary>
+        /// <summary>"send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms; "close &lt;code&gt;" closes their sockets.</summary>
         private static void ConsoleLoop()
         {
             string line;
             while ((line = Console.ReadLine()) != null)
             {
                 string[] parts = line.Trim().Split(' ', 3);
+                if (parts.Length == 2 && parts[0] == "close" && int.TryParse(parts[1], out int code))
+                {
+                    // "close <code>" closes every client's socket with that code (e.g. 4012 idle kick).
+                    lock (Gate) foreach (Room room in Rooms.Values) foreach (Session s in room.Sessions.Values) s.Out.Writer.TryWrite(code);
+                    Log($"CONSOLE close {code}");
+                    continue;
+                }
                 if (parts.Length < 2 || parts[0] != "send")
                 {
-                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json>");
+                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | close <code>");
                     continue;
                 }
                 JToken data;
