@@ -493,18 +493,44 @@ namespace GameServer
             return d.HasValues ? d : null;
         }
 
+        private static void Merge(JObject target, JObject patch)
+        {
+            foreach (JProperty p in patch.Properties())
+            {
+                if (p.Value.Type == JTokenType.Null) target.Remove(p.Name);
+                else if (target[p.Name] is JObject t && p.Value is JObject sub) Merge(t, sub);
+                else target[p.Name] = p.Value.DeepClone();
+            }
+        }
+
         // ---------------------------------------------------------------- console
 
-        /// <summary>"send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms.</summary>
+        /// <summary>
+        /// "send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms;
+        /// "state &lt;json&gt;" merges into every room's state (null removes an entry), sent on the next tick.
+        /// </summary>
         private static void ConsoleLoop()
         {
             string line;
             while ((line = Console.ReadLine()) != null)
             {
                 string[] parts = line.Trim().Split(' ', 3);
+                if (parts.Length > 1 && parts[0] == "state")
+                {
+                    JObject merge;
+                    try { merge = JObject.Parse(line.Trim().Substring(6)); }
+                    catch (JsonException e)
+                    {
+                        Console.WriteLine("bad json: " + e.Message);
+                        continue;
+                    }
+                    lock (Gate) foreach (Room room in Rooms.Values) Merge(room.State, merge);
+                    Log("CONSOLE state merged");
+                    continue;
+                }
                 if (parts.Length < 2 || parts[0] != "send")
                 {
-                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json>");
+                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | state <json>");
                     continue;
                 }
                 JToken data;

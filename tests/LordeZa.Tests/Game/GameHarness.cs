@@ -43,6 +43,8 @@ namespace LordeZa.Tests.Game
         }
 
         public void Send(string type, string json) => _proc.StandardInput.WriteLine($"send {type} {json}");
+        // Merges json into every room's state (null removes an entry); clients get it as a patch on the next tick.
+        public void State(string json) => _proc.StandardInput.WriteLine("state " + json);
 
         public void Dispose()
         {
