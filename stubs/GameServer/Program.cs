@@ -495,9 +495,23 @@ namespace GameServer
             return d.HasValues ? d : null;
         }
 
+        private static void Merge(JObject target, JObject patch)
+        {
+            foreach (JProperty p in patch.Properties())
+            {
+                if (p.Value.Type == JTokenType.Null) target.Remove(p.Name);
+                else if (target[p.Name] is JObject t && p.Value is JObject sub) Merge(t, sub);
+                else target[p.Name] = p.Value.DeepClone();
+            }
+        }
+
         // ---------------------------------------------------------------- console
 
-        /// <summary>"send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms; "close &lt;code&gt;" closes their sockets.</summary>
+        /// <summary>
+        /// "send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms;
+        /// "state &lt;json&gt;" merges into every room's state (null removes an entry), sent on the next tick;
+        /// "close &lt;code&gt;" closes every client's socket with that code.
+        /// </summary>
         private static void ConsoleLoop()
         {
             string line;
@@ -506,14 +520,27 @@ namespace GameServer
                 string[] parts = line.Trim().Split(' ', 3);
                 if (parts.Length == 2 && parts[0] == "close" && int.TryParse(parts[1], out int code))
                 {
-                    // "close <code>" closes every client's socket with that code (e.g. 4012 idle kick).
+                    // e.g. 4012 idle kick
                     lock (Gate) foreach (Room room in Rooms.Values) foreach (Session s in room.Sessions.Values) s.Out.Writer.TryWrite(code);
                     Log($"CONSOLE close {code}");
                     continue;
                 }
+                if (parts.Length > 1 && parts[0] == "state")
+                {
+                    JObject merge;
+                    try { merge = JObject.Parse(line.Trim().Substring(6)); }
+                    catch (JsonException e)
+                    {
+                        Console.WriteLine("bad json: " + e.Message);
+                        continue;
+                    }
+                    lock (Gate) foreach (Room room in Rooms.Values) Merge(room.State, merge);
+                    Log("CONSOLE state merged");
+                    continue;
+                }
                 if (parts.Length < 2 || parts[0] != "send")
                 {
-                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | close <code>");
+                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | state <json> | close <code>");
                     continue;
                 }
                 JToken data;
