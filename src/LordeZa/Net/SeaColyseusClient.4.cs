@@ -366,7 +366,10 @@ namespace LordeZa.Net
             // Automated verification runs only when AutoVerify is on. Normal sessions stay fully
             // manual.
             if (SeaConnectionConfig.AutoVerify)
+            {
                 StartCoroutine(RunVerify());
+                StartCoroutine(AutoVerifyAfterReady());
+            }
         }
 
         /// <summary>
