@@ -45,6 +45,8 @@ namespace LordeZa.Tests.Game
         public void Send(string type, string json) => _proc.StandardInput.WriteLine($"send {type} {json}");
         // Merges json into every room's state (null removes an entry); clients get it as a patch on the next tick.
         public void State(string json) => _proc.StandardInput.WriteLine("state " + json);
+        // Closes every client's socket with the code (4012 = idle kick).
+        public void Close(int code) => _proc.StandardInput.WriteLine("close " + code);
 
         public void Dispose()
         {
