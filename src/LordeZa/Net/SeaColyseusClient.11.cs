@@ -206,6 +206,19 @@ namespace LordeZa.Net
         {
             int newMapId = GetInt(msg, "mapId");
             if (newMapId <= 0) return;
+            var travelCost = Math.Max(0, GetInt(msg, "travelFuelCost"));
+            // Shared fuel is applied from the message before the fuel check, so the comparison
+            // below sees the server's value.
+            ApplySharedFuelFromTransit(msg);
+            // A negative travelFuelCost was clamped to 0 above, so a missing or bogus cost
+            // never blocks the switch.
+            if (fuel < travelCost)
+            {
+                Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {fuel}, need {travelCost})");
+                _isSwitchingMap = false;
+                _suppressMapBannerUntilAway = false;
+                return;
+            }
             // The pending target is cleared before the switch starts, because the server has now
             // confirmed the target map.
             _pendingMapChangeTarget = 0;

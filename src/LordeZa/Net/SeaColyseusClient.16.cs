@@ -107,6 +107,8 @@ namespace LordeZa.Net
         private readonly Dictionary<string, object[]> _activeQuests = new();
         private string _trackedQuestId = "";
         private string _bossBossId = "";
+        /// <summary>Shared fuel as the server last sent it with a map change.</summary>
+        private int fuel;
 
         // Sheet cells are read in drawn order: row r, column c. Headings east, south, west, north
         // (scene y is flipped) take columns 0..3; RotationToCol forces ±π/2 to 1 and 3 as well.
@@ -219,6 +221,12 @@ namespace LordeZa.Net
         static int Count<T>(MapSchema<T> m) => m == null ? 0 : m.Count;
 
         // ---- Written members ----
+
+        /// <summary>map_change may carry the shared fuel ("fuel"); without it the last value stays.</summary>
+        void ApplySharedFuelFromTransit(Dictionary<string, object> d)
+        {
+            if (d != null && d.ContainsKey("fuel")) fuel = GetInt(d, "fuel");
+        }
 
         /// <summary>ammo_state: {ammo:[{itemTypeId,name,quantity,damage,icon}]} replaces the catalog.</summary>
         void ApplyAmmoState(Dictionary<string, object> d)

@@ -85,6 +85,9 @@ namespace LordeZa.Tests.Game
         public void MapChange_AtEdge_SwitchesAndRejoins_DeniedAndRejectedToast()
         {
             LogIn();
+            Server.Send("map_change", "{\"mapId\":2,\"travelFuelCost\":50,\"fuel\":10}");
+            Assert.True(WaitLog("map_change BLOCKED — insufficient fuel (have 10, need 50)"));
+            Assert.False(Logged("MAP_SWITCH_START"));
             Server.State("{\"ships\":{\"" + SessionId() + "\":{\"x\":12660}}}");
             Assert.True(WaitLog("MAP_TRANSITION_BANNER_REAL targetMapId=2"));
             Key(KeyCode.M);
