@@ -396,6 +396,12 @@ namespace GameServer
             }
             foreach (JObject reply in replies)
             {
+                // An entry {"ship": {...}} sets those fields of the sender's ship (sent with the next patch).
+                if (reply["ship"] is JObject set)
+                {
+                    foreach (JProperty p in set.Properties()) s.Ship[p.Name] = Fill(p.Value, data, s);
+                    continue;
+                }
                 s.Post(new JObject { ["op"] = "message", ["type"] = reply["type"], ["data"] = Fill(reply["data"], data, s) });
             }
             Log($"ROOM {s.Room.Id} message session={s.Id} type={type} -> {replies.Count} replies");
