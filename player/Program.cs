@@ -90,6 +90,9 @@ static class Program
     {
         foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
             if (t.gameObject.name == name) return t.gameObject;
+        // Else the first text that shows it (a row's label): its click reaches the row.
+        foreach (Text x in UnityEngine.Object.FindObjectsOfType<Text>())
+            if (x.text.Contains(name)) return x.gameObject;
         return null;
     }
 
