@@ -363,6 +363,8 @@ namespace LordeZa.Net
             {
                 if (_room != null) _room.Send("party_set_loot_mode", new Dictionary<string, object> { { "lootMode", mode } });
             };
+            // A click on the party display opens the party window with the last party state.
+            _hud.OnPartyHudClicked = () => _hud.ShowPartyModal(_partyMembersCache, _partyLootMode);
             _hud.OnRankingStateRequest = (string tab, int offset, int limit) =>
             {
                 if (_room != null)

@@ -527,6 +527,7 @@ namespace LordeZa.Net
             _partyHud.transform.SetParent(transform, false);
             var ph = _partyHud.AddComponent<Image>();
             ph.color = new Color(0.05f, 0.04f, 0.02f, 0.82f);
+            AddClickToRow(_partyHud, () => OnPartyHudClicked?.Invoke());
             var r = _partyHud.GetComponent<RectTransform>();
             r.anchorMin = new Vector2(0, 1);
             r.anchorMax = new Vector2(0, 1);
