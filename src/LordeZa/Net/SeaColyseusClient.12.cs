@@ -170,6 +170,8 @@ namespace LordeZa.Net
                 }
             }
             RefreshQuestTracker(trackedId);
+            // An open quest window shows the new state (the menu opens it before the reply comes).
+            if (_hud != null && _hud.IsQuestPanelOpen) _hud.ShowQuestPanel(m);
             Debug.Log($"QUEST_STATE quests={_activeQuests.Count} tracked='{trackedId}'");
         }
 

@@ -64,6 +64,8 @@ namespace LordeZa.Net
 
         // —— QuestModal ——
 
+        public bool IsQuestPanelOpen => _questModalOverlay != null && _questModalOverlay.activeSelf;
+
         /// <summary>Parity with web QuestModal: pin rows, objectiveLines, reward, actions.</summary>
         public void ShowQuestPanel(Dictionary<string, object> state)
         {
