@@ -138,6 +138,7 @@ namespace LordeZa.Net
         void LateUpdate()
         {
             OnModulesLateUpdate();
+            SyncEntityOverlays();
         }
 
         // ---- Shared helpers ----

@@ -161,6 +161,20 @@ namespace LordeZa.Tests.Game
         protected static void Key(KeyCode k) { StandInEngine.TapKey(k); StandInEngine.Frame(Frame); StandInEngine.Frame(Frame); }
         protected static void ClickScreen(float x, float y) { StandInEngine.ClickMouse(x, y); StandInEngine.Frame(Frame); StandInEngine.Frame(Frame); }
 
+        // A click on the sea at a world (server) position, through the game's camera.
+        protected static void ClickWorld(float x, float y)
+        {
+            Vector3 s = Camera.main.WorldToScreenPoint(SeaCoordinates.WorldToScene(x, y));
+            ClickScreen(s.x, s.y);
+        }
+
+        // Where the view named name stands, in world (server) units.
+        protected static Vector2 WorldPos(string name)
+        {
+            Vector3 p = Find(name).transform.position;
+            return new Vector2(p.x / SeaCoordinates.SCALE, -p.y / SeaCoordinates.SCALE);
+        }
+
         // Active texts on screen (the player's `screen`, flattened).
         protected static string ScreenText() => string.Join("\n", UnityEngine.Object.FindObjectsOfType<Text>()
             .Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text));
