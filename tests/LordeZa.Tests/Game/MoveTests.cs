@@ -1,0 +1,72 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace LordeZa.Tests.Game
+{
+    // Job 5: moving the ship by a click on the sea, the V key and coordinates; the camera keys, zoom and the minimap.
+    public class MoveTests : GameTest
+    {
+        public MoveTests(GameServerFixture server) : base(server) { }
+
+        string OwnView() => "ship_" + LogLine("JOINED ").Split("sessionId=")[1].Split(' ')[0];
+        static Vector3 Cam => Camera.main.transform.position;
+
+        bool Reaches(string view, float x, float y) =>
+            RunUntil(() => Vector2.Distance(WorldPos(view), new Vector2(x, y)) < 30f, 8f);
+
+        [Fact]
+        public void ClickOnSea_SendsMove_ShipTravels_VKeyRoutesToViewCentre()
+        {
+            LogIn();
+            string own = OwnView();
+            ClickWorld(6250, 4650);
+            Assert.True(WaitLog("CLICK_MOVE_SENT"));
+            Assert.True(Reaches(own, 6250, 4650), WorldPos(own).ToString());
+            Assert.True(WaitLog("POSITION_CHANGED_AFTER_CLICK"));
+
+            Key(KeyCode.W);
+            Key(KeyCode.W);
+            Vector3 centre = Cam;
+            Key(KeyCode.V);
+            Assert.Equal(2, Log.Count(l => l.Contains("CLICK_MOVE_SENT")));
+            Assert.True(RunUntil(() => WorldPos(own).y < 4600f, 8f), WorldPos(own).ToString());
+            Assert.True(Mathf.Abs(WorldPos(own).x - centre.x / LordeZa.Net.SeaCoordinates.SCALE) < 60f);
+        }
+
+        [Fact]
+        public void CameraKeysZoomCentre_MinimapWorldMapAndCoordinateNavigation()
+        {
+            LogIn();
+            string own = OwnView();
+            Frames(30);
+            float y0 = Cam.y, size0 = Camera.main.orthographicSize;
+            Key(KeyCode.W);
+            Assert.True(Cam.y > y0, "W pans the camera up");
+            Key(KeyCode.D);
+            Assert.True(Cam.x > Find(own).transform.position.x + 1f, "D pans the camera right");
+            Click("CenterBtn");
+            Assert.True(RunUntil(() => Mathf.Abs(Cam.x - Find(own).transform.position.x) < 0.5f, 3f), "centre button refocuses");
+
+            Find("ZoomSlider").GetComponent<Slider>().value = 0f;
+            Assert.True(RunUntil(() => Camera.main.orthographicSize > size0 * 1.5f, 3f), "zoom slider zooms out");
+
+            Vector3 mini = Object.FindObjectsOfType<LordeZa.Net.MinimapPointer>().Single().transform.position;
+            ClickScreen(mini.x, mini.y);
+            Assert.True(Logged("MINIMAP_CAMERA_PAN nx=0.50 ny=0.50"), LogLine("MINIMAP_CAMERA_PAN") + " at " + mini);
+
+            Click("mini_btn_world");
+            Assert.True(Logged("MINIMAP_WORLD_PANEL_TOGGLED"));
+            Assert.NotNull(Find("WorldPanel"));
+            Click("mini_btn_world");
+
+            Click("mini_btn_nav");
+            InputField[] nav = Object.FindObjectsOfType<InputField>().Where(f => f.name == "navin").ToArray();
+            nav[1].text = "AZ";
+            Type("navin", "31");
+            Assert.True(Logged("NAV_COORD_MOVE 31/AZ"), string.Join("\n", Log.TakeLast(5)));
+            Assert.True(RunUntil(() => WorldPos(own).x > 6300f, 8f), WorldPos(own).ToString());
+        }
+    }
+}
