@@ -225,13 +225,16 @@ namespace LordeZa.Tests.Game
             Menu("siralama");
             Assert.True(Appears("Tab_" + SeaMenuParity.RankingTabLabel("battle")));
             foreach (string tab in new[] { "rank_pts", "pirate", "elite", "guild", "rutbe", "battle" })
+            {
                 Click("Tab_" + SeaMenuParity.RankingTabLabel(tab));
+                Assert.True(RunUntil(() => TextOf("PSum").Contains("1,200")), tab);
+            }
             Assert.Equal(new[] { "rank_pts@0", "pirate@0", "elite@0", "guild@0", "rutbe@0", "battle@0" }, asked);
-            Assert.True(Shows("#2  Rakip"));
             Server.Send("ranking_state", "{\"activeTab\":\"battle\",\"hasMore\":true,\"entries\":[{\"rank\":1,\"name\":\"Kaptan\"},{\"rank\":2,\"name\":\"Korsan\"}]}");
             Assert.True(Shows("#2  Korsan"));
             Object.FindObjectsOfType<ScrollRect>().Last().verticalNormalizedPosition = 0f;
             Assert.Equal("battle@2", asked.Last());
+            Assert.True(Shows("#2  Rakip"));
             Server.Send("ranking_state", "{\"partial\":true,\"activeTab\":\"battle\",\"offset\":2,\"entries\":[{\"rank\":3,\"name\":\"Tuccar\",\"level\":2,\"score\":100}]}");
             Assert.True(Shows("#3  Tuccar"));
             // The countdown shows minutes:seconds; when it runs out the tab's first page is asked for again.
@@ -266,6 +269,7 @@ namespace LordeZa.Tests.Game
             Assert.Contains("(0/5)", ScreenText());
             ClickLabel("Hizli Dolum");
             Assert.True(WaitLog("CAPTAIN_SKILL_UPGRADED skill='Fast Reload' level=1"));
+            Assert.True(RunUntil(() => TextOf("CrystalBal") == "💎 19"));
             Click("Btn_" + SeaI18n.T("captain_skill_reset"));
             Assert.True(Shows(SeaI18n.T("captain_skill_reset_done")));
             Click("Btn_" + SeaI18n.T("captain_buy_crystals"));
