@@ -352,6 +352,9 @@ namespace LordeZa.Tests.Game
             Click("Opt_Lang_en");
             Assert.True(WaitLog("SEA_LANG_SET en"));
             Assert.True(RunUntil(() => TextOf("Gold").StartsWith("Gold:")));
+            // Windows built after the switch take the new language (nothing relabels those built before).
+            Menu("market");
+            Assert.True(Appears("Btn_Buy (Gold)"));
         }
     }
 }
