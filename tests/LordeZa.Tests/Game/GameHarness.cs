@@ -98,8 +98,13 @@ namespace LordeZa.Tests.Game
             lock (Tap.Lines) _from = Tap.Lines.Count;
         }
 
+        // The room is left (as quitting the game closes its socket) so the next test's room holds no stale ship.
         public virtual void Dispose()
         {
+            var client = UnityEngine.Object.FindObjectOfType<SeaColyseusClient>();
+            var room = client == null ? null : (Colyseus.Room<GameRoomState>)typeof(SeaColyseusClient)
+                .GetField("_room", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
+            room?.Leave().Wait(2000);
             StandInEngine.Reset();
             Console.SetOut(Original);
         }
@@ -115,15 +120,17 @@ namespace LordeZa.Tests.Game
             Assert.True(WaitLog("LOGIN_SCREEN_SHOWN"), "login screen not shown");
         }
 
-        // Runs frames until cond holds (true) or the wall-clock cap passes (false).
+        // Runs frames until cond holds (true) or the wall-clock cap passes (false); game time keeps to the wall
+        // clock as in the player, so the game's own timeouts mean what they do there.
         protected bool RunUntil(Func<bool> cond, float seconds = 10f)
         {
             var clock = Stopwatch.StartNew();
-            while (!cond())
+            for (int n = 0; !cond(); n++)
             {
                 if (clock.Elapsed.TotalSeconds > seconds) return false;
                 StandInEngine.Frame(Frame);
-                Thread.Sleep(1);
+                double ahead = n * Frame - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
             return true;
         }
