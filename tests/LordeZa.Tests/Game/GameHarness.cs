@@ -147,6 +147,9 @@ namespace LordeZa.Tests.Game
             Assert.True(WaitLog("PLAYER_SHIP_RENDERED"), "own ship not rendered");
         }
 
+        // The own ship's view, named after the session id the join logged.
+        protected string OwnView() => "ship_" + LogLine("JOINED ").Split("sessionId=")[1].Split(' ')[0];
+
         protected static GameObject Find(string name) =>
             UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 

@@ -1,4 +1,5 @@
 using System;
+using UnityEngine;
 using Xunit;
 
 namespace LordeZa.Tests.Game
@@ -27,6 +28,9 @@ namespace LordeZa.Tests.Game
             Assert.True(Logged("JOINED roomId=game-1"));
             Assert.True(Logged("CAMERA_FOLLOW_OK"));
             Assert.Null(Find("LoginButton"));
+            string own = OwnView();
+            Assert.True(RunUntil(() => Vector2.Distance(WorldPos(own), new Vector2(6000, 4500)) < 1f
+                && Vector2.Distance(Camera.main.transform.position, Find(own).transform.position) < 1f, 3f));
         }
 
         [Fact]

@@ -10,7 +10,6 @@ namespace LordeZa.Tests.Game
     {
         public MoveTests(GameServerFixture server) : base(server) { }
 
-        string OwnView() => "ship_" + LogLine("JOINED ").Split("sessionId=")[1].Split(' ')[0];
         static Vector3 Cam => Camera.main.transform.position;
 
         bool Reaches(string view, float x, float y) =>
