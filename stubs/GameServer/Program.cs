@@ -389,6 +389,9 @@ namespace GameServer
                 Log($"ROOM {s.Room.Id} move session={s.Id} -> ({s.TargetX:0},{s.TargetY:0})");
                 return;
             }
+            // A picked-up glitter leaves the map; the client retries a pickup until the patch says it is gone,
+            // and those repeats get no second loot.
+            if (type == "pickup" && !((JObject)s.Room.State["glitters"]).Remove((string)data?["glitterId"] ?? "")) return;
             if (!(_replies[type] is JArray replies))
             {
                 Log($"ROOM {s.Room.Id} message session={s.Id} type={type} (no reply listed)");

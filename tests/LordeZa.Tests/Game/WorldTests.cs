@@ -45,6 +45,10 @@ namespace LordeZa.Tests.Game
             Assert.True(WaitLog("PICKUP_SENT glitterId=gl_1"));
             Assert.True(WaitLog("GLITTER_LOOT_TOAST dp=0 xp=50 gold=250"));
             Assert.Contains(LordeZa.Net.SeaI18n.T("reward_glitter_message").Split('{')[0], ScreenText());
+            Assert.True(Gone("glitter_gl_1"));
+            Frames(30);
+            Assert.Single(Log, l => l.Contains("GLITTER_LOOT_TOAST"));
+            Server.State("{\"glitters\":{\"gl_1\":{\"id\":\"gl_1\",\"x\":6100,\"y\":4550,\"contentType\":\"gold\",\"amount\":250}}}");
         }
     }
 }
