@@ -107,6 +107,8 @@ namespace LordeZa.Tests.Game
             room?.Leave().Wait(2000);
             StandInEngine.Reset();
             Console.SetOut(Original);
+            foreach (string k in new[] { "SEA_SERVER_HOST", "SEA_SERVER_PORT", "SEA_USE_SECURE", "SEA_AUTOCONNECT" })
+                Environment.SetEnvironmentVariable(k, null);
         }
 
         // Lines logged since the test began.
