@@ -391,6 +391,9 @@ namespace GameServer
                 Log($"ROOM {s.Room.Id} move session={s.Id} -> ({s.TargetX:0},{s.TargetY:0})");
                 return;
             }
+            // A picked-up glitter leaves the map; the client retries a pickup until the patch says it is gone,
+            // and those repeats get no second loot.
+            if (type == "pickup" && !((JObject)s.Room.State["glitters"]).Remove((string)data?["glitterId"] ?? "")) return;
             if (!(_replies[type] is JArray replies))
             {
                 Log($"ROOM {s.Room.Id} message session={s.Id} type={type} (no reply listed)");
@@ -398,6 +401,12 @@ namespace GameServer
             }
             foreach (JObject reply in replies)
             {
+                // An entry {"ship": {...}} sets those fields of the sender's ship (sent with the next patch).
+                if (reply["ship"] is JObject set)
+                {
+                    foreach (JProperty p in set.Properties()) s.Ship[p.Name] = Fill(p.Value, data, s);
+                    continue;
+                }
                 s.Post(new JObject { ["op"] = "message", ["type"] = reply["type"], ["data"] = Fill(reply["data"], data, s) });
             }
             Log($"ROOM {s.Room.Id} message session={s.Id} type={type} -> {replies.Count} replies");
