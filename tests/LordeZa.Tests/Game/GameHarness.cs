@@ -17,11 +17,12 @@ using Xunit;
 namespace LordeZa.Tests.Game
 {
     // The stand-in server (stubs/GameServer, built with the tests) as a child process on a free loopback port,
-    // one per test class; its console takes `send <type> <json>` lines.
+    // one per test class; its console takes `send <type> <json>` and `state <json>` lines, its output is kept.
     public sealed class GameServerFixture : IDisposable
     {
         public readonly int Port;
         readonly Process _proc;
+        readonly List<string> _lines = new List<string>();
 
         public GameServerFixture()
         {
@@ -37,10 +38,18 @@ namespace LordeZa.Tests.Game
             psi.ArgumentList.Add(Port.ToString());
             _proc = Process.Start(psi);
             var ready = new ManualResetEventSlim();
-            _proc.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.Contains("LISTENING")) ready.Set(); };
+            _proc.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (_lines) _lines.Add(e.Data);
+                if (e.Data.Contains("LISTENING")) ready.Set();
+            };
             _proc.BeginOutputReadLine();
             if (!ready.Wait(20000)) throw new TimeoutException("stand-in server did not start: " + dll);
         }
+
+        // Whether the server has printed a line containing text (e.g. "type=fire", "move session=").
+        public bool Logged(string text) { lock (_lines) return _lines.Any(l => l.Contains(text)); }
 
         public void Send(string type, string json) => _proc.StandardInput.WriteLine($"send {type} {json}");
         // Merges json into every room's state (null removes an entry); clients get it as a patch on the next tick.

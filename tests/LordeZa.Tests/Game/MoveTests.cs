@@ -22,6 +22,7 @@ namespace LordeZa.Tests.Game
             string own = OwnView();
             ClickWorld(6250, 4650);
             Assert.True(WaitLog("CLICK_MOVE_SENT"));
+            Assert.True(RunUntil(() => Server.Logged("move session=" + own.Substring(5) + " -> (6250,4650)"), 3f));
             Assert.True(Reaches(own, 6250, 4650), WorldPos(own).ToString());
             Assert.True(WaitLog("POSITION_CHANGED_AFTER_CLICK"));
 
