@@ -375,6 +375,8 @@ namespace GameServer
             s.Post(new JObject { ["op"] = "joined", ["roomId"] = room.Id, ["sessionId"] = s.Id });
             s.Post(new JObject { ["op"] = "state", ["state"] = room.State.DeepClone() });
             Log($"ROOM {room.Id} join user={user} session={s.Id} pos=({ship["x"]},{ship["y"]}) ships={room.Sessions.Count}");
+            // What the room pushes on its own after a join (ammo, action items) is listed under "join".
+            OnMessage(s, "join", options);
         }
 
         private static void OnMessage(Session s, string type, JToken data)
@@ -510,7 +512,8 @@ namespace GameServer
 
         /// <summary>
         /// "send &lt;type&gt; &lt;json&gt;" pushes a message to every client in the rooms;
-        /// "state &lt;json&gt;" merges into every room's state (null removes an entry), sent on the next tick.
+        /// "state &lt;json&gt;" merges into every room's state (null removes an entry), sent on the next tick;
+        /// "close &lt;code&gt;" closes every client's socket with that code.
         /// </summary>
         private static void ConsoleLoop()
         {
@@ -518,6 +521,13 @@ namespace GameServer
             while ((line = Console.ReadLine()) != null)
             {
                 string[] parts = line.Trim().Split(' ', 3);
+                if (parts.Length == 2 && parts[0] == "close" && int.TryParse(parts[1], out int code))
+                {
+                    // e.g. 4012 idle kick
+                    lock (Gate) foreach (Room room in Rooms.Values) foreach (Session s in room.Sessions.Values) s.Out.Writer.TryWrite(code);
+                    Log($"CONSOLE close {code}");
+                    continue;
+                }
                 if (parts.Length > 1 && parts[0] == "state")
                 {
                     JObject merge;
@@ -533,7 +543,7 @@ namespace GameServer
                 }
                 if (parts.Length < 2 || parts[0] != "send")
                 {
-                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | state <json>");
+                    if (line.Trim().Length > 0) Console.WriteLine("usage: send <type> <json> | state <json> | close <code>");
                     continue;
                 }
                 JToken data;
