@@ -162,7 +162,7 @@ namespace LordeZa.Net
                             }
                         }
                     }
-                    // Each entry is stored as { title, objective text }. HandleQuestCompleted
+                    // Each entry is stored as { title, objective text }. OnQuestCompleted
                     // reads index 0 as the title, so that order must stay. The last newline is
                     // trimmed so the tracker has no blank line at the end. A repeated id
                     // overwrites the earlier entry, and the last one wins.

@@ -39,7 +39,7 @@ namespace LordeZa.Net
                         bool claimable = !_dailyAutoConsumed && GetBool(m, "canClaimToday");
                         if (claimable) _dailyAutoConsumed = true;
                         _hud?.ShowDailyLoginModal(m, claimable);
-                        // This flag counts toward AllPhase3Received even when the modal is not
+                        // This flag counts toward IsP3AllOK even when the modal is not
                         // claimable.
                         _p3DailyOK = true;
                         if (SeaConnectionConfig.AutoVerify)

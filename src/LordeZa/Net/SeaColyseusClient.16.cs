@@ -145,20 +145,9 @@ namespace LordeZa.Net
 
         // ---- Shared helpers ----
 
-        static string GetStr(Dictionary<string, object> m, string key)
-        {
-            if (m != null && m.TryGetValue(key, out var v) && v != null) return Convert.ToString(v, CultureInfo.InvariantCulture);
-            return "";
-        }
+        static string GetStr(Dictionary<string, object> m, string key) => SeaHud.GetStr(m, key);
 
-        static int GetInt(Dictionary<string, object> m, string key)
-        {
-            if (m != null && m.TryGetValue(key, out var v) && v != null)
-            {
-                try { return Convert.ToInt32(v, CultureInfo.InvariantCulture); } catch { }
-            }
-            return 0;
-        }
+        static int GetInt(Dictionary<string, object> m, string key) => SeaHud.GetInt(m, key);
 
         static float GetFloat(Dictionary<string, object> m, string key)
         {

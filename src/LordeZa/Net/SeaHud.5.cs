@@ -348,7 +348,7 @@ namespace LordeZa.Net
         /// <summary>
         /// A missing key, a null value or a null map all give "", never null.
         /// </summary>
-        static string GetStr(Dictionary<string, object> m, string key) {
+        internal static string GetStr(Dictionary<string, object> m, string key) {
             if (m != null && m.TryGetValue(key, out var v) && v != null) return v.ToString();
             return "";
         }
@@ -357,7 +357,7 @@ namespace LordeZa.Net
         /// Any value that Convert.ToInt32 rejects, such as non-numeric text or an overflowing
         /// number, yields 0, the same as a missing key.
         /// </summary>
-        static int GetInt(Dictionary<string, object> m, string key) {
+        internal static int GetInt(Dictionary<string, object> m, string key) {
             if (m != null && m.TryGetValue(key, out var v) && v != null) {
                 try { return System.Convert.ToInt32(v); } catch { }
             }

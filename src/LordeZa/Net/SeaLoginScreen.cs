@@ -150,13 +150,8 @@ namespace LordeZa.Net
 
         Text NewText(string name, Transform parent, string content, int size, Color color)
         {
-            var go = new GameObject(name, typeof(RectTransform), typeof(Text));
-            go.transform.SetParent(parent, false);
-            var t = go.GetComponent<Text>();
-            t.font = _font; t.text = content; t.fontSize = size; t.color = color;
-            t.alignment = TextAnchor.MiddleCenter;
-            t.horizontalOverflow = HorizontalWrapMode.Wrap;
-            t.verticalOverflow = VerticalWrapMode.Overflow;
+            var t = SeaCaptainSkillsPanel.MkText(parent, _font, content, size, TextAnchor.MiddleCenter, color);
+            t.gameObject.name = name;
             t.raycastTarget = false;
             return t;
         }

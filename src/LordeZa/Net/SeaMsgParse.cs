@@ -29,11 +29,7 @@ namespace LordeZa.Net
         }
 
         /// <summary>Never null: a missing key or null value reads as "".</summary>
-        public static string GetStr(Dictionary<string, object> d, string key)
-        {
-            if (d != null && d.TryGetValue(key, out var v) && v != null) return v.ToString();
-            return "";
-        }
+        public static string GetStr(Dictionary<string, object> d, string key) => SeaHud.GetStr(d, key);
 
         /// <summary>
         /// Server asset paths are made relative to the asset base: trimmed, backslashes turned into
