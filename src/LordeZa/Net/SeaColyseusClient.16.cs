@@ -158,15 +158,7 @@ namespace LordeZa.Net
             return 0f;
         }
 
-        static bool GetBool(Dictionary<string, object> m, string key)
-        {
-            if (m != null && m.TryGetValue(key, out var v))
-            {
-                if (v is bool b) return b;
-                if (v != null) return v.ToString() == "True" || v.ToString() == "true" || v.ToString() == "1";
-            }
-            return false;
-        }
+        static bool GetBool(Dictionary<string, object> m, string key) => SeaHud.GetBool(m, key);
 
         /// <summary>JSON string literal, quotes included.</summary>
         static string Quote(string s) => JsonConvert.ToString(s ?? "");

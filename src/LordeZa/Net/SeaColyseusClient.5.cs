@@ -214,8 +214,8 @@ namespace LordeZa.Net
 
         private void StartLogoutCountdown()
         {
-            // Starting again while a countdown is running does nothing. It does not restart the 5
-            // seconds.
+            // Starting again while a countdown is running does nothing. It does not restart the
+            // countdown.
             if (_logoutCountdownActive || _room == null) return;
             if (_logoutCoroutine != null) { StopCoroutine(_logoutCoroutine); _logoutCoroutine = null; }
             _logoutCoroutine = StartCoroutine(LogoutCountdownRoutine());
@@ -723,7 +723,7 @@ namespace LordeZa.Net
                     return;
                 case "ayarlar": _hud?.ShowSettingsModal(); break;
                 case "sohbet": _hud?.ToggleChatPanel(); return;
-                case "cikis": StartLogoutCountdown(); return; // 5 sn geri sayım
+                case "cikis": StartLogoutCountdown(); return; // 10/15 sn geri sayım
                 default: Debug.Log($"TOP_MENU_CLICKED menu={key}"); return;
             }
             SeaAudioManager.Instance?.PlayMenuOpen();

@@ -368,7 +368,7 @@ namespace LordeZa.Net
         /// A real bool is returned as is. Other values count as true only when their text is
         /// exactly "True" or "1". A missing or null entry gives false.
         /// </summary>
-        static bool GetBool(Dictionary<string, object> m, string key) {
+        internal static bool GetBool(Dictionary<string, object> m, string key) {
             if (m != null && m.TryGetValue(key, out var v)) {
                 if (v is bool b0) return b0;
                 if (v != null) return v.ToString() == "True" || v.ToString() == "1";
