@@ -567,7 +567,7 @@ namespace LordeZa.Net
         /// Makes a solid-colour square that is 1 world unit wide, since pixels-per-unit equals
         /// size; for example, 24 px gives a 1x1 unit sprite.
         /// </summary>
-        private static Sprite MakeSprite(Color c, int size = 24)
+        internal static Sprite MakeSprite(Color c, int size = 24)
         {
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             Color32[] pixels = new Color32[size * size];

@@ -35,11 +35,7 @@ namespace LordeZa.Net
 
         void Build()
         {
-            var tex = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-            var px = new Color32[16];
-            for (int i = 0; i < px.Length; i++) px[i] = new Color32(255, 255, 255, 255);
-            tex.SetPixels32(px); tex.Apply();
-            _white = Sprite.Create(tex, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f), 4f);
+            _white = SeaColyseusClient.MakeSprite(Color.white, 4);
 
             // Buttons and fields need an EventSystem; one is made only when the scene has none.
             if (EventSystem.current == null)
