@@ -591,7 +591,7 @@ namespace LordeZa.Net
             _spyOverlay = ov;
             MakeTitle(panel, "Casus", -10f);
             _spyListContent = MkFillScroll(panel, new Vector2(10f, 10f), new Vector2(-4f, -60f), 0f, 0.5f);
-            var search = MakeInputField(panel, 0f, 0f, 0f, 26f, "...");
+            var search = MakeInputField(panel, 0f, 0f, 0f, 26f);
             search.gameObject.name = "SpySearchInput";
             var sRt = search.GetComponent<RectTransform>();
             sRt.anchorMin = new Vector2(0.5f, 1f); sRt.anchorMax = Vector2.one; sRt.pivot = new Vector2(0f, 1f);
