@@ -1,7 +1,7 @@
 // Stand-in for Unity's audio types (AudioSource, AudioClip, AudioListener, AudioType): values kept, no sound output.
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+    public enum AudioType { UNKNOWN = 0, MPEG = 13, WAV = 20 }
 
     public sealed class AudioClip : Object
     {

@@ -50,47 +50,24 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
 
-    // Work finished elsewhere (a scene load, a web request). A subclass passes a poll that the frame loop
-    // calls on the main thread until it returns true; then the operation completes and fires `completed`.
+    // Work finished elsewhere (a web request). A subclass passes a poll that the frame loop
+    // calls on the main thread until it returns true; then the operation completes.
     public class AsyncOperation : YieldInstruction
     {
         internal static readonly List<AsyncOperation> Pending = new List<AsyncOperation>();
         readonly Func<bool> _poll;
-        Action<AsyncOperation> _completed;
         bool _done;
 
-        public AsyncOperation() { }
         protected internal AsyncOperation(Func<bool> poll) { _poll = poll; Pending.Add(this); }
 
         public bool isDone => _done;
-        public float progress => _done ? 1f : 0f;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (_done) value?.Invoke(this); else _completed += value; }
-            remove { _completed -= value; }
-        }
 
         protected internal void Complete()
         {
             if (_done) return;
             _done = true;
             Pending.Remove(this);
-            Action<AsyncOperation> c = _completed;
-            _completed = null;
-            c?.Invoke(this);
         }
 
         internal static void PollAll()

@@ -43,7 +43,6 @@ namespace UnityEngine
         public static bool touchSupported => false;
         public static int touchCount => 0;
         public static Touch GetTouch(int index) => throw new System.ArgumentException("Index out of bounds.");
-        public static bool anyKeyDown => _down.Count > 0;
         public static string inputString { get; private set; } = "";
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);

@@ -1,10 +1,15 @@
-// Stand-in for Unity's UnityEngine.Rendering and UnityEngine.Playables: the scripts import these namespaces but use none of their members; one enum each keeps the imports valid.
+// Stand-in for Unity's UnityEngine.SceneManagement, UnityEngine.Rendering and UnityEngine.Playables: the scripts import these namespaces but use none of their members; an empty class keeps each import valid.
+namespace UnityEngine.SceneManagement
+{
+    internal static class NamespaceAnchor { }
+}
+
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    internal static class NamespaceAnchor { }
 }
 
 namespace UnityEngine.Playables
 {
-    public enum PlayState { Paused, Playing }
+    internal static class NamespaceAnchor { }
 }

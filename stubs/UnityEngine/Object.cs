@@ -33,12 +33,6 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             StandInEngine.ScheduleDestroy(obj, Time.time + t);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if (IsNull(obj)) return;
-            obj.DestroyNow();
-        }
         internal virtual void DestroyNow() { _destroyed = true; }
 
         // Scenes here have no content and never unload, so every object already outlives a scene load.

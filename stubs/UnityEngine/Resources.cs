@@ -9,10 +9,8 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] _bytes;
-        public TextAsset(string text) { _bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
         public string text => Encoding.UTF8.GetString(_bytes);
-        public byte[] bytes => _bytes;
         public override string ToString() => text;
     }
 
@@ -26,7 +24,6 @@ namespace UnityEngine
             StandInEngine.Send(so, "OnEnable");
             return so;
         }
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     }
 
     public static class Resources
@@ -34,7 +31,6 @@ namespace UnityEngine
         internal static string RootPath = "Resources";
         static readonly Dictionary<(string, Type), Object> _cache = new Dictionary<(string, Type), Object>();
 
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path, Type type)
         {

@@ -15,8 +15,8 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Filled = 3 }
+        public enum FillMethod { Horizontal, Radial360 = 4 }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
