@@ -63,7 +63,7 @@ namespace UnityEngine
                 tex.LoadImage(File.ReadAllBytes(file));
                 o = type == typeof(Sprite) ? Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f)) : (Object)tex;
             }
- else if (ext == ".ttf" || ext == ".otf")
+            else if (ext == ".ttf" || ext == ".otf")
                 o = new Font(name);
             else if (ext == ".txt" || ext == ".json" || ext == ".bytes" || ext == ".csv" || ext == ".xml")
                 o = new TextAsset(File.ReadAllBytes(file));

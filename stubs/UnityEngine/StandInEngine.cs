@@ -133,11 +133,6 @@ namespace UnityEngine
             if (mb._enabled && !mb._enableSent && !mb._destroyed && mb.gameObject.activeInHierarchy) { mb._enableSent = true; Send(mb, "OnEnable"); }
         }
 
-        internal static void Activate(GameObject go)
-        {
-            if (go != null && go.activeInHierarchy) ActivationChanged(go, true);
-        }
-
         // go's activeInHierarchy changed: walk the subtree of objects whose own flag is on.
         internal static void ActivationChanged(GameObject go, bool active)
         {
