@@ -167,15 +167,13 @@ namespace Colyseus
         }
 
         /// <summary>
-        /// Objects become Dictionary&lt;string, object&gt; (arrays List&lt;object&gt;, integers long, reals
-        /// double) for handlers of object or Dictionary; any other type is read by Newtonsoft.
+        /// The handlers take object or Dictionary: objects become Dictionary&lt;string, object&gt; (arrays
+        /// List&lt;object&gt;, integers long, reals double).
         /// </summary>
         private static M ConvertData<M>(JToken data)
         {
             if (data == null || data.Type == JTokenType.Null) return default;
-            if (typeof(M) == typeof(object) || typeof(M) == typeof(Dictionary<string, object>))
-                return Plain(data) is M m ? m : default;
-            return data.ToObject<M>();
+            return Plain(data) is M m ? m : default;
         }
 
         private static object Plain(JToken t)

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.Component and UnityEngine.Behaviour (engine stand-in).
-using System;
 
 namespace UnityEngine
 {

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -75,7 +74,7 @@ namespace UnityEngine
             foreach (AsyncOperation op in Pending.ToArray())
             {
                 bool ready;
-                try { ready = op._poll == null || op._poll(); }
+                try { ready = op._poll(); }
                 catch (Exception e) { Debug.LogException(e); ready = true; }
                 if (ready) op.Complete();
             }

@@ -63,7 +63,8 @@ namespace UnityEngine
         {
             Transform old = _transform;
             var rt = new RectTransform { _gameObject = this };
-            old.CopyTo(rt);
+            rt.localRotation = old.localRotation;
+            rt.localScale = old.localScale;
             rt._parent = old._parent;
             if (old._parent != null) old._parent._children[old._parent._children.IndexOf(old)] = rt;
             rt._children.AddRange(old._children);

@@ -40,7 +40,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         public bool Reinitialize(int width, int height) { _w = width; _h = height; _pixels = new Color[width * height]; return true; }
 
-        // Reads only the image's size from its PNG or JPEG header (no decoding); pixels become blank.
+        // Reads only the image's size from its PNG header (no decoding); pixels become blank.
         public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
             if (!ImageSize(data, out int w, out int h)) return false;
@@ -53,26 +53,10 @@ namespace UnityEngine
         {
             w = h = 0;
             if (d == null || d.Length < 24) return false;
-            if (d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
-            {
-                w = d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19];
-                h = d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23];
-                return true;
-            }
-            if (d[0] != 0xFF || d[1] != 0xD8) return false;
-            for (int i = 2; i + 9 < d.Length;)
-            {
-                if (d[i] != 0xFF) { i++; continue; }
-                byte m = d[i + 1];
-                if (m >= 0xC0 && m <= 0xCF && m != 0xC4 && m != 0xC8 && m != 0xCC)
-                {
-                    h = d[i + 5] << 8 | d[i + 6];
-                    w = d[i + 7] << 8 | d[i + 8];
-                    return true;
-                }
-                i += 2 + (d[i + 2] << 8 | d[i + 3]);
-            }
-            return false;
+            if (d[0] != 0x89 || d[1] != 'P' || d[2] != 'N' || d[3] != 'G') return false;
+            w = d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19];
+            h = d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23];
+            return true;
         }
 
         // Copies a block of RenderTexture.active into this texture at (destX, destY).

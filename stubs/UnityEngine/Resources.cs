@@ -1,19 +1,10 @@
-// Stand-in for Unity's UnityEngine.Resources, TextAsset and ScriptableObject: loads files from the folder given to StandInEngine.Configure.
+// Stand-in for Unity's UnityEngine.Resources and ScriptableObject: loads files from the folder given to StandInEngine.Configure.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 
 namespace UnityEngine
 {
-    public class TextAsset : Object
-    {
-        readonly byte[] _bytes;
-        internal TextAsset(byte[] bytes) { _bytes = bytes; }
-        public string text => Encoding.UTF8.GetString(_bytes);
-        public override string ToString() => text;
-    }
-
     public class ScriptableObject : Object
     {
         public static ScriptableObject CreateInstance(Type type)
@@ -51,13 +42,13 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object
             => typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? (T)(Object)(_legacyFont ??= new Font("LegacyRuntime")) : null;
 
-        // One file as the asked type: images as Texture2D/Sprite, text as TextAsset, .asset (JSON) as a ScriptableObject.
+        // One file as the asked type: PNG images as Texture2D/Sprite, fonts, .asset (JSON) as a ScriptableObject.
         static Object FromFile(string file, Type type)
         {
             string ext = Path.GetExtension(file).ToLowerInvariant();
             string name = Path.GetFileNameWithoutExtension(file);
             Object o = null;
-            if (ext == ".png" || ext == ".jpg" || ext == ".jpeg")
+            if (ext == ".png")
             {
                 var tex = new Texture2D(2, 2) { name = name };
                 tex.LoadImage(File.ReadAllBytes(file));
@@ -65,8 +56,6 @@ namespace UnityEngine
             }
             else if (ext == ".ttf" || ext == ".otf")
                 o = new Font(name);
-            else if (ext == ".txt" || ext == ".json" || ext == ".bytes" || ext == ".csv" || ext == ".xml")
-                o = new TextAsset(File.ReadAllBytes(file));
             else if (ext == ".asset" && typeof(ScriptableObject).IsAssignableFrom(type) && type != typeof(ScriptableObject))
             {
                 ScriptableObject so = ScriptableObject.CreateInstance(type);

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.Transform and UnityEngine.RectTransform (hierarchy and TRS values, no layout pass).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -99,11 +98,6 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle) => _localRotation = _localRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
 
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-
-        internal virtual void CopyTo(Transform t)
-        {
-            t._localPosition = _localPosition; t._localRotation = _localRotation; t._localScale = _localScale;
-        }
     }
 
     public sealed class RectTransform : Transform
@@ -160,16 +154,6 @@ namespace UnityEngine
         {
             get => _anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
             set { Vector2 d = value - offsetMax; _sizeDelta += d; _anchoredPosition += Vector2.Scale(d, _pivot); }
-        }
-
-        internal override void CopyTo(Transform t)
-        {
-            base.CopyTo(t);
-            if (t is RectTransform r)
-            {
-                r._anchorMin = _anchorMin; r._anchorMax = _anchorMax; r._pivot = _pivot;
-                r._anchoredPosition = _anchoredPosition; r._sizeDelta = _sizeDelta;
-            }
         }
     }
 }

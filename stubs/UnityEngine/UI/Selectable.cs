@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.UI controls (Selectable, Button, InputField, Toggle, Slider): state kept, UnityEvents fired as in Unity.
-using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
