@@ -71,6 +71,7 @@ static class Program
                 string[] xy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 StandInEngine.ClickMouse(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                 break;
+            case "scroll": StandInEngine.ScrollMouse(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
             case "click": Click(rest); break;
             case "type":
                 string[] nt = rest.Split(' ', 2);

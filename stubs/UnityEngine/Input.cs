@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Input and KeyCode (state fed by StandInEngine.TapKey/ClickMouse; no touches).
+// Stand-in for Unity's UnityEngine.Input and KeyCode (state fed by StandInEngine.TapKey/ClickMouse/ScrollMouse; no touches).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -35,10 +35,11 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> _pending = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
         static Vector3? _pendingMouse;
+        static float _pendingScroll;
         static readonly object _lock = new object();
 
         public static Vector3 mousePosition { get; private set; }
-        public static Vector2 mouseScrollDelta => Vector2.zero;
+        public static Vector2 mouseScrollDelta { get; private set; }
         // No touch screen here.
         public static bool touchSupported => false;
         public static int touchCount => 0;
@@ -54,8 +55,9 @@ namespace UnityEngine
 
         internal static void Tap(KeyCode key) { lock (_lock) _pending.Add(key); }
         internal static void Click(float x, float y) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pending.Add(KeyCode.Mouse0); } }
+        internal static void Scroll(float dy) { lock (_lock) _pendingScroll += dy; }
 
-        // Called at the start of each frame: last frame's keys go up, the keys tapped since come down.
+        // Called at the start of each frame: last frame's keys go up, the keys tapped since come down, the wheel turned since scrolls.
         internal static void NextFrame()
         {
             lock (_lock)
@@ -65,6 +67,8 @@ namespace UnityEngine
                 _held = new HashSet<KeyCode>(_pending);
                 _pending = new HashSet<KeyCode>();
                 if (_pendingMouse.HasValue) { mousePosition = _pendingMouse.Value; _pendingMouse = null; }
+                mouseScrollDelta = new Vector2(0f, _pendingScroll);
+                _pendingScroll = 0f;
             }
             var sb = new System.Text.StringBuilder();
             foreach (KeyCode k in _down)
@@ -78,8 +82,9 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; }
+            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; _pendingScroll = 0f; }
             mousePosition = Vector3.zero;
+            mouseScrollDelta = Vector2.zero;
             inputString = "";
         }
     }

@@ -59,6 +59,7 @@ namespace UnityEngine
 
         public static void TapKey(KeyCode key) => Input.Tap(key);
         public static void ClickMouse(float x, float y) => Input.Click(x, y);
+        public static void ScrollMouse(float dy) => Input.Scroll(dy);
 
         public static void Reset()
         {
