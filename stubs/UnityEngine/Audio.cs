@@ -1,7 +1,7 @@
 // Stand-in for Unity's audio types (AudioSource, AudioClip, AudioListener, AudioType): values kept, no sound output.
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, WAV = 20 }
+    public enum AudioType { MPEG = 13, WAV = 20 }
 
     public sealed class AudioClip : Object
     {

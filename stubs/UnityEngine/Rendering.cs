@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum SpriteMeshType { FullRect, Tight }

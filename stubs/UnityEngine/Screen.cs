@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityEngine.Screen, Display, Resolution and QualitySettings (values only; 1920x1080 default).
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, Windowed = 3 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
     public struct Resolution
     {

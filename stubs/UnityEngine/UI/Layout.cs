@@ -77,7 +77,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
