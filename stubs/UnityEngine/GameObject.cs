@@ -10,7 +10,6 @@ namespace UnityEngine
         internal bool _activeSelf = true;
         Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -27,10 +26,8 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -66,7 +63,8 @@ namespace UnityEngine
         {
             Transform old = _transform;
             var rt = new RectTransform { _gameObject = this };
-            old.CopyTo(rt);
+            rt.localRotation = old.localRotation;
+            rt.localScale = old.localScale;
             rt._parent = old._parent;
             if (old._parent != null) old._parent._children[old._parent._children.IndexOf(old)] = rt;
             rt._children.AddRange(old._children);

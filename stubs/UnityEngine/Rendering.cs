@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -40,7 +40,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         public bool Reinitialize(int width, int height) { _w = width; _h = height; _pixels = new Color[width * height]; return true; }
 
-        // Reads only the image's size from its PNG or JPEG header (no decoding); pixels become blank.
+        // Reads only the image's size from its PNG header (no decoding); pixels become blank.
         public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
             if (!ImageSize(data, out int w, out int h)) return false;
@@ -53,26 +53,10 @@ namespace UnityEngine
         {
             w = h = 0;
             if (d == null || d.Length < 24) return false;
-            if (d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
-            {
-                w = d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19];
-                h = d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23];
-                return true;
-            }
-            if (d[0] != 0xFF || d[1] != 0xD8) return false;
-            for (int i = 2; i + 9 < d.Length;)
-            {
-                if (d[i] != 0xFF) { i++; continue; }
-                byte m = d[i + 1];
-                if (m >= 0xC0 && m <= 0xCF && m != 0xC4 && m != 0xC8 && m != 0xCC)
-                {
-                    h = d[i + 5] << 8 | d[i + 6];
-                    w = d[i + 7] << 8 | d[i + 8];
-                    return true;
-                }
-                i += 2 + (d[i + 2] << 8 | d[i + 3]);
-            }
-            return false;
+            if (d[0] != 0x89 || d[1] != 'P' || d[2] != 'N' || d[3] != 'G') return false;
+            w = d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19];
+            h = d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23];
+            return true;
         }
 
         // Copies a block of RenderTexture.active into this texture at (destX, destY).
@@ -121,7 +105,6 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         // pivot is given normalised; kept in pixels as Sprite.pivot reports it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
@@ -143,15 +126,14 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public int fontSize { get; private set; }
         public Material material => _material ??= new Material { name = name };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter, MiddleRight, LowerCenter = 7 }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAlignment { Left, Center }
 
     public class Material : Object
     {
@@ -178,7 +160,7 @@ namespace UnityEngine
     }
 
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteTileMode { Continuous, Adaptive }
+    public enum SpriteTileMode { Continuous }
 
     public sealed class SpriteRenderer : Renderer
     {
@@ -210,7 +192,6 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public float characterSize { get; set; } = 1f;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;

@@ -59,6 +59,7 @@ namespace UnityEngine
 
         public static void TapKey(KeyCode key) => Input.Tap(key);
         public static void ClickMouse(float x, float y) => Input.Click(x, y);
+        public static void ScrollMouse(float dy) => Input.Scroll(dy);
 
         public static void Reset()
         {
@@ -131,11 +132,6 @@ namespace UnityEngine
             if (!(c is MonoBehaviour mb) || mb._destroyed) return;
             if (!mb._awoken) { mb._awoken = true; Send(mb, "Awake"); }
             if (mb._enabled && !mb._enableSent && !mb._destroyed && mb.gameObject.activeInHierarchy) { mb._enableSent = true; Send(mb, "OnEnable"); }
-        }
-
-        internal static void Activate(GameObject go)
-        {
-            if (go != null && go.activeInHierarchy) ActivationChanged(go, true);
         }
 
         // go's activeInHierarchy changed: walk the subtree of objects whose own flag is on.

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.Transform and UnityEngine.RectTransform (hierarchy and TRS values, no layout pass).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -32,7 +31,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
 
         public Vector3 TransformPoint(Vector3 p)
@@ -48,7 +46,6 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == _parent) return;
@@ -101,11 +98,6 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle) => _localRotation = _localRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
 
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-
-        internal virtual void CopyTo(Transform t)
-        {
-            t._localPosition = _localPosition; t._localRotation = _localRotation; t._localScale = _localScale;
-        }
     }
 
     public sealed class RectTransform : Transform
@@ -162,16 +154,6 @@ namespace UnityEngine
         {
             get => _anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
             set { Vector2 d = value - offsetMax; _sizeDelta += d; _anchoredPosition += Vector2.Scale(d, _pivot); }
-        }
-
-        internal override void CopyTo(Transform t)
-        {
-            base.CopyTo(t);
-            if (t is RectTransform r)
-            {
-                r._anchorMin = _anchorMin; r._anchorMax = _anchorMax; r._pivot = _pivot;
-                r._anchoredPosition = _anchoredPosition; r._sizeDelta = _sizeDelta;
-            }
         }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.UI controls (Selectable, Button, InputField, Toggle, Slider): state kept, UnityEvents fired as in Unity.
-using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -14,7 +13,7 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -46,7 +45,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum ContentType { Standard = 0, IntegerNumber = 2, EmailAddress = 6, Password = 7 }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
