@@ -394,7 +394,8 @@ namespace GameServer
             // A picked-up glitter leaves the map; the client retries a pickup until the patch says it is gone,
             // and those repeats get no second loot.
             if (type == "pickup" && !((JObject)s.Room.State["glitters"]).Remove((string)data?["glitterId"] ?? "")) return;
-            if (!(_replies[type] is JArray replies))
+            // A request with an "action" may have replies of its own under "type:action".
+            if (!((_replies[type + ":" + (data as JObject)?["action"]] ?? _replies[type]) is JArray replies))
             {
                 Log($"ROOM {s.Room.Id} message session={s.Id} type={type} (no reply listed)");
                 return;

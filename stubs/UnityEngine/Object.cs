@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Object (engine stand-in: identity, destroyed == null, Destroy, Instantiate, Find).
+// Stand-in for Unity's UnityEngine.Object (engine stand-in: identity, destroyed == null, Destroy, DestroyImmediate, Instantiate, Find).
 using System;
 using System.Collections.Generic;
 
@@ -31,6 +31,7 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             StandInEngine.ScheduleDestroy(obj, Time.time + t);
         }
+        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
         internal virtual void DestroyNow() { _destroyed = true; }
 
         // Scenes here have no content and never unload, so every object already outlives a scene load.

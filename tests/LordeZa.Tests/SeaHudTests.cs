@@ -119,7 +119,7 @@ namespace LordeZa.Tests
         }
 
         [Fact]
-        public void Market_CategoryFiltersItems_BuyNeedsAPriceInThatCurrency_AndAQuantityOfAtLeastOne()
+        public void Market_CategoryFiltersItems_BuyNeedsAPriceInThatCurrency_AndAQuantityOfAtLeastOne_ABadOneRefused()
         {
             var hud = NewHud();
             var buys = new List<string>();
@@ -137,10 +137,11 @@ namespace LordeZa.Tests
             var qty = GameObject.Find("BuyBar").GetComponentInChildren<InputField>();
             qty.text = "0";
             Press("Btn_" + SeaI18n.T("market_buy_pearls"));
-            Assert.Equal("1", qty.text);
+            Assert.Empty(buys);
+            Assert.Contains(Object.FindObjectsOfType<Text>(), t => t.name == "ToastText" && t.text == "Geçersiz adet");
             qty.text = "3";
             Press("Btn_" + SeaI18n.T("market_buy_pearls"));
-            Assert.Equal(new[] { "sail:2:1:pearls", "sail:2:3:pearls" }, buys);
+            Assert.Equal(new[] { "sail:2:3:pearls" }, buys);
         }
 
         [Fact]

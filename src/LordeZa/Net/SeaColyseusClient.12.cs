@@ -517,7 +517,7 @@ namespace LordeZa.Net
                     int hp = GetInt(mb, "hp");
                     int maxHp = GetInt(mb, "maxHp");
                     bool dead = GetBool(mb, "isDead");
-                    _partyMembersCache.Add((username, hp, maxHp, dead));
+                    _partyMembersCache.Add((username, hp, maxHp, dead, GetStr(mb, "sessionId")));
                 }
             }
             _partyLootMode = GetStr(m, "lootMode");

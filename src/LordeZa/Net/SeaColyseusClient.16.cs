@@ -102,7 +102,7 @@ namespace LordeZa.Net
         // ---- Guild / party / quests / special map ----
         private readonly HashSet<string> _guildAllyTags = new();
         private readonly HashSet<string> _guildEnemyTags = new();
-        private readonly List<(string name, int hp, int max, bool dead)> _partyMembersCache = new();
+        private readonly List<(string name, int hp, int max, bool dead, string sid)> _partyMembersCache = new();
         private string _partyLootMode;
         private readonly Dictionary<string, object[]> _activeQuests = new();
         private string _trackedQuestId = "";

@@ -194,6 +194,7 @@ namespace LordeZa.Net
             _chatInput.onEndEdit.AddListener(_ => SubmitChat());
             var send = MakeBtn(_chatPanel.transform, SeaI18n.T("btn_chat"), SeaMenuTheme.BtnPrimary, 308f, 4f, 68f, 26f);
             send.gameObject.name = "ChatSend";
+            _standingLabels.Add((send.GetComponentInChildren<Text>(), "btn_chat"));
             send.onClick.AddListener(SubmitChat);
             _chatPanel.SetActive(false);
         }
@@ -368,8 +369,8 @@ namespace LordeZa.Net
                 _marketSelectedLabel.text = item != null ? GetStr(item, "name") : SeaI18n.T("market_select_item");
         }
 
-        /// <summary>Buys the selected item. A currency the item has no price in is refused; an
-        /// empty, non-numeric or non-positive quantity is bought as 1.</summary>
+        /// <summary>Buys the selected item. A currency the item has no price in is refused, and so is
+        /// an empty, non-numeric or non-positive quantity.</summary>
         void TryMarketBuy(string currency)
         {
             var item = _marketSelectedItem;
@@ -380,8 +381,7 @@ namespace LordeZa.Net
             if (!free && currency == "gold" && gold <= 0) { ShowToast(SeaI18n.T("market_no_gold_price"), 2.5f); return; }
             if (!free && currency == "pearls" && pearls <= 0) { ShowToast(SeaI18n.T("market_no_pearl_price"), 2.5f); return; }
             if (!int.TryParse((_marketBuyQtyInput != null ? _marketBuyQtyInput.text : "").Trim(), out int qty) || qty < 1)
-                qty = 1;
-            if (_marketBuyQtyInput != null) _marketBuyQtyInput.text = qty.ToString();
+            { ShowToast("Geçersiz adet", 2.5f); return; }
             OnMarketBuyPressed?.Invoke(GetStr(item, "category"), GetInt(item, "itemTypeId"), qty, currency);
             SeaAudioManager.Instance?.PlayClick();
             Debug.Log($"MARKET_BUY_PRESSED id={GetInt(item, "itemTypeId")} qty={qty} cur={currency}");
@@ -732,6 +732,27 @@ namespace LordeZa.Net
             proxy.onCommit = () => { if (!_settingsSyncing) { commit(slider.value); SyncSettingsControls(); } };
             return slider;
         }
+
+        // Windows and labels built once keep the language they were built in.
+        readonly List<GameObject> _builtModals = new();
+        readonly List<(Text text, string key)> _standingLabels = new();
+
+        /// <summary>A language switch drops the windows built so far, so each is built again in the new
+        /// language when next opened (the settings window at once), and sets the standing labels again.</summary>
+        void OnLanguageChanged()
+        {
+            bool settingsOpen = _settingsOverlay != null && _settingsOverlay.activeSelf;
+            foreach (var ov in _builtModals) { _modalStack.Remove(ov); DestroyImmediate(ov); }
+            _builtModals.Clear();
+            foreach (var (text, key) in _standingLabels) text.text = SeaI18n.T(key);
+            string header = _chatHeaderText.text;
+            int room = header.IndexOf(" · ");
+            _chatHeaderText.text = SeaI18n.T("menu_chat") + (room >= 0 ? header.Substring(room) : "");
+            ((Text)_chatInput.placeholder).text = SeaI18n.T("menu_chat") + "…";
+            if (settingsOpen) ShowSettingsModal();
+        }
+
+        void OnDestroy() => SeaI18n.OnChanged -= OnLanguageChanged;
 
         void SaveSettingsGfx()
         {

@@ -8,7 +8,7 @@ namespace LordeZa.Net {
     public partial class SeaHud : MonoBehaviour
     {
 
-    public void SetPartyMembers(System.Collections.Generic.List<(string name, int hp, int max, bool dead)> members)
+    public void SetPartyMembers(System.Collections.Generic.List<(string name, int hp, int max, bool dead, string sid)> members)
     {
         // The party display is built on first use and holds eight fixed rows; members beyond eight
         // are not shown.
@@ -37,7 +37,7 @@ namespace LordeZa.Net {
         }
     }
 
-    public void ShowPartyModal(List<(string name, int hp, int max, bool dead)> members,
+    public void ShowPartyModal(List<(string name, int hp, int max, bool dead, string sid)> members,
         string lootMode = "")
     {
         if (_partyModalOverlay == null) BuildPartyModal();
@@ -51,13 +51,20 @@ namespace LordeZa.Net {
         else
         {
             foreach (var m in members)
-                MakeListRow(_partyModalContent, m.name, $"{m.hp}/{m.max}");
+            {
+                var memberRow = MakeListRow(_partyModalContent, m.name, $"{m.hp}/{m.max}");
+                // Each member row's button asks the server to remove that member from the party.
+                string sid = m.sid;
+                MakeRowButton(memberRow.row, "At", () => OnPartyAction?.Invoke("kick", sid));
+            }
             var lootFreeRow = MakeListRow(_partyModalContent, SeaI18n.T("party_loot_free"), lootMode == "free" ? "✓" : "");
             var lootLeaderRow = MakeListRow(_partyModalContent, SeaI18n.T("party_loot_leader"), lootMode == "leader" ? "✓" : "");
             // Clicking a loot row only reports the chosen mode; the tick moves when the modal is
             // shown again with the new mode.
             AddClickToRow(lootFreeRow.row, () => { OnPartyLootMode?.Invoke("free"); SeaAudioManager.Instance?.PlayClick(); });
             AddClickToRow(lootLeaderRow.row, () => { OnPartyLootMode?.Invoke("leader"); SeaAudioManager.Instance?.PlayClick(); });
+            var leaveRow = MakeListRow(_partyModalContent, "Gruptan Ayrıl", "");
+            AddClickToRow(leaveRow.row, () => { OnPartyAction?.Invoke("leave", ""); PopModal(_partyModalOverlay); });
         }
         PushModal(_partyModalOverlay);
     }
@@ -497,6 +504,8 @@ namespace LordeZa.Net {
                     // row.
                     int captPid = pid;
                     AddClickToRow(row, () => { OnSpyLocate?.Invoke(captPid); SeaAudioManager.Instance?.PlayClick(); });
+                    // The row's button takes the player off the watch list.
+                    MakeRowButton(row, "Çıkar", () => OnSpyListToggle?.Invoke(captPid, false));
                 }
             }
         }

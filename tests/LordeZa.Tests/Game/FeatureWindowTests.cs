@@ -60,7 +60,7 @@ namespace LordeZa.Tests.Game
         }
 
         [Fact]
-        public void Market_FiltersBuysWithQuantity_BadQuantityBuysOne_LowersWallet_RedeemsCode()
+        public void Market_FiltersBuysWithQuantity_BadQuantityRefused_LowersWallet_RedeemsCode()
         {
             LogIn();
             Menu("market");
@@ -79,11 +79,10 @@ namespace LordeZa.Tests.Game
             Assert.True(WaitLog("MARKET_BUY_PRESSED id=36 qty=5 cur=gold"));
             Assert.True(Shows("Purchase complete (Gold -100)"));
             Assert.True(RunUntil(() => TextOf("GT") == "Altın: 24,900"));
-            // TryMarketBuy takes an unusable quantity as 1 and writes it back into the field.
             Type("BuyBar", "0");
             Click("Btn_" + SeaI18n.T("market_buy_gold"));
-            Assert.True(WaitLog("MARKET_BUY_PRESSED id=36 qty=1 cur=gold"));
-            Assert.Equal("1", Find("BuyBar").GetComponentInChildren<InputField>().text);
+            Assert.True(Shows("Geçersiz adet"));
+            Assert.False(Logged("qty=0"));
             Click("Btn_" + SeaI18n.T("market_buy_pearls"));
             Assert.True(Shows(SeaI18n.T("market_no_pearl_price")));
             Type("CodeRow", "HOSGELDIN");
@@ -169,14 +168,14 @@ namespace LordeZa.Tests.Game
         }
 
         [Fact]
-        public void Party_InviteAcceptedAndRejected_MembersShown_WindowSetsLootMode_NoticesShown()
+        public void Party_InviteAcceptedAndRejected_MembersShown_WindowSetsLootModeKicksLeaves_NoticesShown()
         {
             LogIn();
             Server.Send("party_invited", "{\"fromUsername\":\"Rakip\",\"partyId\":\"p1\"}");
             Assert.True(Appears("ConfirmOk"));
             Click("ConfirmOk");
             Assert.True(Shows(SeaI18n.T("party_joined")));
-            Server.Send("party_state", "{\"members\":[{\"username\":\"Rakip\",\"hp\":9000,\"maxHp\":10000},{\"username\":\"Kaptan\",\"hp\":2000,\"maxHp\":10000}],\"lootMode\":\"free\"}");
+            Server.Send("party_state", "{\"members\":[{\"username\":\"Rakip\",\"sessionId\":\"s2\",\"hp\":9000,\"maxHp\":10000},{\"username\":\"Kaptan\",\"hp\":2000,\"maxHp\":10000}],\"lootMode\":\"free\"}");
             Assert.True(Appears("PartyHud"));
             Assert.Contains("9000", ScreenText());
             Click("PartyHud");
@@ -191,6 +190,12 @@ namespace LordeZa.Tests.Game
             Assert.True(Shows(SeaI18n.T("party_invite_rejected")));
             Server.Send("party_kicked", "{}");
             Assert.True(Shows(SeaI18n.T("party_kicked")));
+            Click("PartyHud");
+            Click("RowBtn_At");
+            Assert.True(Shows(SeaI18n.T("party_member_left")));
+            ClickLabel("Gruptan Ayrıl");
+            Assert.True(Shows(SeaI18n.T("party_left")));
+            Assert.True(RunUntil(() => Find("PartyHud") == null));
         }
 
         [Fact]
@@ -245,7 +250,7 @@ namespace LordeZa.Tests.Game
         }
 
         [Fact]
-        public void Spy_ListFromMinimap_SearchAddsTarget_LocateShowsPlace()
+        public void Spy_ListFromMinimap_SearchAddsTarget_LocateShowsPlace_RemoveEmptiesList()
         {
             LogIn();
             Click("mini_btn_spy");
@@ -257,6 +262,8 @@ namespace LordeZa.Tests.Game
             ClickLabel("Bul(5İ)");
             Assert.True(WaitLog("SPY_LOCATE found='Rakip' x=6300 y=4600 map=1"));
             Assert.True(Shows("X=6300"));
+            Click("RowBtn_Çıkar");
+            Assert.True(RunUntil(() => !ScreenText().Contains("Bul(5İ)")));
         }
 
         [Fact]
@@ -333,6 +340,7 @@ namespace LordeZa.Tests.Game
         public void Settings_RebindKeptInPrefsConflictShown_GraphicsAudioSaved_LanguageChangesHud()
         {
             LogIn();
+            Menu("market");
             Menu("ayarlar");
             Click("Key_repair");
             Key(KeyCode.T);
@@ -352,7 +360,9 @@ namespace LordeZa.Tests.Game
             Click("Opt_Lang_en");
             Assert.True(WaitLog("SEA_LANG_SET en"));
             Assert.True(RunUntil(() => TextOf("Gold").StartsWith("Gold:")));
-            // Windows built after the switch take the new language (nothing relabels those built before).
+            // The open settings window, the hub button and a window built before the switch show the new language.
+            Assert.NotNull(Find("Tab_Controls"));
+            Assert.Equal("Menu", Find("Menu_menu").GetComponentInChildren<Text>().text);
             Menu("market");
             Assert.True(Appears("Btn_Buy (Gold)"));
         }
