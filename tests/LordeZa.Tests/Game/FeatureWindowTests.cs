@@ -161,6 +161,9 @@ namespace LordeZa.Tests.Game
             Assert.True(Shows("(1/10)"));
             Click("Tab_Adalar");
             Assert.True(Shows("#0 Garron Lv1"));
+            Assert.True(Shows(SeaI18n.T("guild_tower_repair_btn")));
+            ClickLabel("#0 Garron Lv1"); // the repaired tower's row then offers an upgrade
+            Assert.True(Shows(SeaI18n.T("guild_tower_upgrade_btn")));
             Server.Send("guild_island_siege_progress", "{\"islandId\":1,\"progress\":60,\"attackerGuildTag\":\"SEA\",\"defenderGuildTag\":\"KRT\"}");
             Assert.True(Shows("[SEA] vs [KRT] 60%"));
             Server.Send("guild_island_captured", "{\"attackerGuildTag\":\"SEA\",\"islandName\":\"Garron\"}");
