@@ -733,7 +733,7 @@ namespace LordeZa.Net
             return slider;
         }
 
-        // Windows and labels built once keep the language they were built in.
+        // Windows built so far, and labels set once at build with their keys: a language switch renews them.
         readonly List<GameObject> _builtModals = new();
         readonly List<(Text text, string key)> _standingLabels = new();
 

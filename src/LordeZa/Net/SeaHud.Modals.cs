@@ -55,7 +55,7 @@ namespace LordeZa.Net {
                 var memberRow = MakeListRow(_partyModalContent, m.name, $"{m.hp}/{m.max}");
                 // Each member row's button asks the server to remove that member from the party.
                 string sid = m.sid;
-                MakeRowButton(memberRow.row, "At", () => OnPartyAction?.Invoke("kick", sid));
+                MakeRowButton(memberRow, "At", () => OnPartyAction?.Invoke("kick", sid));
             }
             var lootFreeRow = MakeListRow(_partyModalContent, SeaI18n.T("party_loot_free"), lootMode == "free" ? "✓" : "");
             var lootLeaderRow = MakeListRow(_partyModalContent, SeaI18n.T("party_loot_leader"), lootMode == "leader" ? "✓" : "");
@@ -505,7 +505,7 @@ namespace LordeZa.Net {
                     int captPid = pid;
                     AddClickToRow(row, () => { OnSpyLocate?.Invoke(captPid); SeaAudioManager.Instance?.PlayClick(); });
                     // The row's button takes the player off the watch list.
-                    MakeRowButton(row, "Çıkar", () => OnSpyListToggle?.Invoke(captPid, false));
+                    MakeRowButton(spyRow, "Çıkar", () => OnSpyListToggle?.Invoke(captPid, false));
                 }
             }
         }
