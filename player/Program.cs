@@ -76,8 +76,18 @@ static class Program
             case "type":
                 string[] nt = rest.Split(' ', 2);
                 InputField field = Find(nt[0])?.GetComponentInChildren<InputField>();
-                if (field == null) { Console.WriteLine("NO_SUCH_OBJECT " + nt[0]); break; }
+                Slider slider = Find(nt[0])?.GetComponentInChildren<Slider>();
+                if (field == null && slider == null) { Console.WriteLine("NO_SUCH_OBJECT " + nt[0]); break; }
                 string text = nt.Length > 1 ? nt[1] : "";
+                if (field == null)
+                {
+                    // As a drag in Unity: the value is set (raising onValueChanged) under a press on the slider, released the next frame.
+                    if (!slider.interactable) { Console.WriteLine("NOT_INTERACTABLE " + nt[0]); break; }
+                    slider.value = float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                    StandInEngine.ClickMouseOn(slider.gameObject);
+                    Console.WriteLine("TYPE " + nt[0]);
+                    break;
+                }
                 field.text = text;
                 field.onEndEdit.Invoke(field.text);
                 field.onSubmit.Invoke(field.text);

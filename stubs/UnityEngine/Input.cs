@@ -35,11 +35,14 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> _pending = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
         static Vector3? _pendingMouse;
+        static GameObject _pendingTarget;
         static float _pendingScroll;
         static readonly object _lock = new object();
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
+        // The object the last press was put on, whatever lies under the pointer (the stand-in lays no UI out); null for a press at a point.
+        internal static GameObject PressTarget { get; private set; }
         // No touch screen here.
         public static bool touchSupported => false;
         public static int touchCount => 0;
@@ -54,7 +57,7 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => _up.Contains(KeyCode.Mouse0 + button);
 
         internal static void Tap(KeyCode key) { lock (_lock) _pending.Add(key); }
-        internal static void Click(float x, float y) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pending.Add(KeyCode.Mouse0); } }
+        internal static void Click(float x, float y, GameObject on = null) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pendingTarget = on; _pending.Add(KeyCode.Mouse0); } }
         internal static void Scroll(float dy) { lock (_lock) _pendingScroll += dy; }
 
         // Called at the start of each frame: last frame's keys go up, the keys tapped since come down, the wheel turned since scrolls.
@@ -66,7 +69,7 @@ namespace UnityEngine
                 _down = _pending;
                 _held = new HashSet<KeyCode>(_pending);
                 _pending = new HashSet<KeyCode>();
-                if (_pendingMouse.HasValue) { mousePosition = _pendingMouse.Value; _pendingMouse = null; }
+                if (_pendingMouse.HasValue) { mousePosition = _pendingMouse.Value; PressTarget = _pendingTarget; _pendingMouse = null; }
                 mouseScrollDelta = new Vector2(0f, _pendingScroll);
                 _pendingScroll = 0f;
             }
@@ -82,7 +85,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; _pendingScroll = 0f; }
+            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; _pendingTarget = PressTarget = null; _pendingScroll = 0f; }
             mousePosition = Vector3.zero;
             mouseScrollDelta = Vector2.zero;
             inputString = "";

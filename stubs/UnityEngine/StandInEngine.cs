@@ -59,6 +59,8 @@ namespace UnityEngine
 
         public static void TapKey(KeyCode key) => Input.Tap(key);
         public static void ClickMouse(float x, float y) => Input.Click(x, y);
+        // A left press and release on an object, the pointer left where it is.
+        public static void ClickMouseOn(GameObject target) => Input.Click(Input.mousePosition.x, Input.mousePosition.y, target);
         public static void ScrollMouse(float dy) => Input.Scroll(dy);
 
         public static void Reset()

@@ -144,9 +144,11 @@ namespace LordeZa.Net
             if (Mathf.Abs(scroll) > 0.01f)
             {
                 // Zoom-out is capped at the visibility floor, held between ZoomNear and ZoomFar,
-                // so the view cannot reveal more than SeaVisibility allows.
+                // so the view cannot reveal more than SeaVisibility allows. The floor is screen px
+                // per world px: at it the camera's half height is pixelHeight / floor × 0.01 units,
+                // which over seaTopFraction is a zoom.
                 float maxVis = Mathf.Min(ZoomFar, Mathf.Max(ZoomNear,
-                    SeaVisibility.ComputeVisibilityZoomFloor(_cam) * seaTopFraction));
+                    _cam.pixelHeight / SeaVisibility.ComputeVisibilityZoomFloor(_cam) * 0.01f / seaTopFraction));
                 _targetZoom = Mathf.Clamp(_targetZoom - scroll * 1.5f, ZoomNear, maxVis);
             }
 

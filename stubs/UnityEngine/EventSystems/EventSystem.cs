@@ -32,7 +32,7 @@ namespace UnityEngine.EventSystems
             var e = new PointerEventData(this) { position = Input.mousePosition, button = PointerEventData.InputButton.Left };
             if (Input.GetMouseButtonDown(0))
             {
-                GameObject hit = Raycast(e.position);
+                GameObject hit = Input.PressTarget ?? Raycast(e.position);
                 Selectable sel = hit != null ? hit.GetComponentInParent<Selectable>() : null;
                 SetSelectedGameObject(sel != null ? sel.gameObject : null);
                 _clickTarget = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
@@ -42,7 +42,7 @@ namespace UnityEngine.EventSystems
             {
                 e.pointerPress = _pressed;
                 ExecuteEvents.ExecuteHierarchy(_pressed, e, ExecuteEvents.pointerUpHandler);
-                if (_clickTarget != null && _clickTarget == ExecuteEvents.GetEventHandler<IPointerClickHandler>(Raycast(e.position)))
+                if (_clickTarget != null && _clickTarget == ExecuteEvents.GetEventHandler<IPointerClickHandler>(Input.PressTarget ?? Raycast(e.position)))
                     ExecuteEvents.ExecuteHierarchy(_clickTarget, e, ExecuteEvents.pointerClickHandler);
                 _pressed = _clickTarget = null;
             }

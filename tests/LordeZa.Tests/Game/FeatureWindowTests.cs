@@ -353,6 +353,10 @@ namespace LordeZa.Tests.Game
             Key(KeyCode.D);
             Assert.True(Shows(SeaI18n.T("settings_key_conflict")));
             Click("Tab_Grafik");
+            Find("Slider_HudScale").GetComponent<Slider>().value = 120f; // a drag: the value under a press on the slider
+            StandInEngine.ClickMouseOn(Find("Slider_HudScale"));
+            Frames(2);
+            Assert.Equal(1.2f, SeaGraphicsSettings.Read().hudUserScale);
             bool vsync = SeaGraphicsSettings.Read().vSyncEnabled;
             Click("Opt_VSync");
             Assert.Equal(!vsync, SeaGraphicsSettings.Read().vSyncEnabled);

@@ -49,6 +49,8 @@ namespace LordeZa.Tests.Game
             Click("CenterBtn");
             Assert.True(RunUntil(() => Mathf.Abs(Cam.x - Find(own).transform.position.x) < 0.5f, 3f), "centre button refocuses");
 
+            StandInEngine.ScrollMouse(-3f);
+            Assert.True(RunUntil(() => Camera.main.orthographicSize > size0 * 1.2f, 3f), "the wheel zooms out");
             Find("ZoomSlider").GetComponent<Slider>().value = 0f;
             Assert.True(RunUntil(() => Camera.main.orthographicSize > size0 * 1.5f, 3f), "zoom slider zooms out");
 

@@ -45,6 +45,9 @@ namespace LordeZa.Tests.Game
 
             Key(KeyCode.R);
             Assert.True(Logged("REPAIR_SENT repairing=True"));
+            Assert.True(WaitLog("REPAIR_STATUS_ICON_RENDERED")); // the server's patch says the ship repairs
+            Key(KeyCode.R);
+            Assert.True(Logged("REPAIR_SENT repairing=False"));
             Server.State("{\"ships\":{\"foe\":{\"sessionId\":\"foe\",\"name\":\"Rakip\",\"x\":6050,\"y\":4500,\"hp\":100,\"maxHp\":100}}}");
             Assert.True(RunUntil(() => { Key(KeyCode.Z); return Logged("TAB_CYCLE_TARGET id=foe"); }));
             Key(KeyCode.X);
@@ -133,6 +136,8 @@ namespace LordeZa.Tests.Game
             Server.Send("session_replaced", "{}");
             Assert.True(Shows(SeaI18n.T("session_replaced_message")));
             Click("DisconnectRetry"); // stays in the game
+            Frames(1);
+            Assert.Null(Find("DisconnectModal"));
             Server.Close(1011);
             Assert.True(Shows("Sunucu bağlantısı kesildi."));
             Click("DisconnectExit");
