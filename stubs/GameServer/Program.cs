@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -408,7 +409,18 @@ namespace GameServer
                     foreach (JProperty p in set.Properties()) s.Ship[p.Name] = Fill(p.Value, data, s);
                     continue;
                 }
-                s.Post(new JObject { ["op"] = "message", ["type"] = reply["type"], ["data"] = Fill(reply["data"], data, s) });
+                JToken filled = Fill(reply["data"], data, s);
+                // A request with a limit gets the page of the listed entries from its offset: partial past the
+                // first page, with hasMore while more follow.
+                if ((data as JObject)?["limit"] != null && filled["entries"] is JArray rows)
+                {
+                    int offset = (int)data["offset"], limit = (int)data["limit"];
+                    filled["entries"] = new JArray(rows.Skip(offset).Take(limit));
+                    filled["offset"] = offset;
+                    filled["partial"] = offset > 0;
+                    filled["hasMore"] = offset + limit < rows.Count;
+                }
+                s.Post(new JObject { ["op"] = "message", ["type"] = reply["type"], ["data"] = filled });
             }
             Log($"ROOM {s.Room.Id} message session={s.Id} type={type} -> {replies.Count} replies");
         }

@@ -112,7 +112,7 @@ namespace LordeZa.Tests
             Assert.Equal(10, RankRows());
             hud.ShowRankingModal(RankPage(10, 3, true));
             Assert.Equal(13, RankRows());
-            scroll.onValueChanged.Invoke(Vector2.zero);
+            scroll.verticalNormalizedPosition = 0f; // 13 rows overflow the list: scrolled to its end
             hud.ShowRankingModal(RankPage(13, 0, true));
             scroll.onValueChanged.Invoke(Vector2.zero);
             Assert.Equal(new[] { "pirate:10:10", "pirate:13:10" }, asks);

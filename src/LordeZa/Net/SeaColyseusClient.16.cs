@@ -246,14 +246,20 @@ namespace LordeZa.Net
             return dx * dx + dy * dy <= range * range;
         }
 
-        /// <summary>Keeps the tracked quest ("" = none) and logs its title and objective.</summary>
+        /// <summary>Keeps the tracked quest ("" = none) and shows its title and objective on the HUD tracker.</summary>
         void RefreshQuestTracker(string trackedId)
         {
             _trackedQuestId = trackedId ?? "";
             if (_trackedQuestId.Length > 0 && _activeQuests.TryGetValue(_trackedQuestId, out var q))
+            {
+                _hud?.SetQuestTracker(q[0]?.ToString() ?? "?", q[1]?.ToString());
                 Debug.Log($"QUEST_TRACKER id={_trackedQuestId} title='{q[0]}' objective='{q[1]}'");
+            }
             else
+            {
+                _hud?.SetQuestTracker(null, null);
                 Debug.Log("QUEST_TRACKER none");
+            }
         }
 
         IEnumerator AfkCountdown(int seconds)

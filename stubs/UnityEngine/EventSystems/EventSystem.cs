@@ -46,6 +46,12 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.ExecuteHierarchy(_clickTarget, e, ExecuteEvents.pointerClickHandler);
                 _pressed = _clickTarget = null;
             }
+            // A wheel turn goes to the scroll handler at or above the object under the pointer.
+            if (Input.mouseScrollDelta.y != 0f)
+            {
+                e.scrollDelta = Input.mouseScrollDelta;
+                ExecuteEvents.ExecuteHierarchy(Raycast(e.position), e, ExecuteEvents.scrollHandler);
+            }
         }
 
         // Topmost raycast-target graphic under a screen point on an overlay canvas with a GraphicRaycaster:
@@ -95,6 +101,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public InputButton button { get; set; }
         public GameObject pointerPress { get; set; }
+        public Vector2 scrollDelta { get; set; }
         // Only overlay canvases are hit-tested, and they have no event camera.
         public Camera pressEventCamera => null;
     }
@@ -108,6 +115,7 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 
     // An event goes to the active, enabled handlers on the nearest object (from root upward) that has any.
     public static class ExecuteEvents
@@ -116,6 +124,7 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
+        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
 
         public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
         {

@@ -1,4 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI layout, scaling, masking and scrolling components: settings kept, canvas scale set, no layout pass is run.
+// Stand-in for Unity's UnityEngine.UI layout, scaling, masking and scrolling components: settings kept, canvas scale set,
+// a fitted vertical group's height set; no other layout pass is run (children are not placed).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -35,6 +36,25 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, PreferredSize = 2 }
         public FitMode verticalFit { get; set; }
+
+        // With PreferredSize over a vertical group, each frame the height becomes the group's: its padding, its
+        // active children's preferred heights (a child's own height without one) and the spacing between them.
+        void LateUpdate()
+        {
+            var group = GetComponent<VerticalLayoutGroup>();
+            if (verticalFit != FitMode.PreferredSize || group == null) return;
+            float h = group.padding.top + group.padding.bottom;
+            int n = 0;
+            foreach (Transform c in transform)
+            {
+                if (!c.gameObject.activeSelf) continue;
+                var le = c.GetComponent<LayoutElement>();
+                h += le != null && le.preferredHeight >= 0f ? le.preferredHeight : ((RectTransform)c).rect.height;
+                n++;
+            }
+            var rt = (RectTransform)transform;
+            rt.sizeDelta = new Vector2(rt.sizeDelta.x, h + group.spacing * Mathf.Max(0, n - 1));
+        }
     }
 
     public static class LayoutRebuilder
@@ -75,7 +95,7 @@ namespace UnityEngine.UI
 
     // The normalized positions are computed from the content and viewport rects, as in Unity.
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour
+    public class ScrollRect : UIBehaviour, IScrollHandler
     {
         public enum MovementType { Elastic = 1, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -110,6 +130,15 @@ namespace UnityEngine.UI
                 content.anchoredPosition += new Vector2(0f, shift);
                 onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
             }
+        }
+
+        // The wheel moves the content by the turn times scrollSensitivity (a turn toward the user, below zero, shows
+        // what lies further down), held inside the content as Clamped does and as Elastic comes to rest.
+        public void OnScroll(PointerEventData data)
+        {
+            if (!vertical || content == null) return;
+            float hidden = content.rect.height - View.rect.height;
+            if (hidden > 0f) verticalNormalizedPosition += data.scrollDelta.y * scrollSensitivity / hidden;
         }
     }
 }

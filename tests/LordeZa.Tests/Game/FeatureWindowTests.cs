@@ -212,6 +212,7 @@ namespace LordeZa.Tests.Game
             Assert.True(Shows(SeaI18n.T("quest_cancel_btn")));
             ClickLabel(SeaI18n.T("quest_pin_btn"));
             Assert.True(RunUntil(() => LogLine("QUEST_STATE").Contains("tracked='q1'") && ScreenText().Contains("✓")));
+            Assert.Equal("First Hunt\n• Pirates (0/3)", TextOf("QuestTracker"));
             Server.Send("quest_state", "{\"activeQuestId\":\"q1\",\"quests\":[{\"id\":\"q1\",\"status\":\"completed\",\"title\":\"First Hunt\"}]}");
             Assert.True(Shows(SeaI18n.T("quest_claim_btn")));
             ClickLabel(SeaI18n.T("quest_claim_btn"));
@@ -220,6 +221,7 @@ namespace LordeZa.Tests.Game
             Assert.True(Shows(SeaI18n.T("quest_cancel_btn")));
             ClickLabel(SeaI18n.T("quest_cancel_btn"));
             Assert.True(WaitLog("QUEST_CANCELLED q1"));
+            Assert.Null(Find("QuestTracker"));
         }
 
         [Fact]
@@ -238,13 +240,18 @@ namespace LordeZa.Tests.Game
                 Assert.True(RunUntil(() => TextOf("PSum").Contains("1,200")), tab);
             }
             Assert.Equal(new[] { "rank_pts@0", "pirate@0", "elite@0", "guild@0", "rutbe@0", "battle@0" }, asked);
-            Server.Send("ranking_state", "{\"activeTab\":\"battle\",\"hasMore\":true,\"entries\":[{\"rank\":1,\"name\":\"Kaptan\"},{\"rank\":2,\"name\":\"Korsan\"}]}");
-            Assert.True(Shows("#2  Korsan"));
-            Object.FindObjectsOfType<ScrollRect>().Last().verticalNormalizedPosition = 0f;
-            Assert.Equal("battle@2", asked.Last());
-            Assert.True(Shows("#2  Rakip"));
-            Server.Send("ranking_state", "{\"partial\":true,\"activeTab\":\"battle\",\"offset\":2,\"entries\":[{\"rank\":3,\"name\":\"Tuccar\",\"level\":2,\"score\":100}]}");
-            Assert.True(Shows("#3  Tuccar"));
+            // A first page longer than the list: the wheel over it scrolls to its end, and the server's next page is appended.
+            string rows = string.Join(",", Enumerable.Range(1, 15).Select(i => "{\"rank\":" + i + ",\"name\":\"Oyuncu" + i + "\"}"));
+            Server.Send("ranking_state", "{\"activeTab\":\"battle\",\"hasMore\":true,\"entries\":[" + rows + "]}");
+            Assert.True(Shows("#15  Oyuncu15"));
+            var list = (RectTransform)Object.FindObjectsOfType<ScrollRect>().Last().transform;
+            Vector3 over = list.TransformPoint(new Vector3(list.rect.x + list.rect.width / 2f, list.rect.y + list.rect.height / 2f, 0f));
+            ClickScreen(over.x, over.y);
+            StandInEngine.ScrollMouse(-5f);
+            Frames(2);
+            Assert.Equal("battle@15", asked.Last());
+            Assert.True(Shows("#25  Kerteriz"));
+            Assert.DoesNotContain("▼", ScreenText());
             // The countdown shows minutes:seconds; when it runs out the tab's first page is asked for again.
             Server.Send("ranking_state", "{\"activeTab\":\"battle\",\"nextUpdateSeconds\":2}");
             Assert.True(RunUntil(() => TextOf("Timer") == "⏱ 00:02"));
@@ -314,6 +321,7 @@ namespace LordeZa.Tests.Game
             Assert.True(WaitLog("ELITE_SHIP_SAVED"));
             Click("Btn_Seyir Defteri");
             Assert.True(Shows("Korsan batirildi"));
+            Assert.Contains("2026-01-01 10:00", ScreenText());
         }
 
         [Fact]
