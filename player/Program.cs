@@ -75,8 +75,9 @@ static class Program
             case "click": Click(rest); break;
             case "type":
                 string[] nt = rest.Split(' ', 2);
-                InputField field = Find(nt[0])?.GetComponentInChildren<InputField>();
-                Slider slider = Find(nt[0])?.GetComponentInChildren<Slider>();
+                GameObject target = Find(nt[0]);
+                InputField field = target?.GetComponentInChildren<InputField>();
+                Slider slider = target?.GetComponentInChildren<Slider>();
                 if (field == null && slider == null) { Console.WriteLine("NO_SUCH_OBJECT " + nt[0]); break; }
                 string text = nt.Length > 1 ? nt[1] : "";
                 if (field == null)
