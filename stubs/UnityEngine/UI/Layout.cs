@@ -97,14 +97,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
-        public enum MovementType { Elastic = 1, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
@@ -112,13 +110,16 @@ namespace UnityEngine.UI
 
         // 1 = top of the content in view, 0 = bottom; the content is a child of the viewport.
         float ContentMin => content.localPosition.y + content.rect.yMin;
+        float ContentTop => content.localPosition.y + content.rect.yMax;
+        // A content shorter than the view counts as the view's height, from its top down.
+        float ContentBottom => Mathf.Min(ContentMin, ContentTop - View.rect.height);
         public float verticalNormalizedPosition
         {
             get
             {
                 if (content == null) return 0f;
                 float hidden = content.rect.height - View.rect.height;
-                if (hidden <= 0f) return View.rect.yMin > ContentMin ? 1f : 0f;
+                if (hidden <= 0f) return View.rect.yMin > ContentBottom ? 1f : 0f;
                 return (View.rect.yMin - ContentMin) / hidden;
             }
             set
@@ -133,12 +134,23 @@ namespace UnityEngine.UI
         }
 
         // The wheel moves the content by the turn times scrollSensitivity (a turn toward the user, below zero, shows
-        // what lies further down), held inside the content as Clamped does and as Elastic comes to rest.
+        // what lies further down), past an end too, even on a content shorter than the view, as Unity's default
+        // Elastic movement does; the next LateUpdate brings it back inside at once (Unity eases it back over some frames).
         public void OnScroll(PointerEventData data)
         {
             if (!vertical || content == null) return;
-            float hidden = content.rect.height - View.rect.height;
-            if (hidden > 0f) verticalNormalizedPosition += data.scrollDelta.y * scrollSensitivity / hidden;
+            content.anchoredPosition -= new Vector2(0f, data.scrollDelta.y * scrollSensitivity);
+            onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+        }
+
+        void LateUpdate()
+        {
+            if (content == null) return;
+            float shift = ContentTop < View.rect.yMax ? View.rect.yMax - ContentTop
+                : ContentBottom > View.rect.yMin ? View.rect.yMin - ContentBottom : 0f;
+            if (Mathf.Abs(shift) < 0.001f) return;
+            content.anchoredPosition += new Vector2(0f, shift);
+            onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
         }
     }
 }

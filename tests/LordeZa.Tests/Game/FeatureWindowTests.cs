@@ -237,19 +237,20 @@ namespace LordeZa.Tests.Game
             foreach (string tab in new[] { "rank_pts", "pirate", "elite", "guild", "rutbe", "battle" })
             {
                 Click("Tab_" + SeaMenuParity.RankingTabLabel(tab));
-                Assert.True(RunUntil(() => TextOf("PSum").Contains("1,200")), tab);
+                Assert.True(RunUntil(() => TextOf("PSum").StartsWith("#1 ")), tab);
             }
             Assert.Equal(new[] { "rank_pts@0", "pirate@0", "elite@0", "guild@0", "rutbe@0", "battle@0" }, asked);
-            // A first page longer than the list: the wheel over it scrolls to its end, and the server's next page is appended.
-            string rows = string.Join(",", Enumerable.Range(1, 15).Select(i => "{\"rank\":" + i + ",\"name\":\"Oyuncu" + i + "\"}"));
-            Server.Send("ranking_state", "{\"activeTab\":\"battle\",\"hasMore\":true,\"entries\":[" + rows + "]}");
-            Assert.True(Shows("#15  Oyuncu15"));
+            // The server's first page fits the list; a wheel turn over it asks for the next page, which is appended,
+            // and turns over the now longer list scroll it to its end, which asks for the last page.
+            Assert.True(Shows("▼"));
             var list = (RectTransform)Object.FindObjectsOfType<ScrollRect>().Last().transform;
             Vector3 over = list.TransformPoint(new Vector3(list.rect.x + list.rect.width / 2f, list.rect.y + list.rect.height / 2f, 0f));
             ClickScreen(over.x, over.y);
-            StandInEngine.ScrollMouse(-5f);
-            Frames(2);
-            Assert.Equal("battle@15", asked.Last());
+            StandInEngine.ScrollMouse(-1f);
+            Assert.True(RunUntil(() => asked.Last() == "battle@10"));
+            Assert.True(Shows("#20  Sis"));
+            StandInEngine.ScrollMouse(-9f);
+            Assert.True(RunUntil(() => asked.Last() == "battle@20"));
             Assert.True(Shows("#25  Kerteriz"));
             Assert.DoesNotContain("▼", ScreenText());
             // The countdown shows minutes:seconds; when it runs out the tab's first page is asked for again.
