@@ -108,11 +108,10 @@ namespace UnityEngine.UI
 
         RectTransform View => viewport != null ? viewport : transform as RectTransform;
 
-        // 1 = top of the content in view, 0 = bottom; the content is a child of the viewport.
-        float ContentMin => content.localPosition.y + content.rect.yMin;
+        // 1 = top of the content in view, 0 = bottom; the content is a child of the viewport. A content shorter than
+        // the view counts as the view's height, from its top down.
         float ContentTop => content.localPosition.y + content.rect.yMax;
-        // A content shorter than the view counts as the view's height, from its top down.
-        float ContentBottom => Mathf.Min(ContentMin, ContentTop - View.rect.height);
+        float ContentBottom => Mathf.Min(content.localPosition.y + content.rect.yMin, ContentTop - View.rect.height);
         public float verticalNormalizedPosition
         {
             get
@@ -120,16 +119,13 @@ namespace UnityEngine.UI
                 if (content == null) return 0f;
                 float hidden = content.rect.height - View.rect.height;
                 if (hidden <= 0f) return View.rect.yMin > ContentBottom ? 1f : 0f;
-                return (View.rect.yMin - ContentMin) / hidden;
+                return (View.rect.yMin - ContentBottom) / hidden;
             }
             set
             {
                 if (content == null) return;
                 float hidden = Mathf.Max(0f, content.rect.height - View.rect.height);
-                float shift = View.rect.yMin - Mathf.Clamp01(value) * hidden - ContentMin;
-                if (Mathf.Abs(shift) < 0.001f) return;
-                content.anchoredPosition += new Vector2(0f, shift);
-                onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+                Move(View.rect.yMin - Mathf.Clamp01(value) * hidden - ContentBottom);
             }
         }
 
@@ -138,18 +134,20 @@ namespace UnityEngine.UI
         // Elastic movement does; the next LateUpdate brings it back inside at once (Unity eases it back over some frames).
         public void OnScroll(PointerEventData data)
         {
-            if (!vertical || content == null) return;
-            content.anchoredPosition -= new Vector2(0f, data.scrollDelta.y * scrollSensitivity);
-            onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+            if (vertical && content != null) Move(-data.scrollDelta.y * scrollSensitivity);
         }
 
         void LateUpdate()
         {
             if (content == null) return;
-            float shift = ContentTop < View.rect.yMax ? View.rect.yMax - ContentTop
-                : ContentBottom > View.rect.yMin ? View.rect.yMin - ContentBottom : 0f;
-            if (Mathf.Abs(shift) < 0.001f) return;
-            content.anchoredPosition += new Vector2(0f, shift);
+            Move(ContentTop < View.rect.yMax ? View.rect.yMax - ContentTop
+                : ContentBottom > View.rect.yMin ? View.rect.yMin - ContentBottom : 0f);
+        }
+
+        void Move(float dy)
+        {
+            if (Mathf.Abs(dy) < 0.001f) return;
+            content.anchoredPosition += new Vector2(0f, dy);
             onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
         }
     }
