@@ -39,7 +39,9 @@ namespace UnityEngine.UI
 
         // With PreferredSize over a vertical group, each frame the height becomes the group's: its padding, its
         // active children's preferred heights (a child's own height without one) and the spacing between them.
-        void LateUpdate()
+        void LateUpdate() => Fit();
+
+        internal void Fit()
         {
             var group = GetComponent<VerticalLayoutGroup>();
             if (verticalFit != FitMode.PreferredSize || group == null) return;
@@ -137,9 +139,11 @@ namespace UnityEngine.UI
             if (vertical && content != null) Move(-data.scrollDelta.y * scrollSensitivity);
         }
 
+        // As Unity's, it brings the content's layout up to date before reading its bounds.
         void LateUpdate()
         {
             if (content == null) return;
+            content.GetComponent<ContentSizeFitter>()?.Fit();
             Move(ContentTop < View.rect.yMax ? View.rect.yMax - ContentTop
                 : ContentBottom > View.rect.yMin ? View.rect.yMin - ContentBottom : 0f);
         }
