@@ -152,7 +152,9 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
+        int _sortingOrder;
+        // Held in Unity's 16-bit range (-32768..32767); values outside it are clamped.
+        public int sortingOrder { get => _sortingOrder; set => _sortingOrder = Mathf.Clamp(value, short.MinValue, short.MaxValue); }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public Material sharedMaterial { get; set; }

@@ -29,6 +29,7 @@ namespace LordeZa.Launcher {
         private SeaWebInputForwarder _forwarder;
         private SeaLauncherConfig _cfg;
         private bool _loadRequested;
+        private string _lastAllowedUrl;
 
         /// <summary>
         /// False whenever Initialize bailed out before creating the client, or after Shutdown.
@@ -109,9 +110,9 @@ namespace LordeZa.Launcher {
             _client = _ui.browserClient;
 
             WebBrowserInputHandler stockInput = Resources.Load<WebBrowserInputHandler>("Old Input Handler");
-            // Returning here leaves _client set but the GameObject inactive, so the browser never
-            // starts even though IsAvailable reports true.
+            // The browser cannot start without it, so _client is cleared and IsAvailable is false.
             if (stockInput == null) {
+                _client = null;
                 OnLoadError?.Invoke("UWB input handler bulunamadı ('Old Input Handler'). Paket eksik mi? (bkz. WEBVIEW_WRAPPER.md)");
                 return;
             }
@@ -238,12 +239,16 @@ namespace LordeZa.Launcher {
 
         private void HandleUrlChanged(string url) {
             if (IsBlank(url)) return;
-            // Disallowed URLs are reported as external; the page has already navigated, only the
-            // event differs.
+            // A disallowed URL is not kept: the view goes back to the last allowed page (blank if
+            // none), and only a web address is reported as external.
             if (_cfg != null && !_cfg.IsUrlAllowed(url)) {
-                OnExternalLink?.Invoke(url);
+                _client?.LoadUrl(_lastAllowedUrl ?? "about:blank");
+                if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+                    url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                    OnExternalLink?.Invoke(url);
                 return;
             }
+            _lastAllowedUrl = url;
             OnNavigated?.Invoke(url);
         }
     }

@@ -153,13 +153,13 @@ namespace LordeZa.Net
         private const int MoveBoost = 60;
 
         /// <summary>
-        /// Fallback bases keep the groups apart as long as each group's own offsets stay within
-        /// about 50000 of its base.
+        /// Fallback bases lie inside the 16-bit sorting order range (-32768..32767) and keep the
+        /// groups apart as long as each group's own offsets stay within about 16000 of its base.
         /// </summary>
-        private const int FallbackSea = -100000;
-        private const int FallbackIslandsBase = -50000;
+        private const int FallbackSea = -32000;
+        private const int FallbackIslandsBase = -16000;
         private const int FallbackEntitiesBase = 0;
-        private const int FallbackFxBase = 100000;
+        private const int FallbackFxBase = 16000;
 
         private static int _idSea, _idIslands, _idEntities, _idFx;
         private static bool _useLayers;
@@ -205,7 +205,7 @@ namespace LordeZa.Net
         public static void ApplySea(SpriteRenderer sr, int order = 0)
         {
             if (sr == null) return;
-            // Example in fallback mode: order 3 becomes -99997, below every island and entity.
+            // Example in fallback mode: order 3 becomes -31997, below every island and entity.
             ApplyLayer(sr, _idSea, _useLayers ? order : (FallbackSea + order));
         }
 

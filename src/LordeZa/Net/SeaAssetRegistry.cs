@@ -671,7 +671,7 @@ namespace LordeZa.Net
                 RenderTexture.active = rt;
                 var copy = new Texture2D(src.width, src.height, TextureFormat.RGBA32, false);
                 copy.ReadPixels(new Rect(0, 0, src.width, src.height), 0, 0);
-                copy.Apply(false, true);
+                copy.Apply(false, false);
                 return copy;
             }
             finally

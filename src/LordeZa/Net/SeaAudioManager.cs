@@ -15,6 +15,7 @@ namespace LordeZa.Net
         public static SeaAudioManager Instance { get; private set; }
 
         private bool _enabled;
+        private bool _repairWanted;
         private float _volume = 1f;
         private readonly Dictionary<SoundCat, bool> _catOn = new Dictionary<SoundCat, bool>();
 
@@ -187,6 +188,7 @@ namespace LordeZa.Net
         public void StartRepair()
         {
             if (!_enabled || !_catOn.GetValueOrDefault(SoundCat.Repair, true)) return;
+            _repairWanted = true;
             // A running loop is left alone, so repeated calls do not restart it.
             if (_repairSource.isPlaying) return;
             if (!_clips.TryGetValue("repair", out var clip) || clip == null)
@@ -201,8 +203,10 @@ namespace LordeZa.Net
         private IEnumerator LoadAndStartRepair()
         {
             yield return StartCoroutine(LoadClip("repair"));
-            // Only the master switch is checked again here, not the Repair category.
-            if (_clips.TryGetValue("repair", out var clip) && clip != null && _enabled)
+            // The master switch, the Repair category and a StopRepair during the load are
+            // checked again here.
+            if (_clips.TryGetValue("repair", out var clip) && clip != null && _enabled && _repairWanted
+                && _catOn.GetValueOrDefault(SoundCat.Repair, true))
             {
                 _repairSource.clip   = clip;
                 _repairSource.volume = _volume * 0.9f;
@@ -210,7 +214,7 @@ namespace LordeZa.Net
             }
         }
 
-        public void StopRepair() { if (_repairSource.isPlaying) _repairSource.Stop(); }
+        public void StopRepair() { _repairWanted = false; if (_repairSource.isPlaying) _repairSource.Stop(); }
 
         private void StartAmbient()
         {

@@ -191,7 +191,9 @@ namespace LordeZa.Net
         {
             // Reuses an existing Button, and RemoveAllListeners clears any earlier handler, so
             // calling this twice on one row still fires only the latest action.
-            var btn = row.GetComponent<Button>() ?? row.AddComponent<Button>();
+            // Unity's == null check, as a missing component can come back as a fake null object.
+            var btn = row.GetComponent<Button>();
+            if (btn == null) btn = row.AddComponent<Button>();
             // Points the button at the row's background Image so press and hover tints show on it.
             btn.targetGraphic = row.GetComponent<Image>();
             btn.onClick.RemoveAllListeners();

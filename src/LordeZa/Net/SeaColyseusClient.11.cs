@@ -99,11 +99,10 @@ namespace LordeZa.Net
 
         void ShowAfkWarning(Dictionary<string, object> m)
         {
-            // Clamping first makes the remaining time 1..60, so a missing or zero "remainingSec"
-            // becomes 1 second, not 10; the check on the next line never fires because the value
-            // is already at least 1.
-            int remainSec = Mathf.Clamp(GetInt(m, "remainingSec"), 1, 60);
+            // A missing or zero "remainingSec" becomes 10 seconds; the time is then held at 1..60.
+            int remainSec = GetInt(m, "remainingSec");
             if (remainSec <= 0) remainSec = 10;
+            remainSec = Mathf.Clamp(remainSec, 1, 60);
             // Only one AFK countdown runs at a time. A repeated warning stops the old coroutine
             // and starts a new one, so the time left is reset rather than two timers running side
             // by side.

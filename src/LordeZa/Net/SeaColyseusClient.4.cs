@@ -411,6 +411,8 @@ namespace LordeZa.Net
             if (!_firePressed) miss.Add("ACTION_FIRE_BUTTON_PRESSED");
             if (!_fireSentManual) miss.Add("FIRE_SENT_MANUAL_TARGET");
             if (!_uiBlockedLogged) miss.Add("UI_CLICK_BLOCKED_WORLD_MOVE");
+            if (!_actionPanelRendered) miss.Add("ACTION_PANEL_PARITY_RENDERED");
+            if (!_fireBtnReady) miss.Add("ACTION_FIRE_BUTTON_READY");
             if (!_cameraFollowed) miss.Add("CAMERA_FOLLOW_OK");
             return miss;
         }

@@ -148,7 +148,6 @@ namespace LordeZa.Net {
             _rankingNextUpdateSeconds = GetInt(m, "nextUpdateSeconds");
             if (_rankingNextUpdateSeconds <= 0)
                 _rankingNextUpdateSeconds = 900;
-            StartRankingTimer();
         }
 
         RefreshRankingModal();
@@ -157,6 +156,8 @@ namespace LordeZa.Net {
         // does not stack it a second time.
         if (_rankingOverlay != null && !_rankingOverlay.activeSelf)
             PushModal(_rankingOverlay);
+        // Started once the overlay is shown, as the timer loop runs only while it is.
+        if (!partial) StartRankingTimer();
     }
 
     void RequestRankingTab(string tabId)

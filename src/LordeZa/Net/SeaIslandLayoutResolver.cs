@@ -197,12 +197,13 @@ namespace LordeZa.Net
             }
 
             var bounds = SeaIsoGrid.GetWorldBounds();
-            // The world width is split into 62 coordinate steps and the target is the center of
-            // the step. It is converted to a tile through the diamond inverse and clamped into the
-            // grid bounds.
+            // The world width and height are each split into 62 coordinate steps, as on the
+            // rulers, and the target is the center of the step. It is converted to a tile through
+            // the diamond inverse and clamped into the grid bounds.
             var cell = bounds.worldWidth / 62f;
+            var cellY = bounds.worldHeight / 62f;
             var wx = hor * cell + cell * 0.5f;
-            var wy = vertIndex * cell + cell * 0.5f;
+            var wy = vertIndex * cellY + cellY * 0.5f;
             var tile = SeaIsoGrid.WorldToGridClamped(wx, wy);
             return new Vector2Int(tile.x, tile.y);
         }

@@ -74,9 +74,9 @@ namespace LordeZa.Net
             var iRt = frameInner.GetComponent<RectTransform>();
             iRt.anchorMin = Vector2.zero;
             iRt.anchorMax = Vector2.one;
-            // Positive offsets on both corners move the rect right and up together; it is not a
-            // shrink on all sides.
-            iRt.offsetMin = iRt.offsetMax = new Vector2(2f, 2f);
+            // Inset by 2 on every side, so the outer frame shows as an even border.
+            iRt.offsetMin = new Vector2(2f, 2f);
+            iRt.offsetMax = new Vector2(-2f, -2f);
 
             var panel = new GameObject(name + "Panel");
             panel.transform.SetParent(frameInner.transform, false);
@@ -86,7 +86,8 @@ namespace LordeZa.Net
             var pRt = panel.GetComponent<RectTransform>();
             pRt.anchorMin = Vector2.zero;
             pRt.anchorMax = Vector2.one;
-            pRt.offsetMin = pRt.offsetMax = new Vector2(2f, 2f);
+            pRt.offsetMin = new Vector2(2f, 2f);
+            pRt.offsetMax = new Vector2(-2f, -2f);
 
             // Accents are added before the header and inset so those later siblings draw over any
             // bar they overlap.

@@ -28,12 +28,12 @@ namespace LordeZa.Net
             // the neighbouring polyline endpoints, so the outline stays closed.
             AddArc(segs, 20, 7, 2, 270, 360);
             AddPolyline(segs, new Vector2(22, 7), new Vector2(22, 15));
-            AddArc(segs, 20, 17, 2, 0, 90);
+            AddArc(segs, 20, 15, 2, 0, 90);
             AddPolyline(segs, new Vector2(20, 17), new Vector2(12, 17), new Vector2(7, 21), new Vector2(7, 17),
                 new Vector2(4, 17));
             AddArc(segs, 4, 15, 2, 90, 180);
             AddPolyline(segs, new Vector2(2, 15), new Vector2(2, 7));
-            AddArc(segs, 4, 5, 2, 180, 270);
+            AddArc(segs, 4, 7, 2, 180, 270);
             AddPolyline(segs, new Vector2(7, 10), new Vector2(17, 10));
             AddPolyline(segs, new Vector2(7, 13), new Vector2(13, 13));
             return segs;

@@ -85,8 +85,9 @@ namespace LordeZa.Net
             if (!show) return;
             float fogA = _mode switch { "fog" => 0.42f, "snow" => 0.22f, "rain" => 0.18f, "storm" => 0.28f, _ => 0f };
             if (_fogLayer != null) { var c = _fogLayer.color; c.a = fogA; _fogLayer.color = c; }
-            // Rain tint alpha is 0.12 for storm, 0.08 for rain, and 0 otherwise.
-            if (_rainLayer != null) { var c = _rainLayer.color; c.a = (_mode == "rain" || _mode == "storm") ? (_mode == "storm" ? 0.12f : 0.08f) : 0f; _rainLayer.color = c; }
+            // The rain layer and its streaks show only in rain and storm; its tint alpha is 0.12
+            // for storm and 0.08 for rain.
+            if (_rainLayer != null) { _rainLayer.gameObject.SetActive(_mode == "rain" || _mode == "storm"); var c = _rainLayer.color; c.a = (_mode == "rain" || _mode == "storm") ? (_mode == "storm" ? 0.12f : 0.08f) : 0f; _rainLayer.color = c; }
         }
 
         public void Tick(float dt)

@@ -234,6 +234,7 @@ namespace LordeZa.Tests.Game
             hud.OnRankingStateRequest = (tab, offset, limit) => { asked.Add(tab + "@" + offset); send(tab, offset, limit); };
             Menu("siralama");
             Assert.True(Appears("Tab_" + SeaMenuParity.RankingTabLabel("battle")));
+            Assert.True(RunUntil(() => TextOf("Timer") == "⏱ 15:00"));
             foreach (string tab in new[] { "rank_pts", "pirate", "elite", "guild", "rutbe", "battle" })
             {
                 Click("Tab_" + SeaMenuParity.RankingTabLabel(tab));
@@ -249,7 +250,7 @@ namespace LordeZa.Tests.Game
             StandInEngine.ScrollMouse(-1f);
             Assert.True(RunUntil(() => asked.Last() == "battle@10"));
             Assert.True(Shows("#20  Sis"));
-            StandInEngine.ScrollMouse(-9f);
+            StandInEngine.ScrollMouse(-10f);
             Assert.True(RunUntil(() => asked.Last() == "battle@20"));
             Assert.True(Shows("#25  Kerteriz"));
             Assert.DoesNotContain("▼", ScreenText());

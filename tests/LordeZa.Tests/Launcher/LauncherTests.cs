@@ -136,6 +136,13 @@ namespace LordeZa.Tests.Launcher
             StandInEngine.Frame(0.016f);
             Assert.Contains(WindowsKey.A, Client.keysDown);
             Assert.Equal("a", Client.textInput);
+
+            // A link out of the allow-list is not followed in the view: the play page comes back and the link
+            // goes to the system browser.
+            string outside = site.Url.Replace("127.0.0.1", "localhost") + "news";
+            Client.LoadUrl(outside);
+            Assert.Equal(site.Url + "play", Client.Url);
+            Assert.Equal(outside, Application.lastOpenedUrl);
         }
 
         [Fact]
@@ -153,7 +160,7 @@ namespace LordeZa.Tests.Launcher
         {
             int port = FreePort();
             string play = $"http://127.0.0.1:{port}/play";
-            Boot($"http://127.0.0.1:{port}/");
+            Boot($"http://127.0.0.1:{port}/", "{\"allowlist\":[\"127.0.0.1\"]}");
             Click("Menu_OYNA");
             Until(() => Active("ErrorPanel"));
             Assert.StartsWith("LordeZa sunucularına ulaşılamıyor.", GameObject.Find("ErrMsg").GetComponent<Text>().text);

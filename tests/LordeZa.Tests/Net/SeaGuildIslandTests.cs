@@ -32,8 +32,8 @@ namespace LordeZa.Tests.Net
         public void CenterOverride_IsTheMiddleOfItsCoordinateCell()
         {
             // map 40 = (30, "BE"); BE is label 31 (A0, AA..AZ, BA..)
-            float cell = SeaIsoGrid.GetWorldBounds().worldWidth / 62f;
-            Vector2Int expected = SeaIsoGrid.WorldToGridClamped(30.5f * cell, 31.5f * cell);
+            SeaWorldBounds b = SeaIsoGrid.GetWorldBounds();
+            Vector2Int expected = SeaIsoGrid.WorldToGridClamped(30.5f * b.worldWidth / 62f, 31.5f * b.worldHeight / 62f);
             Assert.True(SeaIslandLayoutResolver.TryResolveGuildIslandTile(40, null, out int u, out int v));
             Assert.Equal((expected.x, expected.y), (u, v));
         }

@@ -15,6 +15,10 @@ namespace LordeZa.Tests.Net
             Assert.Equal("Schiff", d["menu_ship"]["de"]);
             Assert.Equal("Gemi", d["menu_ship"]["tr"]);
             Assert.Equal("舰船", d["menu_ship"]["zh-CN"]);
+            // Each column holds its own language's text: German is not left in Turkish, Italian not in Portuguese.
+            Assert.Equal("Kapitänstisch", d["menu_hub_title"]["de"]);
+            Assert.Equal("Elite-Schiffsauswahl", d["elite_ship_selection_title"]["de"]);
+            Assert.Equal("Selezione nave d'élite", d["elite_ship_selection_title"]["it"]);
         }
 
         [Fact]

@@ -40,11 +40,11 @@ namespace LordeZa.Tests.Net
             SeaRenderSort.ApplyEntity(tower, 10f, SeaEntityKind.Tower, extraBias: 5);
             SeaRenderSort.ApplyFxAtScene(fx, new Vector3(1f, -4f, 0f));
             SeaRenderSort.MatchEntityOverlay(overlay, ship, 2);
-            Assert.Equal(-99997, sea.sortingOrder);
-            Assert.Equal(-50000 + 121, island.sortingOrder);
+            Assert.Equal(-31997, sea.sortingOrder);
+            Assert.Equal(-16000 + 121, island.sortingOrder);
             Assert.Equal(310 + 2000 + 60, ship.sortingOrder);
             Assert.Equal(10 + 100 + 5, tower.sortingOrder);
-            Assert.Equal(100000 + 200 + 40, fx.sortingOrder);
+            Assert.Equal(16000 + 200 + 40, fx.sortingOrder);
             Assert.Equal(new Vector3(1f, -4f, -3f), fx.transform.position);
             Assert.Equal(2372, overlay.sortingOrder);
         }

@@ -53,15 +53,17 @@ namespace LordeZa.Tests.Net
         }
 
         [Theory]
-        [InlineData(41, true)]  // storm
-        [InlineData(1, false)]  // clear
-        public void WeatherOverlay_ShownOnlyOnWeatherMaps(int map, bool shown)
+        [InlineData(41, true, true)]   // storm
+        [InlineData(29, true, false)]  // fog: no rain streaks
+        [InlineData(1, false, false)]  // clear
+        public void WeatherOverlay_ShownOnlyOnWeatherMaps(int map, bool shown, bool rain)
         {
             var canvas = new GameObject("c").AddComponent<Canvas>();
             var weather = new SeaWeatherOverlay();
             weather.Ensure(canvas);
             weather.SetMapId(map);
             Assert.Equal(shown, canvas.transform.Find("WeatherOverlay").gameObject.activeSelf);
+            Assert.Equal(rain, canvas.transform.Find("WeatherOverlay/Rain").gameObject.activeInHierarchy);
         }
 
         [Fact]
@@ -108,6 +110,10 @@ namespace LordeZa.Tests.Net
             var (overlay, panel) = SeaMenuTheme.CreateModalShell(canvas.transform, null, null, "Shop", 400f, 300f, () => closed++);
             Assert.False(overlay.activeSelf);
             Assert.Equal("ShopPanel", panel.name);
+            // The frame and the panel are each inset by 2 on every side of the frame around them.
+            var frame = (RectTransform)panel.parent;
+            Assert.Equal((new Vector2(2f, 2f), new Vector2(-2f, -2f)), (frame.offsetMin, frame.offsetMax));
+            Assert.Equal((new Vector2(2f, 2f), new Vector2(-2f, -2f)), (((RectTransform)panel).offsetMin, ((RectTransform)panel).offsetMax));
             overlay.transform.Find("Dim").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             panel.Find("Header/CloseBtn").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             Assert.Equal(2, closed);
