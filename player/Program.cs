@@ -72,6 +72,11 @@ static class Program
                 StandInEngine.ClickMouse(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case "scroll": StandInEngine.ScrollMouse(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case "drag":
+                string[] bxy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                StandInEngine.HoldMouse(int.Parse(bxy[0]), float.Parse(bxy[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(bxy[2], System.Globalization.CultureInfo.InvariantCulture));
+                break;
+            case "release": StandInEngine.ReleaseMouse(int.Parse(rest)); break;
             case "click": Click(rest); break;
             case "type":
                 string[] nt = rest.Split(' ', 2);

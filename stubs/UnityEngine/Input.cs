@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Input and KeyCode (state fed by StandInEngine.TapKey/ClickMouse/ScrollMouse; no touches).
+// Stand-in for Unity's UnityEngine.Input and KeyCode (state fed by StandInEngine.TapKey/ClickMouse/ScrollMouse/HoldMouse; no touches).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -33,7 +33,7 @@ namespace UnityEngine
 
     public static class Input
     {
-        static HashSet<KeyCode> _pending = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+        static HashSet<KeyCode> _pending = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>(), _holding = new HashSet<KeyCode>();
         static Vector3? _pendingMouse;
         static GameObject _pendingTarget;
         static float _pendingScroll;
@@ -59,8 +59,11 @@ namespace UnityEngine
         internal static void Tap(KeyCode key) { lock (_lock) _pending.Add(key); }
         internal static void Click(float x, float y, GameObject on = null) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pendingTarget = on; _pending.Add(KeyCode.Mouse0); } }
         internal static void Scroll(float dy) { lock (_lock) _pendingScroll += dy; }
+        // Presses the key at a point and keeps it held across frames (pressed already: the pointer only moves) until Release.
+        internal static void Hold(KeyCode key, float x, float y) { lock (_lock) { _pendingMouse = new Vector3(x, y, 0f); _pendingTarget = null; if (_holding.Add(key)) _pending.Add(key); } }
+        internal static void Release(KeyCode key) { lock (_lock) _holding.Remove(key); }
 
-        // Called at the start of each frame: last frame's keys go up, the keys tapped since come down, the wheel turned since scrolls.
+        // Called at the start of each frame: last frame's keys go up unless still held, the keys tapped since come down, the wheel turned since scrolls.
         internal static void NextFrame()
         {
             lock (_lock)
@@ -68,6 +71,8 @@ namespace UnityEngine
                 _up = _held;
                 _down = _pending;
                 _held = new HashSet<KeyCode>(_pending);
+                _held.UnionWith(_holding);
+                _up.ExceptWith(_holding);
                 _pending = new HashSet<KeyCode>();
                 if (_pendingMouse.HasValue) { mousePosition = _pendingMouse.Value; PressTarget = _pendingTarget; _pendingMouse = null; }
                 mouseScrollDelta = new Vector2(0f, _pendingScroll);
@@ -85,7 +90,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _pendingMouse = null; _pendingTarget = PressTarget = null; _pendingScroll = 0f; }
+            lock (_lock) { _pending.Clear(); _down.Clear(); _held.Clear(); _up.Clear(); _holding.Clear(); _pendingMouse = null; _pendingTarget = PressTarget = null; _pendingScroll = 0f; }
             mousePosition = Vector3.zero;
             mouseScrollDelta = Vector2.zero;
             inputString = "";

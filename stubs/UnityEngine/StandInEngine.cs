@@ -62,6 +62,9 @@ namespace UnityEngine
         // A left press and release on an object, the pointer left where it is.
         public static void ClickMouseOn(GameObject target) => Input.Click(Input.mousePosition.x, Input.mousePosition.y, target);
         public static void ScrollMouse(float dy) => Input.Scroll(dy);
+        // A mouse button (0 left, 1 right, 2 middle) pressed at a point and held across frames; again while held, the pointer moves there.
+        public static void HoldMouse(int button, float x, float y) => Input.Hold(KeyCode.Mouse0 + button, x, y);
+        public static void ReleaseMouse(int button) => Input.Release(KeyCode.Mouse0 + button);
 
         public static void Reset()
         {
