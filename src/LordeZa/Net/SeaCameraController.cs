@@ -161,10 +161,11 @@ namespace LordeZa.Net
                 _lastMouse = Input.mousePosition;
                 BeginManualPan();
                 // World px per screen pixel: the ortho height in world px divided by the
-                // viewport's pixel height, so the map moves with the cursor.
+                // viewport's pixel height, so the map moves with the cursor. Mouse Y is up-positive
+                // and world Y is down-positive, hence the plus sign.
                 float worldPerPixel = _cam.orthographicSize * 2f / Mathf.Max(1, _cam.pixelHeight) / 0.02f;
                 _camWorldX -= delta.x * worldPerPixel;
-                _camWorldY -= delta.y * worldPerPixel;
+                _camWorldY += delta.y * worldPerPixel;
             }
 
             if (touchJoystickAxis.sqrMagnitude > 0.001f)

@@ -715,7 +715,7 @@ namespace LordeZa.Net
 
         /// <summary>
         /// The heading comes from actual movement when the entity has moved at least minStep world
-        /// units since the last sample: 2 normally, 0.25 when immediate. Below that step the
+        /// units since the last counted move: 2 normally, 0.25 when immediate. Below that step the
         /// previous column is held, so jitter and small corrections don't flip the sprite. The
         /// first sighting falls back to the given rotation.
         /// </summary>
@@ -732,17 +732,15 @@ namespace LordeZa.Net
                 {
                     int col = RotationToCol(Mathf.Atan2(dy, dx));
                     _entDirCol[key] = col;
-                    // The anchor is reset only on a counted move or on a held or fallback return.
-                    // This means each call measures from the last sample.
+                    // The anchor is reset only on a counted move, not on a held or fallback
+                    // return. This means slow steady movement adds up until it reaches minStep.
                     _entLastWorld[key] = new Vector2(wx, wy);
                     return col;
                 }
                 if (_entDirCol.TryGetValue(key, out int held))
                 {
-                    _entLastWorld[key] = new Vector2(wx, wy);
                     return held;
                 }
-                _entLastWorld[key] = new Vector2(wx, wy);
                 return RotationToCol(rotation);
             }
             int fallback = RotationToCol(rotation);

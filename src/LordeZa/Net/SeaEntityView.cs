@@ -161,7 +161,7 @@ namespace LordeZa.Net
             if (!IsMoving || segMag <= 0.001f)
                 return new Vector2(_lastX, _lastY);
 
-            float gapSec = Mathf.Min(EXTRAP_LIMIT_MS * 0.001f, nowSec - _serverAt);
+            float gapSec = Mathf.Min(EXTRAP_LIMIT_MS * 0.001f, renderSec - _serverAt);
             float speedX = segX / span, speedY = segY / span;
             return new Vector2(_lastX + speedX * gapSec, _lastY + speedY * gapSec);
         }

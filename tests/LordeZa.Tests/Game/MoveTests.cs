@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LordeZa.Tests.Game
 {
-    // Job 5: moving the ship by a click on the sea, the V key and coordinates; the camera keys, zoom and the minimap.
+    // Job 5: moving the ship by a click on the sea, the V key and coordinates; the camera keys and drag, zoom and the minimap.
     public class MoveTests : GameTest
     {
         public MoveTests(GameServerFixture server) : base(server) { }
@@ -33,6 +33,14 @@ namespace LordeZa.Tests.Game
             Assert.Equal(2, Log.Count(l => l.Contains("CLICK_MOVE_SENT")));
             Assert.True(RunUntil(() => WorldPos(own).y < 4600f, 8f), WorldPos(own).ToString());
             Assert.True(Mathf.Abs(WorldPos(own).x - centre.x / LordeZa.Net.SeaCoordinates.SCALE) < 60f);
+
+            // Slow, 1 px a server tick (under the 2 px step that turns the sprite), the ship still turns to
+            // face its course: west, frame 2, the sheet's lower-left cell.
+            Server.State("{\"ships\":{\"" + own.Substring(5) + "\":{\"speed\":10}}}");
+            Assert.True(RunUntil(() => Server.Logged("CONSOLE state merged"), 3f));
+            ClickWorld(WorldPos(own).x - 200f, WorldPos(own).y);
+            SpriteRenderer sr = Find(own).GetComponent<SpriteRenderer>();
+            Assert.True(RunUntil(() => sr.sprite.rect.x == 0f && sr.sprite.rect.y == 0f, 3f), "sprite cell " + sr.sprite.rect);
         }
 
         [Fact]
@@ -46,6 +54,15 @@ namespace LordeZa.Tests.Game
             Assert.True(Cam.y > y0, "W pans the camera up");
             Key(KeyCode.D);
             Assert.True(Cam.x > Find(own).transform.position.x + 1f, "D pans the camera right");
+            // A right drag keeps the sea point it grabbed under the pointer.
+            Vector3 grabbed = Camera.main.ScreenToWorldPoint(new Vector3(400f, 300f, 0f));
+            StandInEngine.HoldMouse(1, 400f, 300f);
+            Frames(2);
+            StandInEngine.HoldMouse(1, 300f, 200f);
+            Frames(30);
+            StandInEngine.ReleaseMouse(1);
+            Vector3 under = Camera.main.ScreenToWorldPoint(new Vector3(300f, 200f, 0f));
+            Assert.True(Vector2.Distance(under, grabbed) < 0.05f, under + " under the pointer, grabbed " + grabbed);
             Click("CenterBtn");
             Assert.True(RunUntil(() => Mathf.Abs(Cam.x - Find(own).transform.position.x) < 0.5f, 3f), "centre button refocuses");
 

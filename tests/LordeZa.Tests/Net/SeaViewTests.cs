@@ -22,6 +22,10 @@ namespace LordeZa.Tests.Net
             float x = view.transform.position.x;
             Assert.True(x > 0f && x < 0.2f, "x=" + x);
             Assert.True(view.LastStepWasInterpolated);
+            view.IsMoving = true;
+            view.DisplaySnapSc = 0f; // shows the target as is
+            StandInEngine.Frame(0.03f); // render time 8.5 ms past the newest sample: 0.2 + 4 units/s × 8.5 ms
+            Assert.Equal(0.234f, view.transform.position.x, 3);
             view.PushServerPos(1000f, 500f); // 20 units away: a teleport
             StandInEngine.Frame(0.016f);
             Assert.Equal(new Vector3(20f, -10f, -2f), view.transform.position);
