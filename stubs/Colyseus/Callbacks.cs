@@ -24,18 +24,29 @@ namespace Colyseus.Schema
             _state = state;
         }
 
-        /// <summary>Calls handler for every entry added to the selected map; immediate replays the entries already there.</summary>
-        public void OnAdd<TItem>(Func<T, MapSchema<TItem>> selector, Action<string, TItem> handler, bool immediate = true)
+        /// <summary>
+        /// Calls handler for every entry added to the selected map; immediate replays the entries already there.
+        /// Like the SDK's, OnAdd and OnRemove return the action that removes the handler again.
+        /// </summary>
+        public Action OnAdd<TItem>(Func<T, MapSchema<TItem>> selector, Action<string, TItem> handler, bool immediate = true)
         {
-            _handlers.Add((s => selector(s), true, (k, v) => handler(k, (TItem)v)));
+            Action remove = Add(s => selector(s), true, (k, v) => handler(k, (TItem)v));
             MapSchema<TItem> map = selector(_state);
-            if (!immediate || map == null) return;
+            if (!immediate || map == null) return remove;
             foreach (string key in new List<string>(map.Keys)) handler(key, map[key]);
+            return remove;
         }
 
-        public void OnRemove<TItem>(Func<T, MapSchema<TItem>> selector, Action<string, TItem> handler)
+        public Action OnRemove<TItem>(Func<T, MapSchema<TItem>> selector, Action<string, TItem> handler)
         {
-            _handlers.Add((s => selector(s), false, (k, v) => handler(k, (TItem)v)));
+            return Add(s => selector(s), false, (k, v) => handler(k, (TItem)v));
+        }
+
+        private Action Add(Func<T, object> map, bool added, Action<string, object> handler)
+        {
+            var h = (map, added, handler);
+            _handlers.Add(h);
+            return () => _handlers.Remove(h);
         }
 
         internal void Dispatch(List<MapChange> changes)

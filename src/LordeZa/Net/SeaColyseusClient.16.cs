@@ -19,6 +19,8 @@ namespace LordeZa.Net
         private string _ownSessionId = "";
         private readonly object _lock = new object();
         private int _currentMapId;
+        // Remove the entity handlers WireEntityCallbacks registered on the current room.
+        private readonly List<Action> _entityCallbackRemovers = new();
 
         // ---- Entity registries (raw id keys; "s:"/"n:"/"m:" prefixed keys where noted) ----
         private readonly Dictionary<string, ShipState> _shipStates = new();

@@ -162,6 +162,15 @@ namespace LordeZa.Net
                 _isSwitchingMap = false;
                 _suppressMapBannerUntilAway = false;
                 Debug.LogError($"MAP_SWITCH_FAILED target={targetMapId}");
+                // If the join failed, the old room is still the client's room: its handlers are
+                // wired again, which replays its entities (anything its old handlers added during
+                // the switch is cleared first). OnStateChange sets the map id back from its state.
+                if (_room != null && _room == previousRoom)
+                {
+                    foreach (Action remove in _entityCallbackRemovers) remove();
+                    ClearAllEntities();
+                    WireEntityCallbacks();
+                }
                 yield break;
             }
 

@@ -219,13 +219,16 @@ namespace LordeZa.Net
 
         /// <summary>
         /// Registers add and remove handlers for every synced entity collection. Passing true to
-        /// OnAdd also replays entities that are already in state.
+        /// OnAdd also replays entities that are already in state. The actions that remove the
+        /// handlers are kept, so a failed map switch can wire the old room again without doubling them.
         /// </summary>
         private void WireEntityCallbacks()
         {
             StateCallbackStrategy<GameRoomState> cb = Callbacks.Get(_room);
+            // The list holds the removers of the current room's handlers only.
+            _entityCallbackRemovers.Clear();
 
-            cb.OnAdd(s => s.ships, delegate(string sid, ShipState ship)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.ships, delegate(string sid, ShipState ship)
             {
                 bool isOwn = sid == _ownSessionId;
                 SeaEntityView sv = CreateView("ship_" + sid, null, ship.x, ship.y, 1f, SeaEntityKind.PlayerShip,
@@ -271,9 +274,9 @@ namespace LordeZa.Net
                         Debug.Log("REAL_SHIP_ASSET_RENDERED");
                     }
                 }
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.ships, delegate(string sid, ShipState ship)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.ships, delegate(string sid, ShipState ship)
             {
                 lock (_lock)
                 {
@@ -283,9 +286,9 @@ namespace LordeZa.Net
                     _shipStates.Remove(sid);
                 }
                 RemoveBar("s:" + sid);
-            });
+            }));
 
-            cb.OnAdd(s => s.npcs, delegate(string id, NpcState npc)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.npcs, delegate(string id, NpcState npc)
             {
                 bool towerNpc = IsTowerNpcType(npc);
                 string nk = "n:" + id;
@@ -332,9 +335,9 @@ namespace LordeZa.Net
                     _realNpcLogged = true;
                     Debug.Log("REAL_NPC_ASSET_RENDERED (shipSkinId registry)");
                 }
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.npcs, delegate(string id, NpcState npc)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.npcs, delegate(string id, NpcState npc)
             {
                 lock (_lock)
                 {
@@ -345,9 +348,9 @@ namespace LordeZa.Net
                     _npcCount = _npcViews.Count;
                 }
                 RemoveBar("n:" + id);
-            });
+            }));
 
-            cb.OnAdd(s => s.monsters, delegate(string id, MonsterState m)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.monsters, delegate(string id, MonsterState m)
             {
                 // The variant is derived from the id hash, so every add of the same id in a
                 // session uses the same monster art.
@@ -367,9 +370,9 @@ namespace LordeZa.Net
                     Debug.Log(string.Format("MONSTER_RENDERED id={0} name='{1}' variant={2} hp={3}/{4}",
                         id, m.name, variant, m.hp, m.maxHp));
                 }
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.monsters, delegate(string id, MonsterState m)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.monsters, delegate(string id, MonsterState m)
             {
                 lock (_lock)
                 {
@@ -380,14 +383,14 @@ namespace LordeZa.Net
                     _monsterLastPos.Remove(id);
                 }
                 RemoveBar("m:" + id);
-            });
+            }));
 
-            cb.OnAdd(s => s.glitters, delegate(string id, GlitterState g)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.glitters, delegate(string id, GlitterState g)
             {
                 SpawnGlitterView(id, g);
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.glitters, delegate(string id, GlitterState g)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.glitters, delegate(string id, GlitterState g)
             {
                 lock (_lock)
                 {
@@ -400,9 +403,9 @@ namespace LordeZa.Net
                 _pickupAttemptAt.Remove(id);
                 if (_pendingGlitterPickupId == id)
                     _pendingGlitterPickupId = null;
-            });
+            }));
 
-            cb.OnAdd(s => s.projectiles, delegate(string id, ProjectileState proj)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.projectiles, delegate(string id, ProjectileState proj)
             {
                 GameObject po = _projPool.Get();
                 SpriteRenderer psr = po.GetComponent<SpriteRenderer>();
@@ -432,9 +435,9 @@ namespace LordeZa.Net
                     Debug.Log(string.Format("PROJECTILE_RENDERED id={0} kind={1} ammo={2} profile={3}",
                         id, proj.kind, proj.ammoTypeId, proj.attackProfileId));
                 }
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.projectiles, delegate(string id, ProjectileState proj)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.projectiles, delegate(string id, ProjectileState proj)
             {
                 // The ammo and kind are read from the cached metadata before ReleaseProjectile
                 // runs, because the release clears that metadata.
@@ -464,9 +467,9 @@ namespace LordeZa.Net
                 {
                     SpawnHit(hitSp, GetProjectileImpactScale(ammoId, projKind));
                 }
-            });
+            }));
 
-            cb.OnAdd(s => s.towers, delegate(string id, TowerState tower)
+            _entityCallbackRemovers.Add(cb.OnAdd(s => s.towers, delegate(string id, TowerState tower)
             {
                 SeaEntityView to = CreateTowerView("tower_" + id, tower.x, tower.y, out SpriteRenderer tsr);
                 SeaRenderSort.ApplyEntity(tsr, tower.y, SeaEntityKind.Tower, false);
@@ -482,9 +485,9 @@ namespace LordeZa.Net
                     _towerLogged = true;
                     Debug.Log("TOWER_RENDERED (guild island kule, web renderer.ts parity)");
                 }
-            }, true);
+            }, true));
 
-            cb.OnRemove(s => s.towers, delegate(string id, TowerState tower)
+            _entityCallbackRemovers.Add(cb.OnRemove(s => s.towers, delegate(string id, TowerState tower)
             {
                 lock (_lock)
                 {
@@ -495,7 +498,7 @@ namespace LordeZa.Net
                     _towerLastHp.Remove(id);
                 }
                 RemoveBar("t:" + id);
-            });
+            }));
 
             // Glitters that already exist are synced after all handlers are registered.
             SyncExistingGlitters();

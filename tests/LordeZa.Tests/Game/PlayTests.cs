@@ -91,6 +91,14 @@ namespace LordeZa.Tests.Game
             Server.Send("map_change", "{\"mapId\":2,\"travelFuelCost\":50,\"fuel\":10}");
             Assert.True(WaitLog("map_change BLOCKED — insufficient fuel (have 10, need 50)"));
             Assert.False(Logged("MAP_SWITCH_START"));
+            // The server has no map 3 and refuses the join: the client stays on map 1 and shows its world again.
+            Server.Send("map_change", "{\"mapId\":3}");
+            Assert.True(WaitLog("MAP_SWITCH_FAILED target=3"));
+            Assert.True(RunUntil(() => Find(OwnView()) != null && Find("npc_npc_1") != null, 3f));
+            Server.State("{\"ships\":{\"foe\":{\"sessionId\":\"foe\",\"x\":6050,\"y\":4500}}}"); // a later add gets one view
+            Assert.True(RunUntil(() => Find("ship_foe") != null));
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "ship_foe");
+            Server.State("{\"ships\":{\"foe\":null}}");
             Server.State("{\"ships\":{\"" + SessionId() + "\":{\"x\":12660}}}");
             Assert.True(WaitLog("MAP_TRANSITION_BANNER_REAL targetMapId=2"));
             Key(KeyCode.M);
