@@ -116,10 +116,11 @@ namespace LordeZa.Net
             var joinTask = _client.JoinOrCreate<GameRoomState>("game", joinOpts, SeaConnectionConfig.WsHeaders());
             float jt = 0f;
             while (!joinTask.IsCompleted && jt < 15f) { jt += Time.unscaledDeltaTime; yield return null; }
-            // After a timeout the task may still complete later. Its result is ignored, because
-            // _room is assigned only below.
+            // After a timeout the task may still complete later. Its room is never used, because
+            // _room is assigned only below, so it is left as soon as it joins.
             if (!joinTask.IsCompleted)
             {
+                joinTask.ContinueWith(t => t.Result.Leave(true), System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
                 ShowConnectError("Sunucuya bağlanılamadı (zaman aşımı).");
                 yield break;
             }
