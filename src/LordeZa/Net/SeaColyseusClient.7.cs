@@ -444,7 +444,7 @@ namespace LordeZa.Net
                     // The callback runs later, so the renderer captured at request time may be
                     // null or stale. The dictionary is checked again, and a new renderer is
                     // created only if it holds none, so a second callback reuses the first's.
-                    SpriteRenderer newSr = sr;
+                    SpriteRenderer newSr;
                     if (!dict.TryGetValue(key, out newSr) || newSr == null)
                     {
                         GameObject go = new GameObject(side + "_" + key);
