@@ -205,7 +205,7 @@ namespace LordeZa.Launcher
                 new Color(0.04f, 0.07f, 0.11f, 0.82f), Gold, 24);
             // The exit bar is pinned 12 pixels in from the top-left corner, and the button fills
             // the whole 168x52 bar.
-            Stretch((btn.transform as RectTransform));
+            Stretch(btn.transform as RectTransform);
             _exitBar.SetActive(false);
         }
 
