@@ -33,7 +33,7 @@ namespace LordeZa.Launcher {
             Application.runInBackground = true;
             _config = SeaLauncherConfig.Load();
             SeaNativeWindow.SetTitle("LordeZa");
-            UnityEngine.Debug.Log($"[SeaLauncher] tek-pencere launcher; origin={_config.OriginUrl}");
+            Debug.Log($"[SeaLauncher] tek-pencere launcher; origin={_config.OriginUrl}");
 
             _ui = SeaLauncherUI.Create();
             _ui.OnPlay += () => GoWeb(_config.PlayUrl);
@@ -49,7 +49,7 @@ namespace LordeZa.Launcher {
             _ui.OnOpenBrowser += HandleOpenBrowser;
 
             _provider = CreateProvider();
-            UnityEngine.Debug.Log(string.Format("[SeaLauncher] provider={0} available={1}",
+            Debug.Log(string.Format("[SeaLauncher] provider={0} available={1}",
                 _provider.EngineName, _provider.IsAvailable));
 
             _provider.OnLoadStarted += HandleLoadStarted;
@@ -143,7 +143,7 @@ namespace LordeZa.Launcher {
             _provider.SetVisible(true);
             _provider.SetViewport(Screen.width, Screen.height);
             _ui.ShowWeb();
-            UnityEngine.Debug.Log("[SeaLauncher] web içerik hazır (tam ekran).");
+            Debug.Log("[SeaLauncher] web içerik hazır (tam ekran).");
         }
 
         private void HandleLoadError(string message) {
@@ -157,12 +157,12 @@ namespace LordeZa.Launcher {
         }
 
         private void HandleNavigated(string url) {
-            if (_config.debug) UnityEngine.Debug.Log("[SeaLauncher] navigated: " + url);
+            if (_config.debug) Debug.Log("[SeaLauncher] navigated: " + url);
         }
 
         private void HandleExternalLink(string url) {
             if (_config.externalLinksToSystemBrowser) {
-                UnityEngine.Debug.Log("[SeaLauncher] harici link sistem tarayıcısına: " + url);
+                Debug.Log("[SeaLauncher] harici link sistem tarayıcısına: " + url);
                 Application.OpenURL(url);
             }
         }
@@ -179,7 +179,7 @@ namespace LordeZa.Launcher {
         }
 
         private void QuitApp() {
-            UnityEngine.Debug.Log("[SeaLauncher] çıkış.");
+            Debug.Log("[SeaLauncher] çıkış.");
             Application.Quit();
         }
 
