@@ -39,7 +39,7 @@ namespace LordeZa.Net
                         bool claimable = !_dailyAutoConsumed && GetBool(m, "canClaimToday");
                         if (claimable) _dailyAutoConsumed = true;
                         _hud?.ShowDailyLoginModal(m, claimable);
-                        // This flag counts toward IsP3AllOK even when the modal is not
+                        // This flag counts toward AllStateRepliesReceived even when the modal is not
                         // claimable.
                         _p3DailyOK = true;
                         if (SeaConnectionConfig.AutoVerify)
@@ -297,9 +297,9 @@ namespace LordeZa.Net
             }
 
             /// <summary>
-            /// True only after every phase-3 reply flag has been set by its handler.
+            /// True only after every requested state reply flag has been set by its handler.
             /// </summary>
-            private bool IsP3AllOK()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
+            private bool AllStateRepliesReceived()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
             private void OnLogoutCancelled()
                     {
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled"));

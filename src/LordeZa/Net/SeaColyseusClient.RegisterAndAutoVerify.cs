@@ -219,7 +219,7 @@ namespace LordeZa.Net
             waitElapsed = 0f;
             // Up to 20 s for all state replies, then 2 s more just for the party reply, which a
             // solo player may never get.
-            while (waitElapsed < 20f && !IsP3AllOK())
+            while (waitElapsed < 20f && !AllStateRepliesReceived())
             {
                 yield return null;
                 waitElapsed += Time.unscaledDeltaTime;
