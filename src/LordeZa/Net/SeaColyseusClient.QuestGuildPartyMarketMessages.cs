@@ -15,7 +15,7 @@ namespace LordeZa.Net
 {
     public partial class SeaColyseusClient : MonoBehaviour
     {
-        #region F-27 / F-40 / F-41 pochet
+        #region Event, boarding and blessing messages
 
         private void HandleEventState(Dictionary<string, object> m)
         {
@@ -357,7 +357,7 @@ namespace LordeZa.Net
             _hud?.SetGuildIslandOverview(m);
         }
 
-        #region F-25 / F-26 / F-39 dom
+        #region Guild island and siege messages
 
         private void OnGuildIslandActionResult(object m)
         {
@@ -410,7 +410,7 @@ namespace LordeZa.Net
 
         #endregion
 
-        #region F-27 / F-40 / F-41 mach
+        #region Party and market state messages
 
         private void OnPartyInvited(Dictionary<string, object> m)
         {
@@ -537,7 +537,7 @@ namespace LordeZa.Net
 
         #endregion
 
-        #region F-21 Market/Depo/Arttırma
+        #region Market/Depo/Arttırma
 
         private void OnMarketError(Dictionary<string, object> m)
         {

@@ -105,7 +105,7 @@ namespace LordeZa.Net
                 waitElapsed += Time.unscaledDeltaTime;
             }
 
-            // ADIM 1: World_Move + NEAREST real NPC target
+            // World_Move + NEAREST real NPC target
             HandleWorldMove(_ownShip.x, _ownShip.y - 1100f);
             float clickMoveElapsed = 0f;
             while (!_posChangedAfterClick && clickMoveElapsed < COMBAT_RETENTION)
@@ -128,7 +128,7 @@ namespace LordeZa.Net
             }
             OnFireButton();
 
-            // ADIM 2: hedefe ateş ederek render doğrulamasının hazır olmasını bekle
+            // Hedefe ateş ederek render doğrulamasının hazır olmasını bekle
             float verifyElapsed = 0f;
             // verifyElapsed gets both the frame delta and a flat 0.8 per pass, so the 20 s cap
             // runs out in fewer real seconds than stated.
@@ -181,7 +181,7 @@ namespace LordeZa.Net
                 + " shipClass=" + _shipClassMapped
                 + " sea=" + _seaLogged);
 
-            // ADIM 2.5: HUD test hook'ları — elite ship panel, death modal, map transition banner.
+            // HUD test hook'ları — elite ship panel, death modal, map transition banner.
             yield return new WaitForSeconds(0.4f);
             // Each panel is shown, left up briefly, then closed so the next hook starts with no
             // modal open.
@@ -201,7 +201,7 @@ namespace LordeZa.Net
             Debug.Log("SEA_PARITY_PHASE2_PASS elite_ship_panel=OK death_modal=OK map_transition_banner=OK glitter_count=" + viewCount.ToString());
             yield return new WaitForSeconds(0.15f);
 
-            // ADIM 3: server state isteklerini tetikle.
+            // Server state isteklerini tetikle.
             if (_room != null) _room.Send("request_ui_layout", new Dictionary<string, object>());
             if (_room != null) _room.Send("request_quest_state", new Dictionary<string, object>());
             if (_room != null) _room.Send("request_captain_skill_state", new Dictionary<string, object>());
@@ -243,7 +243,7 @@ namespace LordeZa.Net
             _room?.Send("repair", new Dictionary<string, object> { { "repairing", false } });
             yield return new WaitForSeconds(0.3f);
 
-            // ADIM 6.6: map transition doğrulaması.
+            // Map transition doğrulaması.
             waitElapsed = 0f;
             while (waitElapsed < 5f && !_p4MapTransOK)
             {
@@ -254,7 +254,7 @@ namespace LordeZa.Net
             else Debug.Log("MAP_TRANSITION_REAL_TIMEOUT (5s banner gelmedi — autoverify EDGE=2000 kontrol et)");
             _hud?.HideMapTransitionBanner();
 
-            // ADIM 7: Reward + Death + Respawn real combat path.
+            // Reward + Death + Respawn real combat path.
             string combatId; float combatX, combatY, combatDist;
             if (NearestAliveNpc(out combatId, out combatX, out combatY, out combatDist))
             {

@@ -203,7 +203,7 @@ namespace LordeZa.Net
 
         static int Count<T>(MapSchema<T> m) => m == null ? 0 : m.Count;
 
-        // ---- Written members ----
+        // ---- Message appliers, input and render helpers ----
 
         /// <summary>map_change may carry the shared fuel ("fuel"); without it the last value stays.</summary>
         void ApplySharedFuelFromTransit(Dictionary<string, object> d)
