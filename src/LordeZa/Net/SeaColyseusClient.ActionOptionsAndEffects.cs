@@ -167,7 +167,7 @@ namespace LordeZa.Net
             }
             _assets.GetEffect("hitcritical", 1, 55, 2, new Action<Sprite[]>((f) => { _fxHit = f; }));
             _assets.GetEffect("explosion", 1, 32, 1, new Action<Sprite[]>((f) => { _fxExplosion = f; }));
-            _assets.GetEffect("impactheal", 1, AMMO_SHRAPNEL, 2, new Action<Sprite[]>((f) => { _fxHeal = f; }));
+            _assets.GetEffect("impactheal", 1, 39, 2, new Action<Sprite[]>((f) => { _fxHeal = f; }));
             _assets.GetEffect("impactelectric", 1, 29, 2, new Action<Sprite[]>((f) => { _fxElectric = f; }));
             _assets.GetEffect("fire", 1, 59, 2, new Action<Sprite[]>((f) => { _fxFire = f; }));
             _assets.GetSprite("projectiles/cannonfire.png", new Action<Sprite>((s) => { _fxMuzzle = s; }));
@@ -252,7 +252,7 @@ namespace LordeZa.Net
             tex.wrapMode = TextureWrapMode.Clamp;
             // The pixels-per-unit value here must match the divisor in SpawnClickTile, or the base
             // scale computed there will not hit the intended diamond size.
-            _diamondSprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), JOYSTICK_RADIUS_PX);
+            _diamondSprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
             return _diamondSprite;
         }
 
@@ -267,8 +267,8 @@ namespace LordeZa.Net
             }
             const float ISO_DIAMOND_SCENE_X = 0.67239994f;
             const float ISO_DIAMOND_SCENE_Y = 0.49199998f;
-            float spriteW = _diamondSprite.rect.width / JOYSTICK_RADIUS_PX;
-            float spriteH = _diamondSprite.rect.height / JOYSTICK_RADIUS_PX;
+            float spriteW = _diamondSprite.rect.width / 100f;
+            float spriteH = _diamondSprite.rect.height / 100f;
             // The base scale stretches the 82x60 sprite to a fixed scene footprint, whatever its
             // pixels-per-unit value.
             _clickTileBaseScale = new Vector2(ISO_DIAMOND_SCENE_X / spriteW, ISO_DIAMOND_SCENE_Y / spriteH);
@@ -300,7 +300,7 @@ namespace LordeZa.Net
                 return;
             }
             float ease = 1f - (1f - p) * (1f - p);
-            Vector3 scale = _clickTileBaseScale * (0.9f + ease * NET_REMOTE_SMOOTH_IDLE);
+            Vector3 scale = _clickTileBaseScale * (0.9f + ease * 0.2f);
             // Adding Vector3.forward keeps the z scale at 1, because the Vector2 base scale has no
             // z component.
             _clickTileSr.transform.localScale = scale + Vector3.forward;
@@ -689,13 +689,13 @@ namespace LordeZa.Net
         {
             if (entitySr != null)
             {
-                entitySr.color = new Color(0.4f, 0.4f, MONSTER_SCALE, 0.7f);
+                entitySr.color = new Color(0.4f, 0.4f, 0.45f, 0.7f);
             }
             GameObject go = _sinkPool.Get();
             SpriteRenderer sr = go.GetComponent<SpriteRenderer>();
             SeaRenderSort.ApplyFxAtScene(sr, scenePos, 6);
             go.transform.localScale = Vector3.one * 0.7f;
-            sr.color = new Color(0.15f, 0.15f, NET_REMOTE_SMOOTH_IDLE, 0.9f);
+            sr.color = new Color(0.15f, 0.15f, 0.2f, 0.9f);
             SeaFxFloat fl = go.GetComponent<SeaFxFloat>();
             fl.lifetime = 1.5f;
             fl.rise = -0.4f;
@@ -729,10 +729,9 @@ namespace LordeZa.Net
             }
             slot.frames = frames;
             slot.start = _now;
-            // Duration is the frame count divided by fps, with SPEEDTONES_MOVE_THRESHOLD as the
-            // lower bound, so a short sequence or a high fps still stays visible for that minimum
-            // time.
-            slot.dur = Mathf.Max(SPEEDTONES_MOVE_THRESHOLD, frames.Length / fps);
+            // Duration is the frame count divided by fps, with 0.05 s as the lower bound, so a
+            // short sequence or a high fps still stays visible for that minimum time.
+            slot.dur = Mathf.Max(0.05f, frames.Length / fps);
             slot.active = true;
             slot.sr.gameObject.SetActive(true);
             slot.sr.transform.localScale = Vector3.one * scale;

@@ -233,7 +233,7 @@ namespace LordeZa.Net
             _isSwitchingMap = false;
             _pendingMapChangeTarget = 0;
             _suppressMapBannerUntilAway = false;
-            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), NET_LOCAL_POS_SNAP_SC);
+            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), 4.8f);
         }
 
         private void OnMapChangeRejected(Dictionary<string, object> msg)
@@ -244,7 +244,7 @@ namespace LordeZa.Net
             var reason = GetStr(msg, "reason");
             // The reason is treated as an i18n key, not as display text.
             var key = reason.Length > 0 ? SeaI18n.T(reason) : SeaI18n.T("map_change_denied_message");
-            _hud?.ShowToast(key, NET_LOCAL_POS_SNAP_SC);
+            _hud?.ShowToast(key, 4.8f);
             Debug.Log($"MAP_CHANGE_REJECTED reason={reason}");
         }
 

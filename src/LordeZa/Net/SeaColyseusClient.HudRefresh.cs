@@ -149,11 +149,11 @@ namespace LordeZa.Net
                         {
                             // Converts the server end time into the local _now timebase: for
                             // example, 3000 ms remaining becomes _now + 3. The stored end only
-                            // moves forward when it grows by more than SPEEDTONES_MOVE_THRESHOLD,
-                            // so small server jitter does not keep resetting the effect.
+                            // moves forward when it grows by more than 0.05 s, so small server
+                            // jitter does not keep resetting the effect.
                             float serverEndLocal = _now + (bEnd - (long)Nm) / 1000f;
                             if (!_speedtonesFxEnd.TryGetValue(_ownSessionId, out float prevEnd)
-                                || serverEndLocal > prevEnd + SPEEDTONES_MOVE_THRESHOLD)
+                                || serverEndLocal > prevEnd + 0.05f)
                             {
                                 _speedtonesFxEnd[_ownSessionId] = serverEndLocal;
                             }

@@ -66,7 +66,7 @@ namespace LordeZa.Net
         {
             string message = GetStr(m, "message");
             if (message.Length > 0)
-                _hud?.ShowToast(message, COMBAT_RETENTION, true);
+                _hud?.ShowToast(message, 10f, true);
         }
 
         private void OnTritonBlessingUsed(Dictionary<string, object> m)

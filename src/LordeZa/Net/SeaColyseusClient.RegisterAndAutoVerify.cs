@@ -108,7 +108,7 @@ namespace LordeZa.Net
             // World_Move + NEAREST real NPC target
             HandleWorldMove(_ownShip.x, _ownShip.y - 1100f);
             float clickMoveElapsed = 0f;
-            while (!_posChangedAfterClick && clickMoveElapsed < COMBAT_RETENTION)
+            while (!_posChangedAfterClick && clickMoveElapsed < 10f)
             {
                 clickMoveElapsed += Time.unscaledDeltaTime;
                 yield return null;
