@@ -274,7 +274,7 @@ namespace LordeZa.Net
             _clickTileBaseScale = new Vector2(ISO_DIAMOND_SCENE_X / spriteW, ISO_DIAMOND_SCENE_Y / spriteH);
             // Scene y is converted to world units by dividing by 0.02 and negating it, so tiles
             // lower on screen get a larger sort key.
-            float sortKey = -scenePos.y / 0.02f;
+            float sortKey = -scenePos.y / SeaCoordinates.SCALE;
             Transform t = _clickTileSr.transform;
             t.position = new Vector3(scenePos.x, scenePos.y - 0.29999998f, -3f);
             SeaRenderSort.ApplyFx(_clickTileSr, sortKey, 5);
@@ -369,7 +369,7 @@ namespace LordeZa.Net
                 {
                     // The player's own ship must be below IDLE_SAIL_HP and also at or under half
                     // HP. Other ships only need to be at or below IDLE_SAIL_HP.
-                    want = hpRatio < IDLE_SAIL_HP && hpRatio <= 0.5f;
+                    want = hpRatio < IDLE_SAIL_HP && hpRatio <= SHIP_FIRE_HP_PLAYER_MAX;
                 }
                 else
                 {
@@ -458,7 +458,7 @@ namespace LordeZa.Net
         {
             // Scene coordinates are converted back to world units here: scene x/0.02, and negated
             // scene y/0.02.
-            SpawnDamageFloat(scenePos.x / 0.02f, -scenePos.y / 0.02f, dmg, false, false, false);
+            SpawnDamageFloat(scenePos.x / SeaCoordinates.SCALE, -scenePos.y / SeaCoordinates.SCALE, dmg, false, false, false);
         }
 
         private bool TryGetEntityWorldPos(string id, string kind, out float wx, out float wy)
@@ -642,8 +642,8 @@ namespace LordeZa.Net
                 // halfway through, the offset is about 0.67 of the full rise.
                 float riseOff = Mathf.Pow(p, 0.58f) * riseWorld;
                 Vector3 wp = baseScene + new Vector3(
-                    driftWorld * p * 0.02f,
-                    riseOff * 0.02f,
+                    driftWorld * p * SeaCoordinates.SCALE,
+                    riseOff * SeaCoordinates.SCALE,
                     0f);
                 Vector3 sp = _cam.WorldToScreenPoint(wp);
                 rt.position = sp;

@@ -26,8 +26,8 @@ namespace LordeZa.Net
             // The world is split into 62 cells per axis, and clamping keeps the world edge (wx ==
             // WORLD_W) in cell 61 rather than 62. For example, wx = WORLD_W / 2 gives floor(31.0)
             // = 31.
-            int cx = Mathf.Clamp(Mathf.FloorToInt(wx / WORLD_W * 62f), 0, 61);
-            int cy = Mathf.Clamp(Mathf.FloorToInt(wy / WORLD_H * 62f), 0, 61);
+            int cx = Mathf.Clamp(Mathf.FloorToInt(wx / WORLD_W * COORD_STEPS), 0, COORD_STEPS - 1);
+            int cy = Mathf.Clamp(Mathf.FloorToInt(wy / WORLD_H * COORD_STEPS), 0, COORD_STEPS - 1);
             return string.Format("{0:00} / {1}", cx, VLabels()[cy]);
         }
         void NavigateToCoord(int h, string vLabel)
@@ -43,11 +43,11 @@ namespace LordeZa.Net
                 Debug.Log(string.Format("NAV_COORD_INVALID h={0} v='{1}'", h, vLabel));
                 return;
             }
-            h = Mathf.Clamp(h, 0, 61);
+            h = Mathf.Clamp(h, 0, COORD_STEPS - 1);
             // The target is the centre of the cell, not its corner, so h = 0 maps to 0.5/62 of
             // WORLD_W. Clamping h first means an out-of-range column still navigates to the
             // nearest edge cell instead of being rejected the way a bad vertical label is.
-            float tx = (h + 0.5f) / 62f * WORLD_W, ty = (vi + 0.5f) / 62f * WORLD_H;
+            float tx = (h + 0.5f) / COORD_STEPS * WORLD_W, ty = (vi + 0.5f) / COORD_STEPS * WORLD_H;
             HandleWorldMove(tx, ty);
             if (_hud != null) _hud.CloseMinimapPanels();
             Debug.Log(string.Format("NAV_COORD_MOVE {0:00}/{1} -> world=({2:0},{3:0})", h, vu, tx, ty));
@@ -118,7 +118,7 @@ namespace LordeZa.Net
                 if (!_repairing)SeaAudioManager.Instance?.StopRepair();}
             _hud.SetRepairing(_repairing);
             // Maps _targetZoom onto 0..1 for the HUD: 30 gives 0, and 9.75 gives 1 (30 - 20.25).
-            _hud.SetZoom01((30f - _targetZoom) / 20.25f);
+            _hud.SetZoom01((ZOOM_FAR - _targetZoom) / (ZOOM_FAR - ZOOM_NEAR));
             if (_hud != null) _hud.SetCrystals(_ownShip.crystals);
             RefreshAmmoCount();
 
