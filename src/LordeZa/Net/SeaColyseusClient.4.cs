@@ -240,8 +240,8 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("player_sink_reward", OnPlayerSinkRewardMessage);
             _room.OnMessage<Dictionary<string, object>>("admiral:announce", d => RelayAdmiralAnnounce(d));
             _room.OnMessage<object>("admiral:spawned", _ => StaticHandlers.Instance.OnAdmiralSpawned(_));
-            _room.OnMessage<object>("elite_points_gained", _ => StaticHandlers.Instance.NoOp2(_));
-            _room.OnMessage<object>("battle_points_gained", _ => StaticHandlers.Instance.NoOp3(_));
+            _room.OnMessage<object>("elite_points_gained", _ => StaticHandlers.Instance.OnElitePointsGained(_));
+            _room.OnMessage<object>("battle_points_gained", _ => StaticHandlers.Instance.OnBattlePointsGained(_));
             _room.OnMessage<Dictionary<string, object>>("specialMap:state", OnSmMapStateMsg);
             _room.OnMessage<Dictionary<string, object>>("specialMap:counterUpdate", OnSmCounterMsg);
             _room.OnMessage<Dictionary<string, object>>("specialMap:bossSpawned", OnSmBossSpawnedMsg);
@@ -282,14 +282,14 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("party_invite_sent", d => OnPartyInviteSent(d));
             _room.OnMessage<object>("party_joined", _ => HandlePartyInviteAccepted(_));
             _room.OnMessage<object>("party_invitation_rejected", _ => HandlePartyInviteRejected(_));
-            _room.OnMessage<Dictionary<string, object>>("party_member_joined", d => DispatchPartyMemberJoined(d));
+            _room.OnMessage<Dictionary<string, object>>("party_member_joined", d => OnPartyMemberJoined(d));
             _room.OnMessage<object>("party_member_left", _ => HandlePartyMemberLeft(_));
             _room.OnMessage<object>("party_kicked", _ => HandlePartyKicked(_));
             _room.OnMessage<object>("party_left", _ => HandlePartyLeft(_));
             _room.OnMessage<Dictionary<string, object>>("party_loot_mode_changed", d => OnPartyLootModeChanged(d));
-            _room.OnMessage<Dictionary<string, object>>("party_loot_mode_set", d => OnPartyLootModeSent(d));
-            _room.OnMessage<object>("party_leadership_transferred", _ => HandlePartyUpdatedTransfer(_));
-            _room.OnMessage<object>("party_leader_changed", _ => HandlePartyLeaderSlotSet(_));
+            _room.OnMessage<Dictionary<string, object>>("party_loot_mode_set", d => OnPartyLootModeSet(d));
+            _room.OnMessage<object>("party_leadership_transferred", _ => HandlePartyLeadershipTransferred(_));
+            _room.OnMessage<object>("party_leader_changed", _ => HandlePartyLeaderChanged(_));
             _room.OnMessage<object>("party_invitation_expired", _ => HandlePartyInviteExpired(_));
             _room.OnMessage<Dictionary<string, object>>("party_error", d => OnPartyError(d));
             _room.OnMessage<Dictionary<string, object>>("party_state", d => OnPartyState(d));
@@ -325,8 +325,8 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("pet_error", d => OnPetError(d));
             _room.OnMessage<Dictionary<string, object>>("ship_center_offsets_sync", d => OnShipCenterOffsetsResult(d));
             _room.OnMessage<Dictionary<string, object>>("combat_target", OnCombatTargetMessage);
-            _room.OnMessage<Dictionary<string, object>>("under_attack", mirrorUnderAttack);
-            _room.OnMessage<Dictionary<string, object>>("damage_float", mirrorDamageEvent);
+            _room.OnMessage<Dictionary<string, object>>("under_attack", OnUnderAttack);
+            _room.OnMessage<Dictionary<string, object>>("damage_float", OnDamageFloat);
 
             // Error and leave handlers are attached after the message handlers and before the
             // state wiring.

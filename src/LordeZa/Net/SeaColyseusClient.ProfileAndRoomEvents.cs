@@ -162,7 +162,7 @@ namespace LordeZa.Net
             }
 
             // Inbound combat (same retention as out target).
-                    private void mirrorUnderAttack(Dictionary<string, object> m)
+                    private void OnUnderAttack(Dictionary<string, object> m)
                     {
                         string aid = GetStr(m, "attackerId");
                         if (aid.Length > 0)
@@ -176,7 +176,7 @@ namespace LordeZa.Net
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled_attack"));
                     }
 
-                    private void mirrorDamageEvent(Dictionary<string, object> m)
+                    private void OnDamageFloat(Dictionary<string, object> m)
                     {
                         // Backend attacker/defender — incoming from server as target.
                         if (GetStr(m, "targetId") == _ownSessionId)
@@ -415,11 +415,11 @@ namespace LordeZa.Net
                     Debug.Log("ADMIRAL_SPAWNED");
                 }
 
-                internal void NoOp2(object _)
+                internal void OnElitePointsGained(object _)
                 {
                 }
 
-                internal void NoOp3(object _)
+                internal void OnBattlePointsGained(object _)
                 {
                 }
 

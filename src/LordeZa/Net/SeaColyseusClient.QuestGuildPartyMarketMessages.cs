@@ -444,7 +444,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(SeaI18n.T("party_invite_rejected"), 3f, false);
         }
 
-        private void DispatchPartyMemberJoined(Dictionary<string, object> m)
+        private void OnPartyMemberJoined(Dictionary<string, object> m)
         {
             string memberName = GetStr(m, "memberName");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_member_joined"), ("member", memberName)), 3f, false);
@@ -471,19 +471,19 @@ namespace LordeZa.Net
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
         }
 
-        private void OnPartyLootModeSent(Dictionary<string, object> m)
+        private void OnPartyLootModeSet(Dictionary<string, object> m)
         {
             string mode = GetStr(m, "lootMode");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
             Debug.Log("PARTY_LOOT_MODE_SET mode=" + mode);
         }
 
-        private void HandlePartyUpdatedTransfer(object m)
+        private void HandlePartyLeadershipTransferred(object m)
         {
             _hud?.ShowToast(SeaI18n.T("party_leadership_transferred"), 3f, false);
         }
 
-        private void HandlePartyLeaderSlotSet(object m)
+        private void HandlePartyLeaderChanged(object m)
         {
             _hud?.ShowToast(SeaI18n.T("party_leader_changed"), 3f, false);
         }
