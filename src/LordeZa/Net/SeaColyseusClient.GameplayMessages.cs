@@ -211,9 +211,9 @@ namespace LordeZa.Net
             ApplySharedFuelFromTransit(msg);
             // A negative travelFuelCost was clamped to 0 above, so a missing or bogus cost
             // never blocks the switch.
-            if (fuel < travelCost)
+            if (_sharedFuel < travelCost)
             {
-                Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {fuel}, need {travelCost})");
+                Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {_sharedFuel}, need {travelCost})");
                 _isSwitchingMap = false;
                 _suppressMapBannerUntilAway = false;
                 return;
@@ -612,11 +612,11 @@ namespace LordeZa.Net
             int maxHp = GetInt(m, "bossMaxHp");
             // Without a max HP from the server, the boss bar starts full at 50,000 / 50,000.
             if (maxHp <= 0) maxHp = 50_000;
-            _bossBossId = GetStr(m, "bossNpcId");
+            _bossNpcId = GetStr(m, "bossNpcId");
             _bossMaxHp = maxHp;
             _hud?.SetBossHp(name, maxHp, maxHp);
             _hud?.SetSmCounter(0);
-            Debug.Log($"SPECIAL_MAP_BOSS_SPAWNED name={name} npcId={_bossBossId} maxHp={maxHp}");
+            Debug.Log($"SPECIAL_MAP_BOSS_SPAWNED name={name} npcId={_bossNpcId} maxHp={maxHp}");
         }
 
         void OnSmBossHpMsg(Dictionary<string, object> m)
@@ -633,7 +633,7 @@ namespace LordeZa.Net
             // is used when neither id is found.
             if (npcId.Length > 0 && _npcStates.TryGetValue(npcId, out var st))
                 name = string.IsNullOrEmpty(st.nameTr) ? st.name : st.nameTr;
-            if (name.Length == 0 && _bossBossId.Length > 0 && _npcStates.TryGetValue(_bossBossId, out var st2))
+            if (name.Length == 0 && _bossNpcId.Length > 0 && _npcStates.TryGetValue(_bossNpcId, out var st2))
                 name = string.IsNullOrEmpty(st2.nameTr) ? st2.name : st2.nameTr;
             if (name.Length == 0) name = "Boss";
             if (maxHp > 0) _bossMaxHp = maxHp;
@@ -647,7 +647,7 @@ namespace LordeZa.Net
             _hud?.ClearBossHp();
             // Clearing the id and max HP here keeps a later HP message from reusing the old boss's
             // name or scale.
-            _bossBossId = "";
+            _bossNpcId = "";
             _bossMaxHp = 0;
             // -1 is passed here, while other places pass 0 or a positive count; its meaning is up
             // to SetSmCounter.

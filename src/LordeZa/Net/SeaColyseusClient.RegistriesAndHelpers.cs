@@ -108,9 +108,9 @@ namespace LordeZa.Net
         private string _partyLootMode;
         private readonly Dictionary<string, object[]> _activeQuests = new();
         private string _trackedQuestId = "";
-        private string _bossBossId = "";
+        private string _bossNpcId = "";
         /// <summary>Shared fuel as the server last sent it with a map change.</summary>
-        private int fuel;
+        private int _sharedFuel;
 
         // Sheet cells are read in drawn order: row r, column c. Headings east, south, west, north
         // (scene y is flipped) take columns 0..3; RotationToCol forces ±π/2 to 1 and 3 as well.
@@ -208,7 +208,7 @@ namespace LordeZa.Net
         /// <summary>map_change may carry the shared fuel ("fuel"); without it the last value stays.</summary>
         void ApplySharedFuelFromTransit(Dictionary<string, object> d)
         {
-            if (d != null && d.ContainsKey("fuel")) fuel = GetInt(d, "fuel");
+            if (d != null && d.ContainsKey("fuel")) _sharedFuel = GetInt(d, "fuel");
         }
 
         /// <summary>ammo_state: {ammo:[{itemTypeId,name,quantity,damage,icon}]} replaces the catalog.</summary>
