@@ -409,11 +409,11 @@ namespace LordeZa.Net
             // The 0.01 floor keeps a zero-height frame from causing a division by zero.
             float scale = size / Mathf.Max(0.01f, frameH);
             st.sr.transform.localScale = Vector3.one * scale;
-            float ax = hull * 0.26f - 0.32f;
+            float fireBottomY = hull * 0.26f - 0.32f;
             float heightSceneFire = frameH * scale;
             // The fire's bottom edge sits at hull*0.26-0.32, and half the scaled frame height is
             // added so the sprite, pivoted at its center, rises from that line.
-            st.sr.transform.localPosition = new Vector3(0f, ax + heightSceneFire * 0.5f, -0.01f);
+            st.sr.transform.localPosition = new Vector3(0f, fireBottomY + heightSceneFire * 0.5f, -0.01f);
             SeaRenderSort.MatchEntityOverlay(st.sr, hullSr, 4);
             st.sr.color = new Color(1f, 1f, 1f, isPlayerShip ? 0.96f : 0.95f);
         }
@@ -424,7 +424,7 @@ namespace LordeZa.Net
             {
                 return;
             }
-            const float fires = 6.6f;
+            const float FIRE_ANIM_FPS = 6.6f;
             foreach (KeyValuePair<string, ShipFireFxState> kv in _shipFireFx)
             {
                 ShipFireFxState st = kv.Value;
@@ -434,7 +434,7 @@ namespace LordeZa.Net
                 }
                 // Frames advance at 6.6 per second from the moment this ship's fire started
                 // showing, so ships that catch fire at different times animate out of step.
-                int idx = (int)((_now - st.animStart) * fires) % _fxFire.Length;
+                int idx = (int)((_now - st.animStart) * FIRE_ANIM_FPS) % _fxFire.Length;
                 // This guards against a negative elapsed time, since C# % keeps the sign of the
                 // left operand.
                 if (idx < 0)
@@ -560,15 +560,15 @@ namespace LordeZa.Net
                 cs.referenceResolution = new Vector2(1920f, 1080f);
             }
 
-            var go2 = new GameObject("df");
-            go2.transform.SetParent(_dmgCanvas.transform, false);
-            var rt = go2.AddComponent<RectTransform>();
+            var floatGo = new GameObject("df");
+            floatGo.transform.SetParent(_dmgCanvas.transform, false);
+            var rt = floatGo.AddComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(240f, 56f);
 
             var goText = new GameObject("txt");
-            goText.transform.SetParent(go2.transform, false);
+            goText.transform.SetParent(floatGo.transform, false);
             var rtText = goText.AddComponent<RectTransform>();
             var center = new Vector2(0.5f, 0.5f);
             rtText.anchorMin = center;
@@ -605,7 +605,7 @@ namespace LordeZa.Net
                 // beyond half the text width when the text is wider.
                 float gapX = Mathf.Max(SIDE_ICON_LEFT_GAP, textHalf + 4f);
                 powderImg = PlaceDmgFloatSideIcon(
-                    go2.transform,
+                    floatGo.transform,
                     _dmgPowderIcon,
                     iconSize,
                     0.55f,
@@ -618,7 +618,7 @@ namespace LordeZa.Net
                 // beyond half the text width.
                 float gapX = Mathf.Max(SIDE_ICON_RIGHT_GAP, textHalf + 8f);
                 shieldImg = PlaceDmgFloatSideIcon(
-                    go2.transform,
+                    floatGo.transform,
                     _dmgShieldIcon,
                     iconSize,
                     0.55f,
@@ -634,7 +634,7 @@ namespace LordeZa.Net
             // The start point is lifted 88 world units above the entity before rising.
             Vector3 baseScene = SeaCoordinates.WorldToScene(worldX, worldY - 88f);
             // The loop also ends if the object or the camera is destroyed mid-animation.
-            while (elapsed < dur && go2 != null && _cam != null)
+            while (elapsed < dur && floatGo != null && _cam != null)
             {
                 elapsed += Time.deltaTime;
                 float p = Mathf.Clamp01(elapsed / dur);
@@ -664,9 +664,9 @@ namespace LordeZa.Net
                 }
                 yield return null;
             }
-            if (go2 != null)
+            if (floatGo != null)
             {
-                Destroy(go2);
+                Destroy(floatGo);
             }
         }
 

@@ -160,15 +160,15 @@ namespace LordeZa.Net
         void OnPlayerSunk(Dictionary<string, object> msg)
         {
             string attackerName = GetStr(msg, "attackerName");
-            string torpGuild = GetStr(msg, "attackerGuildTag").Trim();
+            string attackerGuildTag = GetStr(msg, "attackerGuildTag").Trim();
             int attackerHp = GetInt(msg, "attackerHitPoints");
             // A hit-point value of 0 is treated as missing, and the battle points are used
             // instead.
             if (attackerHp == 0) attackerHp = GetInt(msg, "attackerBattlePoints");
             // The guild tag is added only when both the tag and the name are present, e.g. "Name
             // [TAG]"; otherwise only the name is shown, which may be empty.
-            string attackerLabel = torpGuild.Length > 0 && attackerName.Length > 0
-                ? attackerName + " [" + torpGuild + "]"
+            string attackerLabel = attackerGuildTag.Length > 0 && attackerName.Length > 0
+                ? attackerName + " [" + attackerGuildTag + "]"
                 : attackerName;
 
             // The death flags are set before the modal opens, so the respawn or exit callbacks act
@@ -458,14 +458,14 @@ namespace LordeZa.Net
             if (source.Length == 0) source = "direct";
             string lootReceiver = GetStr(m, "lootReceiverName").Trim();
 
-            var rlist = new List<string>();
-            if (xp > 0) rlist.Add($"{FormatRwdNum(xp)} {SeaI18n.T("reward_unit_xp")}");
-            if (gold > 0) rlist.Add($"{FormatRwdNum(gold)} {SeaI18n.T("reward_unit_gold")}");
-            if (pearls > 0) rlist.Add($"{FormatRwdNum(pearls)} {SeaI18n.T("reward_unit_pearls")}");
+            var parts = new List<string>();
+            if (xp > 0) parts.Add($"{FormatRwdNum(xp)} {SeaI18n.T("reward_unit_xp")}");
+            if (gold > 0) parts.Add($"{FormatRwdNum(gold)} {SeaI18n.T("reward_unit_gold")}");
+            if (pearls > 0) parts.Add($"{FormatRwdNum(pearls)} {SeaI18n.T("reward_unit_pearls")}");
 
             // A kill with no positive rewards shows no toast, but it still marks the reward check
             // as passed.
-            if (rlist.Count > 0)
+            if (parts.Count > 0)
             {
                 // Party loot and XP share add a bracketed source label, plus the receiver's name
                 // when one is given; a direct kill adds nothing.
@@ -478,14 +478,14 @@ namespace LordeZa.Net
                             ? " [" + SeaI18n.T("reward_source_party_xp_share") + " - " + SeaI18n.T("reward_loot_recipient_label") + ": " + lootReceiver + "]"
                             : " [" + SeaI18n.T("reward_source_party_xp_share") + "]")
                         : "";
-                string lrs = string.Join(", ", rlist);
+                string rewardsText = string.Join(", ", parts);
                 string toast = targetKind == "monster"
                     ? ApplyTmpl(SeaI18n.T("reward_monster_kill"),
                         ("targetName", targetName),
-                        ("rewards", lrs)) + suffix
+                        ("rewards", rewardsText)) + suffix
                     : ApplyTmpl(SeaI18n.T("reward_kill_npc_message"),
                         ("targetName", targetName),
-                        ("rewards", lrs)) + suffix;
+                        ("rewards", rewardsText)) + suffix;
                 _hud?.ShowToast(toast, 3.2f);
                 Debug.Log($"REWARD_TOAST '{toast}'");
             }

@@ -14,11 +14,11 @@ namespace LordeZa.Net
             // The grid has 62 vertical labels: "A0", then "AA".."AZ", "BA".."BZ" and "CA".."CI" (1
             // + 26 + 26 + 9 = 62), matching the 62 cells used by CoordLabel and NavigateToCoord.
             // The array is built once and cached in _vLabels.
-            List<string> L = new List<string> { "A0" };
-            for (int i = 0; i < 26; i++) L.Add("A" + (char)(65 + i));
-            for (int i = 0; i < 26; i++) L.Add("B" + (char)(65 + i));
-            for (int i = 0; i < 9; i++) L.Add("C" + (char)(65 + i));
-            _vLabels = L.ToArray();
+            List<string> labels = new List<string> { "A0" };
+            for (int i = 0; i < 26; i++) labels.Add("A" + (char)(65 + i));
+            for (int i = 0; i < 26; i++) labels.Add("B" + (char)(65 + i));
+            for (int i = 0; i < 9; i++) labels.Add("C" + (char)(65 + i));
+            _vLabels = labels.ToArray();
             return _vLabels;
         }
         static string CoordLabel(float wx, float wy)
@@ -135,10 +135,10 @@ namespace LordeZa.Net
                     if (ownRenderer.color != ownColor) ownRenderer.color = ownColor;
                     // This is the current Unix time in milliseconds, the same unit as
                     // speedtonesBuffEndsAt.
-                    double Nm = (System.DateTime.UtcNow
+                    double nowMs = (System.DateTime.UtcNow
                         - new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc)).TotalMilliseconds;
                     long bEnd = _ownShip.speedtonesBuffEndsAt;
-                    if (bEnd > (long)Nm)
+                    if (bEnd > (long)nowMs)
                     {
                         if (bEnd != _lastHudSpeedtonesEndsAt)
                         {
@@ -151,7 +151,7 @@ namespace LordeZa.Net
                             // example, 3000 ms remaining becomes _now + 3. The stored end only
                             // moves forward when it grows by more than 0.05 s, so small server
                             // jitter does not keep resetting the effect.
-                            float serverEndLocal = _now + (bEnd - (long)Nm) / 1000f;
+                            float serverEndLocal = _now + (bEnd - (long)nowMs) / 1000f;
                             if (!_speedtonesFxEnd.TryGetValue(_ownSessionId, out float prevEnd)
                                 || serverEndLocal > prevEnd + 0.05f)
                             {
@@ -159,7 +159,7 @@ namespace LordeZa.Net
                             }
                         }
                     }
-                    else if (_lastHudSpeedtonesEndsAt > 0 && (long)Nm >= _lastHudSpeedtonesEndsAt)
+                    else if (_lastHudSpeedtonesEndsAt > 0 && (long)nowMs >= _lastHudSpeedtonesEndsAt)
                     {
                         _lastHudSpeedtonesEndsAt = 0;
                         _hud?.SyncSpeedtonesBuff(0);
@@ -526,8 +526,8 @@ namespace LordeZa.Net
             GetVisibilityReference(out refX, out refY);
             PartyMinimapCtx miniParty;
             bool hasMiniParty = TryGetPartyMinimapCtx(out miniParty);
-            float allR; int cap; float mn;
-            _hud.GetMinimapInnerSize(out allR, out mn);
+            float innerW; int cap; float innerH;
+            _hud.GetMinimapInnerSize(out innerW, out innerH);
             cap = 0;
             lock (_lock)
             {
@@ -543,7 +543,7 @@ namespace LordeZa.Net
                         _miniBuf.Add(new SeaHud.MiniDot
                         {
                             nx = g.x / WORLD_W, ny = g.y / WORLD_H,
-                            color = MINI_GLITTER, size = MinimapDotPx(allR, 10f)
+                            color = MINI_GLITTER, size = MinimapDotPx(innerW, 10f)
                         });
                     }
                 }
@@ -561,7 +561,7 @@ namespace LordeZa.Net
                         {
                             nx = n.x / WORLD_W, ny = n.y / WORLD_H,
                             worldX = n.x, worldY = n.y,
-                            color = MINI_BOSS, size = MinimapDotPx(allR, 18f),
+                            color = MINI_BOSS, size = MinimapDotPx(innerW, 18f),
                             isBoss = true
                         });
                     }
@@ -577,7 +577,7 @@ namespace LordeZa.Net
                         _miniBuf.Add(new SeaHud.MiniDot
                         {
                             nx = n.x / WORLD_W, ny = n.y / WORLD_H,
-                            color = MINI_NPC, size = MinimapDotPx(allR, 9f)
+                            color = MINI_NPC, size = MinimapDotPx(innerW, 9f)
                         });
                     }
 
@@ -601,7 +601,7 @@ namespace LordeZa.Net
                         {
                             nx = s.x / WORLD_W, ny = s.y / WORLD_H,
                             color = own ? MINI_OWN : inParty ? MINI_PARTY : MINI_ENEMY,
-                            size = MinimapDotPx(allR, 11f),
+                            size = MinimapDotPx(innerW, 11f),
                             ring = ring
                         });
                     }

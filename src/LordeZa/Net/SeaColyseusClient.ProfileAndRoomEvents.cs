@@ -164,12 +164,12 @@ namespace LordeZa.Net
             // Inbound combat (same retention as out target).
                     private void OnUnderAttack(Dictionary<string, object> m)
                     {
-                        string aid = GetStr(m, "attackerId");
-                        if (aid.Length > 0)
+                        string attackerId = GetStr(m, "attackerId");
+                        if (attackerId.Length > 0)
                         {
                             // Keyed by attacker id, so repeated hits from the same attacker
                             // refresh one entry instead of adding duplicates.
-                            _incoming[aid] = new CombatRef { kind = NormKind(GetStr(m, "attackerType")), expiry = Time.time + COMBAT_RETENTION };
+                            _incoming[attackerId] = new CombatRef { kind = NormKind(GetStr(m, "attackerType")), expiry = Time.time + COMBAT_RETENTION };
                         }
                         _lastUnderAttackAt = Time.time;
                         // Any incoming attack cancels a running logout countdown.
@@ -194,8 +194,8 @@ namespace LordeZa.Net
                         // VFX: floating damage number
                         SeaAudioManager.Instance?.PlayImpact(1f);
                         bool crit = GetBool(m, "critical");
-                        bool pow = GetBool(m, "powderShot");
-                        bool shl = GetBool(m, "shielded");
+                        bool powderShot = GetBool(m, "powderShot");
+                        bool shielded = GetBool(m, "shielded");
                         float dx = GetFloat(m, "x"), dy = GetFloat(m, "y");
                         // A position of exactly (0,0) is taken as missing and the target's current
                         // world position is used instead; a real hit at the origin is treated the
@@ -205,7 +205,7 @@ namespace LordeZa.Net
                         // The impact sound has already played at this point even when the number
                         // is off-screen.
                         if (!IsWorldInVisibility(dx, dy)) return;
-                        SpawnDamageFloat(dx, dy, amt, crit, pow, shl);
+                        SpawnDamageFloat(dx, dy, amt, crit, powderShot, shielded);
                         if (crit) SpawnCritBursts(dx, dy);
                     }
 

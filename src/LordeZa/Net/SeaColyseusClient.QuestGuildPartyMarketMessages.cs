@@ -29,10 +29,10 @@ namespace LordeZa.Net
             if (icon.Length == 0) icon = GetStr(m, "hud_info_icon");
             // The Turkish name is used only when the language is "tr", and it is also the fallback
             // when the English name is empty. It is used only in the log line.
-            string nm = SeaI18n.Current == "tr" ? GetStr(m, "nameTr") : GetStr(m, "nameEn");
-            if (nm.Length == 0) nm = GetStr(m, "nameTr");
+            string eventName = SeaI18n.Current == "tr" ? GetStr(m, "nameTr") : GetStr(m, "nameEn");
+            if (eventName.Length == 0) eventName = GetStr(m, "nameTr");
             _hud?.SetEventDoubleChaseState(active, endsAt, icon);
-            Debug.Log($"EVENT_STATE active={active} name='{nm}' endsAt={endsAt}");
+            Debug.Log($"EVENT_STATE active={active} name='{eventName}' endsAt={endsAt}");
         }
 
         private void HandleBossAnnounce(Dictionary<string, object> m)

@@ -36,14 +36,14 @@ namespace LordeZa.Net
         /// Posts the registration as hand-built JSON; values go through Quote so quotes in user
         /// input stay inside the string literals.
         /// </summary>
-        IEnumerator RunRegister(string u, string e, string p)
+        IEnumerator RunRegister(string username, string email, string password)
         {
-            Debug.Log("REGISTER_ATTEMPT user='" + u + "'");
+            Debug.Log("REGISTER_ATTEMPT user='" + username + "'");
             string txt = null;
             long code = 0;
             bool ok;
             string url = SeaConnectionConfig.HttpBaseUrl + "/api/auth/register";
-            string body = "{\"username\":" + Quote(u) + ",\"email\":" + Quote(e) + ",\"password\":" + Quote(p) + "}";
+            string body = "{\"username\":" + Quote(username) + ",\"email\":" + Quote(email) + ",\"password\":" + Quote(password) + "}";
             using (var req = new UnityEngine.Networking.UnityWebRequest(url, "POST"))
             {
                 req.uploadHandler = new UnityEngine.Networking.UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(body));
@@ -75,10 +75,10 @@ namespace LordeZa.Net
             if (token.Length > 0)
             {
                 // Eski dev akışı (pending kapalıysa server token dönebilir): otomatik giriş
-                SeaConnectionConfig.SetCredentials(u, p);
-                int mi = ExtractJsonInt(txt, "currentMap");
+                SeaConnectionConfig.SetCredentials(username, password);
+                int mapId = ExtractJsonInt(txt, "currentMap");
                 // A negative value means no map was returned, and the override is left unset.
-                if (mi >= 0) SeaConnectionConfig.SetMapOverride(mi);
+                if (mapId >= 0) SeaConnectionConfig.SetMapOverride(mapId);
                 if (_login != null) _login.ShowInfo("Hesap oluşturuldu, giriş yapılıyor...");
                 Debug.Log("REGISTER_OK auto-login");
                 // The connect runs inside this coroutine, so the register flow only finishes once
