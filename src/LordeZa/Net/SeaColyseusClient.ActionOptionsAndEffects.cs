@@ -165,12 +165,12 @@ namespace LordeZa.Net
             {
                 return;
             }
-            _assets.GetEffect("hitcritical", 1, 55, 2, new Action<Sprite[]>((f) => { _fxHit = f; }));
-            _assets.GetEffect("explosion", 1, 32, 1, new Action<Sprite[]>((f) => { _fxExplosion = f; }));
-            _assets.GetEffect("impactheal", 1, 39, 2, new Action<Sprite[]>((f) => { _fxHeal = f; }));
-            _assets.GetEffect("impactelectric", 1, 29, 2, new Action<Sprite[]>((f) => { _fxElectric = f; }));
-            _assets.GetEffect("fire", 1, 59, 2, new Action<Sprite[]>((f) => { _fxFire = f; }));
-            _assets.GetSprite("projectiles/cannonfire.png", new Action<Sprite>((s) => { _fxMuzzle = s; }));
+            _assets.GetEffect("hitcritical", 1, 55, 2, (f) => { _fxHit = f; });
+            _assets.GetEffect("explosion", 1, 32, 1, (f) => { _fxExplosion = f; });
+            _assets.GetEffect("impactheal", 1, 39, 2, (f) => { _fxHeal = f; });
+            _assets.GetEffect("impactelectric", 1, 29, 2, (f) => { _fxElectric = f; });
+            _assets.GetEffect("fire", 1, 59, 2, (f) => { _fxFire = f; });
+            _assets.GetSprite("projectiles/cannonfire.png", (s) => { _fxMuzzle = s; });
             PreloadCombatFxExtras();
         }
 
@@ -238,8 +238,8 @@ namespace LordeZa.Net
             {
                 for (int x = 0; x < w; x++)
                 {
-                    float u = (float)x / (float)(w - 1);
-                    float v = (float)y / (float)(h - 1);
+                    float u = (float)x / (w - 1);
+                    float v = (float)y / (h - 1);
                     // This is the diamond test |u-0.5|/0.5 + |v-0.5|/0.5 <= 1, which leaves fully
                     // transparent corners outside the rhombus.
                     bool inside = Mathf.Abs(u - 0.5f) / 0.5f + Mathf.Abs(v - 0.5f) / 0.5f <= 1f;

@@ -396,8 +396,8 @@ namespace LordeZa.Net
             }
 
             // The coordinates are cut to integers for the toast, e.g. 123.9 becomes "123".
-            float x = (float)GetFloat(m, "x");
-            float y = (float)GetFloat(m, "y");
+            float x = GetFloat(m, "x");
+            float y = GetFloat(m, "y");
             int mapId = GetInt(m, "mapId");
             string msg = ApplyTmpl(SeaI18n.T("spy_found_message"),
                 ("name", name),

@@ -312,7 +312,7 @@ namespace LordeZa.Net
             tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
             tex.Apply();
             Color32[] px = tex.GetPixels32();
-            Color32 bg = _cam != null ? (Color32)_cam.backgroundColor : (Color32)SeaColor;
+            Color32 bg = _cam != null ? _cam.backgroundColor : SeaColor;
             int n = 0;
             foreach (var c in px)
                 if (c.r != bg.r || c.g != bg.g || c.b != bg.b) n++;
