@@ -33,11 +33,11 @@ namespace LordeZa.Net
         void NavigateToCoord(int h, string vLabel)
         {
             if (_room == null || _ownShip == null || _isDead) return;
-            string vu = (vLabel ?? "").Trim().ToUpperInvariant();
+            string vKey = (vLabel ?? "").Trim().ToUpperInvariant();
             // The vertical label is trimmed and upper-cased before lookup, so " aa" matches "AA".
             // A null label becomes empty, which is not in the table and takes the invalid branch.
-            int vi = System.Array.IndexOf(VLabels(), vu);
-            if (vi < 0)
+            int vIndex = System.Array.IndexOf(VLabels(), vKey);
+            if (vIndex < 0)
             {
                 if (_hud != null) _hud.ShowToast("Geçerli koordinat gir: örn. 50 / AA", 3.5f, false);
                 Debug.Log(string.Format("NAV_COORD_INVALID h={0} v='{1}'", h, vLabel));
@@ -47,10 +47,10 @@ namespace LordeZa.Net
             // The target is the centre of the cell, not its corner, so h = 0 maps to 0.5/62 of
             // WORLD_W. Clamping h first means an out-of-range column still navigates to the
             // nearest edge cell instead of being rejected the way a bad vertical label is.
-            float tx = (h + 0.5f) / COORD_STEPS * WORLD_W, ty = (vi + 0.5f) / COORD_STEPS * WORLD_H;
+            float tx = (h + 0.5f) / COORD_STEPS * WORLD_W, ty = (vIndex + 0.5f) / COORD_STEPS * WORLD_H;
             HandleWorldMove(tx, ty);
             if (_hud != null) _hud.CloseMinimapPanels();
-            Debug.Log(string.Format("NAV_COORD_MOVE {0:00}/{1} -> world=({2:0},{3:0})", h, vu, tx, ty));
+            Debug.Log(string.Format("NAV_COORD_MOVE {0:00}/{1} -> world=({2:0},{3:0})", h, vKey, tx, ty));
         }
 
         static string AmmoName(int id)
@@ -137,13 +137,13 @@ namespace LordeZa.Net
                     // speedtonesBuffEndsAt.
                     double nowMs = (System.DateTime.UtcNow
                         - new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc)).TotalMilliseconds;
-                    long bEnd = _ownShip.speedtonesBuffEndsAt;
-                    if (bEnd > (long)nowMs)
+                    long buffEndsAt = _ownShip.speedtonesBuffEndsAt;
+                    if (buffEndsAt > (long)nowMs)
                     {
-                        if (bEnd != _lastHudSpeedtonesEndsAt)
+                        if (buffEndsAt != _lastHudSpeedtonesEndsAt)
                         {
-                            _lastHudSpeedtonesEndsAt = bEnd;
-                            _hud?.SyncSpeedtonesBuff(bEnd);
+                            _lastHudSpeedtonesEndsAt = buffEndsAt;
+                            _hud?.SyncSpeedtonesBuff(buffEndsAt);
                         }
                         if (!string.IsNullOrEmpty(_ownSessionId))
                         {
@@ -151,7 +151,7 @@ namespace LordeZa.Net
                             // example, 3000 ms remaining becomes _now + 3. The stored end only
                             // moves forward when it grows by more than 0.05 s, so small server
                             // jitter does not keep resetting the effect.
-                            float serverEndLocal = _now + (bEnd - (long)nowMs) / 1000f;
+                            float serverEndLocal = _now + (buffEndsAt - (long)nowMs) / 1000f;
                             if (!_speedtonesFxEnd.TryGetValue(_ownSessionId, out float prevEnd)
                                 || serverEndLocal > prevEnd + 0.05f)
                             {
@@ -459,20 +459,20 @@ namespace LordeZa.Net
         void EnsureMinimapSea()
         {
             if (_hud == null || _assets == null) return;
-            int mid = 0;
-            try { if (_room != null && _room.State != null) mid = _room.State.mapId; }
+            int mapId = 0;
+            try { if (_room != null && _room.State != null) mapId = _room.State.mapId; }
             catch { return; }
             // The minimap sea is reloaded only when the map id changes. If reading the room state
             // throws, the current sea is kept.
-            if (mid == _miniSeaMapId) return;
-            _miniSeaMapId = mid;
-            _assets.GetSprite("maps/minimaps/" + mid + ".png", sp =>
+            if (mapId == _miniSeaMapId) return;
+            _miniSeaMapId = mapId;
+            _assets.GetSprite("maps/minimaps/" + mapId + ".png", sp =>
             {
                 if (sp != null)
                 {
                     _hud.SetMinimapSea(sp);
                     _hud.SetIslandLandMarkersVisible(true);
-                    Debug.Log("MINIMAP_SEA_RENDERED maps/minimaps/" + mid + ".png (çerçeve içi, clip'li)");
+                    Debug.Log("MINIMAP_SEA_RENDERED maps/minimaps/" + mapId + ".png (çerçeve içi, clip'li)");
                 }
                 else
                 {

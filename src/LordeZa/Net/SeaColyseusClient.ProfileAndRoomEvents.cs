@@ -363,14 +363,14 @@ namespace LordeZa.Net
                     {
                         try
                         {
-                            byte[] dec = Convert.FromBase64String(b64);
+                            byte[] decoded = Convert.FromBase64String(b64);
                             byte[] snap = SeaPathfinding.BuildNavGridSnapshot();
                             // The decoded bytes overwrite the start of a freshly built snapshot,
                             // so a short payload leaves the rest of the grid as built locally and
                             // a long one is truncated to the snapshot length; copyN is what gets
                             // logged.
-                            int copyN = Math.Min(dec.Length, snap.Length);
-                            for (int gi = 0; gi < copyN; gi++) snap[gi] = dec[gi];
+                            int copyN = Math.Min(decoded.Length, snap.Length);
+                            for (int gi = 0; gi < copyN; gi++) snap[gi] = decoded[gi];
                             SeaPathfinding.ApplyNavGridSnapshot(snap);
                             Debug.Log($"NAV_GRID_APPLIED b64 bytes={copyN}");
                             // Returning here skips both the legacy "grid" path and the local
@@ -382,12 +382,12 @@ namespace LordeZa.Net
                             Debug.LogWarning("NAV_GRID_B64_FAIL " + ex.Message);
                         }
                     }
-                    if (m != null && m.TryGetValue("grid", out object gridObj) && gridObj is System.Collections.IList gl)
+                    if (m != null && m.TryGetValue("grid", out object gridObj) && gridObj is System.Collections.IList gridList)
                     {
                         // Legacy (pre-base64) snapshots.
                         byte[] snap = SeaPathfinding.BuildNavGridSnapshot();
                         int li = 0;
-                        foreach (var cell in gl)
+                        foreach (var cell in gridList)
                         {
                             if (li >= snap.Length) break;
                             // Only cells whose string form is exactly "1" become 1; anything else,
