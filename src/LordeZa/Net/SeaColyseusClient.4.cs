@@ -323,7 +323,7 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("ranking_state", d => OnRankingState(d));
             _room.OnMessage<Dictionary<string, object>>("rate_limited", d => OnRateLimited(d));
             _room.OnMessage<Dictionary<string, object>>("pet_error", d => OnPetError(d));
-            _room.OnMessage<Dictionary<string, object>>("ship_center_offsets_sync", d => OnShipCenterOffsetsResult(d));
+            _room.OnMessage<Dictionary<string, object>>("ship_center_offsets_sync", d => OnShipCenterOffsetsSync(d));
             _room.OnMessage<Dictionary<string, object>>("combat_target", OnCombatTargetMessage);
             _room.OnMessage<Dictionary<string, object>>("under_attack", OnUnderAttack);
             _room.OnMessage<Dictionary<string, object>>("damage_float", OnDamageFloat);

@@ -146,7 +146,7 @@ namespace LordeZa.Net
                         if (err.Length > 0) _hud?.ShowToast(err, 3f);
                     }
             
-            private void OnShipCenterOffsetsResult(Dictionary<string, object> m)
+            private void OnShipCenterOffsetsSync(Dictionary<string, object> m)
             {
                 if (_assets != null && m != null && m.TryGetValue("config", out object cfgObj) && cfgObj is Dictionary<string, object> cfg)
                     _assets.SetShipGeometryConfig(cfg);
