@@ -15,7 +15,7 @@ namespace LordeZa.Net
 {
     public partial class SeaColyseusClient : MonoBehaviour
     {
-        #region F-27 / F-40 / F-41 pochet
+        #region Event, boarding and blessing messages
 
         private void HandleEventState(Dictionary<string, object> m)
         {
@@ -29,10 +29,10 @@ namespace LordeZa.Net
             if (icon.Length == 0) icon = GetStr(m, "hud_info_icon");
             // The Turkish name is used only when the language is "tr", and it is also the fallback
             // when the English name is empty. It is used only in the log line.
-            string nm = SeaI18n.Current == "tr" ? GetStr(m, "nameTr") : GetStr(m, "nameEn");
-            if (nm.Length == 0) nm = GetStr(m, "nameTr");
+            string eventName = SeaI18n.Current == "tr" ? GetStr(m, "nameTr") : GetStr(m, "nameEn");
+            if (eventName.Length == 0) eventName = GetStr(m, "nameTr");
             _hud?.SetEventDoubleChaseState(active, endsAt, icon);
-            Debug.Log($"EVENT_STATE active={active} name='{nm}' endsAt={endsAt}");
+            Debug.Log($"EVENT_STATE active={active} name='{eventName}' endsAt={endsAt}");
         }
 
         private void HandleBossAnnounce(Dictionary<string, object> m)
@@ -66,7 +66,7 @@ namespace LordeZa.Net
         {
             string message = GetStr(m, "message");
             if (message.Length > 0)
-                _hud?.ShowToast(message, COMBAT_RETENTION, true);
+                _hud?.ShowToast(message, 10f, true);
         }
 
         private void OnTritonBlessingUsed(Dictionary<string, object> m)
@@ -357,7 +357,7 @@ namespace LordeZa.Net
             _hud?.SetGuildIslandOverview(m);
         }
 
-        #region F-25 / F-26 / F-39 dom
+        #region Guild island and siege messages
 
         private void OnGuildIslandActionResult(object m)
         {
@@ -410,7 +410,7 @@ namespace LordeZa.Net
 
         #endregion
 
-        #region F-27 / F-40 / F-41 mach
+        #region Party and market state messages
 
         private void OnPartyInvited(Dictionary<string, object> m)
         {
@@ -444,7 +444,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(SeaI18n.T("party_invite_rejected"), 3f, false);
         }
 
-        private void DispatchPartyMemberJoined(Dictionary<string, object> m)
+        private void OnPartyMemberJoined(Dictionary<string, object> m)
         {
             string memberName = GetStr(m, "memberName");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_member_joined"), ("member", memberName)), 3f, false);
@@ -471,19 +471,19 @@ namespace LordeZa.Net
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
         }
 
-        private void OnPartyLootModeSent(Dictionary<string, object> m)
+        private void OnPartyLootModeSet(Dictionary<string, object> m)
         {
             string mode = GetStr(m, "lootMode");
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_loot_mode_changed"), ("mode", mode)), 3f, false);
             Debug.Log("PARTY_LOOT_MODE_SET mode=" + mode);
         }
 
-        private void HandlePartyUpdatedTransfer(object m)
+        private void HandlePartyLeadershipTransferred(object m)
         {
             _hud?.ShowToast(SeaI18n.T("party_leadership_transferred"), 3f, false);
         }
 
-        private void HandlePartyLeaderSlotSet(object m)
+        private void HandlePartyLeaderChanged(object m)
         {
             _hud?.ShowToast(SeaI18n.T("party_leader_changed"), 3f, false);
         }
@@ -537,7 +537,7 @@ namespace LordeZa.Net
 
         #endregion
 
-        #region F-21 Market/Depo/Arttırma
+        #region Market/Depo/Arttırma
 
         private void OnMarketError(Dictionary<string, object> m)
         {

@@ -165,12 +165,12 @@ namespace LordeZa.Net
             {
                 return;
             }
-            _assets.GetEffect("hitcritical", 1, 55, 2, new Action<Sprite[]>((f) => { _fxHit = f; }));
-            _assets.GetEffect("explosion", 1, 32, 1, new Action<Sprite[]>((f) => { _fxExplosion = f; }));
-            _assets.GetEffect("impactheal", 1, AMMO_SHRAPNEL, 2, new Action<Sprite[]>((f) => { _fxHeal = f; }));
-            _assets.GetEffect("impactelectric", 1, 29, 2, new Action<Sprite[]>((f) => { _fxElectric = f; }));
-            _assets.GetEffect("fire", 1, 59, 2, new Action<Sprite[]>((f) => { _fxFire = f; }));
-            _assets.GetSprite("projectiles/cannonfire.png", new Action<Sprite>((s) => { _fxMuzzle = s; }));
+            _assets.GetEffect("hitcritical", 1, 55, 2, (f) => { _fxHit = f; });
+            _assets.GetEffect("explosion", 1, 32, 1, (f) => { _fxExplosion = f; });
+            _assets.GetEffect("impactheal", 1, 39, 2, (f) => { _fxHeal = f; });
+            _assets.GetEffect("impactelectric", 1, 29, 2, (f) => { _fxElectric = f; });
+            _assets.GetEffect("fire", 1, 59, 2, (f) => { _fxFire = f; });
+            _assets.GetSprite("projectiles/cannonfire.png", (s) => { _fxMuzzle = s; });
             PreloadCombatFxExtras();
         }
 
@@ -238,8 +238,8 @@ namespace LordeZa.Net
             {
                 for (int x = 0; x < w; x++)
                 {
-                    float u = (float)x / (float)(w - 1);
-                    float v = (float)y / (float)(h - 1);
+                    float u = (float)x / (w - 1);
+                    float v = (float)y / (h - 1);
                     // This is the diamond test |u-0.5|/0.5 + |v-0.5|/0.5 <= 1, which leaves fully
                     // transparent corners outside the rhombus.
                     bool inside = Mathf.Abs(u - 0.5f) / 0.5f + Mathf.Abs(v - 0.5f) / 0.5f <= 1f;
@@ -252,7 +252,7 @@ namespace LordeZa.Net
             tex.wrapMode = TextureWrapMode.Clamp;
             // The pixels-per-unit value here must match the divisor in SpawnClickTile, or the base
             // scale computed there will not hit the intended diamond size.
-            _diamondSprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), JOYSTICK_RADIUS_PX);
+            _diamondSprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
             return _diamondSprite;
         }
 
@@ -267,14 +267,14 @@ namespace LordeZa.Net
             }
             const float ISO_DIAMOND_SCENE_X = 0.67239994f;
             const float ISO_DIAMOND_SCENE_Y = 0.49199998f;
-            float spriteW = _diamondSprite.rect.width / JOYSTICK_RADIUS_PX;
-            float spriteH = _diamondSprite.rect.height / JOYSTICK_RADIUS_PX;
+            float spriteW = _diamondSprite.rect.width / 100f;
+            float spriteH = _diamondSprite.rect.height / 100f;
             // The base scale stretches the 82x60 sprite to a fixed scene footprint, whatever its
             // pixels-per-unit value.
             _clickTileBaseScale = new Vector2(ISO_DIAMOND_SCENE_X / spriteW, ISO_DIAMOND_SCENE_Y / spriteH);
             // Scene y is converted to world units by dividing by 0.02 and negating it, so tiles
             // lower on screen get a larger sort key.
-            float sortKey = -scenePos.y / 0.02f;
+            float sortKey = -scenePos.y / SeaCoordinates.SCALE;
             Transform t = _clickTileSr.transform;
             t.position = new Vector3(scenePos.x, scenePos.y - 0.29999998f, -3f);
             SeaRenderSort.ApplyFx(_clickTileSr, sortKey, 5);
@@ -300,7 +300,7 @@ namespace LordeZa.Net
                 return;
             }
             float ease = 1f - (1f - p) * (1f - p);
-            Vector3 scale = _clickTileBaseScale * (0.9f + ease * NET_REMOTE_SMOOTH_IDLE);
+            Vector3 scale = _clickTileBaseScale * (0.9f + ease * 0.2f);
             // Adding Vector3.forward keeps the z scale at 1, because the Vector2 base scale has no
             // z component.
             _clickTileSr.transform.localScale = scale + Vector3.forward;
@@ -369,7 +369,7 @@ namespace LordeZa.Net
                 {
                     // The player's own ship must be below IDLE_SAIL_HP and also at or under half
                     // HP. Other ships only need to be at or below IDLE_SAIL_HP.
-                    want = hpRatio < IDLE_SAIL_HP && hpRatio <= 0.5f;
+                    want = hpRatio < IDLE_SAIL_HP && hpRatio <= SHIP_FIRE_HP_PLAYER_MAX;
                 }
                 else
                 {
@@ -409,11 +409,11 @@ namespace LordeZa.Net
             // The 0.01 floor keeps a zero-height frame from causing a division by zero.
             float scale = size / Mathf.Max(0.01f, frameH);
             st.sr.transform.localScale = Vector3.one * scale;
-            float ax = hull * 0.26f - 0.32f;
+            float fireBottomY = hull * 0.26f - 0.32f;
             float heightSceneFire = frameH * scale;
             // The fire's bottom edge sits at hull*0.26-0.32, and half the scaled frame height is
             // added so the sprite, pivoted at its center, rises from that line.
-            st.sr.transform.localPosition = new Vector3(0f, ax + heightSceneFire * 0.5f, -0.01f);
+            st.sr.transform.localPosition = new Vector3(0f, fireBottomY + heightSceneFire * 0.5f, -0.01f);
             SeaRenderSort.MatchEntityOverlay(st.sr, hullSr, 4);
             st.sr.color = new Color(1f, 1f, 1f, isPlayerShip ? 0.96f : 0.95f);
         }
@@ -424,7 +424,7 @@ namespace LordeZa.Net
             {
                 return;
             }
-            const float fires = 6.6f;
+            const float FIRE_ANIM_FPS = 6.6f;
             foreach (KeyValuePair<string, ShipFireFxState> kv in _shipFireFx)
             {
                 ShipFireFxState st = kv.Value;
@@ -434,7 +434,7 @@ namespace LordeZa.Net
                 }
                 // Frames advance at 6.6 per second from the moment this ship's fire started
                 // showing, so ships that catch fire at different times animate out of step.
-                int idx = (int)((_now - st.animStart) * fires) % _fxFire.Length;
+                int idx = (int)((_now - st.animStart) * FIRE_ANIM_FPS) % _fxFire.Length;
                 // This guards against a negative elapsed time, since C# % keeps the sign of the
                 // left operand.
                 if (idx < 0)
@@ -458,7 +458,7 @@ namespace LordeZa.Net
         {
             // Scene coordinates are converted back to world units here: scene x/0.02, and negated
             // scene y/0.02.
-            SpawnDamageFloat(scenePos.x / 0.02f, -scenePos.y / 0.02f, dmg, false, false, false);
+            SpawnDamageFloat(scenePos.x / SeaCoordinates.SCALE, -scenePos.y / SeaCoordinates.SCALE, dmg, false, false, false);
         }
 
         private bool TryGetEntityWorldPos(string id, string kind, out float wx, out float wy)
@@ -560,15 +560,15 @@ namespace LordeZa.Net
                 cs.referenceResolution = new Vector2(1920f, 1080f);
             }
 
-            var go2 = new GameObject("df");
-            go2.transform.SetParent(_dmgCanvas.transform, false);
-            var rt = go2.AddComponent<RectTransform>();
+            var floatGo = new GameObject("df");
+            floatGo.transform.SetParent(_dmgCanvas.transform, false);
+            var rt = floatGo.AddComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(240f, 56f);
 
             var goText = new GameObject("txt");
-            goText.transform.SetParent(go2.transform, false);
+            goText.transform.SetParent(floatGo.transform, false);
             var rtText = goText.AddComponent<RectTransform>();
             var center = new Vector2(0.5f, 0.5f);
             rtText.anchorMin = center;
@@ -605,7 +605,7 @@ namespace LordeZa.Net
                 // beyond half the text width when the text is wider.
                 float gapX = Mathf.Max(SIDE_ICON_LEFT_GAP, textHalf + 4f);
                 powderImg = PlaceDmgFloatSideIcon(
-                    go2.transform,
+                    floatGo.transform,
                     _dmgPowderIcon,
                     iconSize,
                     0.55f,
@@ -618,7 +618,7 @@ namespace LordeZa.Net
                 // beyond half the text width.
                 float gapX = Mathf.Max(SIDE_ICON_RIGHT_GAP, textHalf + 8f);
                 shieldImg = PlaceDmgFloatSideIcon(
-                    go2.transform,
+                    floatGo.transform,
                     _dmgShieldIcon,
                     iconSize,
                     0.55f,
@@ -634,7 +634,7 @@ namespace LordeZa.Net
             // The start point is lifted 88 world units above the entity before rising.
             Vector3 baseScene = SeaCoordinates.WorldToScene(worldX, worldY - 88f);
             // The loop also ends if the object or the camera is destroyed mid-animation.
-            while (elapsed < dur && go2 != null && _cam != null)
+            while (elapsed < dur && floatGo != null && _cam != null)
             {
                 elapsed += Time.deltaTime;
                 float p = Mathf.Clamp01(elapsed / dur);
@@ -642,8 +642,8 @@ namespace LordeZa.Net
                 // halfway through, the offset is about 0.67 of the full rise.
                 float riseOff = Mathf.Pow(p, 0.58f) * riseWorld;
                 Vector3 wp = baseScene + new Vector3(
-                    driftWorld * p * 0.02f,
-                    riseOff * 0.02f,
+                    driftWorld * p * SeaCoordinates.SCALE,
+                    riseOff * SeaCoordinates.SCALE,
                     0f);
                 Vector3 sp = _cam.WorldToScreenPoint(wp);
                 rt.position = sp;
@@ -664,9 +664,9 @@ namespace LordeZa.Net
                 }
                 yield return null;
             }
-            if (go2 != null)
+            if (floatGo != null)
             {
-                Destroy(go2);
+                Destroy(floatGo);
             }
         }
 
@@ -689,13 +689,13 @@ namespace LordeZa.Net
         {
             if (entitySr != null)
             {
-                entitySr.color = new Color(0.4f, 0.4f, MONSTER_SCALE, 0.7f);
+                entitySr.color = new Color(0.4f, 0.4f, 0.45f, 0.7f);
             }
             GameObject go = _sinkPool.Get();
             SpriteRenderer sr = go.GetComponent<SpriteRenderer>();
             SeaRenderSort.ApplyFxAtScene(sr, scenePos, 6);
             go.transform.localScale = Vector3.one * 0.7f;
-            sr.color = new Color(0.15f, 0.15f, NET_REMOTE_SMOOTH_IDLE, 0.9f);
+            sr.color = new Color(0.15f, 0.15f, 0.2f, 0.9f);
             SeaFxFloat fl = go.GetComponent<SeaFxFloat>();
             fl.lifetime = 1.5f;
             fl.rise = -0.4f;
@@ -729,10 +729,9 @@ namespace LordeZa.Net
             }
             slot.frames = frames;
             slot.start = _now;
-            // Duration is the frame count divided by fps, with SPEEDTONES_MOVE_THRESHOLD as the
-            // lower bound, so a short sequence or a high fps still stays visible for that minimum
-            // time.
-            slot.dur = Mathf.Max(SPEEDTONES_MOVE_THRESHOLD, frames.Length / fps);
+            // Duration is the frame count divided by fps, with 0.05 s as the lower bound, so a
+            // short sequence or a high fps still stays visible for that minimum time.
+            slot.dur = Mathf.Max(0.05f, frames.Length / fps);
             slot.active = true;
             slot.sr.gameObject.SetActive(true);
             slot.sr.transform.localScale = Vector3.one * scale;

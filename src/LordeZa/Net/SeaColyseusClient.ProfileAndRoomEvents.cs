@@ -39,7 +39,7 @@ namespace LordeZa.Net
                         bool claimable = !_dailyAutoConsumed && GetBool(m, "canClaimToday");
                         if (claimable) _dailyAutoConsumed = true;
                         _hud?.ShowDailyLoginModal(m, claimable);
-                        // This flag counts toward IsP3AllOK even when the modal is not
+                        // This flag counts toward AllStateRepliesReceived even when the modal is not
                         // claimable.
                         _p3DailyOK = true;
                         if (SeaConnectionConfig.AutoVerify)
@@ -146,7 +146,7 @@ namespace LordeZa.Net
                         if (err.Length > 0) _hud?.ShowToast(err, 3f);
                     }
             
-            private void OnShipCenterOffsetsResult(Dictionary<string, object> m)
+            private void OnShipCenterOffsetsSync(Dictionary<string, object> m)
             {
                 if (_assets != null && m != null && m.TryGetValue("config", out object cfgObj) && cfgObj is Dictionary<string, object> cfg)
                     _assets.SetShipGeometryConfig(cfg);
@@ -162,21 +162,21 @@ namespace LordeZa.Net
             }
 
             // Inbound combat (same retention as out target).
-                    private void mirrorUnderAttack(Dictionary<string, object> m)
+                    private void OnUnderAttack(Dictionary<string, object> m)
                     {
-                        string aid = GetStr(m, "attackerId");
-                        if (aid.Length > 0)
+                        string attackerId = GetStr(m, "attackerId");
+                        if (attackerId.Length > 0)
                         {
                             // Keyed by attacker id, so repeated hits from the same attacker
                             // refresh one entry instead of adding duplicates.
-                            _incoming[aid] = new CombatRef { kind = NormKind(GetStr(m, "attackerType")), expiry = Time.time + COMBAT_RETENTION };
+                            _incoming[attackerId] = new CombatRef { kind = NormKind(GetStr(m, "attackerType")), expiry = Time.time + COMBAT_RETENTION };
                         }
                         _lastUnderAttackAt = Time.time;
                         // Any incoming attack cancels a running logout countdown.
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled_attack"));
                     }
 
-                    private void mirrorDamageEvent(Dictionary<string, object> m)
+                    private void OnDamageFloat(Dictionary<string, object> m)
                     {
                         // Backend attacker/defender — incoming from server as target.
                         if (GetStr(m, "targetId") == _ownSessionId)
@@ -194,8 +194,8 @@ namespace LordeZa.Net
                         // VFX: floating damage number
                         SeaAudioManager.Instance?.PlayImpact(1f);
                         bool crit = GetBool(m, "critical");
-                        bool pow = GetBool(m, "powderShot");
-                        bool shl = GetBool(m, "shielded");
+                        bool powderShot = GetBool(m, "powderShot");
+                        bool shielded = GetBool(m, "shielded");
                         float dx = GetFloat(m, "x"), dy = GetFloat(m, "y");
                         // A position of exactly (0,0) is taken as missing and the target's current
                         // world position is used instead; a real hit at the origin is treated the
@@ -205,7 +205,7 @@ namespace LordeZa.Net
                         // The impact sound has already played at this point even when the number
                         // is off-screen.
                         if (!IsWorldInVisibility(dx, dy)) return;
-                        SpawnDamageFloat(dx, dy, amt, crit, pow, shl);
+                        SpawnDamageFloat(dx, dy, amt, crit, powderShot, shielded);
                         if (crit) SpawnCritBursts(dx, dy);
                     }
 
@@ -297,9 +297,9 @@ namespace LordeZa.Net
             }
 
             /// <summary>
-            /// True only after every phase-3 reply flag has been set by its handler.
+            /// True only after every requested state reply flag has been set by its handler.
             /// </summary>
-            private bool IsP3AllOK()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
+            private bool AllStateRepliesReceived()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
             private void OnLogoutCancelled()
                     {
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled"));
@@ -363,14 +363,14 @@ namespace LordeZa.Net
                     {
                         try
                         {
-                            byte[] dec = Convert.FromBase64String(b64);
+                            byte[] decoded = Convert.FromBase64String(b64);
                             byte[] snap = SeaPathfinding.BuildNavGridSnapshot();
                             // The decoded bytes overwrite the start of a freshly built snapshot,
                             // so a short payload leaves the rest of the grid as built locally and
                             // a long one is truncated to the snapshot length; copyN is what gets
                             // logged.
-                            int copyN = Math.Min(dec.Length, snap.Length);
-                            for (int gi = 0; gi < copyN; gi++) snap[gi] = dec[gi];
+                            int copyN = Math.Min(decoded.Length, snap.Length);
+                            for (int gi = 0; gi < copyN; gi++) snap[gi] = decoded[gi];
                             SeaPathfinding.ApplyNavGridSnapshot(snap);
                             Debug.Log($"NAV_GRID_APPLIED b64 bytes={copyN}");
                             // Returning here skips both the legacy "grid" path and the local
@@ -382,12 +382,12 @@ namespace LordeZa.Net
                             Debug.LogWarning("NAV_GRID_B64_FAIL " + ex.Message);
                         }
                     }
-                    if (m != null && m.TryGetValue("grid", out object gridObj) && gridObj is System.Collections.IList gl)
+                    if (m != null && m.TryGetValue("grid", out object gridObj) && gridObj is System.Collections.IList gridList)
                     {
                         // Legacy (pre-base64) snapshots.
                         byte[] snap = SeaPathfinding.BuildNavGridSnapshot();
                         int li = 0;
-                        foreach (var cell in gl)
+                        foreach (var cell in gridList)
                         {
                             if (li >= snap.Length) break;
                             // Only cells whose string form is exactly "1" become 1; anything else,
@@ -415,11 +415,11 @@ namespace LordeZa.Net
                     Debug.Log("ADMIRAL_SPAWNED");
                 }
 
-                internal void NoOp2(object _)
+                internal void OnElitePointsGained(object _)
                 {
                 }
 
-                internal void NoOp3(object _)
+                internal void OnBattlePointsGained(object _)
                 {
                 }
 

@@ -160,15 +160,15 @@ namespace LordeZa.Net
         void OnPlayerSunk(Dictionary<string, object> msg)
         {
             string attackerName = GetStr(msg, "attackerName");
-            string torpGuild = GetStr(msg, "attackerGuildTag").Trim();
+            string attackerGuildTag = GetStr(msg, "attackerGuildTag").Trim();
             int attackerHp = GetInt(msg, "attackerHitPoints");
             // A hit-point value of 0 is treated as missing, and the battle points are used
             // instead.
             if (attackerHp == 0) attackerHp = GetInt(msg, "attackerBattlePoints");
             // The guild tag is added only when both the tag and the name are present, e.g. "Name
             // [TAG]"; otherwise only the name is shown, which may be empty.
-            string attackerLabel = torpGuild.Length > 0 && attackerName.Length > 0
-                ? attackerName + " [" + torpGuild + "]"
+            string attackerLabel = attackerGuildTag.Length > 0 && attackerName.Length > 0
+                ? attackerName + " [" + attackerGuildTag + "]"
                 : attackerName;
 
             // The death flags are set before the modal opens, so the respawn or exit callbacks act
@@ -211,9 +211,9 @@ namespace LordeZa.Net
             ApplySharedFuelFromTransit(msg);
             // A negative travelFuelCost was clamped to 0 above, so a missing or bogus cost
             // never blocks the switch.
-            if (fuel < travelCost)
+            if (_sharedFuel < travelCost)
             {
-                Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {fuel}, need {travelCost})");
+                Debug.Log($"[SeaNet] map_change BLOCKED — insufficient fuel (have {_sharedFuel}, need {travelCost})");
                 _isSwitchingMap = false;
                 _suppressMapBannerUntilAway = false;
                 return;
@@ -233,7 +233,7 @@ namespace LordeZa.Net
             _isSwitchingMap = false;
             _pendingMapChangeTarget = 0;
             _suppressMapBannerUntilAway = false;
-            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), NET_LOCAL_POS_SNAP_SC);
+            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), 4.8f);
         }
 
         private void OnMapChangeRejected(Dictionary<string, object> msg)
@@ -244,7 +244,7 @@ namespace LordeZa.Net
             var reason = GetStr(msg, "reason");
             // The reason is treated as an i18n key, not as display text.
             var key = reason.Length > 0 ? SeaI18n.T(reason) : SeaI18n.T("map_change_denied_message");
-            _hud?.ShowToast(key, NET_LOCAL_POS_SNAP_SC);
+            _hud?.ShowToast(key, 4.8f);
             Debug.Log($"MAP_CHANGE_REJECTED reason={reason}");
         }
 
@@ -396,8 +396,8 @@ namespace LordeZa.Net
             }
 
             // The coordinates are cut to integers for the toast, e.g. 123.9 becomes "123".
-            float x = (float)GetFloat(m, "x");
-            float y = (float)GetFloat(m, "y");
+            float x = GetFloat(m, "x");
+            float y = GetFloat(m, "y");
             int mapId = GetInt(m, "mapId");
             string msg = ApplyTmpl(SeaI18n.T("spy_found_message"),
                 ("name", name),
@@ -458,14 +458,14 @@ namespace LordeZa.Net
             if (source.Length == 0) source = "direct";
             string lootReceiver = GetStr(m, "lootReceiverName").Trim();
 
-            var rlist = new List<string>();
-            if (xp > 0) rlist.Add($"{FormatRwdNum(xp)} {SeaI18n.T("reward_unit_xp")}");
-            if (gold > 0) rlist.Add($"{FormatRwdNum(gold)} {SeaI18n.T("reward_unit_gold")}");
-            if (pearls > 0) rlist.Add($"{FormatRwdNum(pearls)} {SeaI18n.T("reward_unit_pearls")}");
+            var parts = new List<string>();
+            if (xp > 0) parts.Add($"{FormatRwdNum(xp)} {SeaI18n.T("reward_unit_xp")}");
+            if (gold > 0) parts.Add($"{FormatRwdNum(gold)} {SeaI18n.T("reward_unit_gold")}");
+            if (pearls > 0) parts.Add($"{FormatRwdNum(pearls)} {SeaI18n.T("reward_unit_pearls")}");
 
             // A kill with no positive rewards shows no toast, but it still marks the reward check
             // as passed.
-            if (rlist.Count > 0)
+            if (parts.Count > 0)
             {
                 // Party loot and XP share add a bracketed source label, plus the receiver's name
                 // when one is given; a direct kill adds nothing.
@@ -478,14 +478,14 @@ namespace LordeZa.Net
                             ? " [" + SeaI18n.T("reward_source_party_xp_share") + " - " + SeaI18n.T("reward_loot_recipient_label") + ": " + lootReceiver + "]"
                             : " [" + SeaI18n.T("reward_source_party_xp_share") + "]")
                         : "";
-                string lrs = string.Join(", ", rlist);
+                string rewardsText = string.Join(", ", parts);
                 string toast = targetKind == "monster"
                     ? ApplyTmpl(SeaI18n.T("reward_monster_kill"),
                         ("targetName", targetName),
-                        ("rewards", lrs)) + suffix
+                        ("rewards", rewardsText)) + suffix
                     : ApplyTmpl(SeaI18n.T("reward_kill_npc_message"),
                         ("targetName", targetName),
-                        ("rewards", lrs)) + suffix;
+                        ("rewards", rewardsText)) + suffix;
                 _hud?.ShowToast(toast, 3.2f);
                 Debug.Log($"REWARD_TOAST '{toast}'");
             }
@@ -612,11 +612,11 @@ namespace LordeZa.Net
             int maxHp = GetInt(m, "bossMaxHp");
             // Without a max HP from the server, the boss bar starts full at 50,000 / 50,000.
             if (maxHp <= 0) maxHp = 50_000;
-            _bossBossId = GetStr(m, "bossNpcId");
+            _bossNpcId = GetStr(m, "bossNpcId");
             _bossMaxHp = maxHp;
             _hud?.SetBossHp(name, maxHp, maxHp);
             _hud?.SetSmCounter(0);
-            Debug.Log($"SPECIAL_MAP_BOSS_SPAWNED name={name} npcId={_bossBossId} maxHp={maxHp}");
+            Debug.Log($"SPECIAL_MAP_BOSS_SPAWNED name={name} npcId={_bossNpcId} maxHp={maxHp}");
         }
 
         void OnSmBossHpMsg(Dictionary<string, object> m)
@@ -633,7 +633,7 @@ namespace LordeZa.Net
             // is used when neither id is found.
             if (npcId.Length > 0 && _npcStates.TryGetValue(npcId, out var st))
                 name = string.IsNullOrEmpty(st.nameTr) ? st.name : st.nameTr;
-            if (name.Length == 0 && _bossBossId.Length > 0 && _npcStates.TryGetValue(_bossBossId, out var st2))
+            if (name.Length == 0 && _bossNpcId.Length > 0 && _npcStates.TryGetValue(_bossNpcId, out var st2))
                 name = string.IsNullOrEmpty(st2.nameTr) ? st2.name : st2.nameTr;
             if (name.Length == 0) name = "Boss";
             if (maxHp > 0) _bossMaxHp = maxHp;
@@ -647,7 +647,7 @@ namespace LordeZa.Net
             _hud?.ClearBossHp();
             // Clearing the id and max HP here keeps a later HP message from reusing the old boss's
             // name or scale.
-            _bossBossId = "";
+            _bossNpcId = "";
             _bossMaxHp = 0;
             // -1 is passed here, while other places pass 0 or a positive count; its meaning is up
             // to SetSmCounter.

@@ -14,11 +14,11 @@ namespace LordeZa.Net
             // The grid has 62 vertical labels: "A0", then "AA".."AZ", "BA".."BZ" and "CA".."CI" (1
             // + 26 + 26 + 9 = 62), matching the 62 cells used by CoordLabel and NavigateToCoord.
             // The array is built once and cached in _vLabels.
-            List<string> L = new List<string> { "A0" };
-            for (int i = 0; i < 26; i++) L.Add("A" + (char)(65 + i));
-            for (int i = 0; i < 26; i++) L.Add("B" + (char)(65 + i));
-            for (int i = 0; i < 9; i++) L.Add("C" + (char)(65 + i));
-            _vLabels = L.ToArray();
+            List<string> labels = new List<string> { "A0" };
+            for (int i = 0; i < 26; i++) labels.Add("A" + (char)(65 + i));
+            for (int i = 0; i < 26; i++) labels.Add("B" + (char)(65 + i));
+            for (int i = 0; i < 9; i++) labels.Add("C" + (char)(65 + i));
+            _vLabels = labels.ToArray();
             return _vLabels;
         }
         static string CoordLabel(float wx, float wy)
@@ -26,31 +26,31 @@ namespace LordeZa.Net
             // The world is split into 62 cells per axis, and clamping keeps the world edge (wx ==
             // WORLD_W) in cell 61 rather than 62. For example, wx = WORLD_W / 2 gives floor(31.0)
             // = 31.
-            int cx = Mathf.Clamp(Mathf.FloorToInt(wx / WORLD_W * 62f), 0, 61);
-            int cy = Mathf.Clamp(Mathf.FloorToInt(wy / WORLD_H * 62f), 0, 61);
+            int cx = Mathf.Clamp(Mathf.FloorToInt(wx / WORLD_W * COORD_STEPS), 0, COORD_STEPS - 1);
+            int cy = Mathf.Clamp(Mathf.FloorToInt(wy / WORLD_H * COORD_STEPS), 0, COORD_STEPS - 1);
             return string.Format("{0:00} / {1}", cx, VLabels()[cy]);
         }
         void NavigateToCoord(int h, string vLabel)
         {
             if (_room == null || _ownShip == null || _isDead) return;
-            string vu = (vLabel ?? "").Trim().ToUpperInvariant();
+            string vKey = (vLabel ?? "").Trim().ToUpperInvariant();
             // The vertical label is trimmed and upper-cased before lookup, so " aa" matches "AA".
             // A null label becomes empty, which is not in the table and takes the invalid branch.
-            int vi = System.Array.IndexOf(VLabels(), vu);
-            if (vi < 0)
+            int vIndex = System.Array.IndexOf(VLabels(), vKey);
+            if (vIndex < 0)
             {
                 if (_hud != null) _hud.ShowToast("Geçerli koordinat gir: örn. 50 / AA", 3.5f, false);
                 Debug.Log(string.Format("NAV_COORD_INVALID h={0} v='{1}'", h, vLabel));
                 return;
             }
-            h = Mathf.Clamp(h, 0, 61);
+            h = Mathf.Clamp(h, 0, COORD_STEPS - 1);
             // The target is the centre of the cell, not its corner, so h = 0 maps to 0.5/62 of
             // WORLD_W. Clamping h first means an out-of-range column still navigates to the
             // nearest edge cell instead of being rejected the way a bad vertical label is.
-            float tx = (h + 0.5f) / 62f * WORLD_W, ty = (vi + 0.5f) / 62f * WORLD_H;
+            float tx = (h + 0.5f) / COORD_STEPS * WORLD_W, ty = (vIndex + 0.5f) / COORD_STEPS * WORLD_H;
             HandleWorldMove(tx, ty);
             if (_hud != null) _hud.CloseMinimapPanels();
-            Debug.Log(string.Format("NAV_COORD_MOVE {0:00}/{1} -> world=({2:0},{3:0})", h, vu, tx, ty));
+            Debug.Log(string.Format("NAV_COORD_MOVE {0:00}/{1} -> world=({2:0},{3:0})", h, vKey, tx, ty));
         }
 
         static string AmmoName(int id)
@@ -118,7 +118,7 @@ namespace LordeZa.Net
                 if (!_repairing)SeaAudioManager.Instance?.StopRepair();}
             _hud.SetRepairing(_repairing);
             // Maps _targetZoom onto 0..1 for the HUD: 30 gives 0, and 9.75 gives 1 (30 - 20.25).
-            _hud.SetZoom01((30f - _targetZoom) / 20.25f);
+            _hud.SetZoom01((ZOOM_FAR - _targetZoom) / (ZOOM_FAR - ZOOM_NEAR));
             if (_hud != null) _hud.SetCrystals(_ownShip.crystals);
             RefreshAmmoCount();
 
@@ -135,31 +135,31 @@ namespace LordeZa.Net
                     if (ownRenderer.color != ownColor) ownRenderer.color = ownColor;
                     // This is the current Unix time in milliseconds, the same unit as
                     // speedtonesBuffEndsAt.
-                    double Nm = (System.DateTime.UtcNow
+                    double nowMs = (System.DateTime.UtcNow
                         - new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc)).TotalMilliseconds;
-                    long bEnd = _ownShip.speedtonesBuffEndsAt;
-                    if (bEnd > (long)Nm)
+                    long buffEndsAt = _ownShip.speedtonesBuffEndsAt;
+                    if (buffEndsAt > (long)nowMs)
                     {
-                        if (bEnd != _lastHudSpeedtonesEndsAt)
+                        if (buffEndsAt != _lastHudSpeedtonesEndsAt)
                         {
-                            _lastHudSpeedtonesEndsAt = bEnd;
-                            _hud?.SyncSpeedtonesBuff(bEnd);
+                            _lastHudSpeedtonesEndsAt = buffEndsAt;
+                            _hud?.SyncSpeedtonesBuff(buffEndsAt);
                         }
                         if (!string.IsNullOrEmpty(_ownSessionId))
                         {
                             // Converts the server end time into the local _now timebase: for
                             // example, 3000 ms remaining becomes _now + 3. The stored end only
-                            // moves forward when it grows by more than SPEEDTONES_MOVE_THRESHOLD,
-                            // so small server jitter does not keep resetting the effect.
-                            float serverEndLocal = _now + (bEnd - (long)Nm) / 1000f;
+                            // moves forward when it grows by more than 0.05 s, so small server
+                            // jitter does not keep resetting the effect.
+                            float serverEndLocal = _now + (buffEndsAt - (long)nowMs) / 1000f;
                             if (!_speedtonesFxEnd.TryGetValue(_ownSessionId, out float prevEnd)
-                                || serverEndLocal > prevEnd + SPEEDTONES_MOVE_THRESHOLD)
+                                || serverEndLocal > prevEnd + 0.05f)
                             {
                                 _speedtonesFxEnd[_ownSessionId] = serverEndLocal;
                             }
                         }
                     }
-                    else if (_lastHudSpeedtonesEndsAt > 0 && (long)Nm >= _lastHudSpeedtonesEndsAt)
+                    else if (_lastHudSpeedtonesEndsAt > 0 && (long)nowMs >= _lastHudSpeedtonesEndsAt)
                     {
                         _lastHudSpeedtonesEndsAt = 0;
                         _hud?.SyncSpeedtonesBuff(0);
@@ -459,20 +459,20 @@ namespace LordeZa.Net
         void EnsureMinimapSea()
         {
             if (_hud == null || _assets == null) return;
-            int mid = 0;
-            try { if (_room != null && _room.State != null) mid = _room.State.mapId; }
+            int mapId = 0;
+            try { if (_room != null && _room.State != null) mapId = _room.State.mapId; }
             catch { return; }
             // The minimap sea is reloaded only when the map id changes. If reading the room state
             // throws, the current sea is kept.
-            if (mid == _miniSeaMapId) return;
-            _miniSeaMapId = mid;
-            _assets.GetSprite("maps/minimaps/" + mid + ".png", sp =>
+            if (mapId == _miniSeaMapId) return;
+            _miniSeaMapId = mapId;
+            _assets.GetSprite("maps/minimaps/" + mapId + ".png", sp =>
             {
                 if (sp != null)
                 {
                     _hud.SetMinimapSea(sp);
                     _hud.SetIslandLandMarkersVisible(true);
-                    Debug.Log("MINIMAP_SEA_RENDERED maps/minimaps/" + mid + ".png (çerçeve içi, clip'li)");
+                    Debug.Log("MINIMAP_SEA_RENDERED maps/minimaps/" + mapId + ".png (çerçeve içi, clip'li)");
                 }
                 else
                 {
@@ -526,8 +526,8 @@ namespace LordeZa.Net
             GetVisibilityReference(out refX, out refY);
             PartyMinimapCtx miniParty;
             bool hasMiniParty = TryGetPartyMinimapCtx(out miniParty);
-            float allR; int cap; float mn;
-            _hud.GetMinimapInnerSize(out allR, out mn);
+            float innerW; int cap; float innerH;
+            _hud.GetMinimapInnerSize(out innerW, out innerH);
             cap = 0;
             lock (_lock)
             {
@@ -543,7 +543,7 @@ namespace LordeZa.Net
                         _miniBuf.Add(new SeaHud.MiniDot
                         {
                             nx = g.x / WORLD_W, ny = g.y / WORLD_H,
-                            color = MINI_GLITTER, size = MinimapDotPx(allR, 10f)
+                            color = MINI_GLITTER, size = MinimapDotPx(innerW, 10f)
                         });
                     }
                 }
@@ -561,7 +561,7 @@ namespace LordeZa.Net
                         {
                             nx = n.x / WORLD_W, ny = n.y / WORLD_H,
                             worldX = n.x, worldY = n.y,
-                            color = MINI_BOSS, size = MinimapDotPx(allR, 18f),
+                            color = MINI_BOSS, size = MinimapDotPx(innerW, 18f),
                             isBoss = true
                         });
                     }
@@ -577,7 +577,7 @@ namespace LordeZa.Net
                         _miniBuf.Add(new SeaHud.MiniDot
                         {
                             nx = n.x / WORLD_W, ny = n.y / WORLD_H,
-                            color = MINI_NPC, size = MinimapDotPx(allR, 9f)
+                            color = MINI_NPC, size = MinimapDotPx(innerW, 9f)
                         });
                     }
 
@@ -601,7 +601,7 @@ namespace LordeZa.Net
                         {
                             nx = s.x / WORLD_W, ny = s.y / WORLD_H,
                             color = own ? MINI_OWN : inParty ? MINI_PARTY : MINI_ENEMY,
-                            size = MinimapDotPx(allR, 11f),
+                            size = MinimapDotPx(innerW, 11f),
                             ring = ring
                         });
                     }
