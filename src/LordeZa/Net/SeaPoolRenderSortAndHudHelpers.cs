@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace LordeZa.Net
 {
     // ═══════════════════════════════════════════════════════════════
-    // A1 — SeaPool
+    // SeaPool
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaPool
@@ -79,7 +79,7 @@ namespace LordeZa.Net
     }
 
     // ═══════════════════════════════════════════════════════════════
-    // A3 — SeaPerformanceHud (SeaConnectionConfig.DebugMode)
+    // SeaPerformanceHud (SeaConnectionConfig.DebugMode)
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaPerformanceHud
@@ -131,7 +131,7 @@ namespace LordeZa.Net
     }
 
     /// <summary>
-    /// A2 — LordeZa render sort.
+    /// LordeZa render sort.
     /// Unity: SortingLayer > Order in Layer.
     /// </summary>
     public static class SeaRenderSort
@@ -293,7 +293,7 @@ namespace LordeZa.Net
     }
 
     // ═══════════════════════════════════════════════════════════════
-    // A4 — SeaMobileHud (virtual joystick visual, mobile only)
+    // SeaMobileHud (virtual joystick visual, mobile only)
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaMobileHud
@@ -335,7 +335,7 @@ namespace LordeZa.Net
     }
 
     /// <summary>
-    /// A5 — Responsive Canvas (referans 1024×768, Match Width Or Height).
+    /// Responsive Canvas (referans 1024×768, Match Width Or Height).
     /// </summary>
     public static class SeaResponsiveUiScale
     {

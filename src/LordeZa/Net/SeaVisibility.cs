@@ -3,7 +3,7 @@ using UnityEngine;
 namespace LordeZa.Net
 {
     // ═══════════════════════════════════════════════════════════════
-    // A6 — Visibility (±7 coord, 150px/coord)
+    // Visibility (±7 coord, 150px/coord)
     // ═══════════════════════════════════════════════════════════════
 
     public static class SeaVisibility
