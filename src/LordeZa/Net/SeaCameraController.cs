@@ -74,7 +74,7 @@ namespace LordeZa.Net
             if (cam == null) { viewWorldW = viewWorldH = 0f; return; }
             // 0.02 scene units per world pixel; for example ortho size 13 gives 2 × 13 / 0.02 =
             // 1300 world px tall.
-            viewWorldH = 2f * cam.orthographicSize / 0.02f;
+            viewWorldH = 2f * cam.orthographicSize / SeaCoordinates.SCALE;
             // Max(1, …) guards against a zero-height viewport.
             float aspect = (float)cam.pixelWidth / Mathf.Max(1, cam.pixelHeight);
             viewWorldW = viewWorldH * aspect;
@@ -112,8 +112,8 @@ namespace LordeZa.Net
                 _panOffset = Vector3.zero;
                 // Converts the followed scene position back to world px, with Y flipped because
                 // world Y grows downward, so manual panning starts from where the view is now.
-                _camWorldX = _camPos.x / 0.02f;
-                _camWorldY = -_camPos.y / 0.02f;
+                _camWorldX = _camPos.x / SeaCoordinates.SCALE;
+                _camWorldY = -_camPos.y / SeaCoordinates.SCALE;
             }
             // Clears UI selection so a focused control does not take the pan input.
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
@@ -163,7 +163,7 @@ namespace LordeZa.Net
                 // World px per screen pixel: the ortho height in world px divided by the
                 // viewport's pixel height, so the map moves with the cursor. Mouse Y is up-positive
                 // and world Y is down-positive, hence the plus sign.
-                float worldPerPixel = _cam.orthographicSize * 2f / Mathf.Max(1, _cam.pixelHeight) / 0.02f;
+                float worldPerPixel = _cam.orthographicSize * 2f / Mathf.Max(1, _cam.pixelHeight) / SeaCoordinates.SCALE;
                 _camWorldX -= delta.x * worldPerPixel;
                 _camWorldY += delta.y * worldPerPixel;
             }
@@ -171,7 +171,7 @@ namespace LordeZa.Net
             if (touchJoystickAxis.sqrMagnitude > 0.001f)
             {
                 BeginManualPan();
-                float spdX = TouchPanSpeed * Time.deltaTime / 0.02f;
+                float spdX = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
                 _camWorldX += touchJoystickAxis.x * spdX;
                 // Joystick Y is up-positive and world Y is down-positive, hence the minus sign.
                 _camWorldY -= touchJoystickAxis.y * spdX;
@@ -191,7 +191,7 @@ namespace LordeZa.Net
 
             // Same speed as the touch pan: 166 × dt / 0.02 world px, about 138 px per frame at 60
             // fps.
-            float spdX = TouchPanSpeed * Time.deltaTime / 0.02f;
+            float spdX = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
             bool panned = false;
             if (SeaKeyBindings.IsDown(bindings, "camLeft",  KeyCode.LeftArrow))  { BeginManualPan(); _camWorldX -= spdX; panned = true; }
             if (SeaKeyBindings.IsDown(bindings, "camRight", KeyCode.RightArrow)) { BeginManualPan(); _camWorldX += spdX; panned = true; }
@@ -223,10 +223,10 @@ namespace LordeZa.Net
             float target_x, target_y, ny;
             if (_following)
             {
-                float nx = shipPos.x / 0.02f;
-                ny = -shipPos.y / 0.02f;
-                target_x = nx + _panOffset.x / 0.02f;
-                target_y = ny - _panOffset.y / 0.02f;
+                float nx = shipPos.x / SeaCoordinates.SCALE;
+                ny = -shipPos.y / SeaCoordinates.SCALE;
+                target_x = nx + _panOffset.x / SeaCoordinates.SCALE;
+                target_y = ny - _panOffset.y / SeaCoordinates.SCALE;
             }
             else
             {
@@ -261,8 +261,8 @@ namespace LordeZa.Net
         {
             if (_cam == null) return Vector3.zero;
             Vector3 world = _cam.ScreenToWorldPoint(screen);
-            float x = world.x / 0.02f;
-            float y = -world.y / 0.02f;
+            float x = world.x / SeaCoordinates.SCALE;
+            float y = -world.y / SeaCoordinates.SCALE;
             // Result is clamped into the map, so clicks outside it map to the nearest edge.
             return new Vector3(Mathf.Clamp(x, 0f, worldW), Mathf.Clamp(y, 0f, worldH), 0f);
         }

@@ -252,7 +252,7 @@ namespace LordeZa.Net
         {
             if (sr == null) return;
             // Scene Y is negated and divided by 0.02, so scene y -4 gives world Y 200.
-            float wy = -scenePos.y / 0.02f;
+            float wy = -scenePos.y / SeaCoordinates.SCALE;
             // Z is forced to -3, which matches ZFx.
             sr.transform.position = new Vector3(scenePos.x, scenePos.y, -3f);
             ApplyFx(sr, wy, delta);
@@ -261,7 +261,7 @@ namespace LordeZa.Net
         /// <summary>Sahne konumundan dünya Y.</summary>
         public static float WorldYFromScene(Vector3 scenePos)
         {
-            return -scenePos.y / 0.02f;
+            return -scenePos.y / SeaCoordinates.SCALE;
         }
 
         public static void MatchEntityOverlay(Renderer overlay, SpriteRenderer entity, int delta)

@@ -50,10 +50,10 @@ namespace LordeZa.Net
             float half = HalfExtentPx();
             // The 0.02 factor converts pixels to scene units, as in WorldYFromScene: 2100 px ×
             // 0.02 gives 42 units.
-            float worldH = half * 2f * 0.02f;
+            float worldH = half * 2f * SeaCoordinates.SCALE;
             float worldW = worldH * ((float)cam.pixelWidth / Mathf.Max(1, cam.pixelHeight));
-            float zoomX = cam.pixelWidth / Mathf.Max(1f, (worldW / 0.02f));
-            float zoomY = cam.pixelHeight / Mathf.Max(1f, (worldH / 0.02f));
+            float zoomX = cam.pixelWidth / Mathf.Max(1f, (worldW / SeaCoordinates.SCALE));
+            float zoomY = cam.pixelHeight / Mathf.Max(1f, (worldH / SeaCoordinates.SCALE));
             return Mathf.Max(zoomX, zoomY);
         }
 
