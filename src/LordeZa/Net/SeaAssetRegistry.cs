@@ -684,13 +684,12 @@ namespace LordeZa.Net
         /// <summary>monsters/{folder_id}/{folder_id}.png — >=2:1 yatay strip → 4 frame, aksi 1 frame; merkez pivot.</summary>
         private static Sprite[] SliceMonster(Texture2D tex)
         {
-            const float ppu = 50f;
             int cols = tex.width >= tex.height * 2 ? 4 : 1;
             var frames = new Sprite[cols];
             float fw = tex.width / (float)cols;
             for (int f = 0; f < cols; f++)
                 frames[f] = Sprite.Create(tex, new Rect(f * fw, 0, fw, tex.height),
-                    new Vector2(0.5f, 0.5f), ppu);
+                    new Vector2(0.5f, 0.5f), PPU);
             return frames;
         }
     }

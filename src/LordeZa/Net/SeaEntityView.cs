@@ -50,7 +50,7 @@ namespace LordeZa.Net
                 _prevAt = now - 0.05f;
                 _dispX = sx; _dispY = sy;
                 _hasDisplay = true;
-                transform.position = new Vector3(sx, sy, -2f);
+                transform.position = new Vector3(sx, sy, SeaRenderSort.ZEntities);
                 return;
             }
 
@@ -97,7 +97,7 @@ namespace LordeZa.Net
             _lastX = _prevX = _dispX = sx;
             _lastY = _prevY = _dispY = sy;
             _serverAt = _prevAt = Time.time;
-            transform.position = new Vector3(sx, sy, -2f);
+            transform.position = new Vector3(sx, sy, SeaRenderSort.ZEntities);
         }
 
         /// <summary>Hull outline in scene units around the view's centre (from ShipData.body.polygon).</summary>
@@ -177,7 +177,7 @@ namespace LordeZa.Net
             if (!_hasDisplay)
             {
                 _dispX = target.x; _dispY = target.y; _hasDisplay = true;
-                transform.position = new Vector3(_dispX, _dispY, -2f);
+                transform.position = new Vector3(_dispX, _dispY, SeaRenderSort.ZEntities);
                 LastStepWasInterpolated = false;
                 return;
             }
@@ -216,7 +216,7 @@ namespace LordeZa.Net
                 LastStepWasInterpolated = gap > 0.0005f;
             }
 
-            transform.position = new Vector3(_dispX, _dispY, -2f);
+            transform.position = new Vector3(_dispX, _dispY, SeaRenderSort.ZEntities);
         }
     }
 }

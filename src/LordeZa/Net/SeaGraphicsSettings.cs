@@ -101,7 +101,7 @@ namespace LordeZa.Net
         {
             scale = ClampHudScale(scale);
             if (scaler != null)
-                scaler.referenceResolution = new Vector2(1024f / scale, 768f / scale);
+                scaler.referenceResolution = new Vector2(SeaResponsiveUiScale.RefW / scale, SeaResponsiveUiScale.RefH / scale);
         }
 
         public static void ApplyAll(SeaGfxSettings s, CanvasScaler scaler)

@@ -184,7 +184,7 @@ namespace LordeZa.Net
 
         static Vector2Int ResolveCoordCenterTile(int horizontal, string vertical)
         {
-            var hor = Mathf.Clamp(horizontal, 0, 61);
+            var hor = Mathf.Clamp(horizontal, 0, SeaIsoGrid.COORD_TOTAL_STEPS - 1);
             var vertIndex = 0;
             // An unknown or null label falls back to index 0 ("A0") rather than failing.
             var label = (vertical ?? "").Trim().ToUpperInvariant();
@@ -200,8 +200,8 @@ namespace LordeZa.Net
             // The world width and height are each split into 62 coordinate steps, as on the
             // rulers, and the target is the center of the step. It is converted to a tile through
             // the diamond inverse and clamped into the grid bounds.
-            var cell = bounds.worldWidth / 62f;
-            var cellY = bounds.worldHeight / 62f;
+            var cell = bounds.worldWidth / SeaIsoGrid.COORD_TOTAL_STEPS;
+            var cellY = bounds.worldHeight / SeaIsoGrid.COORD_TOTAL_STEPS;
             var wx = hor * cell + cell * 0.5f;
             var wy = vertIndex * cellY + cellY * 0.5f;
             var tile = SeaIsoGrid.WorldToGridClamped(wx, wy);

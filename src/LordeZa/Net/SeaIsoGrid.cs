@@ -111,9 +111,9 @@ namespace LordeZa.Net
         public static Vector2 TileCenter(float u, float v)
         {
             var centroUV = GridToWorld(u, v);
-            // +15 is HALF_H: GridToWorld gives the top vertex of the diamond, and moving down half
+            // Adding HALF_H: GridToWorld gives the top vertex of the diamond, and moving down half
             // a tile reaches its center.
-            return new Vector2(centroUV.x, centroUV.y + 15f);
+            return new Vector2(centroUV.x, centroUV.y + HALF_H);
         }
 
         public static Vector2Int WorldToGrid(float wx, float wy)

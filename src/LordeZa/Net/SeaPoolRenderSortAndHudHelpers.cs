@@ -253,8 +253,8 @@ namespace LordeZa.Net
             if (sr == null) return;
             // Scene Y is negated and divided by 0.02, so scene y -4 gives world Y 200.
             float wy = -scenePos.y / SeaCoordinates.SCALE;
-            // Z is forced to -3, which matches ZFx.
-            sr.transform.position = new Vector3(scenePos.x, scenePos.y, -3f);
+            // Z is forced to ZFx (-3).
+            sr.transform.position = new Vector3(scenePos.x, scenePos.y, ZFx);
             ApplyFx(sr, wy, delta);
         }
 
