@@ -201,8 +201,8 @@ namespace LordeZa.Net
         public static bool ItemMatchesMarketCategory(Dictionary<string, object> item, string category)
         {
             if (item == null || string.IsNullOrEmpty(category)) return true;
-            string cat = Net_GetStr(item, "category");
-            string typ = Net_GetStr(item, "type");
+            string cat = GetStr(item, "category");
+            string typ = GetStr(item, "type");
             // Ships match on either type or category, so an item tagged "ship" in only one of the
             // two fields still shows under ships.
             if (category == "ship")
@@ -311,9 +311,9 @@ namespace LordeZa.Net
         public static string FormatQuestReward(Dictionary<string, object> reward)
         {
             if (reward == null) return "";
-            int gold = Net_GetInt(reward, "gold");
-            int pearls = Net_GetInt(reward, "pearls");
-            int xp = Net_GetInt(reward, "xp");
+            int gold = GetInt(reward, "gold");
+            int pearls = GetInt(reward, "pearls");
+            int xp = GetInt(reward, "xp");
             var parts = new List<string>();
             if (gold > 0) parts.Add($"{gold:N0}G");
             if (pearls > 0) parts.Add($"{pearls:N0}İ");
@@ -321,7 +321,7 @@ namespace LordeZa.Net
             return parts.Count > 0 ? string.Join(" · ", parts) : "";
         }
 
-        private static int Net_GetInt(Dictionary<string, object> m, string key)
+        private static int GetInt(Dictionary<string, object> m, string key)
         {
             if (m == null || !m.TryGetValue(key, out var o) || o == null) return 0;
             // Values that cannot be converted, or that overflow Int32, read as 0 instead of
@@ -329,7 +329,7 @@ namespace LordeZa.Net
             try { return Convert.ToInt32(o); } catch { return 0; }
         }
 
-        private static string Net_GetStr(Dictionary<string, object> m, string key)
+        private static string GetStr(Dictionary<string, object> m, string key)
         {
             if (m == null || !m.TryGetValue(key, out var o) || o == null) return "";
             return o.ToString();
