@@ -60,11 +60,11 @@ namespace LordeZa.Net
                 // color gives the default gold.
                 hdr.Item2.color = ParseColor(themeColor, new Color(1f, 0.85f, 0.45f, 1f));
 
-                if (!path.TryGetValue("skills", out var sksObj) || !(sksObj is IList skills)) continue;
+                if (!path.TryGetValue("skills", out var skillsObj) || !(skillsObj is IList skills)) continue;
 
-                foreach (var sObj2 in skills)
+                foreach (var skillObj in skills)
                 {
-                    if (!(sObj2 is Dictionary<string, object> sk)) continue;
+                    if (!(skillObj is Dictionary<string, object> sk)) continue;
                     int skillId = GetInt(sk, "id");
                     string skillLabel = LocalStr(GetStr(sk, "nameTr"), GetStr(sk, "nameEn"));
                     if (string.IsNullOrEmpty(skillLabel)) skillLabel = GetStr(sk, "skillKey");
