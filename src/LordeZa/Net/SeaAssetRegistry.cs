@@ -35,7 +35,7 @@ namespace LordeZa.Net
         private static readonly int[,] SROW = { { 0, 0, 1, 1 }, { 0, 0, 1, 1 } };
         private static readonly int[,] SCOL = { { 0, 1, 0, 1 }, { 2, 3, 2, 3 } };
 
-        public const string SHIP_V = "20260607b";
+        public const string SHIP_ASSET_VERSION = "20260607b";
         public const string ISLAND_ASSET_VERSION = "20260607";
         public const string GUILD_ASSET_VERSION = "20260606b";
         private const float PPU = 50f;
@@ -53,7 +53,7 @@ namespace LordeZa.Net
         public string ShipPath(int templateId)
         {
             int folderId = templateId > 0 ? templateId : 1;
-            return $"ships/ship_{folderId}/ship_{folderId}.png?v={SHIP_V}";
+            return $"ships/ship_{folderId}/ship_{folderId}.png?v={SHIP_ASSET_VERSION}";
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace LordeZa.Net
             if (raw.StartsWith("monster_"))
             {
                 isMonster = true;
-                return $"monsters/{raw}/{raw}.png?v={SHIP_V}";
+                return $"monsters/{raw}/{raw}.png?v={SHIP_ASSET_VERSION}";
             }
 
             // Tam path geldi (ör: "ships/ship_9/ship_9.png" veya "monsters/.../x.png")
@@ -78,20 +78,20 @@ namespace LordeZa.Net
             {
                 var rel = raw.TrimStart('/');
                 isMonster = rel.StartsWith("monsters/");
-                if (rel.EndsWith(".png")) return $"{rel}?v={SHIP_V}";
+                if (rel.EndsWith(".png")) return $"{rel}?v={SHIP_ASSET_VERSION}";
                 // Klasör verildi — dosya aynı isimde
                 var fn = rel.Split('/').Last();
-                return $"{rel}/{fn}.png?v={SHIP_V}";
+                return $"{rel}/{fn}.png?v={SHIP_ASSET_VERSION}";
             }
 
             // npc_ ile başlayan → ship_N klasöründen çek (NPC standart gemi)
             if (raw.StartsWith("npc_"))
             {
                 var folder = raw.Substring(4); // "npc_1" → "1"
-                return $"ships/ship_{folder}/ship_{folder}.png?v={SHIP_V}";
+                return $"ships/ship_{folder}/ship_{folder}.png?v={SHIP_ASSET_VERSION}";
             }
             // Bilinmeyen format — varsayılan ship_1
-            return $"ships/ship_1/ship_1.png?v={SHIP_V}";
+            return $"ships/ship_1/ship_1.png?v={SHIP_ASSET_VERSION}";
         }
 
         /// <summary>Oyuncu gemisi 8 frame sprite seti döner (PNG cache).</summary>

@@ -58,7 +58,7 @@ namespace LordeZa.Tests.Net
         public void NpcPath_ResolvesSkinIds(string skin, string path, bool monster)
         {
             var reg = new GameObject("r").AddComponent<SeaAssetRegistry>();
-            Assert.Equal(path + "?v=" + SeaAssetRegistry.SHIP_V, reg.NpcPath(skin, out bool isMonster));
+            Assert.Equal(path + "?v=" + SeaAssetRegistry.SHIP_ASSET_VERSION, reg.NpcPath(skin, out bool isMonster));
             Assert.Equal(monster, isMonster);
         }
 
