@@ -619,13 +619,13 @@ namespace LordeZa.Net
             for (int rowUp = 0; rowUp < h; rowUp++)
             {
                 float normY = h > 1 ? rowUp / (float)(h - 1) : 0f;
-                float lateralWeight = 0.22f + 0.78f * Mathf.Pow(1f - normY, 1.75f);
+                float rowWeight = 0.22f + 0.78f * Mathf.Pow(1f - normY, 1.75f);
 
                 for (int cx = 0; cx < w; cx++)
                 {
                     var p = pixels[rowUp * w + cx];
                     if (p.a <= 10) continue;
-                    float weight = p.a * lateralWeight;
+                    float weight = p.a * rowWeight;
                     sumX += cx * weight;
                     sumY += rowUp * weight;
                     sumW += weight;
