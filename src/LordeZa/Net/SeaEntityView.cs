@@ -22,7 +22,7 @@ namespace LordeZa.Net
         public bool IsMoving;
         public bool LastStepWasInterpolated { get; private set; }
 
-        bool _has;
+        bool _hasSample;
         float _lastX, _lastY;
         float _prevX, _prevY;
         float _serverAt;
@@ -40,9 +40,9 @@ namespace LordeZa.Net
             float sy = -worldY * SeaCoordinates.SCALE;
             float now = Time.time;
 
-            if (!_has)
+            if (!_hasSample)
             {
-                _has = true;
+                _hasSample = true;
                 _lastX = _prevX = sx; _lastY = _prevY = sy;
                 _serverAt = now;
                 // Backdates the previous sample by one tick so the first span is 50 ms and not
@@ -93,7 +93,7 @@ namespace LordeZa.Net
         {
             float sx = worldX * SeaCoordinates.SCALE;
             float sy = -worldY * SeaCoordinates.SCALE;
-            _has = _hasDisplay = true;
+            _hasSample = _hasDisplay = true;
             _lastX = _prevX = _dispX = sx;
             _lastY = _prevY = _dispY = sy;
             _serverAt = _prevAt = Time.time;
@@ -124,7 +124,7 @@ namespace LordeZa.Net
         {
             if (ship == null) return;
             IsMoving = ship.isMoving;
-            if (!_has) SnapToDisplay(ship.x, ship.y);
+            if (!_hasSample) SnapToDisplay(ship.x, ship.y);
             else PushServerPos(ship.x, ship.y);
             Debug.Log($"SHIP_RENDERED map={mapId} pos=({ship.x:0},{ship.y:0}) hullPts={HullShape?.Length ?? 0} theme={ThemeFile ?? "-"}");
         }
@@ -135,7 +135,7 @@ namespace LordeZa.Net
         /// </summary>
         Vector2 SampleBuffered(float nowSec)
         {
-            if (!_has) return new Vector2(transform.position.x, transform.position.y);
+            if (!_hasSample) return new Vector2(transform.position.x, transform.position.y);
 
             float segX = _lastX - _prevX;
             float segY = _lastY - _prevY;
@@ -168,7 +168,7 @@ namespace LordeZa.Net
 
         void Update()
         {
-            if (!_has) return;
+            if (!_hasSample) return;
 
             Vector2 target = DirectLocalSmooth
                 ? new Vector2(_lastX, _lastY)
