@@ -171,10 +171,10 @@ namespace LordeZa.Net
             if (touchJoystickAxis.sqrMagnitude > 0.001f)
             {
                 BeginManualPan();
-                float spdX = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
-                _camWorldX += touchJoystickAxis.x * spdX;
+                float panStep = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
+                _camWorldX += touchJoystickAxis.x * panStep;
                 // Joystick Y is up-positive and world Y is down-positive, hence the minus sign.
-                _camWorldY -= touchJoystickAxis.y * spdX;
+                _camWorldY -= touchJoystickAxis.y * panStep;
             }
 
             // Frame-rate-independent smoothing: each frame closes 1 − e^(−12·dt) of the gap, about
@@ -191,12 +191,12 @@ namespace LordeZa.Net
 
             // Same speed as the touch pan: 166 × dt / 0.02 world px, about 138 px per frame at 60
             // fps.
-            float spdX = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
+            float panStep = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
             bool panned = false;
-            if (SeaKeyBindings.IsDown(bindings, "camLeft",  KeyCode.LeftArrow))  { BeginManualPan(); _camWorldX -= spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camRight", KeyCode.RightArrow)) { BeginManualPan(); _camWorldX += spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camUp",    KeyCode.UpArrow))    { BeginManualPan(); _camWorldY -= spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camDown",  KeyCode.DownArrow))  { BeginManualPan(); _camWorldY += spdX; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camLeft",  KeyCode.LeftArrow))  { BeginManualPan(); _camWorldX -= panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camRight", KeyCode.RightArrow)) { BeginManualPan(); _camWorldX += panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camUp",    KeyCode.UpArrow))    { BeginManualPan(); _camWorldY -= panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camDown",  KeyCode.DownArrow))  { BeginManualPan(); _camWorldY += panStep; panned = true; }
             if (SeaKeyBindings.WasPressed(bindings, "camFocus")) FocusOnShip();
         }
 
@@ -220,23 +220,23 @@ namespace LordeZa.Net
             // Compute view bounds from actual viewport.
             GetViewWorldSize(_cam, out float viewWorldW, out float viewWorldH);
 
-            float target_x, target_y, ny;
+            float targetX, targetY, ny;
             if (_following)
             {
                 float nx = shipPos.x / SeaCoordinates.SCALE;
                 ny = -shipPos.y / SeaCoordinates.SCALE;
-                target_x = nx + _panOffset.x / SeaCoordinates.SCALE;
-                target_y = ny - _panOffset.y / SeaCoordinates.SCALE;
+                targetX = nx + _panOffset.x / SeaCoordinates.SCALE;
+                targetY = ny - _panOffset.y / SeaCoordinates.SCALE;
             }
             else
             {
-                target_x = _camWorldX;
-                target_y = _camWorldY;
+                targetX = _camWorldX;
+                targetY = _camWorldY;
             }
 
-            ClampCameraWorld(ref target_x, ref target_y, worldW, worldH, viewWorldW, viewWorldH);
-            _camWorldX = target_x;
-            _camWorldY = target_y;
+            ClampCameraWorld(ref targetX, ref targetY, worldW, worldH, viewWorldW, viewWorldH);
+            _camWorldX = targetX;
+            _camWorldY = targetY;
 
             // The first frame after a reset and the local player always jump straight to the
             // target instead of easing.
@@ -247,7 +247,7 @@ namespace LordeZa.Net
                 return;
             }
 
-            Vector3 sp = SeaCoordinates.WorldToScene(target_x, target_y);
+            Vector3 sp = SeaCoordinates.WorldToScene(targetX, targetY);
             Vector3 newPos = new Vector3(sp.x, sp.y, -10f);
 
             // Follow is slower while the ship moves and faster once it stops, so the camera
