@@ -65,16 +65,16 @@ namespace LordeZa.Net
         static void AddArc(List<(Vector2 a, Vector2 b)> segs, float cx, float cy, float r,
             float startDeg, float endDeg, int steps = 8)
         {
-            float prevA = cx + r * Mathf.Cos(startDeg * Mathf.Deg2Rad);
-            float prevB = cy + r * Mathf.Sin(startDeg * Mathf.Deg2Rad);
+            float prevX = cx + r * Mathf.Cos(startDeg * Mathf.Deg2Rad);
+            float prevY = cy + r * Mathf.Sin(startDeg * Mathf.Deg2Rad);
             for (int s = 1; s <= steps; s++)
             {
                 float t = Mathf.Lerp(startDeg, endDeg, s / (float)steps);
-                float a = cx + r * Mathf.Cos(t * Mathf.Deg2Rad);
-                float b = cy + r * Mathf.Sin(t * Mathf.Deg2Rad);
-                segs.Add((new Vector2(prevA, prevB), new Vector2(a, b)));
-                prevA = a;
-                prevB = b;
+                float x = cx + r * Mathf.Cos(t * Mathf.Deg2Rad);
+                float y = cy + r * Mathf.Sin(t * Mathf.Deg2Rad);
+                segs.Add((new Vector2(prevX, prevY), new Vector2(x, y)));
+                prevX = x;
+                prevY = y;
             }
         }
 
