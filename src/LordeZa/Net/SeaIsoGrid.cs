@@ -110,10 +110,10 @@ namespace LordeZa.Net
 
         public static Vector2 TileCenter(float u, float v)
         {
-            var centroUV = GridToWorld(u, v);
+            var topVertex = GridToWorld(u, v);
             // Adding HALF_H: GridToWorld gives the top vertex of the diamond, and moving down half
             // a tile reaches its center.
-            return new Vector2(centroUV.x, centroUV.y + HALF_H);
+            return new Vector2(topVertex.x, topVertex.y + HALF_H);
         }
 
         public static Vector2Int WorldToGrid(float wx, float wy)
