@@ -60,12 +60,12 @@ namespace LordeZa.Net {
       int minSpan = Mathf.Max(6, (maxX - minX) / 5);
       // Example: opaque rows 10 to 109 give 100 rows, ceil(30) = 30, so rows 10 to 40 are
       // searched.
-      int widestY = Mathf.Min(maxY, minY + Mathf.Max(4,
+      int searchMaxY = Mathf.Min(maxY, minY + Mathf.Max(4,
           Mathf.CeilToInt((maxY - minY + 1) * 0.3f)));
       // If no row in that band is wide enough, this falls back to the lowest opaque row and the
       // middle of the whole opaque extent.
-      int best = minY, bestMidX = (minX + maxX) / 2;
-      for (int y = minY; y <= widestY; y++) {
+      int bestY = minY, bestMidX = (minX + maxX) / 2;
+      for (int y = minY; y <= searchMaxY; y++) {
         int rowMinX = w, rowMaxX = -1;
         for (int x = minX; x <= maxX; x++) {
           if (p[y * w + x].a < 200) continue;
@@ -74,12 +74,12 @@ namespace LordeZa.Net {
         }
         int width = rowMaxX - rowMinX + 1;
         if (width >= minSpan) {
-          best = y;
+          bestY = y;
           bestMidX = (rowMinX + rowMaxX) / 2;
           break;
         }
       }
-      return new Vector2((float)bestMidX / w, (float)best / h);
+      return new Vector2((float)bestMidX / w, (float)bestY / h);
     }
 
     /// <summary>Slot for <c>guild_tower_{gid}_{slot}</c> or for <c>guild_miner_{gid}_{k}</c> (k=0–5).</summary>
@@ -98,9 +98,9 @@ namespace LordeZa.Net {
         return false;
       }
       // Miner k maps to the slot at position k, so miners occupy only these six slots.
-      int[] miner = { 1, 2, 3, 5, 7, 9 };
-      if (k < 0 || k >= miner.Length) return false;
-      slotIndex = miner[k];
+      int[] minerSlots = { 1, 2, 3, 5, 7, 9 };
+      if (k < 0 || k >= minerSlots.Length) return false;
+      slotIndex = minerSlots[k];
       return true;
     }
   }
