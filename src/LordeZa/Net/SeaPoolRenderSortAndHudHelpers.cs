@@ -226,7 +226,7 @@ namespace LordeZa.Net
             if (sr == null) return;
             // Ship biases of 1000 and 2000 put player ships above NPC ships, and NPC ships above
             // towers, unless their Y values differ by more than the bias gap.
-            int biases = kind switch
+            int kindBias = kind switch
             {
                 SeaEntityKind.PlayerShip => BiasPlayerShip,
                 SeaEntityKind.NpcShip    => BiasNpcShip,
@@ -234,7 +234,7 @@ namespace LordeZa.Net
                 _                        => BiasMonster
             };
             // Example: a moving player ship at Y 310.4 gets 310 + 2000 + 60 = 2370.
-            int order = Mathf.RoundToInt(worldY) + biases + extraBias + (moving ? MoveBoost : 0);
+            int order = Mathf.RoundToInt(worldY) + kindBias + extraBias + (moving ? MoveBoost : 0);
             // Both branches give the same order, so entities sit at base 0 in fallback mode.
             ApplyLayer(sr, _idEntities, _useLayers ? order : order);
         }
