@@ -58,7 +58,7 @@ namespace LordeZa.Net
                 var hdr = MkRow(content, font, pathLabel, "", 28f, ref y, new Color(0.18f, 0.14f, 0.08f, 0.95f));
                 // Recolors the header's label text, not its background; a bad or missing theme
                 // color gives the default gold.
-                hdr.Item2.color = ParseColor(themeColor, new Color(1f, 0.85f, 0.45f, 1f));
+                hdr.label.color = ParseColor(themeColor, new Color(1f, 0.85f, 0.45f, 1f));
 
                 if (!path.TryGetValue("skills", out var skillsObj) || !(skillsObj is IList skills)) continue;
 

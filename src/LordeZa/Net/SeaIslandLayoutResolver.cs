@@ -204,8 +204,7 @@ namespace LordeZa.Net
             var cellY = bounds.worldHeight / SeaIsoGrid.COORD_TOTAL_STEPS;
             var wx = hor * cell + cell * 0.5f;
             var wy = vertIndex * cellY + cellY * 0.5f;
-            var tile = SeaIsoGrid.WorldToGridClamped(wx, wy);
-            return new Vector2Int(tile.x, tile.y);
+            return SeaIsoGrid.WorldToGridClamped(wx, wy);
         }
 
         static string[] BuildVerticalLabels()

@@ -130,9 +130,8 @@ namespace LordeZa.Net
             tex.Apply(false, true);
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
-            float pixelsPerUnit = TexSize / ViewBox;
             return Sprite.Create(tex, new Rect(0, 0, TexSize, TexSize),
-                new Vector2(0.5f, 0.5f), pixelsPerUnit);
+                new Vector2(0.5f, 0.5f), ppu);
         }
 
         static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b)
