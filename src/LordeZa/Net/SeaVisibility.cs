@@ -50,10 +50,10 @@ namespace LordeZa.Net
             float half = HalfExtentPx();
             // The 0.02 factor converts pixels to scene units, as in WorldYFromScene: 2100 px ×
             // 0.02 gives 42 units.
-            float worldH = half * 2f * SeaCoordinates.SCALE;
-            float worldW = worldH * ((float)cam.pixelWidth / Mathf.Max(1, cam.pixelHeight));
-            float zoomX = cam.pixelWidth / Mathf.Max(1f, (worldW / SeaCoordinates.SCALE));
-            float zoomY = cam.pixelHeight / Mathf.Max(1f, (worldH / SeaCoordinates.SCALE));
+            float sceneH = half * 2f * SeaCoordinates.SCALE;
+            float sceneW = sceneH * ((float)cam.pixelWidth / Mathf.Max(1, cam.pixelHeight));
+            float zoomX = cam.pixelWidth / Mathf.Max(1f, (sceneW / SeaCoordinates.SCALE));
+            float zoomY = cam.pixelHeight / Mathf.Max(1f, (sceneH / SeaCoordinates.SCALE));
             return Mathf.Max(zoomX, zoomY);
         }
 
