@@ -200,9 +200,9 @@ namespace LordeZa.Net
             // The world width and height are each split into 62 coordinate steps, as on the
             // rulers, and the target is the center of the step. It is converted to a tile through
             // the diamond inverse and clamped into the grid bounds.
-            var cell = bounds.worldWidth / SeaIsoGrid.COORD_TOTAL_STEPS;
+            var cellX = bounds.worldWidth / SeaIsoGrid.COORD_TOTAL_STEPS;
             var cellY = bounds.worldHeight / SeaIsoGrid.COORD_TOTAL_STEPS;
-            var wx = hor * cell + cell * 0.5f;
+            var wx = hor * cellX + cellX * 0.5f;
             var wy = vertIndex * cellY + cellY * 0.5f;
             return SeaIsoGrid.WorldToGridClamped(wx, wy);
         }
