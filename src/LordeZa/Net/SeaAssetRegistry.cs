@@ -35,7 +35,7 @@ namespace LordeZa.Net
         private static readonly int[,] SROW = { { 0, 0, 1, 1 }, { 0, 0, 1, 1 } };
         private static readonly int[,] SCOL = { { 0, 1, 0, 1 }, { 2, 3, 2, 3 } };
 
-        public const string SHIP_V = "20260607b";
+        public const string SHIP_ASSET_VERSION = "20260607b";
         public const string ISLAND_ASSET_VERSION = "20260607";
         public const string GUILD_ASSET_VERSION = "20260606b";
         private const float PPU = 50f;
@@ -53,7 +53,7 @@ namespace LordeZa.Net
         public string ShipPath(int templateId)
         {
             int folderId = templateId > 0 ? templateId : 1;
-            return $"ships/ship_{folderId}/ship_{folderId}.png?v={SHIP_V}";
+            return $"ships/ship_{folderId}/ship_{folderId}.png?v={SHIP_ASSET_VERSION}";
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace LordeZa.Net
             if (raw.StartsWith("monster_"))
             {
                 isMonster = true;
-                return $"monsters/{raw}/{raw}.png?v={SHIP_V}";
+                return $"monsters/{raw}/{raw}.png?v={SHIP_ASSET_VERSION}";
             }
 
             // Tam path geldi (ör: "ships/ship_9/ship_9.png" veya "monsters/.../x.png")
@@ -78,20 +78,20 @@ namespace LordeZa.Net
             {
                 var rel = raw.TrimStart('/');
                 isMonster = rel.StartsWith("monsters/");
-                if (rel.EndsWith(".png")) return $"{rel}?v={SHIP_V}";
+                if (rel.EndsWith(".png")) return $"{rel}?v={SHIP_ASSET_VERSION}";
                 // Klasör verildi — dosya aynı isimde
                 var fn = rel.Split('/').Last();
-                return $"{rel}/{fn}.png?v={SHIP_V}";
+                return $"{rel}/{fn}.png?v={SHIP_ASSET_VERSION}";
             }
 
             // npc_ ile başlayan → ship_N klasöründen çek (NPC standart gemi)
             if (raw.StartsWith("npc_"))
             {
                 var folder = raw.Substring(4); // "npc_1" → "1"
-                return $"ships/ship_{folder}/ship_{folder}.png?v={SHIP_V}";
+                return $"ships/ship_{folder}/ship_{folder}.png?v={SHIP_ASSET_VERSION}";
             }
             // Bilinmeyen format — varsayılan ship_1
-            return $"ships/ship_1/ship_1.png?v={SHIP_V}";
+            return $"ships/ship_1/ship_1.png?v={SHIP_ASSET_VERSION}";
         }
 
         /// <summary>Oyuncu gemisi 8 frame sprite seti döner (PNG cache).</summary>
@@ -619,13 +619,13 @@ namespace LordeZa.Net
             for (int rowUp = 0; rowUp < h; rowUp++)
             {
                 float normY = h > 1 ? rowUp / (float)(h - 1) : 0f;
-                float lateralWeight = 0.22f + 0.78f * Mathf.Pow(1f - normY, 1.75f);
+                float rowWeight = 0.22f + 0.78f * Mathf.Pow(1f - normY, 1.75f);
 
                 for (int cx = 0; cx < w; cx++)
                 {
                     var p = pixels[rowUp * w + cx];
                     if (p.a <= 10) continue;
-                    float weight = p.a * lateralWeight;
+                    float weight = p.a * rowWeight;
                     sumX += cx * weight;
                     sumY += rowUp * weight;
                     sumW += weight;
@@ -684,13 +684,12 @@ namespace LordeZa.Net
         /// <summary>monsters/{folder_id}/{folder_id}.png — >=2:1 yatay strip → 4 frame, aksi 1 frame; merkez pivot.</summary>
         private static Sprite[] SliceMonster(Texture2D tex)
         {
-            const float ppu = 50f;
             int cols = tex.width >= tex.height * 2 ? 4 : 1;
             var frames = new Sprite[cols];
             float fw = tex.width / (float)cols;
             for (int f = 0; f < cols; f++)
                 frames[f] = Sprite.Create(tex, new Rect(f * fw, 0, fw, tex.height),
-                    new Vector2(0.5f, 0.5f), ppu);
+                    new Vector2(0.5f, 0.5f), PPU);
             return frames;
         }
     }

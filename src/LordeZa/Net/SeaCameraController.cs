@@ -74,7 +74,7 @@ namespace LordeZa.Net
             if (cam == null) { viewWorldW = viewWorldH = 0f; return; }
             // 0.02 scene units per world pixel; for example ortho size 13 gives 2 × 13 / 0.02 =
             // 1300 world px tall.
-            viewWorldH = 2f * cam.orthographicSize / 0.02f;
+            viewWorldH = 2f * cam.orthographicSize / SeaCoordinates.SCALE;
             // Max(1, …) guards against a zero-height viewport.
             float aspect = (float)cam.pixelWidth / Mathf.Max(1, cam.pixelHeight);
             viewWorldW = viewWorldH * aspect;
@@ -112,8 +112,8 @@ namespace LordeZa.Net
                 _panOffset = Vector3.zero;
                 // Converts the followed scene position back to world px, with Y flipped because
                 // world Y grows downward, so manual panning starts from where the view is now.
-                _camWorldX = _camPos.x / 0.02f;
-                _camWorldY = -_camPos.y / 0.02f;
+                _camWorldX = _camPos.x / SeaCoordinates.SCALE;
+                _camWorldY = -_camPos.y / SeaCoordinates.SCALE;
             }
             // Clears UI selection so a focused control does not take the pan input.
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
@@ -163,7 +163,7 @@ namespace LordeZa.Net
                 // World px per screen pixel: the ortho height in world px divided by the
                 // viewport's pixel height, so the map moves with the cursor. Mouse Y is up-positive
                 // and world Y is down-positive, hence the plus sign.
-                float worldPerPixel = _cam.orthographicSize * 2f / Mathf.Max(1, _cam.pixelHeight) / 0.02f;
+                float worldPerPixel = _cam.orthographicSize * 2f / Mathf.Max(1, _cam.pixelHeight) / SeaCoordinates.SCALE;
                 _camWorldX -= delta.x * worldPerPixel;
                 _camWorldY += delta.y * worldPerPixel;
             }
@@ -171,10 +171,10 @@ namespace LordeZa.Net
             if (touchJoystickAxis.sqrMagnitude > 0.001f)
             {
                 BeginManualPan();
-                float spdX = TouchPanSpeed * Time.deltaTime / 0.02f;
-                _camWorldX += touchJoystickAxis.x * spdX;
+                float panStep = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
+                _camWorldX += touchJoystickAxis.x * panStep;
                 // Joystick Y is up-positive and world Y is down-positive, hence the minus sign.
-                _camWorldY -= touchJoystickAxis.y * spdX;
+                _camWorldY -= touchJoystickAxis.y * panStep;
             }
 
             // Frame-rate-independent smoothing: each frame closes 1 − e^(−12·dt) of the gap, about
@@ -191,12 +191,12 @@ namespace LordeZa.Net
 
             // Same speed as the touch pan: 166 × dt / 0.02 world px, about 138 px per frame at 60
             // fps.
-            float spdX = TouchPanSpeed * Time.deltaTime / 0.02f;
+            float panStep = TouchPanSpeed * Time.deltaTime / SeaCoordinates.SCALE;
             bool panned = false;
-            if (SeaKeyBindings.IsDown(bindings, "camLeft",  KeyCode.LeftArrow))  { BeginManualPan(); _camWorldX -= spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camRight", KeyCode.RightArrow)) { BeginManualPan(); _camWorldX += spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camUp",    KeyCode.UpArrow))    { BeginManualPan(); _camWorldY -= spdX; panned = true; }
-            if (SeaKeyBindings.IsDown(bindings, "camDown",  KeyCode.DownArrow))  { BeginManualPan(); _camWorldY += spdX; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camLeft",  KeyCode.LeftArrow))  { BeginManualPan(); _camWorldX -= panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camRight", KeyCode.RightArrow)) { BeginManualPan(); _camWorldX += panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camUp",    KeyCode.UpArrow))    { BeginManualPan(); _camWorldY -= panStep; panned = true; }
+            if (SeaKeyBindings.IsDown(bindings, "camDown",  KeyCode.DownArrow))  { BeginManualPan(); _camWorldY += panStep; panned = true; }
             if (SeaKeyBindings.WasPressed(bindings, "camFocus")) FocusOnShip();
         }
 
@@ -220,23 +220,23 @@ namespace LordeZa.Net
             // Compute view bounds from actual viewport.
             GetViewWorldSize(_cam, out float viewWorldW, out float viewWorldH);
 
-            float target_x, target_y, ny;
+            float targetX, targetY, ny;
             if (_following)
             {
-                float nx = shipPos.x / 0.02f;
-                ny = -shipPos.y / 0.02f;
-                target_x = nx + _panOffset.x / 0.02f;
-                target_y = ny - _panOffset.y / 0.02f;
+                float nx = shipPos.x / SeaCoordinates.SCALE;
+                ny = -shipPos.y / SeaCoordinates.SCALE;
+                targetX = nx + _panOffset.x / SeaCoordinates.SCALE;
+                targetY = ny - _panOffset.y / SeaCoordinates.SCALE;
             }
             else
             {
-                target_x = _camWorldX;
-                target_y = _camWorldY;
+                targetX = _camWorldX;
+                targetY = _camWorldY;
             }
 
-            ClampCameraWorld(ref target_x, ref target_y, worldW, worldH, viewWorldW, viewWorldH);
-            _camWorldX = target_x;
-            _camWorldY = target_y;
+            ClampCameraWorld(ref targetX, ref targetY, worldW, worldH, viewWorldW, viewWorldH);
+            _camWorldX = targetX;
+            _camWorldY = targetY;
 
             // The first frame after a reset and the local player always jump straight to the
             // target instead of easing.
@@ -247,7 +247,7 @@ namespace LordeZa.Net
                 return;
             }
 
-            Vector3 sp = SeaCoordinates.WorldToScene(target_x, target_y);
+            Vector3 sp = SeaCoordinates.WorldToScene(targetX, targetY);
             Vector3 newPos = new Vector3(sp.x, sp.y, -10f);
 
             // Follow is slower while the ship moves and faster once it stops, so the camera
@@ -261,8 +261,8 @@ namespace LordeZa.Net
         {
             if (_cam == null) return Vector3.zero;
             Vector3 world = _cam.ScreenToWorldPoint(screen);
-            float x = world.x / 0.02f;
-            float y = -world.y / 0.02f;
+            float x = world.x / SeaCoordinates.SCALE;
+            float y = -world.y / SeaCoordinates.SCALE;
             // Result is clamped into the map, so clicks outside it map to the nearest edge.
             return new Vector3(Mathf.Clamp(x, 0f, worldW), Mathf.Clamp(y, 0f, worldH), 0f);
         }

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace LordeZa.Net
 {
     // ═══════════════════════════════════════════════════════════════
-    // A1 — SeaPool
+    // SeaPool
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaPool
@@ -79,7 +79,7 @@ namespace LordeZa.Net
     }
 
     // ═══════════════════════════════════════════════════════════════
-    // A3 — SeaPerformanceHud (SeaConnectionConfig.DebugMode)
+    // SeaPerformanceHud (SeaConnectionConfig.DebugMode)
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaPerformanceHud
@@ -131,7 +131,7 @@ namespace LordeZa.Net
     }
 
     /// <summary>
-    /// A2 — LordeZa render sort.
+    /// LordeZa render sort.
     /// Unity: SortingLayer > Order in Layer.
     /// </summary>
     public static class SeaRenderSort
@@ -226,7 +226,7 @@ namespace LordeZa.Net
             if (sr == null) return;
             // Ship biases of 1000 and 2000 put player ships above NPC ships, and NPC ships above
             // towers, unless their Y values differ by more than the bias gap.
-            int biases = kind switch
+            int kindBias = kind switch
             {
                 SeaEntityKind.PlayerShip => BiasPlayerShip,
                 SeaEntityKind.NpcShip    => BiasNpcShip,
@@ -234,7 +234,7 @@ namespace LordeZa.Net
                 _                        => BiasMonster
             };
             // Example: a moving player ship at Y 310.4 gets 310 + 2000 + 60 = 2370.
-            int order = Mathf.RoundToInt(worldY) + biases + extraBias + (moving ? MoveBoost : 0);
+            int order = Mathf.RoundToInt(worldY) + kindBias + extraBias + (moving ? MoveBoost : 0);
             // Both branches give the same order, so entities sit at base 0 in fallback mode.
             ApplyLayer(sr, _idEntities, _useLayers ? order : order);
         }
@@ -252,16 +252,16 @@ namespace LordeZa.Net
         {
             if (sr == null) return;
             // Scene Y is negated and divided by 0.02, so scene y -4 gives world Y 200.
-            float wy = -scenePos.y / 0.02f;
-            // Z is forced to -3, which matches ZFx.
-            sr.transform.position = new Vector3(scenePos.x, scenePos.y, -3f);
+            float wy = -scenePos.y / SeaCoordinates.SCALE;
+            // Z is forced to ZFx (-3).
+            sr.transform.position = new Vector3(scenePos.x, scenePos.y, ZFx);
             ApplyFx(sr, wy, delta);
         }
 
         /// <summary>Sahne konumundan dünya Y.</summary>
         public static float WorldYFromScene(Vector3 scenePos)
         {
-            return -scenePos.y / 0.02f;
+            return -scenePos.y / SeaCoordinates.SCALE;
         }
 
         public static void MatchEntityOverlay(Renderer overlay, SpriteRenderer entity, int delta)
@@ -293,7 +293,7 @@ namespace LordeZa.Net
     }
 
     // ═══════════════════════════════════════════════════════════════
-    // A4 — SeaMobileHud (virtual joystick visual, mobile only)
+    // SeaMobileHud (virtual joystick visual, mobile only)
     // ═══════════════════════════════════════════════════════════════
 
     public class SeaMobileHud
@@ -335,7 +335,7 @@ namespace LordeZa.Net
     }
 
     /// <summary>
-    /// A5 — Responsive Canvas (referans 1024×768, Match Width Or Height).
+    /// Responsive Canvas (referans 1024×768, Match Width Or Height).
     /// </summary>
     public static class SeaResponsiveUiScale
     {
