@@ -131,16 +131,16 @@ namespace LordeZa.Net
                     var row = MakeListRow(_guildAppsContent, text, "", 28f);
                     var rowObj = row.Item1;
                     var capAppId = appId;
-                    var acceptBtn = MakeBtn(rowObj.transform, SeaI18n.T("guild_action_accept"), new Color(0.16f, 0.32f, 0.18f), 0f, 0f, 52f, TopBarDailyIconPx);
+                    var acceptBtn = MakeBtn(rowObj.transform, SeaI18n.T("guild_action_accept"), new Color(0.16f, 0.32f, 0.18f), 0f, 0f, 52f, 22f);
                     var acceptRt = acceptBtn.GetComponent<RectTransform>();
                     acceptRt.anchorMin = new Vector2(1f, 0.5f);
                     acceptRt.anchorMax = new Vector2(1f, 0.5f);
                     acceptRt.pivot = new Vector2(1f, 0.5f);
                     // Both buttons are anchored to the row's right edge. Accept sits 8 px in.
                     acceptRt.anchoredPosition = new Vector2(-8f, 0f);
-                    acceptRt.sizeDelta = new Vector2(52f, TopBarDailyIconPx);
+                    acceptRt.sizeDelta = new Vector2(52f, 22f);
                     acceptBtn.onClick.AddListener(() => { OnGuildReviewApplication?.Invoke(capAppId, "accept"); SeaAudioManager.Instance?.PlayClick(); });
-                    var rejectBtn = MakeBtn(rowObj.transform, SeaI18n.T("guild_action_reject"), new Color(0.38f, 0.14f, 0.12f), 0f, 0f, 52f, TopBarDailyIconPx);
+                    var rejectBtn = MakeBtn(rowObj.transform, SeaI18n.T("guild_action_reject"), new Color(0.38f, 0.14f, 0.12f), 0f, 0f, 52f, 22f);
                     var rejectRt = rejectBtn.GetComponent<RectTransform>();
                     rejectRt.anchorMin = new Vector2(1f, 0.5f);
                     rejectRt.anchorMax = new Vector2(1f, 0.5f);
@@ -148,7 +148,7 @@ namespace LordeZa.Net
                     // Reject sits 66 px in: 8 px margin + 52 px accept width + 6 px gap. Changing
                     // the button width means changing this offset too.
                     rejectRt.anchoredPosition = new Vector2(-66f, 0f);
-                    rejectRt.sizeDelta = new Vector2(52f, TopBarDailyIconPx);
+                    rejectRt.sizeDelta = new Vector2(52f, 22f);
                     rejectBtn.onClick.AddListener(() => { OnGuildReviewApplication?.Invoke(capAppId, "reject"); SeaAudioManager.Instance?.PlayClick(); });
                 }
             }
@@ -238,7 +238,7 @@ namespace LordeZa.Net
                 var by = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanVirtualCurrency") : 0;
                 var bz = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanRealCurrency") : 0;
                 if (by > 0 || bz > 0)
-                    MakeListRow(_guildIslandsContent, SeaI18n.T("guild_island_treasury"), string.Format("G:{0:N0} İ:{1:N0}", by, bz), SubmenuCtrlPx);
+                    MakeListRow(_guildIslandsContent, SeaI18n.T("guild_island_treasury"), string.Format("G:{0:N0} İ:{1:N0}", by, bz), 24f);
                 // Tower data is indexed by islandId from the separate island overview. If an id
                 // appears twice, the later entry wins.
                 var overviewTowerByIsland = new Dictionary<int, Dictionary<string, object>>();
@@ -327,7 +327,7 @@ namespace LordeZa.Net
                         {
                             // When no tower list is available, a row is shown whose click requests
                             // the island overview. A later refresh can then fill in the towers.
-                            var row = MakeListRow(_guildIslandsContent, "  " + SeaI18n.T("guild_island_load_towers"), SeaI18n.T("guild_search_btn"), TopBarDailyIconPx);
+                            var row = MakeListRow(_guildIslandsContent, "  " + SeaI18n.T("guild_island_load_towers"), SeaI18n.T("guild_search_btn"), 22f);
                             var rowObj = row.Item1;
                             AddClickToRow(rowObj, () => { OnGuildIslandOverviewRequest?.Invoke(); SeaAudioManager.Instance?.PlayClick();});
                         }
@@ -419,7 +419,7 @@ namespace LordeZa.Net
                 btnImg.color = btnBg;
                 var btnLayout = btnObj.AddComponent<LayoutElement>();
                 btnLayout.flexibleWidth = 1f;
-                btnLayout.preferredHeight = TopBarDailyIconPx;
+                btnLayout.preferredHeight = 22f;
                 var lblObj = new GameObject("T");
                 lblObj.transform.SetParent(btnObj.transform, false);
                 var lbl = lblObj.AddComponent<Text>();

@@ -41,16 +41,16 @@ namespace LordeZa.Net
                     var tag = GetStr(g, "tag");
                     var name = GetStr(g, "name");
                     int gid = GetInt(g, "id");
-                    var row = MakeListRow(_guildRelationsSearchContent, $"[{tag}] {name}", "", SubmenuCtrlPx);
+                    var row = MakeListRow(_guildRelationsSearchContent, $"[{tag}] {name}", "", 24f);
                     var parent = row.Item1;
                     // Both buttons are anchored to the row's right edge: the enemy button sits 4
                     // px from the edge and the ally button 36 px, leaving room for the 28 px wide
                     // button between them.
-                    var btnAlly = MakeBtn(parent.transform, "+", new Color(MINI_INSET, 0.35f, 0.2f), 0f, 0f, 28f, TopBarDailyIconPx);
+                    var btnAlly = MakeBtn(parent.transform, "+", new Color(0.16f, 0.35f, 0.2f), 0f, 0f, 28f, 22f);
                     var rAlly = btnAlly.GetComponent<RectTransform>();
                     rAlly.anchorMin = new Vector2(1, 0.5f); rAlly.anchorMax = new Vector2(1, 0.5f);
                     rAlly.pivot = new Vector2(1, 0.5f); rAlly.anchoredPosition = new Vector2(-36, 0);
-                    var btnWar = MakeBtn(parent.transform, "−", new Color(0.45f, MINI_INSET, 0.12f), 0f, 0f, 28f, TopBarDailyIconPx);
+                    var btnWar = MakeBtn(parent.transform, "−", new Color(0.45f, 0.16f, 0.12f), 0f, 0f, 28f, 22f);
                     var rWar = btnWar.GetComponent<RectTransform>();
                     rWar.anchorMin = new Vector2(1, 0.5f); rWar.anchorMax = new Vector2(1, 0.5f);
                     rWar.pivot = new Vector2(1, 0.5f); rWar.anchoredPosition = new Vector2(-4, 0);
@@ -96,7 +96,7 @@ namespace LordeZa.Net
                         _guildSearchContent,
                         label,
                         recruiting ? "Başvur" : "Kapalı",
-                        SubmenuCtrlPx);
+                        24f);
                     var rowObj = row.Item1;
                     if (recruiting)
                         AddClickToRow(rowObj, () =>
@@ -547,7 +547,7 @@ namespace LordeZa.Net
                 var bg = rowGo.AddComponent<Image>();
                 bg.color = new Color(0.1f, 0.08f, 0.05f, 0.6f);
                 var le = rowGo.AddComponent<LayoutElement>();
-                le.preferredHeight = TopBarDailyIconPx; le.flexibleWidth = 1;
+                le.preferredHeight = 22f; le.flexibleWidth = 1;
                 var nameGo = new GameObject("N");
                 nameGo.transform.SetParent(rowGo.transform, false);
                 var nt = nameGo.AddComponent<Text>();
@@ -559,7 +559,7 @@ namespace LordeZa.Net
                 var hpBgGo = new GameObject("HpBg");
                 hpBgGo.transform.SetParent(rowGo.transform, false);
                 var hb = hpBgGo.AddComponent<Image>();
-                hb.color = new Color(MINI_INSET, 0.1f, 0.1f);
+                hb.color = new Color(0.16f, 0.1f, 0.1f);
                 var hr = hpBgGo.GetComponent<RectTransform>();
                 // The row is split by anchors: the name takes 0 to 45 percent of the width, the HP
                 // bar 45 to 88 percent, and the HP text the rest.

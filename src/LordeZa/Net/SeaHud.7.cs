@@ -141,13 +141,13 @@ namespace LordeZa.Net
             controlsHost.transform.SetParent(_navPanel.transform, false);
             _navControlsRt = controlsHost.AddComponent<RectTransform>();
             _navControlsRt.anchorMin = new Vector2(0f, 0.35f);
-            _navControlsRt.anchorMax = new Vector2(1f, PANEL_SCALE);
+            _navControlsRt.anchorMax = new Vector2(1f, 1f);
             _navControlsRt.offsetMin = _navControlsRt.offsetMax = Vector2.zero;
 
             _navH = MkNavInput(controlsHost.transform, "00", new Vector2(-24f, -4f), true);
             _navV = MkNavInput(controlsHost.transform, "AA", new Vector2( 6f, -4f), false);
             var goBtn = MakeSmallButton(controlsHost.transform, "GO", new Vector2(50f, -4f), new Vector2(0.5f, 0.5f));
-            goBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(36f, TopBarDailyIconPx);
+            goBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(36f, 22f);
             goBtn.onClick.AddListener(() => SubmitNavCoord());
             _navH.onSubmit.AddListener((_) => SubmitNavCoord());
             _navV.onSubmit.AddListener((_) => SubmitNavCoord());
@@ -243,7 +243,7 @@ namespace LordeZa.Net
             var rt = img.rectTransform;
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f); rt.pivot = new Vector2(0.5f, 0.5f);
             rt.anchoredPosition = pos;
-            rt.sizeDelta = new Vector2(40f, SubmenuCtrlPx);
+            rt.sizeDelta = new Vector2(40f, 24f);
             var input = go.AddComponent<InputField>();
             input.contentType = numericOnly ? InputField.ContentType.IntegerNumber : InputField.ContentType.Standard;
             input.lineType = InputField.LineType.SingleLine;
@@ -273,7 +273,7 @@ namespace LordeZa.Net
             rt.anchorMin = anchor; rt.anchorMax = anchor; rt.pivot = anchor;
             rt.anchoredPosition = pos;
             rt.sizeDelta = new Vector2(46f, 26f);
-            var t = MkText(go.transform, "l", WebWorldMapOwnerFontPx, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.7f));
+            var t = MkText(go.transform, "l", 12, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.7f));
             t.text = label;
             var trt = t.rectTransform; trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one;
             trt.offsetMin = Vector2.zero; trt.offsetMax = Vector2.zero;
@@ -423,7 +423,7 @@ namespace LordeZa.Net
                 var iconSprite = Resources.Load<Sprite>("SeaUi/" + sp.asset);
                 var slot = iconSprite != null
                     ? MkSpriteImage(menu.transform, "act_" + sp.key, iconSprite)
-                    : MkImage(menu.transform, "act_" + sp.key, new Color(0.2f, MINI_INSET, 0.08f, 0.9f));
+                    : MkImage(menu.transform, "act_" + sp.key, new Color(0.2f, 0.16f, 0.08f, 0.9f));
                 var srt = slot.rectTransform;
                 float slotTop = 0.8717f;
                 // Every slot fills the same vertical band, from 0.1288 to 0.8717 of the bar
@@ -725,7 +725,7 @@ namespace LordeZa.Net
             {
                 // After a real drag, toggles are suppressed for a short window so that releasing
                 // the drag does not count as a click.
-                _submenuSuppressToggleUntil = Time.unscaledTime + MINI_INSET;
+                _submenuSuppressToggleUntil = Time.unscaledTime + 0.16f;
             }
         }
 

@@ -405,13 +405,13 @@ namespace LordeZa.Net
                 string name = GetStr(l, "itemName");
                 var row = MakeListRow(_marketAuctionContent, $"{qty}x {name}", $"{bid:N0}G", 30f);
                 row.Item1.name = "Auction_" + id;
-                var bidBtn = MakeBtn(row.Item1.transform, $"Teklif {next:N0}", SeaMenuTheme.BtnPrimary, 0f, 0f, 96f, TopBarDailyIconPx);
+                var bidBtn = MakeBtn(row.Item1.transform, $"Teklif {next:N0}", SeaMenuTheme.BtnPrimary, 0f, 0f, 96f, 22f);
                 bidBtn.gameObject.name = "Bid_" + id;
                 PlaceRowButton(bidBtn, buyNow > 0 ? -200f : -90f);
                 bidBtn.onClick.AddListener(() => { OnAuctionBidPressed?.Invoke(id, next); SeaAudioManager.Instance?.PlayClick(); });
                 if (buyNow > 0)
                 {
-                    var buyBtn = MakeBtn(row.Item1.transform, $"Hemen Al {buyNow:N0}", new Color(0.45f, 0.32f, 0.08f, 1f), 0f, 0f, 106f, TopBarDailyIconPx);
+                    var buyBtn = MakeBtn(row.Item1.transform, $"Hemen Al {buyNow:N0}", new Color(0.45f, 0.32f, 0.08f, 1f), 0f, 0f, 106f, 22f);
                     buyBtn.gameObject.name = "BuyNow_" + id;
                     PlaceRowButton(buyBtn, -90f);
                     buyBtn.onClick.AddListener(() => { OnAuctionBuyNowPressed?.Invoke(id); SeaAudioManager.Instance?.PlayClick(); });

@@ -64,7 +64,7 @@ namespace LordeZa.Net
             barRt.anchorMin = new Vector2(0f, 1f); barRt.anchorMax = new Vector2(1f, 1f);
             barRt.pivot = new Vector2(0f, 1f);
             barRt.anchoredPosition = new Vector2(0, y);
-            barRt.sizeDelta = new Vector2(0, TopBarDailySlotPx);
+            barRt.sizeDelta = new Vector2(0, 32f);
             var hlg = bar.AddComponent<HorizontalLayoutGroup>();
             // Forced width expansion gives every tab an equal share of the bar's width, whatever
             // the label lengths.
@@ -97,7 +97,7 @@ namespace LordeZa.Net
                 tGo.transform.SetParent(tabGo.transform, false);
                 var t = tGo.AddComponent<Text>();
                 t.font = _font;
-                t.fontSize = WebWorldMapOwnerFontPx;
+                t.fontSize = 12;
                 t.text = label;
                 t.alignment = TextAnchor.MiddleCenter;
                 t.color = SeaMenuTheme.TabTextColor;
@@ -262,7 +262,7 @@ namespace LordeZa.Net
             // the horizontal midpoint, so the two sit side by side in one band, 72 px below the
             // top.
             goldRt.anchoredPosition = new Vector2(12, -72);
-            goldRt.sizeDelta = new Vector2(180, TopBarDailyIconPx);
+            goldRt.sizeDelta = new Vector2(180, 22);
             _marketGoldTxt = new GameObject("GT").AddComponent<Text>();
             _marketGoldTxt.transform.SetParent(goldRow.transform, false);
             _marketGoldTxt.font = _font; _marketGoldTxt.fontSize = 12;
@@ -279,7 +279,7 @@ namespace LordeZa.Net
             pearlRt.anchorMin = new Vector2(0.5f, 1f); pearlRt.anchorMax = new Vector2(1f, 1f);
             pearlRt.pivot = new Vector2(0f, 1f);
             pearlRt.anchoredPosition = new Vector2(6, -72);
-            pearlRt.sizeDelta = new Vector2(180, TopBarDailyIconPx);
+            pearlRt.sizeDelta = new Vector2(180, 22);
             _marketPearlTxt = new GameObject("PT").AddComponent<Text>();
             _marketPearlTxt.transform.SetParent(pearlRow.transform, false);
             _marketPearlTxt.font = _font; _marketPearlTxt.fontSize = 12;
@@ -319,7 +319,7 @@ namespace LordeZa.Net
             catColRt.offsetMin = new Vector2(8, 8);
             // The column stretches down the left edge. Its top stops 88 px below the content top,
             // which clears the search row and the balance band.
-            catColRt.offsetMax = new Vector2(TopBarMapCenterWidth, -88);
+            catColRt.offsetMax = new Vector2(160, -88);
             var (catScroll, catContent) = MakeScrollView(catCol.transform, 0, 0, 152, 400);
             _marketCategoryContent = catContent;
             var catSvRt = catScroll.GetComponent<RectTransform>();
@@ -431,10 +431,10 @@ namespace LordeZa.Net
             var bmTRt = bmTitle.rectTransform;
             bmTRt.anchorMin = new Vector2(0, 0.5f); bmTRt.anchorMax = new Vector2(1, 0.5f);
             bmTRt.pivot = new Vector2(0.5f, 0.5f);
-            // The title is lifted above the vertical centre by TopBarNavIconPx, and the notice
+            // The title is lifted above the vertical centre by 24 px, and the notice
             // sits 20 px below the centre. Both are drawn over the black-market scroll view, which
             // is created earlier.
-            bmTRt.anchoredPosition = new Vector2(0, TopBarNavIconPx);
+            bmTRt.anchoredPosition = new Vector2(0, 24);
             bmTRt.sizeDelta = new Vector2(-24, 28);
             var bmHint = MkText(tabBtns[2].content.transform, "BMHint", 12, TextAnchor.MiddleCenter,
                 new Color(0.75f, 0.72f, 0.65f, 1f));
