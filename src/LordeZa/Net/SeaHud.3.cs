@@ -153,17 +153,17 @@ namespace LordeZa.Net
                     {
                         // Island 9001 is scanned with a larger radius (12 tiles) than other
                         // islands (7 tiles), so its land patch covers more of the minimap.
-                        int radius = islandId == 9001 ? 12 : 7;
+                        int radius = islandId == SeaIslandLayoutResolver.GuildIslandId ? 12 : 7;
                         seeds.Add(new MinimapIslandSeed { islandId = islandId, tileU = tileU, tileV = tileV, scanRadius = radius });
                     }
                 }
             }
             // Island 9001 is added from the resolver only when the map qualifies and the layout
             // did not already supply it, so a layout entry for 9001 takes precedence.
-            if (SeaIslandLayoutResolver.IsGuildIslandMap(mapId) && !seen.Contains(9001)
+            if (SeaIslandLayoutResolver.IsGuildIslandMap(mapId) && !seen.Contains(SeaIslandLayoutResolver.GuildIslandId)
                 && SeaIslandLayoutResolver.TryResolveGuildIslandTile(mapId, layout, out int guildU, out int guildV))
             {
-                seeds.Add(new MinimapIslandSeed { islandId = 9001, tileU = guildU, tileV = guildV, scanRadius = 12 });
+                seeds.Add(new MinimapIslandSeed { islandId = SeaIslandLayoutResolver.GuildIslandId, tileU = guildU, tileV = guildV, scanRadius = 12 });
             }
             if (seeds.Count == 0) return;
             // The inner minimap rect must have its final size before dots are placed, because
