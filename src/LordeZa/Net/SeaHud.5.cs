@@ -297,7 +297,7 @@ namespace LordeZa.Net
 
             string skinTitle = SeaI18n.T("elite_ship_selection_title");
             MakeListRow(_eliteShipOptionsContent, skinTitle, effSkin.Length > 0 ? effSkin : "-", 22f);
-            int eliteLevel = (int)s.eliteLevel;
+            int eliteLevel = s.eliteLevel;
             // Only skins up to the clamped elite level are selectable. Elite level 0 still unlocks
             // 1, and 14 unlocks 10.
             int unlocked = System.Math.Min(10, System.Math.Max(1, eliteLevel));

@@ -31,7 +31,7 @@ namespace LordeZa.Net {
                 // otherwise.
                 _partyRows[i].bar.color = m.dead ? new Color(0.5f, 0.3f, 0.3f, 1f)
                     : (pct < 0.3f ? new Color(0.8f, 0.3f, 0.2f, 1f) : new Color(0.37f, 0.70f, 0.28f, 1f));
-                _partyRows[i].lv.text = $"{(int)m.hp}";
+                _partyRows[i].lv.text = $"{m.hp}";
             }
             else row.SetActive(false);
         }
