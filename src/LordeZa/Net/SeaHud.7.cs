@@ -581,14 +581,12 @@ namespace LordeZa.Net
 
         private bool IsSubmenuLocked(string key)
         {
-            bool v = false;
-            return !string.IsNullOrEmpty(key) && _submenuLocked.TryGetValue(key, out v) && v;
+            return !string.IsNullOrEmpty(key) && _submenuLocked.TryGetValue(key, out var v) && v;
         }
 
         private bool IsSubmenuMinimized(string key)
         {
-            bool v = false;
-            return !string.IsNullOrEmpty(key) && _submenuMinimized.TryGetValue(key, out v) && v;
+            return !string.IsNullOrEmpty(key) && _submenuMinimized.TryGetValue(key, out var v) && v;
         }
 
         public void CloseActionSubmenu(bool force = false)

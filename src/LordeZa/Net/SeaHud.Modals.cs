@@ -72,8 +72,7 @@ namespace LordeZa.Net {
     void BuildPartyModal()
     {
         var frame = MakeModalFrame("Party", 420, 360);
-        GameObject go = frame.overlay;
-        _partyModalOverlay = go;
+        _partyModalOverlay = frame.overlay;
 
         RectTransform panel = frame.panel;
         MakeTitle(panel, SeaI18n.T("party_modal_title"), -10);
@@ -394,8 +393,7 @@ namespace LordeZa.Net {
     void BuildRankingModal()
     {
         var frame = MakeModalFrame("Ranking", 760, 600);
-        GameObject go = frame.overlay;
-        _rankingOverlay = go;
+        _rankingOverlay = frame.overlay;
 
         RectTransform panel = frame.panel;
         MakeTitle(panel, SeaI18n.T("menu_ranking"), -10);
@@ -403,8 +401,7 @@ namespace LordeZa.Net {
         var tabLabels = new string[Net.SeaMenuParity.RankingTabIds.Length];
         for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length; i++)
             tabLabels[i] = Net.SeaMenuParity.RankingTabLabel(Net.SeaMenuParity.RankingTabIds[i]);
-        var tabBarWrap = MakeTabBar(panel, -38f, 0f, tabLabels);
-        var tabButtons = tabBarWrap.Item2;
+        var (_, tabButtons) = MakeTabBar(panel, -38f, 0f, tabLabels);
         _rankingTabButtons.Clear();
         // Each listener captures its own tabId copy, so every button requests its own tab and not
         // the last one in the loop.
@@ -444,13 +441,11 @@ namespace LordeZa.Net {
         _rankingInsightText.horizontalOverflow = HorizontalWrapMode.Wrap;
 
         var scrollPair = MakeScrollView(panel, 10f, 10f, 720f, 360f);
-        ScrollRect svR = scrollPair.scroll;
-        RectTransform contentR = scrollPair.content;
-        _rankingScroll = svR;
-        _rankingContent = contentR;
+        _rankingScroll = scrollPair.scroll;
+        _rankingContent = scrollPair.content;
         // Paging is driven by scroll position rather than a button; see OnRankingScrollChanged.
         _rankingScroll.onValueChanged.AddListener(OnRankingScrollChanged);
-        RectTransform svRt = svR.GetComponent<RectTransform>();
+        RectTransform svRt = _rankingScroll.GetComponent<RectTransform>();
         svRt.anchorMin = Vector2.zero;
         svRt.anchorMax = Vector2.one;
         svRt.offsetMin = new Vector2(10, 36);
