@@ -8,7 +8,7 @@ namespace LordeZa.Net {
     public partial class SeaHud : MonoBehaviour
     {
 
-    public void SetPartyMembers(System.Collections.Generic.List<(string name, int hp, int max, bool dead, string sid)> members)
+    public void SetPartyMembers(List<(string name, int hp, int max, bool dead, string sid)> members)
     {
         // The party display is built on first use and holds eight fixed rows; members beyond eight
         // are not shown.
@@ -109,7 +109,7 @@ namespace LordeZa.Net {
                 _rankingHasMore = GetBool(m, "hasMore");
                 return;
             }
-            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
             {
                 // An empty page ends paging even if the server reported more, which stops the
                 // scroll handler from requesting the same offset forever.
@@ -135,7 +135,7 @@ namespace LordeZa.Net {
             if (m.TryGetValue("playerSummary", out var summObj) && summObj is Dictionary<string, object> playerSummary)
                 _rankingSummary = playerSummary;
 
-            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
                 foreach (var item in entriesList)
                     if (item is Dictionary<string, object> entry)
                         _rankingEntries.Add(entry);
@@ -235,18 +235,18 @@ namespace LordeZa.Net {
 
         // Tab buttons and tab ids are matched by index; the bound guards against either list being
         // shorter.
-        for (int i = 0; i < _rankingTabButtons.Count && i < Net.SeaMenuParity.RankingTabIds.Length; i++)
+        for (int i = 0; i < _rankingTabButtons.Count && i < SeaMenuParity.RankingTabIds.Length; i++)
         {
             var bt = _rankingTabButtons[i];
             var img = bt.GetComponent<Image>();
-            if (img != null) img.color = Net.SeaMenuParity.RankingTabIds[i] == _rankingActiveTab
+            if (img != null) img.color = SeaMenuParity.RankingTabIds[i] == _rankingActiveTab
                 ? new Color(0.42f, 0.12f, 0.06f, 0.85f) : new Color(0, 0, 0, 0.3f);
         }
 
-        if (_rankingFormulaText) _rankingFormulaText.text = SeaI18n.T("ranking_label_formula") + ": " + Net.SeaMenuParity.RankingFormula(_rankingActiveTab)
-            + " | " + Net.SeaMenuParity.RankingStrategicHint(_rankingActiveTab);
-        if (_rankingInsightText) _rankingInsightText.text = Net.SeaMenuParity.RankingInsight(_rankingActiveTab);
-        if (_rankingColumnHeader) _rankingColumnHeader.text = Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab);
+        if (_rankingFormulaText) _rankingFormulaText.text = SeaI18n.T("ranking_label_formula") + ": " + SeaMenuParity.RankingFormula(_rankingActiveTab)
+            + " | " + SeaMenuParity.RankingStrategicHint(_rankingActiveTab);
+        if (_rankingInsightText) _rankingInsightText.text = SeaMenuParity.RankingInsight(_rankingActiveTab);
+        if (_rankingColumnHeader) _rankingColumnHeader.text = SeaMenuParity.RankingScoreColumn(_rankingActiveTab);
 
         if (_rankingSummary != null)
         {
@@ -257,8 +257,8 @@ namespace LordeZa.Net {
             int myXp = GetInt(_rankingSummary, "xp");
             int myEp = GetInt(_rankingSummary, "ep");
             int myBp = GetInt(_rankingSummary, "bp");
-            string leagueTitle = Net.SeaMenuParity.RankingLeagueTitle(myRank);
-            if (_rankingPlayerSummary) _rankingPlayerSummary.text = $"#{myRank}  {myName}  Lv{myLevel}  {leagueTitle}  {Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab)}:{myScore:N0}  TP:{myXp:N0} EP:{myEp:N0} SP:{myBp:N0}";
+            string leagueTitle = SeaMenuParity.RankingLeagueTitle(myRank);
+            if (_rankingPlayerSummary) _rankingPlayerSummary.text = $"#{myRank}  {myName}  Lv{myLevel}  {leagueTitle}  {SeaMenuParity.RankingScoreColumn(_rankingActiveTab)}:{myScore:N0}  TP:{myXp:N0} EP:{myEp:N0} SP:{myBp:N0}";
         }
         else if (_rankingPlayerSummary) _rankingPlayerSummary.text = "";
 
@@ -297,11 +297,11 @@ namespace LordeZa.Net {
         int shipRank = GetInt(_rankingSummary, "rutbePirateRank");
         int totalPlayers = GetInt(_rankingSummary, "rutbeTotalPlayers");
 
-        string rankName = Net.SeaMenuParity.ShipRankLabel(tier);
-        string prevName = tier > 1 ? Net.SeaMenuParity.ShipRankLabel(tier - 1) : SeaI18n.T("ranking_rutbe_at_bottom");
+        string rankName = SeaMenuParity.ShipRankLabel(tier);
+        string prevName = tier > 1 ? SeaMenuParity.ShipRankLabel(tier - 1) : SeaI18n.T("ranking_rutbe_at_bottom");
         // Tier 19 is the highest rank this panel handles; from there no next rank or next
         // threshold is shown.
-        string nextName = tier < 19 ? Net.SeaMenuParity.ShipRankLabel(tier + 1) : SeaI18n.T("ranking_rutbe_at_top");
+        string nextName = tier < 19 ? SeaMenuParity.ShipRankLabel(tier + 1) : SeaI18n.T("ranking_rutbe_at_top");
         bool atTop = tier >= 19;
 
         MakeListRow(_rankingContent, rankName, "", 30f);
@@ -322,7 +322,7 @@ namespace LordeZa.Net {
         GameObject formulaRow = formulaPair.row;
         formulaPair.name.fontSize = 10;
         var formulaBody = MkText(formulaRow.transform, "FormulaBody", 10, TextAnchor.UpperLeft, new Color(0.75f, 0.82f, 0.92f, 1f));
-        formulaBody.text = Net.SeaMenuParity.FormatRutbeFormula(xp, ep, bp, level, score);
+        formulaBody.text = SeaMenuParity.FormatRutbeFormula(xp, ep, bp, level, score);
         formulaBody.horizontalOverflow = HorizontalWrapMode.Wrap;
         RectTransform fbRt = formulaBody.rectTransform;
         fbRt.anchorMin = Vector2.zero;
@@ -333,14 +333,14 @@ namespace LordeZa.Net {
         LayoutElement fbLe = formulaRow.GetComponent<LayoutElement>();
         if (fbLe != null) fbLe.preferredHeight = 88f;
 
-        MakeListRow(_rankingContent, SeaI18n.T("ranking_rutbe_peak_label"), Net.SeaMenuParity.ShipRankLabel(19), 24f);
+        MakeListRow(_rankingContent, SeaI18n.T("ranking_rutbe_peak_label"), SeaMenuParity.ShipRankLabel(19), 24f);
         MakeListRow(_rankingContent, atTop ? SeaI18n.T("ranking_rutbe_peak_reached") : SeaI18n.T("ranking_rutbe_peak_target"), "", 24f);
     }
 
     void RefreshRankingLeaderboard()
     {
         string nameColHeader = _rankingActiveTab == "guild" ? SeaI18n.T("ranking_header_fleet") : SeaI18n.T("ranking_header_player_name");
-        MakeListRow(_rankingContent, "#  " + nameColHeader + "  Lv", Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab), 22f);
+        MakeListRow(_rankingContent, "#  " + nameColHeader + "  Lv", SeaMenuParity.RankingScoreColumn(_rankingActiveTab), 22f);
 
         if (_rankingEntries.Count == 0)
         {
@@ -362,7 +362,7 @@ namespace LordeZa.Net {
             // Only the "rank_pts" tab prefixes each name with the ship rank label parsed from the
             // entry.
             string rt = _rankingActiveTab == "rank_pts"
-                ? $"[{Net.SeaMenuParity.ShipRankLabel(Net.SeaMenuParity.ParseRankTier(GetStr(e, "shipRankId")))}] " : "";
+                ? $"[{SeaMenuParity.ShipRankLabel(SeaMenuParity.ParseRankTier(GetStr(e, "shipRankId")))}] " : "";
             string disp = $"#{rk}  {rt}{(egt.Length > 0 ? "[" + egt + "] " : "")}{en}";
             var rankRow = MakeListRow(_rankingContent, disp, $"Lv{el}  {esc:N0}");
             var nt = rankRow.name;
@@ -398,16 +398,16 @@ namespace LordeZa.Net {
         RectTransform panel = frame.panel;
         MakeTitle(panel, SeaI18n.T("menu_ranking"), -10);
 
-        var tabLabels = new string[Net.SeaMenuParity.RankingTabIds.Length];
-        for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length; i++)
-            tabLabels[i] = Net.SeaMenuParity.RankingTabLabel(Net.SeaMenuParity.RankingTabIds[i]);
+        var tabLabels = new string[SeaMenuParity.RankingTabIds.Length];
+        for (int i = 0; i < SeaMenuParity.RankingTabIds.Length; i++)
+            tabLabels[i] = SeaMenuParity.RankingTabLabel(SeaMenuParity.RankingTabIds[i]);
         var (_, tabButtons) = MakeTabBar(panel, -38f, 0f, tabLabels);
         _rankingTabButtons.Clear();
         // Each listener captures its own tabId copy, so every button requests its own tab and not
         // the last one in the loop.
-        for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length && i < tabButtons.Count; i++)
+        for (int i = 0; i < SeaMenuParity.RankingTabIds.Length && i < tabButtons.Count; i++)
         {
-            string tabId = Net.SeaMenuParity.RankingTabIds[i];
+            string tabId = SeaMenuParity.RankingTabIds[i];
             var bt = tabButtons[i].btn;
             _rankingTabButtons.Add(bt);
             tabButtons[i].content.SetActive(false);
@@ -484,7 +484,7 @@ namespace LordeZa.Net {
         // remain.
         foreach (Transform c in _spyListContent) Destroy(c.gameObject);
 
-        if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+        if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
         {
             foreach (var item in entriesList)
             {
@@ -532,7 +532,7 @@ namespace LordeZa.Net {
         if (_spySearchContent == null) return;
         foreach (Transform c in _spySearchContent) Destroy(c.gameObject);
 
-        if (m.TryGetValue("results", out var resultsObj) && resultsObj is System.Collections.IList resultsList)
+        if (m.TryGetValue("results", out var resultsObj) && resultsObj is IList resultsList)
         {
             foreach (var item in resultsList)
             {
