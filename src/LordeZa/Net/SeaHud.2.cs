@@ -154,18 +154,18 @@ namespace LordeZa.Net
             }
             if (_guildTreasuryHeaderText != null)
             {
-                var myG = GetInt(_guildState, "myGold");
-                var myP = GetInt(_guildState, "myPearls");
-                var tCount = 0;
-                var tPearls = 0;
+                var myGold = GetInt(_guildState, "myGold");
+                var myPearls = GetInt(_guildState, "myPearls");
+                var treasuryGold = 0;
+                var treasuryPearls = 0;
                 // currentGuild is read again here, so without a guild both treasury figures show 0
                 // instead of stale values.
                 if (_guildState.TryGetValue("currentGuild", out var gCurObj) && gCurObj is Dictionary<string, object> gCur)
                 {
-                    tCount = GetInt(gCur, "treasuryGold");
-                    tPearls = GetInt(gCur, "treasuryPearls");
+                    treasuryGold = GetInt(gCur, "treasuryGold");
+                    treasuryPearls = GetInt(gCur, "treasuryPearls");
                 }
-                _guildTreasuryHeaderText.text = string.Format("{0}: {1:N0}  ·  {2}: {3:N0}\n{4}: {5:N0}G / {6:N0}İ", SeaI18n.T("guild_treasury_gold"), tCount, SeaI18n.T("guild_treasury_pearls"), tPearls, SeaI18n.T("guild_my_balance"), myG, myP);
+                _guildTreasuryHeaderText.text = string.Format("{0}: {1:N0}  ·  {2}: {3:N0}\n{4}: {5:N0}G / {6:N0}İ", SeaI18n.T("guild_treasury_gold"), treasuryGold, SeaI18n.T("guild_treasury_pearls"), treasuryPearls, SeaI18n.T("guild_my_balance"), myGold, myPearls);
             }
             // This block and the next share _guildLogContent. Only this block clears it, and it
             // must run first. The aid list goes on top and the treasury log is appended under it.
@@ -235,10 +235,10 @@ namespace LordeZa.Net
                 foreach (Transform ch in _guildIslandsContent) Destroy(ch.gameObject);
                 // The island treasury row appears only when at least one of the two balances is
                 // positive. With no overview loaded, both are 0 and the row is hidden.
-                var by = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanVirtualCurrency") : 0;
-                var bz = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanRealCurrency") : 0;
-                if (by > 0 || bz > 0)
-                    MakeListRow(_guildIslandsContent, SeaI18n.T("guild_island_treasury"), string.Format("G:{0:N0} İ:{1:N0}", by, bz), 24f);
+                var islandGold = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanVirtualCurrency") : 0;
+                var islandPearls = _guildIslandOverview != null ? GetInt(_guildIslandOverview, "clanRealCurrency") : 0;
+                if (islandGold > 0 || islandPearls > 0)
+                    MakeListRow(_guildIslandsContent, SeaI18n.T("guild_island_treasury"), string.Format("G:{0:N0} İ:{1:N0}", islandGold, islandPearls), 24f);
                 // Tower data is indexed by islandId from the separate island overview. If an id
                 // appears twice, the later entry wins.
                 var overviewTowerByIsland = new Dictionary<int, Dictionary<string, object>>();

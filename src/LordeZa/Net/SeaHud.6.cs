@@ -90,20 +90,20 @@ namespace LordeZa.Net
                 OnMinimapNavigate?.Invoke(nx, ny);
             }, this);
 
-            var evRect = new GameObject("Viewport");
-            evRect.transform.SetParent(_miniInner, false);
-            _viewportRect = evRect.AddComponent<RectTransform>();
+            var viewportGo = new GameObject("Viewport");
+            viewportGo.transform.SetParent(_miniInner, false);
+            _viewportRect = viewportGo.AddComponent<RectTransform>();
             _viewportRect.anchorMin = new Vector2(0f, 1f);
             _viewportRect.anchorMax = new Vector2(0f, 1f);
             // The pivot and anchor match the top-left convention that SetMinimapViewportStrokeRect
             // uses for its normalized left/top.
             _viewportRect.pivot = new Vector2(0f, 1f);
 
-            var evCol = new Color(0.941f, 0.792f, 0.447f, 0.95f);
-            _vpT = MkViewportEdge(evRect.transform, "vpT", evCol);
-            _vpB = MkViewportEdge(evRect.transform, "vpB", evCol);
-            _vpL = MkViewportEdge(evRect.transform, "vpL", evCol);
-            _vpR = MkViewportEdge(evRect.transform, "vpR", evCol);
+            var viewportEdgeColor = new Color(0.941f, 0.792f, 0.447f, 0.95f);
+            _vpT = MkViewportEdge(viewportGo.transform, "vpT", viewportEdgeColor);
+            _vpB = MkViewportEdge(viewportGo.transform, "vpB", viewportEdgeColor);
+            _vpL = MkViewportEdge(viewportGo.transform, "vpL", viewportEdgeColor);
+            _vpR = MkViewportEdge(viewportGo.transform, "vpR", viewportEdgeColor);
 
             _miniOwnDot = MakeMiniDot();
             _miniOwnDot.color = new Color(0.224f, 0.851f, 0.435f);
@@ -396,9 +396,9 @@ namespace LordeZa.Net
             _worldMapSiegeTags.Clear();
             _worldMapFogTiles.Clear();
 
-            foreach (var (category, row, col) in WorldMapCells)
+            foreach (var (label, row, col) in WorldMapCells)
             {
-                var go = new GameObject("tile_" + category.Replace("/", "_"));
+                var go = new GameObject("tile_" + label.Replace("/", "_"));
                 go.transform.SetParent(_worldMapTagsRoot, false);
                 var tile = go.AddComponent<RectTransform>();
                 // Column and row numbers in WorldMapCells are 1-based, and the layout tables hold
@@ -414,12 +414,12 @@ namespace LordeZa.Net
                 tile.anchorMax = new Vector2(left + w, 1f - top);
                 tile.offsetMin = tile.offsetMax = Vector2.zero;
 
-                // The tier is the integer before the first slash in the category, for example
+                // The tier is the integer before the first slash in the label, for example
                 // "3/..." gives 3. It stays 1 when there is no slash, the slash is first, or the
                 // prefix does not parse.
                 int tier = 1;
-                int slash = category.IndexOf('/');
-                if (slash > 0 && int.TryParse(category.Substring(0, slash), out var n))
+                int slash = label.IndexOf('/');
+                if (slash > 0 && int.TryParse(label.Substring(0, slash), out var n))
                     tier = n;
 
                 var fogImg = MkImage(go.transform, "fog", new Color(0f, 0f, 0f, 0.28f));
@@ -440,7 +440,7 @@ namespace LordeZa.Net
                 siegeTagRt.anchoredPosition = new Vector2(0f, -2.1f);
                 siegeTagRt.sizeDelta = new Vector2(0f, WorldMapFontPx(10) + 4f);
                 siegeTag.raycastTarget = false;
-                _worldMapSiegeTags[category] = siegeTag;
+                _worldMapSiegeTags[label] = siegeTag;
 
                 var ownerTag = MkWorldMapTagText(go.transform, "owner", WebWorldMapOwnerFontPx, TextAnchor.UpperLeft,
                     WorldMapOwnerColor, wrap: false);
@@ -453,7 +453,7 @@ namespace LordeZa.Net
                 ownerTagRt.sizeDelta = new Vector2(0f, WorldMapFontPx(WebWorldMapOwnerFontPx) + 4f);
                 ownerTag.raycastTarget = false;
                 ownerTag.transform.SetAsLastSibling();
-                _worldMapOwnerTags[category] = ownerTag;
+                _worldMapOwnerTags[label] = ownerTag;
             }
         }
 
@@ -486,11 +486,11 @@ namespace LordeZa.Net
             foreach (KeyValuePair<string, Text> entry in _worldMapSiegeTags)
             {
                 var tag = entry.Value;
-                var siegeInner = GetSiegeTagForMapLabel(entry.Key);
+                var siegeGuildTag = GetSiegeTagForMapLabel(entry.Key);
                 // A siege tag is shown only when the cell has no owner tag, since both sit at the
                 // same top-left spot of the tile and would overlap.
-                var show = string.IsNullOrEmpty(GetOwnerTagForMapLabel(entry.Key)) && !string.IsNullOrEmpty(siegeInner);
-                tag.text = show ? "[" + siegeInner + "]" : "";
+                var show = string.IsNullOrEmpty(GetOwnerTagForMapLabel(entry.Key)) && !string.IsNullOrEmpty(siegeGuildTag);
+                tag.text = show ? "[" + siegeGuildTag + "]" : "";
                 tag.fontSize = WorldMapFontPx(10);
                 tag.gameObject.SetActive(show);
             }
@@ -580,7 +580,7 @@ namespace LordeZa.Net
             if (slash < 0)
                 return;
             var hPart = t.Substring(0, slash).Trim();
-            var vCols = t.Substring(slash + 1).Trim();
+            var vPart = t.Substring(slash + 1).Trim();
             if (hPart.Length > 0)
             {
                 // Hour text keeps the last two characters or pads to two, matching
@@ -590,8 +590,8 @@ namespace LordeZa.Net
                     : hPart.PadLeft(2, '0');
             }
 
-            if (vCols.Length > 0)
-                _navV.text = vCols.Length > 2 ? vCols.Substring(0, 2) : vCols;
+            if (vPart.Length > 0)
+                _navV.text = vPart.Length > 2 ? vPart.Substring(0, 2) : vPart;
         }
 
         private void SubmitNavCoord()

@@ -737,13 +737,13 @@ namespace LordeZa.Net
             var rt = _actionSubmenu.GetComponent<RectTransform>();
             // At least one row of height is reserved even when the menu has no rows.
             int rows = Mathf.Max(1, _actionSubmenuRowCount);
-            float title = SubmenuTitleH;
+            float height = SubmenuTitleH;
             if (!IsSubmenuMinimized(_actionSubmenuKey))
             {
-                title += CalcSubmenuListHeight(rows, false);
+                height += CalcSubmenuListHeight(rows, false);
             }
 
-            rt.sizeDelta = new Vector2(SubmenuW, title);
+            rt.sizeDelta = new Vector2(SubmenuW, height);
         }
 
         private void ApplySubmenuMinimizedVisual()

@@ -353,26 +353,26 @@ namespace LordeZa.Net {
 
         foreach (var e in _rankingEntries)
         {
-            int rk = GetInt(e, "rank");
-            string en = GetStr(e, "name");
-            int el = GetInt(e, "level");
-            int esc = GetInt(e, "score");
-            string egt = GetStr(e, "guildTag");
+            int entryRank = GetInt(e, "rank");
+            string entryName = GetStr(e, "name");
+            int entryLevel = GetInt(e, "level");
+            int entryScore = GetInt(e, "score");
+            string entryGuildTag = GetStr(e, "guildTag");
             bool self = GetBool(e, "isSelf");
             // Only the "rank_pts" tab prefixes each name with the ship rank label parsed from the
             // entry.
-            string rt = _rankingActiveTab == "rank_pts"
+            string rankPrefix = _rankingActiveTab == "rank_pts"
                 ? $"[{SeaMenuParity.ShipRankLabel(SeaMenuParity.ParseRankTier(GetStr(e, "shipRankId")))}] " : "";
-            string disp = $"#{rk}  {rt}{(egt.Length > 0 ? "[" + egt + "] " : "")}{en}";
-            var rankRow = MakeListRow(_rankingContent, disp, $"Lv{el}  {esc:N0}");
+            string disp = $"#{entryRank}  {rankPrefix}{(entryGuildTag.Length > 0 ? "[" + entryGuildTag + "] " : "")}{entryName}";
+            var rankRow = MakeListRow(_rankingContent, disp, $"Lv{entryLevel}  {entryScore:N0}");
             var nt = rankRow.name;
             var vt = rankRow.val;
             // The player's own row colour takes precedence over the top-three colours, even when
             // the player is ranked 1 to 3.
             Color col = self ? new Color(1f, 0.9f, 0.4f, 1f)
-                : rk == 1 ? new Color(1f, 0.84f, 0.2f, 1f)
-                : rk == 2 ? new Color(0.82f, 0.82f, 0.88f, 1f)
-                : rk == 3 ? new Color(0.85f, 0.55f, 0.28f, 1f)
+                : entryRank == 1 ? new Color(1f, 0.84f, 0.2f, 1f)
+                : entryRank == 2 ? new Color(0.82f, 0.82f, 0.88f, 1f)
+                : entryRank == 3 ? new Color(0.85f, 0.55f, 0.28f, 1f)
                 : new Color(0.85f, 0.82f, 0.72f, 1f);
             nt.color = col;
             vt.color = col;

@@ -219,7 +219,7 @@ namespace LordeZa.Net
         }
         static bool HasLang(string code)
         {
-            foreach (var L in Languages) if (L.code == code) return true;
+            foreach (var lang in Languages) if (lang.code == code) return true;
             return false;
         }
         public static event System.Action OnChanged;
