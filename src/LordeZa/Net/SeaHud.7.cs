@@ -66,7 +66,7 @@ namespace LordeZa.Net
             int gridR;
             int gridC;
             // Labels "1/b" to "3/b" map straight onto grid rows 9 down to 7. Every other label has
-            // to appear in _wmStair, or the marker is hidden.
+            // to appear in UpperTierCellByLabel, or the marker is hidden.
             if (a >= 1 && a <= 3)
             {
                 gridR = 10 - a;
@@ -75,7 +75,7 @@ namespace LordeZa.Net
             else
             {
                 System.ValueTuple<int, int> st;
-                if(_wmStair.TryGetValue(label, out st))
+                if(UpperTierCellByLabel.TryGetValue(label, out st))
             {
                     gridR = st.Item1;
                     gridC = st.Item2;

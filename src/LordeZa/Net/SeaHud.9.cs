@@ -41,7 +41,7 @@ namespace LordeZa.Net
         // —— Party / quests ——
         GameObject _partyHud, _partyModalOverlay;
         RectTransform _partyModalContent;
-        readonly List<(Text nm, Image bar, Text lv)> _partyRows = new List<(Text nm, Image bar, Text lv)>();
+        readonly List<(Text name, Image hpFill, Text hpText)> _partyRows = new List<(Text name, Image hpFill, Text hpText)>();
         GameObject _questModalOverlay;
         RectTransform _questModalContent;
 

@@ -22,16 +22,16 @@ namespace LordeZa.Net {
             {
                 row.SetActive(true);
                 var m = members[i];
-                _partyRows[i].nm.text = m.name.Length > 12 ? m.name.Substring(0, 12) : m.name;
+                _partyRows[i].name.text = m.name.Length > 12 ? m.name.Substring(0, 12) : m.name;
                 // A max of zero or less shows an empty bar instead of dividing by zero; e.g. hp 30
                 // of 100 gives 0.3.
                 float pct = m.max > 0 ? Mathf.Clamp01(m.hp / (float)m.max) : 0f;
-                _partyRows[i].bar.fillAmount = pct;
+                _partyRows[i].hpFill.fillAmount = pct;
                 // Dead members get a muted bar; the living turn red below 30% health and green
                 // otherwise.
-                _partyRows[i].bar.color = m.dead ? new Color(0.5f, 0.3f, 0.3f, 1f)
+                _partyRows[i].hpFill.color = m.dead ? new Color(0.5f, 0.3f, 0.3f, 1f)
                     : (pct < 0.3f ? new Color(0.8f, 0.3f, 0.2f, 1f) : new Color(0.37f, 0.70f, 0.28f, 1f));
-                _partyRows[i].lv.text = $"{m.hp}";
+                _partyRows[i].hpText.text = $"{m.hp}";
             }
             else row.SetActive(false);
         }

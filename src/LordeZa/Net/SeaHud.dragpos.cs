@@ -112,11 +112,11 @@ namespace LordeZa.Net
     public class MinimapPointer : MonoBehaviour, IPointerDownHandler, IDragHandler, IPointerUpHandler, IPointerMoveHandler, IPointerExitHandler
     {
         RectTransform _rt;
-        System.Action<float, float> _cb;
+        System.Action<float, float> _onNavigate;
         SeaHud _hudRef;
         bool _dragging;
         string _peekBossKey = "";
-        public void Init(RectTransform rt, System.Action<float, float> cb, SeaHud hud = null) { _rt = rt; _cb = cb; _hudRef = hud; }
+        public void Init(RectTransform rt, System.Action<float, float> onNavigate, SeaHud hud = null) { _rt = rt; _onNavigate = onNavigate; _hudRef = hud; }
         /// <summary>
         /// Input is blocked only when both a HUD and its callback are present; with no HUD the
         /// minimap always responds.
@@ -146,7 +146,7 @@ namespace LordeZa.Net
             float nx = Mathf.Clamp01((lp.x - r.xMin) / Mathf.Max(1f, r.width));
             // ny is 0 at the top edge and 1 at the bottom, the opposite of Unity's upward local Y.
             float ny = Mathf.Clamp01((r.yMax - lp.y) / Mathf.Max(1f, r.height)); // Y evrilmis
-            if (pan) { _cb?.Invoke(nx, ny); return; }
+            if (pan) { _onNavigate?.Invoke(nx, ny); return; }
             TryBossPeek(lp, r, nx, ny);
         }
 
