@@ -396,7 +396,7 @@ namespace LordeZa.Net
             foreach (var emblem in SeaMenuParity.GuildEmblems)
             {
                 // A new row panel is started whenever the column count wraps to 0. The first
-                // emblem always creates one, so rowPanel is never null at line 345.
+                // emblem always creates one, so rowPanel is never null when a button is parented to it.
                 if (cols == 0)
                 {
                     rowPanel = new GameObject("EmblemRow");

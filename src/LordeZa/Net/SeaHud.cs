@@ -363,7 +363,7 @@ namespace LordeZa.Net
             _marketBuyQtyInput = MakeInputField(buyRow.transform, 0, 0, 48, 28, "1");
             var qtyRt = _marketBuyQtyInput.GetComponent<RectTransform>();
             // The quantity field starts exactly where the selected-item label's 45 % region ends.
-            // Its caption on line 330 uses a right pivot, so it sits just left of the same point.
+            // Its caption (QtyLbl) uses a right pivot, so it sits just left of the same point.
             qtyRt.anchorMin = new Vector2(0.45f, 0.5f); qtyRt.anchorMax = new Vector2(0.45f, 0.5f);
             qtyRt.pivot = new Vector2(0, 0.5f);
             qtyRt.anchoredPosition = new Vector2(0, 0);
