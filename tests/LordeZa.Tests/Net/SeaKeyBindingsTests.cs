@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LordeZa.Tests.Net
 {
-    // Compiles once SeaKeyBindings is in the game assembly (its Label() needs SeaI18n from SeaHud.dragpos.cs, issue 6).
+    // Compiles once SeaKeyBindings is in the game assembly (its Label() needs SeaI18n from SeaHud.PointerHandlersAndI18n.cs, issue 6).
     [Collection("StandInEngine")]
     public class SeaKeyBindingsTests
     {
