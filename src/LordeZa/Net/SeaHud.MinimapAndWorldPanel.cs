@@ -31,7 +31,7 @@ namespace LordeZa.Net
             mini.anchorMin = new Vector2(1f, 1f);
             mini.anchorMax = new Vector2(1f, 1f);
             mini.pivot = new Vector2(1f, 1f);
-            mini.anchoredPosition = new Vector2(-10f, -40f);
+            mini.anchoredPosition = new Vector2(-10f, -TopBarH);
             mini.sizeDelta = new Vector2(MINI_SIZE, MINI_SIZE);
 
             var seaRect = MkImage(frameHost.transform, "MiniSea", new Color(0.027f, 0.071f, 0.102f, 0.96f));
