@@ -581,9 +581,9 @@ namespace LordeZa.Net
                 var ht = htGo.AddComponent<Text>();
                 ht.font = _font; ht.fontSize = 9; ht.color = new Color(0.8f, 0.95f, 0.8f);
                 ht.alignment = TextAnchor.MiddleLeft;
-                var hr2 = htGo.GetComponent<RectTransform>();
-                hr2.anchorMin = new Vector2(0.88f, 0); hr2.anchorMax = Vector2.one;
-                hr2.offsetMin = new Vector2(2, 0); hr2.offsetMax = Vector2.zero;
+                var htRt = htGo.GetComponent<RectTransform>();
+                htRt.anchorMin = new Vector2(0.88f, 0); htRt.anchorMax = Vector2.one;
+                htRt.offsetMin = new Vector2(2, 0); htRt.offsetMax = Vector2.zero;
                 _partyRows.Add((nt, hf, ht));
                 rowGo.SetActive(false);
             }

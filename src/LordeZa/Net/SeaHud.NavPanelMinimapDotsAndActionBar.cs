@@ -219,10 +219,10 @@ namespace LordeZa.Net
             }
             else
             {
-                Image navBtn2;
-                if (_miniBtns.TryGetValue("nav", out navBtn2))
+                Image navBtn;
+                if (_miniBtns.TryGetValue("nav", out navBtn))
                 {
-                    navBtn2.raycastTarget = true;
+                    navBtn.raycastTarget = true;
                 }
             }
 
@@ -253,12 +253,12 @@ namespace LordeZa.Net
             var trt = txt.rectTransform;
             trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one;
             trt.offsetMin = new Vector2(2f, 0f); trt.offsetMax = new Vector2(-2f, 0f);
-            var ph2 = MkText(go.transform, "p", 14, TextAnchor.MiddleCenter, new Color(NavInputColor.r, NavInputColor.g, NavInputColor.b, 0.45f));
-            ph2.text = ph;
-            var prt2 = ph2.rectTransform;
-            prt2.anchorMin = Vector2.zero; prt2.anchorMax = Vector2.one;
-            prt2.offsetMin = new Vector2(2f, 0f); prt2.offsetMax = new Vector2(-2f, 0f);
-            input.textComponent = txt; input.placeholder = ph2;
+            var placeholder = MkText(go.transform, "p", 14, TextAnchor.MiddleCenter, new Color(NavInputColor.r, NavInputColor.g, NavInputColor.b, 0.45f));
+            placeholder.text = ph;
+            var placeholderRt = placeholder.rectTransform;
+            placeholderRt.anchorMin = Vector2.zero; placeholderRt.anchorMax = Vector2.one;
+            placeholderRt.offsetMin = new Vector2(2f, 0f); placeholderRt.offsetMax = new Vector2(-2f, 0f);
+            input.textComponent = txt; input.placeholder = placeholder;
             input.targetGraphic = img;
             return input;
         }
@@ -405,8 +405,8 @@ namespace LordeZa.Net
         private void BuildActionMenu()
         {
             var bgSprite = Resources.Load<Sprite>("SeaUi/act_bg");
-            float actionWScaled = 364f;
-            float actionHScaled = 49.256878f;
+            float actionBarW = 364f;
+            float actionBarH = 49.256878f;
             var menu = bgSprite != null
                 ? MkSpriteImage(transform, "ActionMenu", bgSprite)
                 : MkImage(transform, "ActionMenu", new Color(0.1f, 0.08f, 0.04f, 0.9f));
@@ -415,7 +415,7 @@ namespace LordeZa.Net
             mrt.anchorMax = new Vector2(0.5f, 0f);
             mrt.pivot = new Vector2(0.5f, 0f);
             mrt.anchoredPosition = new Vector2(0f, 8f);
-            mrt.sizeDelta = new Vector2(actionWScaled, actionHScaled);
+            mrt.sizeDelta = new Vector2(actionBarW, actionBarH);
 
             int artCount = 0;
             foreach (var sp in Slots)

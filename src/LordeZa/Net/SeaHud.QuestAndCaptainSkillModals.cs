@@ -92,10 +92,10 @@ namespace LordeZa.Net
                 int pLvl = GetInt(state, "playerLevel");
                 int exp = GetInt(state, "playerExp");
                 int expNext = GetInt(state, "expForNextLevel");
-                string hdr1 = SeaI18n.T("quest_level_header").Replace("{level}", qLvl.ToString());
-                string hdr2 = SeaI18n.T("quest_exp_header").Replace("{cur}", exp.ToString("N0"))
+                string levelHeader = SeaI18n.T("quest_level_header").Replace("{level}", qLvl.ToString());
+                string expHeader = SeaI18n.T("quest_exp_header").Replace("{cur}", exp.ToString("N0"))
                     .Replace("{next}", expNext > 0 ? expNext.ToString("N0") : "?");
-                MakeListRow(_questModalContent, hdr1, $"Lv{pLvl}  {hdr2}", 28f);
+                MakeListRow(_questModalContent, levelHeader, $"Lv{pLvl}  {expHeader}", 28f);
             }
 
             // Quests must arrive as an IList of dictionaries; any other shape, or an empty list,
