@@ -66,7 +66,7 @@ namespace LordeZa.Net
             int gridR;
             int gridC;
             // Labels "1/b" to "3/b" map straight onto grid rows 9 down to 7. Every other label has
-            // to appear in _wmStair, or the marker is hidden.
+            // to appear in UpperTierCellByLabel, or the marker is hidden.
             if (a >= 1 && a <= 3)
             {
                 gridR = 10 - a;
@@ -75,7 +75,7 @@ namespace LordeZa.Net
             else
             {
                 System.ValueTuple<int, int> st;
-                if(_wmStair.TryGetValue(label, out st))
+                if(UpperTierCellByLabel.TryGetValue(label, out st))
             {
                     gridR = st.Item1;
                     gridC = st.Item2;
@@ -141,13 +141,13 @@ namespace LordeZa.Net
             controlsHost.transform.SetParent(_navPanel.transform, false);
             _navControlsRt = controlsHost.AddComponent<RectTransform>();
             _navControlsRt.anchorMin = new Vector2(0f, 0.35f);
-            _navControlsRt.anchorMax = new Vector2(1f, PANEL_SCALE);
+            _navControlsRt.anchorMax = new Vector2(1f, 1f);
             _navControlsRt.offsetMin = _navControlsRt.offsetMax = Vector2.zero;
 
             _navH = MkNavInput(controlsHost.transform, "00", new Vector2(-24f, -4f), true);
             _navV = MkNavInput(controlsHost.transform, "AA", new Vector2( 6f, -4f), false);
             var goBtn = MakeSmallButton(controlsHost.transform, "GO", new Vector2(50f, -4f), new Vector2(0.5f, 0.5f));
-            goBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(36f, TopBarDailyIconPx);
+            goBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(36f, 22f);
             goBtn.onClick.AddListener(() => SubmitNavCoord());
             _navH.onSubmit.AddListener((_) => SubmitNavCoord());
             _navV.onSubmit.AddListener((_) => SubmitNavCoord());
@@ -219,10 +219,10 @@ namespace LordeZa.Net
             }
             else
             {
-                Image navBtn2;
-                if (_miniBtns.TryGetValue("nav", out navBtn2))
+                Image navBtn;
+                if (_miniBtns.TryGetValue("nav", out navBtn))
                 {
-                    navBtn2.raycastTarget = true;
+                    navBtn.raycastTarget = true;
                 }
             }
 
@@ -243,7 +243,7 @@ namespace LordeZa.Net
             var rt = img.rectTransform;
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f); rt.pivot = new Vector2(0.5f, 0.5f);
             rt.anchoredPosition = pos;
-            rt.sizeDelta = new Vector2(40f, SubmenuCtrlPx);
+            rt.sizeDelta = new Vector2(40f, 24f);
             var input = go.AddComponent<InputField>();
             input.contentType = numericOnly ? InputField.ContentType.IntegerNumber : InputField.ContentType.Standard;
             input.lineType = InputField.LineType.SingleLine;
@@ -253,12 +253,12 @@ namespace LordeZa.Net
             var trt = txt.rectTransform;
             trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one;
             trt.offsetMin = new Vector2(2f, 0f); trt.offsetMax = new Vector2(-2f, 0f);
-            var ph2 = MkText(go.transform, "p", 14, TextAnchor.MiddleCenter, new Color(NavInputColor.r, NavInputColor.g, NavInputColor.b, 0.45f));
-            ph2.text = ph;
-            var prt2 = ph2.rectTransform;
-            prt2.anchorMin = Vector2.zero; prt2.anchorMax = Vector2.one;
-            prt2.offsetMin = new Vector2(2f, 0f); prt2.offsetMax = new Vector2(-2f, 0f);
-            input.textComponent = txt; input.placeholder = ph2;
+            var placeholder = MkText(go.transform, "p", 14, TextAnchor.MiddleCenter, new Color(NavInputColor.r, NavInputColor.g, NavInputColor.b, 0.45f));
+            placeholder.text = ph;
+            var placeholderRt = placeholder.rectTransform;
+            placeholderRt.anchorMin = Vector2.zero; placeholderRt.anchorMax = Vector2.one;
+            placeholderRt.offsetMin = new Vector2(2f, 0f); placeholderRt.offsetMax = new Vector2(-2f, 0f);
+            input.textComponent = txt; input.placeholder = placeholder;
             input.targetGraphic = img;
             return input;
         }
@@ -273,7 +273,7 @@ namespace LordeZa.Net
             rt.anchorMin = anchor; rt.anchorMax = anchor; rt.pivot = anchor;
             rt.anchoredPosition = pos;
             rt.sizeDelta = new Vector2(46f, 26f);
-            var t = MkText(go.transform, "l", WebWorldMapOwnerFontPx, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.7f));
+            var t = MkText(go.transform, "l", 12, TextAnchor.MiddleCenter, new Color(1f, 0.92f, 0.7f));
             t.text = label;
             var trt = t.rectTransform; trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one;
             trt.offsetMin = Vector2.zero; trt.offsetMax = Vector2.zero;
@@ -405,8 +405,8 @@ namespace LordeZa.Net
         private void BuildActionMenu()
         {
             var bgSprite = Resources.Load<Sprite>("SeaUi/act_bg");
-            float actionWScaled = 364f;
-            float actionHScaled = 49.256878f;
+            float actionBarW = 364f;
+            float actionBarH = 49.256878f;
             var menu = bgSprite != null
                 ? MkSpriteImage(transform, "ActionMenu", bgSprite)
                 : MkImage(transform, "ActionMenu", new Color(0.1f, 0.08f, 0.04f, 0.9f));
@@ -415,7 +415,7 @@ namespace LordeZa.Net
             mrt.anchorMax = new Vector2(0.5f, 0f);
             mrt.pivot = new Vector2(0.5f, 0f);
             mrt.anchoredPosition = new Vector2(0f, 8f);
-            mrt.sizeDelta = new Vector2(actionWScaled, actionHScaled);
+            mrt.sizeDelta = new Vector2(actionBarW, actionBarH);
 
             int artCount = 0;
             foreach (var sp in Slots)
@@ -423,7 +423,7 @@ namespace LordeZa.Net
                 var iconSprite = Resources.Load<Sprite>("SeaUi/" + sp.asset);
                 var slot = iconSprite != null
                     ? MkSpriteImage(menu.transform, "act_" + sp.key, iconSprite)
-                    : MkImage(menu.transform, "act_" + sp.key, new Color(0.2f, MINI_INSET, 0.08f, 0.9f));
+                    : MkImage(menu.transform, "act_" + sp.key, new Color(0.2f, 0.16f, 0.08f, 0.9f));
                 var srt = slot.rectTransform;
                 float slotTop = 0.8717f;
                 // Every slot fills the same vertical band, from 0.1288 to 0.8717 of the bar
@@ -581,14 +581,12 @@ namespace LordeZa.Net
 
         private bool IsSubmenuLocked(string key)
         {
-            bool v = false;
-            return !string.IsNullOrEmpty(key) && _submenuLocked.TryGetValue(key, out v) && v;
+            return !string.IsNullOrEmpty(key) && _submenuLocked.TryGetValue(key, out var v) && v;
         }
 
         private bool IsSubmenuMinimized(string key)
         {
-            bool v = false;
-            return !string.IsNullOrEmpty(key) && _submenuMinimized.TryGetValue(key, out v) && v;
+            return !string.IsNullOrEmpty(key) && _submenuMinimized.TryGetValue(key, out var v) && v;
         }
 
         public void CloseActionSubmenu(bool force = false)
@@ -725,7 +723,7 @@ namespace LordeZa.Net
             {
                 // After a real drag, toggles are suppressed for a short window so that releasing
                 // the drag does not count as a click.
-                _submenuSuppressToggleUntil = Time.unscaledTime + MINI_INSET;
+                _submenuSuppressToggleUntil = Time.unscaledTime + 0.16f;
             }
         }
 
@@ -739,13 +737,13 @@ namespace LordeZa.Net
             var rt = _actionSubmenu.GetComponent<RectTransform>();
             // At least one row of height is reserved even when the menu has no rows.
             int rows = Mathf.Max(1, _actionSubmenuRowCount);
-            float title = SubmenuTitleH;
+            float height = SubmenuTitleH;
             if (!IsSubmenuMinimized(_actionSubmenuKey))
             {
-                title += CalcSubmenuListHeight(rows, false);
+                height += CalcSubmenuListHeight(rows, false);
             }
 
-            rt.sizeDelta = new Vector2(SubmenuW, title);
+            rt.sizeDelta = new Vector2(SubmenuW, height);
         }
 
         private void ApplySubmenuMinimizedVisual()

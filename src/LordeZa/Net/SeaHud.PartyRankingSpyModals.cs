@@ -8,7 +8,7 @@ namespace LordeZa.Net {
     public partial class SeaHud : MonoBehaviour
     {
 
-    public void SetPartyMembers(System.Collections.Generic.List<(string name, int hp, int max, bool dead, string sid)> members)
+    public void SetPartyMembers(List<(string name, int hp, int max, bool dead, string sid)> members)
     {
         // The party display is built on first use and holds eight fixed rows; members beyond eight
         // are not shown.
@@ -22,16 +22,16 @@ namespace LordeZa.Net {
             {
                 row.SetActive(true);
                 var m = members[i];
-                _partyRows[i].nm.text = m.name.Length > 12 ? m.name.Substring(0, 12) : m.name;
+                _partyRows[i].name.text = m.name.Length > 12 ? m.name.Substring(0, 12) : m.name;
                 // A max of zero or less shows an empty bar instead of dividing by zero; e.g. hp 30
                 // of 100 gives 0.3.
                 float pct = m.max > 0 ? Mathf.Clamp01(m.hp / (float)m.max) : 0f;
-                _partyRows[i].bar.fillAmount = pct;
+                _partyRows[i].hpFill.fillAmount = pct;
                 // Dead members get a muted bar; the living turn red below 30% health and green
                 // otherwise.
-                _partyRows[i].bar.color = m.dead ? new Color(0.5f, 0.3f, 0.3f, 1f)
+                _partyRows[i].hpFill.color = m.dead ? new Color(0.5f, 0.3f, 0.3f, 1f)
                     : (pct < 0.3f ? new Color(0.8f, 0.3f, 0.2f, 1f) : new Color(0.37f, 0.70f, 0.28f, 1f));
-                _partyRows[i].lv.text = $"{(int)m.hp}";
+                _partyRows[i].hpText.text = $"{m.hp}";
             }
             else row.SetActive(false);
         }
@@ -72,8 +72,7 @@ namespace LordeZa.Net {
     void BuildPartyModal()
     {
         var frame = MakeModalFrame("Party", 420, 360);
-        GameObject go = frame.overlay;
-        _partyModalOverlay = go;
+        _partyModalOverlay = frame.overlay;
 
         RectTransform panel = frame.panel;
         MakeTitle(panel, SeaI18n.T("party_modal_title"), -10);
@@ -110,7 +109,7 @@ namespace LordeZa.Net {
                 _rankingHasMore = GetBool(m, "hasMore");
                 return;
             }
-            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
             {
                 // An empty page ends paging even if the server reported more, which stops the
                 // scroll handler from requesting the same offset forever.
@@ -136,7 +135,7 @@ namespace LordeZa.Net {
             if (m.TryGetValue("playerSummary", out var summObj) && summObj is Dictionary<string, object> playerSummary)
                 _rankingSummary = playerSummary;
 
-            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+            if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
                 foreach (var item in entriesList)
                     if (item is Dictionary<string, object> entry)
                         _rankingEntries.Add(entry);
@@ -236,18 +235,18 @@ namespace LordeZa.Net {
 
         // Tab buttons and tab ids are matched by index; the bound guards against either list being
         // shorter.
-        for (int i = 0; i < _rankingTabButtons.Count && i < Net.SeaMenuParity.RankingTabIds.Length; i++)
+        for (int i = 0; i < _rankingTabButtons.Count && i < SeaMenuParity.RankingTabIds.Length; i++)
         {
             var bt = _rankingTabButtons[i];
             var img = bt.GetComponent<Image>();
-            if (img != null) img.color = Net.SeaMenuParity.RankingTabIds[i] == _rankingActiveTab
+            if (img != null) img.color = SeaMenuParity.RankingTabIds[i] == _rankingActiveTab
                 ? new Color(0.42f, 0.12f, 0.06f, 0.85f) : new Color(0, 0, 0, 0.3f);
         }
 
-        if (_rankingFormulaText) _rankingFormulaText.text = SeaI18n.T("ranking_label_formula") + ": " + Net.SeaMenuParity.RankingFormula(_rankingActiveTab)
-            + " | " + Net.SeaMenuParity.RankingStrategicHint(_rankingActiveTab);
-        if (_rankingInsightText) _rankingInsightText.text = Net.SeaMenuParity.RankingInsight(_rankingActiveTab);
-        if (_rankingColumnHeader) _rankingColumnHeader.text = Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab);
+        if (_rankingFormulaText) _rankingFormulaText.text = SeaI18n.T("ranking_label_formula") + ": " + SeaMenuParity.RankingFormula(_rankingActiveTab)
+            + " | " + SeaMenuParity.RankingStrategicHint(_rankingActiveTab);
+        if (_rankingInsightText) _rankingInsightText.text = SeaMenuParity.RankingInsight(_rankingActiveTab);
+        if (_rankingColumnHeader) _rankingColumnHeader.text = SeaMenuParity.RankingScoreColumn(_rankingActiveTab);
 
         if (_rankingSummary != null)
         {
@@ -258,8 +257,8 @@ namespace LordeZa.Net {
             int myXp = GetInt(_rankingSummary, "xp");
             int myEp = GetInt(_rankingSummary, "ep");
             int myBp = GetInt(_rankingSummary, "bp");
-            string leagueTitle = Net.SeaMenuParity.RankingLeagueTitle(myRank);
-            if (_rankingPlayerSummary) _rankingPlayerSummary.text = $"#{myRank}  {myName}  Lv{myLevel}  {leagueTitle}  {Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab)}:{myScore:N0}  TP:{myXp:N0} EP:{myEp:N0} SP:{myBp:N0}";
+            string leagueTitle = SeaMenuParity.RankingLeagueTitle(myRank);
+            if (_rankingPlayerSummary) _rankingPlayerSummary.text = $"#{myRank}  {myName}  Lv{myLevel}  {leagueTitle}  {SeaMenuParity.RankingScoreColumn(_rankingActiveTab)}:{myScore:N0}  TP:{myXp:N0} EP:{myEp:N0} SP:{myBp:N0}";
         }
         else if (_rankingPlayerSummary) _rankingPlayerSummary.text = "";
 
@@ -298,11 +297,11 @@ namespace LordeZa.Net {
         int shipRank = GetInt(_rankingSummary, "rutbePirateRank");
         int totalPlayers = GetInt(_rankingSummary, "rutbeTotalPlayers");
 
-        string rankName = Net.SeaMenuParity.ShipRankLabel(tier);
-        string prevName = tier > 1 ? Net.SeaMenuParity.ShipRankLabel(tier - 1) : SeaI18n.T("ranking_rutbe_at_bottom");
+        string rankName = SeaMenuParity.ShipRankLabel(tier);
+        string prevName = tier > 1 ? SeaMenuParity.ShipRankLabel(tier - 1) : SeaI18n.T("ranking_rutbe_at_bottom");
         // Tier 19 is the highest rank this panel handles; from there no next rank or next
         // threshold is shown.
-        string nextName = tier < 19 ? Net.SeaMenuParity.ShipRankLabel(tier + 1) : SeaI18n.T("ranking_rutbe_at_top");
+        string nextName = tier < 19 ? SeaMenuParity.ShipRankLabel(tier + 1) : SeaI18n.T("ranking_rutbe_at_top");
         bool atTop = tier >= 19;
 
         MakeListRow(_rankingContent, rankName, "", 30f);
@@ -323,7 +322,7 @@ namespace LordeZa.Net {
         GameObject formulaRow = formulaPair.row;
         formulaPair.name.fontSize = 10;
         var formulaBody = MkText(formulaRow.transform, "FormulaBody", 10, TextAnchor.UpperLeft, new Color(0.75f, 0.82f, 0.92f, 1f));
-        formulaBody.text = Net.SeaMenuParity.FormatRutbeFormula(xp, ep, bp, level, score);
+        formulaBody.text = SeaMenuParity.FormatRutbeFormula(xp, ep, bp, level, score);
         formulaBody.horizontalOverflow = HorizontalWrapMode.Wrap;
         RectTransform fbRt = formulaBody.rectTransform;
         fbRt.anchorMin = Vector2.zero;
@@ -334,14 +333,14 @@ namespace LordeZa.Net {
         LayoutElement fbLe = formulaRow.GetComponent<LayoutElement>();
         if (fbLe != null) fbLe.preferredHeight = 88f;
 
-        MakeListRow(_rankingContent, SeaI18n.T("ranking_rutbe_peak_label"), Net.SeaMenuParity.ShipRankLabel(19), 24f);
+        MakeListRow(_rankingContent, SeaI18n.T("ranking_rutbe_peak_label"), SeaMenuParity.ShipRankLabel(19), 24f);
         MakeListRow(_rankingContent, atTop ? SeaI18n.T("ranking_rutbe_peak_reached") : SeaI18n.T("ranking_rutbe_peak_target"), "", 24f);
     }
 
     void RefreshRankingLeaderboard()
     {
         string nameColHeader = _rankingActiveTab == "guild" ? SeaI18n.T("ranking_header_fleet") : SeaI18n.T("ranking_header_player_name");
-        MakeListRow(_rankingContent, "#  " + nameColHeader + "  Lv", Net.SeaMenuParity.RankingScoreColumn(_rankingActiveTab), 22f);
+        MakeListRow(_rankingContent, "#  " + nameColHeader + "  Lv", SeaMenuParity.RankingScoreColumn(_rankingActiveTab), 22f);
 
         if (_rankingEntries.Count == 0)
         {
@@ -354,26 +353,26 @@ namespace LordeZa.Net {
 
         foreach (var e in _rankingEntries)
         {
-            int rk = GetInt(e, "rank");
-            string en = GetStr(e, "name");
-            int el = GetInt(e, "level");
-            int esc = GetInt(e, "score");
-            string egt = GetStr(e, "guildTag");
+            int entryRank = GetInt(e, "rank");
+            string entryName = GetStr(e, "name");
+            int entryLevel = GetInt(e, "level");
+            int entryScore = GetInt(e, "score");
+            string entryGuildTag = GetStr(e, "guildTag");
             bool self = GetBool(e, "isSelf");
             // Only the "rank_pts" tab prefixes each name with the ship rank label parsed from the
             // entry.
-            string rt = _rankingActiveTab == "rank_pts"
-                ? $"[{Net.SeaMenuParity.ShipRankLabel(Net.SeaMenuParity.ParseRankTier(GetStr(e, "shipRankId")))}] " : "";
-            string disp = $"#{rk}  {rt}{(egt.Length > 0 ? "[" + egt + "] " : "")}{en}";
-            var rankRow = MakeListRow(_rankingContent, disp, $"Lv{el}  {esc:N0}");
+            string rankPrefix = _rankingActiveTab == "rank_pts"
+                ? $"[{SeaMenuParity.ShipRankLabel(SeaMenuParity.ParseRankTier(GetStr(e, "shipRankId")))}] " : "";
+            string disp = $"#{entryRank}  {rankPrefix}{(entryGuildTag.Length > 0 ? "[" + entryGuildTag + "] " : "")}{entryName}";
+            var rankRow = MakeListRow(_rankingContent, disp, $"Lv{entryLevel}  {entryScore:N0}");
             var nt = rankRow.name;
             var vt = rankRow.val;
             // The player's own row colour takes precedence over the top-three colours, even when
             // the player is ranked 1 to 3.
             Color col = self ? new Color(1f, 0.9f, 0.4f, 1f)
-                : rk == 1 ? new Color(1f, 0.84f, 0.2f, 1f)
-                : rk == 2 ? new Color(0.82f, 0.82f, 0.88f, 1f)
-                : rk == 3 ? new Color(0.85f, 0.55f, 0.28f, 1f)
+                : entryRank == 1 ? new Color(1f, 0.84f, 0.2f, 1f)
+                : entryRank == 2 ? new Color(0.82f, 0.82f, 0.88f, 1f)
+                : entryRank == 3 ? new Color(0.85f, 0.55f, 0.28f, 1f)
                 : new Color(0.85f, 0.82f, 0.72f, 1f);
             nt.color = col;
             vt.color = col;
@@ -394,23 +393,21 @@ namespace LordeZa.Net {
     void BuildRankingModal()
     {
         var frame = MakeModalFrame("Ranking", 760, 600);
-        GameObject go = frame.overlay;
-        _rankingOverlay = go;
+        _rankingOverlay = frame.overlay;
 
         RectTransform panel = frame.panel;
         MakeTitle(panel, SeaI18n.T("menu_ranking"), -10);
 
-        var tabLabels = new string[Net.SeaMenuParity.RankingTabIds.Length];
-        for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length; i++)
-            tabLabels[i] = Net.SeaMenuParity.RankingTabLabel(Net.SeaMenuParity.RankingTabIds[i]);
-        var tabBarWrap = MakeTabBar(panel, -38f, 0f, tabLabels);
-        var tabButtons = tabBarWrap.Item2;
+        var tabLabels = new string[SeaMenuParity.RankingTabIds.Length];
+        for (int i = 0; i < SeaMenuParity.RankingTabIds.Length; i++)
+            tabLabels[i] = SeaMenuParity.RankingTabLabel(SeaMenuParity.RankingTabIds[i]);
+        var (_, tabButtons) = MakeTabBar(panel, -38f, 0f, tabLabels);
         _rankingTabButtons.Clear();
         // Each listener captures its own tabId copy, so every button requests its own tab and not
         // the last one in the loop.
-        for (int i = 0; i < Net.SeaMenuParity.RankingTabIds.Length && i < tabButtons.Count; i++)
+        for (int i = 0; i < SeaMenuParity.RankingTabIds.Length && i < tabButtons.Count; i++)
         {
-            string tabId = Net.SeaMenuParity.RankingTabIds[i];
+            string tabId = SeaMenuParity.RankingTabIds[i];
             var bt = tabButtons[i].btn;
             _rankingTabButtons.Add(bt);
             tabButtons[i].content.SetActive(false);
@@ -444,13 +441,11 @@ namespace LordeZa.Net {
         _rankingInsightText.horizontalOverflow = HorizontalWrapMode.Wrap;
 
         var scrollPair = MakeScrollView(panel, 10f, 10f, 720f, 360f);
-        ScrollRect svR = scrollPair.scroll;
-        RectTransform contentR = scrollPair.content;
-        _rankingScroll = svR;
-        _rankingContent = contentR;
+        _rankingScroll = scrollPair.scroll;
+        _rankingContent = scrollPair.content;
         // Paging is driven by scroll position rather than a button; see OnRankingScrollChanged.
         _rankingScroll.onValueChanged.AddListener(OnRankingScrollChanged);
-        RectTransform svRt = svR.GetComponent<RectTransform>();
+        RectTransform svRt = _rankingScroll.GetComponent<RectTransform>();
         svRt.anchorMin = Vector2.zero;
         svRt.anchorMax = Vector2.one;
         svRt.offsetMin = new Vector2(10, 36);
@@ -489,7 +484,7 @@ namespace LordeZa.Net {
         // remain.
         foreach (Transform c in _spyListContent) Destroy(c.gameObject);
 
-        if (m.TryGetValue("entries", out var entriesObj) && entriesObj is System.Collections.IList entriesList)
+        if (m.TryGetValue("entries", out var entriesObj) && entriesObj is IList entriesList)
         {
             foreach (var item in entriesList)
             {
@@ -537,7 +532,7 @@ namespace LordeZa.Net {
         if (_spySearchContent == null) return;
         foreach (Transform c in _spySearchContent) Destroy(c.gameObject);
 
-        if (m.TryGetValue("results", out var resultsObj) && resultsObj is System.Collections.IList resultsList)
+        if (m.TryGetValue("results", out var resultsObj) && resultsObj is IList resultsList)
         {
             foreach (var item in resultsList)
             {
