@@ -51,8 +51,8 @@ namespace LordeZa.Net
             var hitSR = h.GetComponent<SpriteRenderer>();
             SeaRenderSort.ApplyFxAtScene(hitSR, scenePos, 40);
             h.transform.localScale = Vector3.one * 0.4f;
-            hitSR.color = new Color(1f, SAME_TILE_SUPPRESS_SEC, 0.1f, 1f);
-            var hf = h.GetComponent<SeaFxFloat>(); hf.lifetime = MONSTER_SCALE; hf.rise = 0.3f; hf.scaleUp = 3f; hf.Begin();
+            hitSR.color = new Color(1f, 0.6f, 0.1f, 1f);
+            var hf = h.GetComponent<SeaFxFloat>(); hf.lifetime = 0.45f; hf.rise = 0.3f; hf.scaleUp = 3f; hf.Begin();
             _hitCount++;
         }
         
@@ -70,9 +70,9 @@ namespace LordeZa.Net
             for (int i = 0; i < 3; i++)
             {
                 float ang = i * 120f * Mathf.Deg2Rad;
-                // Three bursts are placed 120° apart on a circle of radius IDLE_SAIL_HP around the
+                // Three bursts are placed 120° apart on a circle of radius 0.35 around the
                 // hit point.
-                Vector3 jitter = p + new Vector3(Mathf.Cos(ang) * IDLE_SAIL_HP, Mathf.Sin(ang) * IDLE_SAIL_HP, 0f);
+                Vector3 jitter = p + new Vector3(Mathf.Cos(ang) * 0.35f, Mathf.Sin(ang) * 0.35f, 0f);
                 SpawnAnimEffect(_fxHit, jitter, 0.7f, 30f, 40, -2f, 1f);
             }
         }
@@ -143,13 +143,13 @@ namespace LordeZa.Net
             sr.color = Color.white;
             SeaRenderSort.ApplyFxAtScene(sr, scenePos, 24);
             float t = 0f;
-            // Alpha falls linearly from 1 to 0 over IDLE_SAIL_HP seconds, then the object is
+            // Alpha falls linearly from 1 to 0 over 0.35 seconds, then the object is
             // destroyed.
-            while (t < IDLE_SAIL_HP)
+            while (t < 0.35f)
             {
                 t += Time.deltaTime;
                 Color c = sr.color;
-                c.a = 1f - Mathf.Clamp01(t / IDLE_SAIL_HP);
+                c.a = 1f - Mathf.Clamp01(t / 0.35f);
                 sr.color = c;
                 yield return null;
             }
@@ -378,7 +378,7 @@ namespace LordeZa.Net
                     // units, and with a 0.5-unit sprite that gives a scale of 1.12.
                     iconGo.transform.localScale = Vector3.one * (target / 50f / bh);
                 }
-                iconGo.transform.localPosition = new Vector3(0f, ct == "jackpot" ? SPEEDTONES_IDLE_STATIONARY_MS : 0.1f, -0.01f);
+                iconGo.transform.localPosition = new Vector3(0f, ct == "jackpot" ? 0.12f : 0.1f, -0.01f);
                 if (glitterSr != null)
                 {
                     SeaRenderSort.MatchEntityOverlay(iconSr, glitterSr, 2);
@@ -497,7 +497,7 @@ namespace LordeZa.Net
             _harpoonSprite = UnityEngine.Resources.Load<Sprite>("SeaUi/harpoon");
             _markerOwn = UnityEngine.Resources.Load<Sprite>("SeaUi/marker_own");
             _markerTarget = UnityEngine.Resources.Load<Sprite>("SeaUi/marker_target");
-            _projSprite = _cannonballSprite != null ? _cannonballSprite : MakeSprite(new Color(1f, 0.92f, MONSTER_SCALE), 12);
+            _projSprite = _cannonballSprite != null ? _cannonballSprite : MakeSprite(new Color(1f, 0.92f, 0.45f), 12);
             _fxSprite = MakeSprite(Color.white, 24);
             // Oyun yazı tipi — Resources/SeaFonts/PalatinoLinotype.ttf.
             _font = UnityEngine.Resources.Load<Font>("SeaFonts/PalatinoLinotype");
@@ -549,7 +549,7 @@ namespace LordeZa.Net
         {
             var go = new GameObject(name);
             SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
-            sr.sprite = spr != null ? spr : MakeSprite(new Color(NET_REMOTE_SMOOTH_IDLE, 1f, 0.4f, SAME_TILE_SUPPRESS_SEC), 16);
+            sr.sprite = spr != null ? spr : MakeSprite(new Color(0.2f, 1f, 0.4f, 0.6f), 16);
             SeaRenderSort.ApplyFx(sr, 0f, -10);
             sr.color = tint;
             const float target = 1.98f;
@@ -574,7 +574,7 @@ namespace LordeZa.Net
             // The sea covers 254.2 x 186 units, which is 12710 x 9300 px at 50 px per unit. It is
             // centred at (127.1, -93), so the world spans x from 0 to 254.2 and y from 0 to -186.
             sr.size = new Vector2(254.2f, 186f);
-            go.transform.position = new Vector3(127.1f, -93f, COMBAT_RETENTION);
+            go.transform.position = new Vector3(127.1f, -93f, 10f);
             _seaLogged = true;
             Debug.Log(string.Format("SEA_TILED_RENDERED map_pve_sea world=12710x9300px size={0} (full rect, web parity)",
                 sr.size));
@@ -611,7 +611,7 @@ namespace LordeZa.Net
                     sr.drawMode = SpriteDrawMode.Tiled;
                     sr.tileMode = SpriteTileMode.Continuous;
                     sr.size = horizontal ? new Vector2(len, 0.48f) : new Vector2(0.48f, len);
-                    go.transform.position = new Vector3(px, py, COMBAT_RETENTION);
+                    go.transform.position = new Vector3(px, py, 10f);
                 });
             }
             Strip("dyna/components/38_mainborder_seamless_top.png", true, cx, cy + h / 2f, w);

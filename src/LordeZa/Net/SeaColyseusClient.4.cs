@@ -339,8 +339,8 @@ namespace LordeZa.Net
             float wait = 0f;
             // Wait in unscaled time so a paused or slowed game still counts toward the limit. The
             // loop ends as soon as the entity callbacks report the own ship rendered, or when
-            // COMBAT_RETENTION seconds have passed, whichever comes first.
-            while (!_playerRendered && wait < COMBAT_RETENTION)
+            // 10 seconds have passed, whichever comes first.
+            while (!_playerRendered && wait < 10f)
             {
                 wait += Time.unscaledDeltaTime;
                 yield return null;

@@ -120,7 +120,7 @@ namespace LordeZa.Net
             _pendingMapChangeTarget = 0;
             _suppressMapBannerUntilAway = false;
             Debug.LogWarning($"MAP_CHANGE_ACK_TIMEOUT target={targetMapId}");
-            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), NET_LOCAL_POS_SNAP_SC, false);
+            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), 4.8f, false);
         }
 
         /// <summary>CHANGE_MAP: eski entity'leri temizler, yeni haritaya bağlanır;
@@ -410,7 +410,7 @@ namespace LordeZa.Net
                     // Double-click: a second click on an entity within the time window and screen
                     // distance selects the target and fires at once. The stored time is then
                     // reset, so a third click does not chain.
-                    if (now - _lastEntityClickTime < IDLE_SAIL_HP && Vector2.Distance(Input.mousePosition, _lastEntityClickScreen) < GLITTER_PICKUP_RADIUS)
+                    if (now - _lastEntityClickTime < 0.35f && Vector2.Distance(Input.mousePosition, _lastEntityClickScreen) < 12f)
                     {
                         SelectTarget(id, kind);
                         OnFireButton();
@@ -443,7 +443,7 @@ namespace LordeZa.Net
             float seaTop = _hud != null ? _hud.SeaTopFraction() : 1f;
             // Aims at the middle of the sea area above the HUD. seaTop is the visible fraction
             // from the bottom of the viewport, so its half is the vertical center.
-            Vector3 vpCenter = _cam.ViewportToWorldPoint(new Vector3(0.5f, seaTop * 0.5f, COMBAT_RETENTION));
+            Vector3 vpCenter = _cam.ViewportToWorldPoint(new Vector3(0.5f, seaTop * 0.5f, 10f));
             // Scene units are world units times 0.02, and world y points the other way. For
             // example, scene (4, -2) becomes world (200, 100).
             float wx = vpCenter.x / 0.02f;

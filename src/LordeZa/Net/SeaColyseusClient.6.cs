@@ -146,7 +146,7 @@ namespace LordeZa.Net
         /// </summary>
         private Vector2 ScreenToWorld(Vector3 mouse)
         {
-            Vector3 wp = _cam.ScreenToWorldPoint(new Vector3(mouse.x, mouse.y, COMBAT_RETENTION));
+            Vector3 wp = _cam.ScreenToWorldPoint(new Vector3(mouse.x, mouse.y, 10f));
             return new Vector2(wp.x / 0.02f, -wp.y / 0.02f);
         }
 
@@ -646,7 +646,7 @@ namespace LordeZa.Net
                     nameTm.anchor = TextAnchor.MiddleCenter;
                     Renderer tr = tagTm.GetComponent<Renderer>();
                     Renderer nr = nameTm.GetComponent<Renderer>();
-                    float tw = tr != null ? tr.bounds.size.x : IDLE_SAIL_HP;
+                    float tw = tr != null ? tr.bounds.size.x : 0.35f;
                     float nw = nr != null ? nr.bounds.size.x : 0.55f;
                     float gap = 0.16f;
                     // With a tag width of 0.4, a gap of 0.16 and a name width of 0.6, the total is

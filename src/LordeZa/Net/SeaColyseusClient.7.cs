@@ -597,7 +597,7 @@ namespace LordeZa.Net
             {
                 GameObject go = new GameObject("hpbar_" + key);
                 bar = go.AddComponent<SeaHealthBar>();
-                bar.Build(_fxSprite, 1.94f, COORD_STEPS);
+                bar.Build(_fxSprite, 1.94f, 62);
                 _bars[key] = bar;
                 _entityBarCount++;
                 // The log waits for at least two bars, then fires once.

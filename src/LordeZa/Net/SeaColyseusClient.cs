@@ -675,7 +675,7 @@ namespace LordeZa.Net
         private void SpawnSpeedtonesTrailPuff(Vector3 scenePos)
         {
             const float puffScale = 0.75f;
-            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, AMMO_HAVAI, -3f, puffScale);
+            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, 38, -3f, puffScale);
         }
 
         private void StopSpeedtonesLoopFollowFx()
