@@ -174,7 +174,7 @@ namespace LordeZa.Net
             // The death flags are set before the modal opens, so the respawn or exit callbacks act
             // on the dead state.
             _isDead = true;
-            _p4DeathOK = true;
+            _playerSunkReceived = true;
             SeaAudioManager.Instance?.PlaySink(1f);
 
             _hud?.ShowDeathModal(attackerLabel, attackerHp,
@@ -187,7 +187,7 @@ namespace LordeZa.Net
         void OnRespawned(Dictionary<string, object> msg)
         {
             _isDead = false;
-            _p4RespawnOK = true;
+            _respawnReceived = true;
 
             _hud?.HideDeathModal();
 
@@ -320,7 +320,7 @@ namespace LordeZa.Net
         void OnChatHistory(Dictionary<string, object> msg)
         {
             _hud?.LoadChatHistory(msg);
-            _p3ChatOK = true;
+            _chatHistoryReceived = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("CHAT_HISTORY_RECEIVED (gerçek server yanıtı)");
         }
 
@@ -329,7 +329,7 @@ namespace LordeZa.Net
             _worldIslands?.ApplyLayout(msg);
             _hud?.SetIslandLayout(msg);
             ApplyGuildIslandFlagsFromHud();
-            _p3IslandOK = true;
+            _islandLayoutReceived = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("ISLAND_LAYOUT_RECEIVED (gerçek server yanıtı)");
         }
 
@@ -376,7 +376,7 @@ namespace LordeZa.Net
         void OnSpyListStateMessage(Dictionary<string, object> m)
         {
             _hud?.ShowSpyModal(m);
-            _p3SpyOK = true;
+            _spyListStateReceived = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("SPY_LIST_STATE_RECEIVED (gerçek server yanıtı)");
         }
 
@@ -489,7 +489,7 @@ namespace LordeZa.Net
                 _hud?.ShowToast(toast, 3.2f);
                 Debug.Log($"REWARD_TOAST '{toast}'");
             }
-            _p4RewardOK = true;
+            _killRewardReceived = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("REWARD_REAL_EVENT (gerçek NPC kill → reward toast tetiklendi)");
         }
 
@@ -551,7 +551,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(toast, 3.5f);
             PlayPlayerKillFxOnMyShip();
             Debug.Log($"PLAYER_SINK_REWARD victim='{victimName}' bp={bp} capped={capped}");
-            _p4RewardOK = true;
+            _killRewardReceived = true;
             if (SeaConnectionConfig.AutoVerify) Debug.Log("PLAYER_SINK_REWARD_REAL_EVENT (gerçek oyuncu kill ödülü)");
         }
 

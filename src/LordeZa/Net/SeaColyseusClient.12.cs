@@ -238,7 +238,7 @@ namespace LordeZa.Net
         private void OnGuildState(Dictionary<string, object> m)
         {
             _hud?.SetGuildState(m);
-            _p3GuildOK = true;
+            _guildStateReceived = true;
             if (SeaConnectionConfig.AutoVerify)
                 Debug.Log("GUILD_STATE_RECEIVED (gerçek server yanıtı)");
         }
@@ -522,7 +522,7 @@ namespace LordeZa.Net
             }
             _partyLootMode = GetStr(m, "lootMode");
             _hud.SetPartyMembers(_partyMembersCache);
-            _p3PartyOK = true;
+            _partyStateReceived = true;
             if (SeaConnectionConfig.AutoVerify)
                 Debug.Log("PARTY_STATE_RECEIVED (gerçek server yanıtı)");
         }
@@ -530,7 +530,7 @@ namespace LordeZa.Net
         private void OnMarketState(Dictionary<string, object> m)
         {
             _hud?.ShowMarketModal(m);
-            _p3MarketOK = true;
+            _marketStateReceived = true;
             if (SeaConnectionConfig.AutoVerify)
                 Debug.Log("MARKET_STATE_RECEIVED (gerçek server yanıtı)");
         }
@@ -579,7 +579,7 @@ namespace LordeZa.Net
         private void OnAuctionState(Dictionary<string, object> m)
         {
             _hud?.ApplyAuctionState(m);
-            _p3AuctionOK = true;
+            _auctionStateReceived = true;
             if (SeaConnectionConfig.AutoVerify)
                 Debug.Log("AUCTION_STATE_RECEIVED (gerçek server yanıtı)");
         }
@@ -637,7 +637,7 @@ namespace LordeZa.Net
         private void OnDepotState(Dictionary<string, object> m)
         {
             _hud?.ApplyDepotState(m);
-            _p3DepotOK = true;
+            _depotStateReceived = true;
             if (SeaConnectionConfig.AutoVerify)
                 Debug.Log("DEPOT_STATE_RECEIVED (gerçek server yanıtı)");
         }

@@ -41,7 +41,7 @@ namespace LordeZa.Net
                         _hud?.ShowDailyLoginModal(m, claimable);
                         // This flag counts toward IsP3AllOK even when the modal is not
                         // claimable.
-                        _p3DailyOK = true;
+                        _dailyLoginStateReceived = true;
                         if (SeaConnectionConfig.AutoVerify)
                             Debug.Log("DAILY_LOGIN_STATE_RECEIVED (gerçek server yanıtı)");
                     }
@@ -126,7 +126,7 @@ namespace LordeZa.Net
                     void OnRankingState(Dictionary<string, object> m)
                     {
                         _hud?.ShowRankingModal(m);
-                        _p3RankingOK = true;
+                        _rankingStateReceived = true;
                         if (SeaConnectionConfig.AutoVerify)
                             Debug.Log("RANKING_STATE_RECEIVED (gerçek server yanıtı)");
                     }
@@ -299,7 +299,7 @@ namespace LordeZa.Net
             /// <summary>
             /// True only after every phase-3 reply flag has been set by its handler.
             /// </summary>
-            private bool IsP3AllOK()                     => _p3ChatOK && _p3MarketOK && _p3DepotOK && _p3AuctionOK && _p3DailyOK && _p3GuildOK && _p3SpyOK && _p3RankingOK;
+            private bool IsP3AllOK()                     => _chatHistoryReceived && _marketStateReceived && _depotStateReceived && _auctionStateReceived && _dailyLoginStateReceived && _guildStateReceived && _spyListStateReceived && _rankingStateReceived;
             private void OnLogoutCancelled()
                     {
                         CancelLogoutCountdown(SeaI18n.T("logout_cancelled"));

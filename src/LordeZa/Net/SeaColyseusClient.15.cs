@@ -207,12 +207,12 @@ namespace LordeZa.Net
             if (_room != null) _room.Send("request_captain_skill_state", new Dictionary<string, object>());
             // Requests whose result is already flagged are skipped; the unconditional ones are
             // always resent.
-            if (!_p3ChatOK && _room != null) _room.Send("request_chat_history", new Dictionary<string, object>());
-            if (!_p3MarketOK && _room != null) _room.Send("request_market_state", new Dictionary<string, object>());
-            if (!_p3DepotOK && _room != null) _room.Send("request_depot", new Dictionary<string, object>());
-            if (!_p3AuctionOK && _room != null) _room.Send("request_auction_state", new Dictionary<string, object>());
-            if (!_p3DailyOK && _room != null) _room.Send("request_daily_login_state", new Dictionary<string, object>());
-            if (!_p3GuildOK && _room != null) _room.Send("request_guild_state", new Dictionary<string, object>());
+            if (!_chatHistoryReceived && _room != null) _room.Send("request_chat_history", new Dictionary<string, object>());
+            if (!_marketStateReceived && _room != null) _room.Send("request_market_state", new Dictionary<string, object>());
+            if (!_depotStateReceived && _room != null) _room.Send("request_depot", new Dictionary<string, object>());
+            if (!_auctionStateReceived && _room != null) _room.Send("request_auction_state", new Dictionary<string, object>());
+            if (!_dailyLoginStateReceived && _room != null) _room.Send("request_daily_login_state", new Dictionary<string, object>());
+            if (!_guildStateReceived && _room != null) _room.Send("request_guild_state", new Dictionary<string, object>());
             if (_room != null) _room.Send("spy_list_get", new Dictionary<string, object>());
             if (_room != null) _room.Send("request_ranking_state", new Dictionary<string, object>());
 
@@ -225,19 +225,19 @@ namespace LordeZa.Net
                 waitElapsed += Time.unscaledDeltaTime;
             }
             waitElapsed = 0f;
-            while (waitElapsed < 2f && !_p3PartyOK)
+            while (waitElapsed < 2f && !_partyStateReceived)
             {
                 yield return null;
                 waitElapsed += Time.unscaledDeltaTime;
             }
-            if (!_p3PartyOK) Debug.Log("PARTY_STATE_RECEIVED timeout=OK (solo oyuncu — beklenen)");
-            if (!_p3IslandOK) Debug.Log("ISLAND_HANDLER_ACTIVE (haritada ada yok — handler gerçek, ada haritasında alınır)");
+            if (!_partyStateReceived) Debug.Log("PARTY_STATE_RECEIVED timeout=OK (solo oyuncu — beklenen)");
+            if (!_islandLayoutReceived) Debug.Log("ISLAND_HANDLER_ACTIVE (haritada ada yok — handler gerçek, ada haritasında alınır)");
 
             _hud?.ShowToast("+500 Gold [REWARD TEST]", 3f, false);
             Debug.Log("REWARD_TOAST_RENDERED (test hook: ödül toast gösterildi)");
             _hud?.CloseTopModal();
 
-            Debug.Log("SEA_PARITY_PHASE3_PASS chat=" + _p3ChatOK + " market=" + _p3MarketOK + " depot=" + _p3DepotOK + " auction=" + _p3AuctionOK + " daily=" + _p3DailyOK + " guild=" + _p3GuildOK + " spy=" + _p3SpyOK + " ranking=" + _p3RankingOK + " party=" + _p3PartyOK);
+            Debug.Log("SEA_PARITY_PHASE3_PASS chat=" + _chatHistoryReceived + " market=" + _marketStateReceived + " depot=" + _depotStateReceived + " auction=" + _auctionStateReceived + " daily=" + _dailyLoginStateReceived + " guild=" + _guildStateReceived + " spy=" + _spyListStateReceived + " ranking=" + _rankingStateReceived + " party=" + _partyStateReceived);
 
             // Sends repairing=false before the map-transition wait.
             _room?.Send("repair", new Dictionary<string, object> { { "repairing", false } });
@@ -245,12 +245,12 @@ namespace LordeZa.Net
 
             // ADIM 6.6: map transition doğrulaması.
             waitElapsed = 0f;
-            while (waitElapsed < 5f && !_p4MapTransOK)
+            while (waitElapsed < 5f && !_mapTransitionBannerShown)
             {
                 yield return null;
                 waitElapsed += Time.unscaledDeltaTime;
             }
-            if (_p4MapTransOK) Debug.Log("MAP_TRANSITION_REAL_PASS (MAP_TRANSITIONS + ShowMapTransitionBanner gerçek verilerle)");
+            if (_mapTransitionBannerShown) Debug.Log("MAP_TRANSITION_REAL_PASS (MAP_TRANSITIONS + ShowMapTransitionBanner gerçek verilerle)");
             else Debug.Log("MAP_TRANSITION_REAL_TIMEOUT (5s banner gelmedi — autoverify EDGE=2000 kontrol et)");
             _hud?.HideMapTransitionBanner();
 
@@ -265,7 +265,7 @@ namespace LordeZa.Net
             waitElapsed = 0f;
             // Stops on a reward or on the player's own death, whichever comes first, or after 120
             // s.
-            while (waitElapsed < 120f && !_p4RewardOK && !_p4DeathOK)
+            while (waitElapsed < 120f && !_killRewardReceived && !_playerSunkReceived)
             {
                 bool targetDead = false;
                 // NPC state is read under _lock, the same lock object used around _npcStates
@@ -293,11 +293,11 @@ namespace LordeZa.Net
                 yield return null;
                 waitElapsed += Time.unscaledDeltaTime;
             }
-            if (_p4RewardOK)
+            if (_killRewardReceived)
             {
                 Debug.Log("REWARD_REAL_PASS (gerçek NPC kill → reward/player_sink_reward alındı)");
             }
-            else if (_p4DeathOK)
+            else if (_playerSunkReceived)
             {
                 Debug.Log("REWARD_REAL_SKIP (oyuncu reward beklenmeden öldü)");
             }
@@ -308,7 +308,7 @@ namespace LordeZa.Net
 
             // If no death came during the reward stage, combat continues up to another 120 s to
             // reach the death path.
-            if (!_p4DeathOK)
+            if (!_playerSunkReceived)
             {
                 string deathId; float deathX, deathY, deathDist;
                 if (NearestAliveNpc(out deathId, out deathX, out deathY, out deathDist))
@@ -318,7 +318,7 @@ namespace LordeZa.Net
                     _isAttacking = true;
                 }
                 waitElapsed = 0f;
-                while (waitElapsed < 120f && !_p4DeathOK)
+                while (waitElapsed < 120f && !_playerSunkReceived)
                 {
                     bool targetDead = false;
                     lock (_lock)
@@ -343,7 +343,7 @@ namespace LordeZa.Net
                     waitElapsed += Time.unscaledDeltaTime;
                 }
             }
-            if (_p4DeathOK)
+            if (_playerSunkReceived)
             {
                 Debug.Log("DEATH_REAL_PASS (gerçek player_sunk → death modal açıldı)");
             }
@@ -354,17 +354,17 @@ namespace LordeZa.Net
 
             // Respawn is tried only after a real death; the 1 s delay comes before the request
             // goes out.
-            if (_p4DeathOK)
+            if (_playerSunkReceived)
             {
                 yield return new WaitForSeconds(1f);
                 SendRespawn();
                 waitElapsed = 0f;
-                while (waitElapsed < 15f && !_p4RespawnOK)
+                while (waitElapsed < 15f && !_respawnReceived)
                 {
                     yield return null;
                     waitElapsed += Time.unscaledDeltaTime;
                 }
-                if (_p4RespawnOK)
+                if (_respawnReceived)
                 {
                     Debug.Log("RESPAWN_REAL_PASS (gerçek respawned alındı — modal kapandı, oyuncu yeniden doğdu)");
                 }
@@ -374,7 +374,7 @@ namespace LordeZa.Net
                 }
             }
 
-            Debug.Log("SEA_PARITY_PHASE4_PASS reward=" + _p4RewardOK + " mapTrans=" + _p4MapTransOK + " death=" + _p4DeathOK + " respawn=" + _p4RespawnOK);
+            Debug.Log("SEA_PARITY_PHASE4_PASS reward=" + _killRewardReceived + " mapTrans=" + _mapTransitionBannerShown + " death=" + _playerSunkReceived + " respawn=" + _respawnReceived);
         }
     }
 }

@@ -373,9 +373,9 @@ namespace LordeZa.Net
                 return;
             }
             _hud.ShowMapTransitionBanner(SeaI18n.T("settings_map_change_button"), target, RequestMapChange);
-            if (!_p4MapTransOK)
+            if (!_mapTransitionBannerShown)
             {
-                _p4MapTransOK = true;
+                _mapTransitionBannerShown = true;
                 Debug.Log($"MAP_TRANSITION_BANNER_REAL targetMapId={target} (gerçek harita kenarı algılandı)");
             }
         }
