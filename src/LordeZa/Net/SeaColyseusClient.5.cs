@@ -16,7 +16,7 @@ using Button = UnityEngine.UI.Button;
 namespace LordeZa.Net
 {
     /// <summary>
-    /// Faz 1.5/1.6/1.7: Colyseus bağlanır + state dinler + hedef secimi + fire
+    /// Colyseus bağlanır + state dinler + hedef secimi + fire
     /// command'i + owner-only fire/xp/notification filter + party state listener
     /// + Grup Oluştur/Ekle/Ayrıl + reconnect logic + max 4 üye garantisi.
     /// Hasar mantığı server-side kalır.
