@@ -26,7 +26,7 @@ namespace LordeZa.Net
 
         private const float SPEEDTONES_TRAIL_INTERVAL = 0.105f;
         private const float SPEEDTONES_IDLE_SPARKLE_INTERVAL = 0.07f;
-        private const float SPEEDTONES_IDLE_STATIONARY_MS = 0.12f;
+        private const float SPEEDTONES_IDLE_STATIONARY_SEC = 0.12f;
         private const float SPEEDTONES_MOVE_THRESHOLD = 0.05f;
         private const float SPEEDTONES_IDLE_JITTER = 0.14f;
 
@@ -637,7 +637,7 @@ namespace LordeZa.Net
                     // after 0.12 s without movement.
                     float stationary = _speedtonesStationaryMs.GetValueOrDefault(sid, 0f) + dt;
                     _speedtonesStationaryMs[sid] = stationary;
-                    if (stationary >= SPEEDTONES_IDLE_STATIONARY_MS)
+                    if (stationary >= SPEEDTONES_IDLE_STATIONARY_SEC)
                     {
                         float lastIdle = _speedtonesLastIdleSparkleAt.GetValueOrDefault(sid, 0f);
                         if (_now - lastIdle >= SPEEDTONES_IDLE_SPARKLE_INTERVAL)
