@@ -69,7 +69,7 @@ namespace LordeZa.Net
                         label = string.IsNullOrEmpty(h.Value.name) ? AmmoName(h.Key) : h.Value.name,
                         sub = string.Format("{0}: {1}", SeaI18n.T("ammo_damage"), h.Value.damage),
                         qty = h.Value.quantity,
-                        selected = _fireAmmoTypeId == HARPOON_AMMO_TYPE_ID_K && _selectedHarpoonDamage == h.Value.damage,
+                        selected = _fireAmmoTypeId == HARPOON_AMMO_TYPE_ID && _selectedHarpoonDamage == h.Value.damage,
                         iconPath = SeaMsgParse.NormalizeAssetPath(h.Value.icon)
                     });
                 }
@@ -104,7 +104,7 @@ namespace LordeZa.Net
             }
             else if (key == "harpoon")
             {
-                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID_K;
+                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID;
                 // The harpoon choice is stored as a damage value rather than a type id. An id
                 // missing from the catalog yields 0.
                 _selectedHarpoonDamage = _ammoCatalog.TryGetValue(opt.id, out AmmoEntry entry) ? entry.damage : 0;

@@ -660,7 +660,7 @@ namespace LordeZa.Net
                 { "sourceY", _ownShip.y },
             };
             // Harpoon damage is sent only for harpoon ammo and only when it is positive.
-            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID_K && _selectedHarpoonDamage > 0)
+            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID && _selectedHarpoonDamage > 0)
                 fireMsg["harpoonDamage"] = _selectedHarpoonDamage;
             _room.Send("fire", fireMsg);
             _lastFireT = _now;
@@ -673,7 +673,7 @@ namespace LordeZa.Net
                     0.7f, 6f, 40, -2f, 1f);
             }
             // Harpoon atışında ayrı ses.
-            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID_K)
+            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID)
             {
                 SeaAudioManager.Instance?.PlayHarpoonFire();
             }

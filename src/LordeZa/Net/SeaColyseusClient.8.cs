@@ -611,7 +611,7 @@ namespace LordeZa.Net
             // entry at or above HARPOON_TYPEID_BASE whose damage matches, in dictionary order.
             if (token.StartsWith("harpoon:", StringComparison.OrdinalIgnoreCase) && int.TryParse(token.Substring(8), out int damage))
             {
-                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID_K;
+                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID;
                 _selectedHarpoonDamage = damage;
                 foreach (var entry in _ammoCatalog)
                 {

@@ -38,7 +38,7 @@ namespace LordeZa.Net
         private SeaPerformanceHud _perfHud;
         private SeaModalManager _modalMgr;
         private SeaWorldIslands _worldIslands;
-        private const int HARPOON_AMMO_TYPE_ID_K = 900;
+        private const int HARPOON_AMMO_TYPE_ID = 900;
         private int _selectedHarpoonDamage;
         private const int HARPOON_TYPEID_BASE = 1000;
         private Canvas _dmgCanvas;
