@@ -86,9 +86,9 @@ namespace LordeZa.Net
                 // configured map in place.
                 if (_interactiveLogin)
                 {
-                    var hm = ExtractJsonInt(resp, "currentMap");
-                    if (hm >= 0)
-                        SeaConnectionConfig.SetMapOverride(hm);
+                    var loginMapId = ExtractJsonInt(resp, "currentMap");
+                    if (loginMapId >= 0)
+                        SeaConnectionConfig.SetMapOverride(loginMapId);
                 }
             }
 

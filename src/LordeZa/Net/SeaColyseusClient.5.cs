@@ -152,8 +152,8 @@ namespace LordeZa.Net
 
             // The spawn point is passed on only when both coordinates are positive. Zero on either
             // axis means the server chooses the spawn.
-            bool posOnly = spawnX > 0f && spawnY > 0f;
-            yield return RunConnect(targetMapId, spawnX, spawnY, posOnly, true);
+            bool passSpawn = spawnX > 0f && spawnY > 0f;
+            yield return RunConnect(targetMapId, spawnX, spawnY, passSpawn, true);
 
             // Success needs both a room and a rendered own ship. On failure the old room is not
             // left, but entities were already cleared.
@@ -644,9 +644,9 @@ namespace LordeZa.Net
             }
             if (_now < _autoFireNextAt) return;
             FireAtCurrentTarget();
-            float paceBase2 = _autoFireNextAt > 0f && _now - _autoFireNextAt < _reloadMs / 1000f
+            float paceBase = _autoFireNextAt > 0f && _now - _autoFireNextAt < _reloadMs / 1000f
                 ? _autoFireNextAt : _now;
-            _autoFireNextAt = paceBase2 + _reloadMs / 1000f;
+            _autoFireNextAt = paceBase + _reloadMs / 1000f;
         }
 
         private void FireAtCurrentTarget()

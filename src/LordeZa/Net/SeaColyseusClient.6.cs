@@ -695,8 +695,8 @@ namespace LordeZa.Net
             // instead.
             int mapId = _room?.State?.mapId ?? SeaConnectionConfig.MapId;
             if (mapId <= 0) mapId = SeaConnectionConfig.MapId;
-            if (_hud.TryGetGuildFlagForMap(mapId, out string tag, out float cario, out float bm, out float em))
-                _worldIslands.ApplyGuildFlag(mapId, tag, cario, bm, em);
+            if (_hud.TryGetGuildFlagForMap(mapId, out string emblemUrl, out float ox, out float oy, out float scale))
+                _worldIslands.ApplyGuildFlag(mapId, emblemUrl, ox, oy, scale);
         }
 
         private void ReleaseProjectile(string id)

@@ -674,8 +674,8 @@ namespace LordeZa.Net
 
         private void SpawnSpeedtonesTrailPuff(Vector3 scenePos)
         {
-            const float puffScale = 0.75f;
-            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, 38, -3f, puffScale);
+            const float puffAlpha = 0.75f;
+            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, 38, -3f, puffAlpha);
         }
 
         private void StopSpeedtonesLoopFollowFx()
@@ -775,12 +775,12 @@ namespace LordeZa.Net
                 float qy = u * u * sy + 2f * u * t * my + t * t * ty;
                 Vector3 pos = SeaCoordinates.WorldToScene(qx, qy);
                 trailTimer += Time.deltaTime;
-                float trailScale = variant == "frag" ? 0.74f : 0.8f;
+                float trailAlpha = variant == "frag" ? 0.74f : 0.8f;
                 // A puff is spawned at most every 0.04 s, about 13 over the 0.55 s window.
                 if (trailFrames != null && trailFrames.Length > 0 && trailTimer >= 0.04f)
                 {
                     trailTimer = 0f;
-                    SpawnAnimEffect(trailFrames, pos, 0.55f, 24f, 41, -3f, trailScale);
+                    SpawnAnimEffect(trailFrames, pos, 0.55f, 24f, 41, -3f, trailAlpha);
                 }
                 yield return null;
             }
