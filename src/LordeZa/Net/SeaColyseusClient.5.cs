@@ -273,7 +273,7 @@ namespace LordeZa.Net
             {
                 // A file with shipShapes but no ships array only logs differently. Either way
                 // nothing is mounted.
-                if (root["shipShapes"] is JObject so && so.Count > 0 && ownViewHasType(targetType))
+                if (root["shipShapes"] is JObject so && so.Count > 0 && HasShipShape(targetType))
                     Debug.LogWarning($"SHIP_GEOMETRY_SKIP already-mounted type={targetType} (live server data)");
                 else
                     Debug.LogWarning("SHIP_GEOMETRY_EMPTY serverdan 'ships' array'i boş veya yok");
@@ -323,7 +323,7 @@ namespace LordeZa.Net
             }
         }
 
-        private bool ownViewHasType(int targetType) => _shipShapes.ContainsKey(targetType);
+        private bool HasShipShape(int targetType) => _shipShapes.ContainsKey(targetType);
 
         /// <summary>Haritanın geçişi olan bir kenarına yaklaşınca harita değişim banner'ını gösterir;
         /// banner tıklanınca RequestMapChange çağrılır.</summary>
