@@ -265,7 +265,7 @@ namespace LordeZa.Net
         /// <summary>
         /// Colyseus oda referansını saklar.
         /// </summary>
-        internal void RegisterRoomMessages(Room<GameRoomState> room)
+        internal void SetRoom(Room<GameRoomState> room)
         {
             if (room == null)
             {

@@ -12,7 +12,7 @@ namespace LordeZa.Net
             if (room == null || client == null) return;
             // Handler wiring is done by the client; this only forwards the room and logs the
             // channel list.
-            client.RegisterRoomMessages(room);
+            client.SetRoom(room);
             Debug.Log(
                 "SEA_MESSAGE_ROUTER_REGISTERED handlers=combat,market,guild,party,quest,chat,reward,spy,event,specialMap,captainSkill,actionItem,elite");
         }
