@@ -285,7 +285,7 @@ namespace LordeZa.Net
                     _shipViews.Remove(sid);
                     _shipStates.Remove(sid);
                 }
-                RemoveBar("s:" + sid);
+                RemoveEntityOverlays("s:" + sid);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.npcs, delegate(string id, NpcState npc)
@@ -347,7 +347,7 @@ namespace LordeZa.Net
                     _npcStates.Remove(id);
                     _npcCount = _npcViews.Count;
                 }
-                RemoveBar("n:" + id);
+                RemoveEntityOverlays("n:" + id);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.monsters, delegate(string id, MonsterState m)
@@ -382,7 +382,7 @@ namespace LordeZa.Net
                     _monsterStates.Remove(id);
                     _monsterLastPos.Remove(id);
                 }
-                RemoveBar("m:" + id);
+                RemoveEntityOverlays("m:" + id);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.glitters, delegate(string id, GlitterState g)
@@ -497,7 +497,7 @@ namespace LordeZa.Net
                     _towerStates.Remove(id);
                     _towerLastHp.Remove(id);
                 }
-                RemoveBar("t:" + id);
+                RemoveEntityOverlays("t:" + id);
             }));
 
             // Glitters that already exist are synced after all handlers are registered.

@@ -672,7 +672,7 @@ namespace LordeZa.Net
             UpdateMarkers();
         }
 
-        private void RemoveBar(string key)
+        private void RemoveEntityOverlays(string key)
         {
             // The cast to bool uses Unity's destroyed-object check, so a bar already destroyed
             // elsewhere is not destroyed twice and the count is not decremented twice.
