@@ -42,7 +42,7 @@ namespace LordeZa.Net
             SeaGfxSettings gfx = SeaGraphicsSettings.Read();
             if (_fxHit != null && gfx.singleCannonFxEnabled)
             {
-                SpawnAnimEffect(_fxHit, scenePos, scale, 30f, 40, -2f, 1f);
+                SpawnAnimEffect(_fxHit, scenePos, scale, FX_FPS, 40, -2f, 1f);
                 _hitCount++;
                 return;
             }
@@ -73,7 +73,7 @@ namespace LordeZa.Net
                 // Three bursts are placed 120° apart on a circle of radius 0.35 around the
                 // hit point.
                 Vector3 jitter = p + new Vector3(Mathf.Cos(ang) * 0.35f, Mathf.Sin(ang) * 0.35f, 0f);
-                SpawnAnimEffect(_fxHit, jitter, 0.7f, 30f, 40, -2f, 1f);
+                SpawnAnimEffect(_fxHit, jitter, 0.7f, FX_FPS, 40, -2f, 1f);
             }
         }
         
@@ -172,7 +172,7 @@ namespace LordeZa.Net
             }
             if (_fxHit != null)
             {
-                SpawnAnimEffect(_fxHit, scenePos, 0.55f, 30f, 40, -2f, 1f);
+                SpawnAnimEffect(_fxHit, scenePos, 0.55f, FX_FPS, 40, -2f, 1f);
             }
         }
         
@@ -180,7 +180,7 @@ namespace LordeZa.Net
         {
             if (_fxExplosion != null && _fxExplosion.Length > 0)
             {
-                SpawnAnimEffect(_fxExplosion, pos, 1.5f, 30f, 40, -2f, 1f);
+                SpawnAnimEffect(_fxExplosion, pos, 1.5f, FX_FPS, 40, -2f, 1f);
             }
         }
         
@@ -658,7 +658,7 @@ namespace LordeZa.Net
                     int srcRow = SHEET_ROW[r, c]; int srcCol = SHEET_COL[r, c];
                     Rect rect = new Rect(srcCol * w, tex.height - (srcRow + 1) * h, w, h);
                     // Every frame uses 50 pixels per unit, so a 100 px cell spans 2 world units.
-                    frames[r * 4 + c] = Sprite.Create(tex, rect, pivots[r * 4 + c], 50f);
+                    frames[r * 4 + c] = Sprite.Create(tex, rect, pivots[r * 4 + c], SHIP_PPU);
                 }
             }
             return frames;
@@ -721,7 +721,7 @@ namespace LordeZa.Net
         /// </summary>
         private int DirColFor(string key, float wx, float wy, float rotation, bool immediate = false)
         {
-            float minStep = immediate ? 0.25f : 2f;
+            float minStep = immediate ? DIR_MOVE_THRESH_NPC : DIR_MOVE_THRESH;
             if (_entLastWorld.TryGetValue(key, out var prev))
             {
                 float dx = wx - prev.x;

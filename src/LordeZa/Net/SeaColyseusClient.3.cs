@@ -132,7 +132,7 @@ namespace LordeZa.Net
             {
                 // Slider value 0 maps to zoom 30 and 1 to ZOOM_NEAR, linearly in between;
                 // out-of-range values are clamped.
-                _targetZoom = Mathf.Lerp(30f, ZOOM_NEAR, Mathf.Clamp01(v));
+                _targetZoom = Mathf.Lerp(ZOOM_FAR, ZOOM_NEAR, Mathf.Clamp01(v));
                 if (_cameraCtrl != null) _cameraCtrl.TargetZoom = _targetZoom;
             };
             _hud.OnMenuClicked = (string key) => HandleMenuKey(key);

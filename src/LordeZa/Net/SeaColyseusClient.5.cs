@@ -502,7 +502,7 @@ namespace LordeZa.Net
             string best = null;
             // Only glitter within 34.5 world units of the click counts. Comparing squared
             // distances avoids a square root.
-            float bestDist2 = 34.5f * 34.5f;
+            float bestDist2 = GLITTER_CLICK_RADIUS * GLITTER_CLICK_RADIUS;
             lock (_lock)
             {
                 foreach (var kv in _glitterStates)

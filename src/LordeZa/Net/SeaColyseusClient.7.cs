@@ -121,7 +121,7 @@ namespace LordeZa.Net
             // snap when stopped, and remote players use the remote delay and smoothing settings.
             if (isLocal)
             {
-                view.RenderDelayMs = 50f;
+                view.RenderDelayMs = NET_LOCAL_RENDER_DELAY_MS;
                 view.SnapDistanceSc = NET_LOCAL_POS_SNAP_SC;
                 view.DisplaySnapSc = NET_LOCAL_DISP_SNAP_SC;
                 view.SmoothMoving = NET_LOCAL_SMOOTH_MOV;

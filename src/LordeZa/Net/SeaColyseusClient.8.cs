@@ -118,7 +118,7 @@ namespace LordeZa.Net
                     if (!_interpParityLogged && kv.Key == _ownSessionId && view.LastStepWasInterpolated)
                     {
                         _interpParityLogged = true;
-                        Debug.Log(string.Format("POSITION_INTERPOLATED local=delay{0}ms smMov={1} (web renderer.ts birebir buffer)", 50f, NET_LOCAL_SMOOTH_MOV));
+                        Debug.Log(string.Format("POSITION_INTERPOLATED local=delay{0}ms smMov={1} (web renderer.ts birebir buffer)", NET_LOCAL_RENDER_DELAY_MS, NET_LOCAL_SMOOTH_MOV));
                     }
 
                     // The label, bar and ID offsets are measured down from 55% of the view's half
@@ -173,8 +173,8 @@ namespace LordeZa.Net
                             SeaRenderSort.ApplyEntity(towerSr, npc.y, SeaEntityKind.Tower, false, 0);
                         }
                         TryParseGuildTagFromName(NameForNpc(npc), out string guild, out string name);
-                        EnsureTowerLabelRow(key, view, guild, name, -0.19999999f);
-                        EnsureBar(key, view, npc.hp, npc.maxHp, -0.59999996f);
+                        EnsureTowerLabelRow(key, view, guild, name, -TOWER_LABEL_OFFSET_SC);
+                        EnsureBar(key, view, npc.hp, npc.maxHp, -TOWER_HP_BAR_OFFSET_SC);
                         TrackEntity(key, npc.hp, npc.isDead, view);
                     }
                     else
@@ -297,8 +297,8 @@ namespace LordeZa.Net
                                 guild = parsedGuild;
                             name = parsedName;
                         }
-                        EnsureTowerLabelRow("t:" + kv.Key, view, guild, name, -0.19999999f);
-                        EnsureBar("t:" + kv.Key, view, tower.hp, tower.maxHp, -0.59999996f);
+                        EnsureTowerLabelRow("t:" + kv.Key, view, guild, name, -TOWER_LABEL_OFFSET_SC);
+                        EnsureBar("t:" + kv.Key, view, tower.hp, tower.maxHp, -TOWER_HP_BAR_OFFSET_SC);
                     }
                 }
             }

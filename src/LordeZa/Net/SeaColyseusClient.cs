@@ -504,7 +504,7 @@ namespace LordeZa.Net
         /// Reuses the first inactive slot before creating a new GameObject. Slots are never
         /// removed, so the pool keeps its largest size.
         /// </summary>
-        private void SpawnFollowAnimEffect(Sprite[] frames, Func<Vector3> getPos, float duration, float scale, bool loop = false, float fps = 30f)
+        private void SpawnFollowAnimEffect(Sprite[] frames, Func<Vector3> getPos, float duration, float scale, bool loop = false, float fps = FX_FPS)
         {
             if (frames == null || frames.Length == 0 || getPos == null) return;
             FollowFxAnim slot = null;
