@@ -248,7 +248,7 @@ namespace LordeZa.Net
             int targetType = _ownShip != null ? _ownShip.activeShipTemplateId : 0;
             // The map id from the room state is preferred, because _currentMapId may already point
             // at a switch target.
-            int actualMapId = _room?.State != null ? (int)_room.State.mapId : _currentMapId;
+            int actualMapId = _room?.State != null ? _room.State.mapId : _currentMapId;
             // Maps 21 and 22 share one themed hull. Any other map uses the base ship list with no
             // theme file.
             string themeVisualFile = actualMapId switch

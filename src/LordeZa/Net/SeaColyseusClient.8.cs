@@ -706,7 +706,7 @@ namespace LordeZa.Net
             double exp = _ownShip.exp;
             // The level is clamped to 1 to 10. EXP is shown against the next level's threshold,
             // not relative to the current one, and is full at level 10.
-            int level = Mathf.Clamp((int)_ownShip.level, 1, 10);
+            int level = Mathf.Clamp(_ownShip.level, 1, 10);
             long expNext = Math.Max(1L, EXP_THRESH[Math.Min(10, level + 1)]);
             float expFrac = level >= 10 ? 1f : (float)(exp / expNext);
             string expText = string.Format("EXP: {0:N0} / {1:N0}", (long)exp, expNext);
