@@ -26,7 +26,7 @@ namespace LordeZa.Net
 
         private const float SPEEDTONES_TRAIL_INTERVAL = 0.105f;
         private const float SPEEDTONES_IDLE_SPARKLE_INTERVAL = 0.07f;
-        private const float SPEEDTONES_IDLE_STATIONARY_MS = 0.12f;
+        private const float SPEEDTONES_IDLE_STATIONARY_SEC = 0.12f;
         private const float SPEEDTONES_MOVE_THRESHOLD = 0.05f;
         private const float SPEEDTONES_IDLE_JITTER = 0.14f;
 
@@ -38,7 +38,7 @@ namespace LordeZa.Net
         private SeaPerformanceHud _perfHud;
         private SeaModalManager _modalMgr;
         private SeaWorldIslands _worldIslands;
-        private const int HARPOON_AMMO_TYPE_ID_K = 900;
+        private const int HARPOON_AMMO_TYPE_ID = 900;
         private int _selectedHarpoonDamage;
         private const int HARPOON_TYPEID_BASE = 1000;
         private Canvas _dmgCanvas;
@@ -198,20 +198,20 @@ namespace LordeZa.Net
         private bool _uiBlockedLogged;
         private bool _firePressed;
         private bool _fireSentManual;
-        private bool _p3ChatOK;
-        private bool _p3MarketOK;
-        private bool _p3DepotOK;
-        private bool _p3AuctionOK;
-        private bool _p3DailyOK;
-        private bool _p3GuildOK;
-        private bool _p3SpyOK;
-        private bool _p3RankingOK;
-        private bool _p3PartyOK;
-        private bool _p3IslandOK;
-        private bool _p4RewardOK;
-        private bool _p4MapTransOK;
-        private bool _p4DeathOK;
-        private bool _p4RespawnOK;
+        private bool _chatHistoryReceived;
+        private bool _marketStateReceived;
+        private bool _depotStateReceived;
+        private bool _auctionStateReceived;
+        private bool _dailyLoginStateReceived;
+        private bool _guildStateReceived;
+        private bool _spyListStateReceived;
+        private bool _rankingStateReceived;
+        private bool _partyStateReceived;
+        private bool _islandLayoutReceived;
+        private bool _killRewardReceived;
+        private bool _mapTransitionBannerShown;
+        private bool _playerSunkReceived;
+        private bool _respawnReceived;
         private const float ZOOM_NEAR = 9.75f;
         private const float ZOOM_FAR = 30f;
         private Vector3 _lastMouse;
@@ -504,7 +504,7 @@ namespace LordeZa.Net
         /// Reuses the first inactive slot before creating a new GameObject. Slots are never
         /// removed, so the pool keeps its largest size.
         /// </summary>
-        private void SpawnFollowAnimEffect(Sprite[] frames, Func<Vector3> getPos, float duration, float scale, bool loop = false, float fps = 30f)
+        private void SpawnFollowAnimEffect(Sprite[] frames, Func<Vector3> getPos, float duration, float scale, bool loop = false, float fps = FX_FPS)
         {
             if (frames == null || frames.Length == 0 || getPos == null) return;
             FollowFxAnim slot = null;
@@ -637,7 +637,7 @@ namespace LordeZa.Net
                     // after 0.12 s without movement.
                     float stationary = _speedtonesStationaryMs.GetValueOrDefault(sid, 0f) + dt;
                     _speedtonesStationaryMs[sid] = stationary;
-                    if (stationary >= SPEEDTONES_IDLE_STATIONARY_MS)
+                    if (stationary >= SPEEDTONES_IDLE_STATIONARY_SEC)
                     {
                         float lastIdle = _speedtonesLastIdleSparkleAt.GetValueOrDefault(sid, 0f);
                         if (_now - lastIdle >= SPEEDTONES_IDLE_SPARKLE_INTERVAL)
@@ -674,8 +674,8 @@ namespace LordeZa.Net
 
         private void SpawnSpeedtonesTrailPuff(Vector3 scenePos)
         {
-            const float puffScale = 0.75f;
-            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, AMMO_HAVAI, -3f, puffScale);
+            const float puffAlpha = 0.75f;
+            SpawnAnimEffect(_fxSpeedtones, scenePos, 0.38f, 22f, 38, -3f, puffAlpha);
         }
 
         private void StopSpeedtonesLoopFollowFx()
@@ -775,12 +775,12 @@ namespace LordeZa.Net
                 float qy = u * u * sy + 2f * u * t * my + t * t * ty;
                 Vector3 pos = SeaCoordinates.WorldToScene(qx, qy);
                 trailTimer += Time.deltaTime;
-                float trailScale = variant == "frag" ? 0.74f : 0.8f;
+                float trailAlpha = variant == "frag" ? 0.74f : 0.8f;
                 // A puff is spawned at most every 0.04 s, about 13 over the 0.55 s window.
                 if (trailFrames != null && trailFrames.Length > 0 && trailTimer >= 0.04f)
                 {
                     trailTimer = 0f;
-                    SpawnAnimEffect(trailFrames, pos, 0.55f, 24f, 41, -3f, trailScale);
+                    SpawnAnimEffect(trailFrames, pos, 0.55f, 24f, 41, -3f, trailAlpha);
                 }
                 yield return null;
             }

@@ -86,9 +86,9 @@ namespace LordeZa.Net
                 // configured map in place.
                 if (_interactiveLogin)
                 {
-                    var hm = ExtractJsonInt(resp, "currentMap");
-                    if (hm >= 0)
-                        SeaConnectionConfig.SetMapOverride(hm);
+                    var loginMapId = ExtractJsonInt(resp, "currentMap");
+                    if (loginMapId >= 0)
+                        SeaConnectionConfig.SetMapOverride(loginMapId);
                 }
             }
 
@@ -339,8 +339,8 @@ namespace LordeZa.Net
             float wait = 0f;
             // Wait in unscaled time so a paused or slowed game still counts toward the limit. The
             // loop ends as soon as the entity callbacks report the own ship rendered, or when
-            // COMBAT_RETENTION seconds have passed, whichever comes first.
-            while (!_playerRendered && wait < COMBAT_RETENTION)
+            // 10 seconds have passed, whichever comes first.
+            while (!_playerRendered && wait < 10f)
             {
                 wait += Time.unscaledDeltaTime;
                 yield return null;

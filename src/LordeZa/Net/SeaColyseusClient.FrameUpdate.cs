@@ -118,7 +118,7 @@ namespace LordeZa.Net
                     if (!_interpParityLogged && kv.Key == _ownSessionId && view.LastStepWasInterpolated)
                     {
                         _interpParityLogged = true;
-                        Debug.Log(string.Format("POSITION_INTERPOLATED local=delay{0}ms smMov={1} (web renderer.ts birebir buffer)", 50f, NET_LOCAL_SMOOTH_MOV));
+                        Debug.Log(string.Format("POSITION_INTERPOLATED local=delay{0}ms smMov={1} (web renderer.ts birebir buffer)", NET_LOCAL_RENDER_DELAY_MS, NET_LOCAL_SMOOTH_MOV));
                     }
 
                     // The label, bar and ID offsets are measured down from 55% of the view's half
@@ -173,8 +173,8 @@ namespace LordeZa.Net
                             SeaRenderSort.ApplyEntity(towerSr, npc.y, SeaEntityKind.Tower, false, 0);
                         }
                         TryParseGuildTagFromName(NameForNpc(npc), out string guild, out string name);
-                        EnsureTowerLabelRow(key, view, guild, name, -0.19999999f);
-                        EnsureBar(key, view, npc.hp, npc.maxHp, -0.59999996f);
+                        EnsureTowerLabelRow(key, view, guild, name, -TOWER_LABEL_OFFSET_SC);
+                        EnsureBar(key, view, npc.hp, npc.maxHp, -TOWER_HP_BAR_OFFSET_SC);
                         TrackEntity(key, npc.hp, npc.isDead, view);
                     }
                     else
@@ -297,8 +297,8 @@ namespace LordeZa.Net
                                 guild = parsedGuild;
                             name = parsedName;
                         }
-                        EnsureTowerLabelRow("t:" + kv.Key, view, guild, name, -0.19999999f);
-                        EnsureBar("t:" + kv.Key, view, tower.hp, tower.maxHp, -0.59999996f);
+                        EnsureTowerLabelRow("t:" + kv.Key, view, guild, name, -TOWER_LABEL_OFFSET_SC);
+                        EnsureBar("t:" + kv.Key, view, tower.hp, tower.maxHp, -TOWER_HP_BAR_OFFSET_SC);
                     }
                 }
             }
@@ -611,7 +611,7 @@ namespace LordeZa.Net
             // entry at or above HARPOON_TYPEID_BASE whose damage matches, in dictionary order.
             if (token.StartsWith("harpoon:", StringComparison.OrdinalIgnoreCase) && int.TryParse(token.Substring(8), out int damage))
             {
-                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID_K;
+                _fireAmmoTypeId = HARPOON_AMMO_TYPE_ID;
                 _selectedHarpoonDamage = damage;
                 foreach (var entry in _ammoCatalog)
                 {
@@ -706,7 +706,7 @@ namespace LordeZa.Net
             double exp = _ownShip.exp;
             // The level is clamped to 1 to 10. EXP is shown against the next level's threshold,
             // not relative to the current one, and is full at level 10.
-            int level = Mathf.Clamp((int)_ownShip.level, 1, 10);
+            int level = Mathf.Clamp(_ownShip.level, 1, 10);
             long expNext = Math.Max(1L, EXP_THRESH[Math.Min(10, level + 1)]);
             float expFrac = level >= 10 ? 1f : (float)(exp / expNext);
             string expText = string.Format("EXP: {0:N0} / {1:N0}", (long)exp, expNext);

@@ -121,7 +121,7 @@ namespace LordeZa.Net
             // snap when stopped, and remote players use the remote delay and smoothing settings.
             if (isLocal)
             {
-                view.RenderDelayMs = 50f;
+                view.RenderDelayMs = NET_LOCAL_RENDER_DELAY_MS;
                 view.SnapDistanceSc = NET_LOCAL_POS_SNAP_SC;
                 view.DisplaySnapSc = NET_LOCAL_DISP_SNAP_SC;
                 view.SmoothMoving = NET_LOCAL_SMOOTH_MOV;
@@ -597,7 +597,7 @@ namespace LordeZa.Net
             {
                 GameObject go = new GameObject("hpbar_" + key);
                 bar = go.AddComponent<SeaHealthBar>();
-                bar.Build(_fxSprite, 1.94f, COORD_STEPS);
+                bar.Build(_fxSprite, 1.94f, 62);
                 _bars[key] = bar;
                 _entityBarCount++;
                 // The log waits for at least two bars, then fires once.
@@ -672,7 +672,7 @@ namespace LordeZa.Net
             UpdateMarkers();
         }
 
-        private void RemoveBar(string key)
+        private void RemoveEntityOverlays(string key)
         {
             // The cast to bool uses Unity's destroyed-object check, so a bar already destroyed
             // elsewhere is not destroyed twice and the count is not decremented twice.

@@ -146,7 +146,7 @@ namespace LordeZa.Net
         /// </summary>
         private Vector2 ScreenToWorld(Vector3 mouse)
         {
-            Vector3 wp = _cam.ScreenToWorldPoint(new Vector3(mouse.x, mouse.y, COMBAT_RETENTION));
+            Vector3 wp = _cam.ScreenToWorldPoint(new Vector3(mouse.x, mouse.y, 10f));
             return new Vector2(wp.x / 0.02f, -wp.y / 0.02f);
         }
 
@@ -285,7 +285,7 @@ namespace LordeZa.Net
                     _shipViews.Remove(sid);
                     _shipStates.Remove(sid);
                 }
-                RemoveBar("s:" + sid);
+                RemoveEntityOverlays("s:" + sid);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.npcs, delegate(string id, NpcState npc)
@@ -347,7 +347,7 @@ namespace LordeZa.Net
                     _npcStates.Remove(id);
                     _npcCount = _npcViews.Count;
                 }
-                RemoveBar("n:" + id);
+                RemoveEntityOverlays("n:" + id);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.monsters, delegate(string id, MonsterState m)
@@ -382,7 +382,7 @@ namespace LordeZa.Net
                     _monsterStates.Remove(id);
                     _monsterLastPos.Remove(id);
                 }
-                RemoveBar("m:" + id);
+                RemoveEntityOverlays("m:" + id);
             }));
 
             _entityCallbackRemovers.Add(cb.OnAdd(s => s.glitters, delegate(string id, GlitterState g)
@@ -497,7 +497,7 @@ namespace LordeZa.Net
                     _towerStates.Remove(id);
                     _towerLastHp.Remove(id);
                 }
-                RemoveBar("t:" + id);
+                RemoveEntityOverlays("t:" + id);
             }));
 
             // Glitters that already exist are synced after all handlers are registered.
@@ -646,7 +646,7 @@ namespace LordeZa.Net
                     nameTm.anchor = TextAnchor.MiddleCenter;
                     Renderer tr = tagTm.GetComponent<Renderer>();
                     Renderer nr = nameTm.GetComponent<Renderer>();
-                    float tw = tr != null ? tr.bounds.size.x : IDLE_SAIL_HP;
+                    float tw = tr != null ? tr.bounds.size.x : 0.35f;
                     float nw = nr != null ? nr.bounds.size.x : 0.55f;
                     float gap = 0.16f;
                     // With a tag width of 0.4, a gap of 0.16 and a name width of 0.6, the total is
@@ -695,8 +695,8 @@ namespace LordeZa.Net
             // instead.
             int mapId = _room?.State?.mapId ?? SeaConnectionConfig.MapId;
             if (mapId <= 0) mapId = SeaConnectionConfig.MapId;
-            if (_hud.TryGetGuildFlagForMap(mapId, out string tag, out float cario, out float bm, out float em))
-                _worldIslands.ApplyGuildFlag(mapId, tag, cario, bm, em);
+            if (_hud.TryGetGuildFlagForMap(mapId, out string emblemUrl, out float ox, out float oy, out float scale))
+                _worldIslands.ApplyGuildFlag(mapId, emblemUrl, ox, oy, scale);
         }
 
         private void ReleaseProjectile(string id)

@@ -16,7 +16,7 @@ using Button = UnityEngine.UI.Button;
 namespace LordeZa.Net
 {
     /// <summary>
-    /// Faz 1.5/1.6/1.7: Colyseus bağlanır + state dinler + hedef secimi + fire
+    /// Colyseus bağlanır + state dinler + hedef secimi + fire
     /// command'i + owner-only fire/xp/notification filter + party state listener
     /// + Grup Oluştur/Ekle/Ayrıl + reconnect logic + max 4 üye garantisi.
     /// Hasar mantığı server-side kalır.
@@ -120,7 +120,7 @@ namespace LordeZa.Net
             _pendingMapChangeTarget = 0;
             _suppressMapBannerUntilAway = false;
             Debug.LogWarning($"MAP_CHANGE_ACK_TIMEOUT target={targetMapId}");
-            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), NET_LOCAL_POS_SNAP_SC, false);
+            _hud?.ShowToast(SeaI18n.T("map_change_denied_message"), 4.8f, false);
         }
 
         /// <summary>CHANGE_MAP: eski entity'leri temizler, yeni haritaya bağlanır;
@@ -152,8 +152,8 @@ namespace LordeZa.Net
 
             // The spawn point is passed on only when both coordinates are positive. Zero on either
             // axis means the server chooses the spawn.
-            bool posOnly = spawnX > 0f && spawnY > 0f;
-            yield return RunConnect(targetMapId, spawnX, spawnY, posOnly, true);
+            bool passSpawn = spawnX > 0f && spawnY > 0f;
+            yield return RunConnect(targetMapId, spawnX, spawnY, passSpawn, true);
 
             // Success needs both a room and a rendered own ship. On failure the old room is not
             // left, but entities were already cleared.
@@ -248,7 +248,7 @@ namespace LordeZa.Net
             int targetType = _ownShip != null ? _ownShip.activeShipTemplateId : 0;
             // The map id from the room state is preferred, because _currentMapId may already point
             // at a switch target.
-            int actualMapId = _room?.State != null ? (int)_room.State.mapId : _currentMapId;
+            int actualMapId = _room?.State != null ? _room.State.mapId : _currentMapId;
             // Maps 21 and 22 share one themed hull. Any other map uses the base ship list with no
             // theme file.
             string themeVisualFile = actualMapId switch
@@ -273,7 +273,7 @@ namespace LordeZa.Net
             {
                 // A file with shipShapes but no ships array only logs differently. Either way
                 // nothing is mounted.
-                if (root["shipShapes"] is JObject so && so.Count > 0 && ownViewHasType(targetType))
+                if (root["shipShapes"] is JObject so && so.Count > 0 && HasShipShape(targetType))
                     Debug.LogWarning($"SHIP_GEOMETRY_SKIP already-mounted type={targetType} (live server data)");
                 else
                     Debug.LogWarning("SHIP_GEOMETRY_EMPTY serverdan 'ships' array'i boş veya yok");
@@ -323,7 +323,7 @@ namespace LordeZa.Net
             }
         }
 
-        private bool ownViewHasType(int targetType) => _shipShapes.ContainsKey(targetType);
+        private bool HasShipShape(int targetType) => _shipShapes.ContainsKey(targetType);
 
         /// <summary>Haritanın geçişi olan bir kenarına yaklaşınca harita değişim banner'ını gösterir;
         /// banner tıklanınca RequestMapChange çağrılır.</summary>
@@ -373,9 +373,9 @@ namespace LordeZa.Net
                 return;
             }
             _hud.ShowMapTransitionBanner(SeaI18n.T("settings_map_change_button"), target, RequestMapChange);
-            if (!_p4MapTransOK)
+            if (!_mapTransitionBannerShown)
             {
-                _p4MapTransOK = true;
+                _mapTransitionBannerShown = true;
                 Debug.Log($"MAP_TRANSITION_BANNER_REAL targetMapId={target} (gerçek harita kenarı algılandı)");
             }
         }
@@ -410,7 +410,7 @@ namespace LordeZa.Net
                     // Double-click: a second click on an entity within the time window and screen
                     // distance selects the target and fires at once. The stored time is then
                     // reset, so a third click does not chain.
-                    if (now - _lastEntityClickTime < IDLE_SAIL_HP && Vector2.Distance(Input.mousePosition, _lastEntityClickScreen) < GLITTER_PICKUP_RADIUS)
+                    if (now - _lastEntityClickTime < 0.35f && Vector2.Distance(Input.mousePosition, _lastEntityClickScreen) < 12f)
                     {
                         SelectTarget(id, kind);
                         OnFireButton();
@@ -443,7 +443,7 @@ namespace LordeZa.Net
             float seaTop = _hud != null ? _hud.SeaTopFraction() : 1f;
             // Aims at the middle of the sea area above the HUD. seaTop is the visible fraction
             // from the bottom of the viewport, so its half is the vertical center.
-            Vector3 vpCenter = _cam.ViewportToWorldPoint(new Vector3(0.5f, seaTop * 0.5f, COMBAT_RETENTION));
+            Vector3 vpCenter = _cam.ViewportToWorldPoint(new Vector3(0.5f, seaTop * 0.5f, 10f));
             // Scene units are world units times 0.02, and world y points the other way. For
             // example, scene (4, -2) becomes world (200, 100).
             float wx = vpCenter.x / 0.02f;
@@ -502,7 +502,7 @@ namespace LordeZa.Net
             string best = null;
             // Only glitter within 34.5 world units of the click counts. Comparing squared
             // distances avoids a square root.
-            float bestDist2 = 34.5f * 34.5f;
+            float bestDist2 = GLITTER_CLICK_RADIUS * GLITTER_CLICK_RADIUS;
             lock (_lock)
             {
                 foreach (var kv in _glitterStates)
@@ -644,9 +644,9 @@ namespace LordeZa.Net
             }
             if (_now < _autoFireNextAt) return;
             FireAtCurrentTarget();
-            float paceBase2 = _autoFireNextAt > 0f && _now - _autoFireNextAt < _reloadMs / 1000f
+            float paceBase = _autoFireNextAt > 0f && _now - _autoFireNextAt < _reloadMs / 1000f
                 ? _autoFireNextAt : _now;
-            _autoFireNextAt = paceBase2 + _reloadMs / 1000f;
+            _autoFireNextAt = paceBase + _reloadMs / 1000f;
         }
 
         private void FireAtCurrentTarget()
@@ -660,7 +660,7 @@ namespace LordeZa.Net
                 { "sourceY", _ownShip.y },
             };
             // Harpoon damage is sent only for harpoon ammo and only when it is positive.
-            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID_K && _selectedHarpoonDamage > 0)
+            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID && _selectedHarpoonDamage > 0)
                 fireMsg["harpoonDamage"] = _selectedHarpoonDamage;
             _room.Send("fire", fireMsg);
             _lastFireT = _now;
@@ -673,7 +673,7 @@ namespace LordeZa.Net
                     0.7f, 6f, 40, -2f, 1f);
             }
             // Harpoon atışında ayrı ses.
-            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID_K)
+            if (_fireAmmoTypeId == HARPOON_AMMO_TYPE_ID)
             {
                 SeaAudioManager.Instance?.PlayHarpoonFire();
             }
