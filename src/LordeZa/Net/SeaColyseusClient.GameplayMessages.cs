@@ -672,7 +672,7 @@ namespace LordeZa.Net
             Debug.Log($"SPECIAL_MAP_REWARD gold={gold} pearls={pearls} xp={xp}");
         }
 
-        void OnSmExitReadyMsg(Dictionary<string, object> m)
+        void OnSmErrorMsg(Dictionary<string, object> m)
         {
             string readyMsg = GetStr(m, "message");
             if (readyMsg.Length > 0) _hud?.ShowToast(readyMsg, 4f);

@@ -43,7 +43,7 @@ namespace LordeZa.Net
             Debug.Log("EVENT_BOSS_ANNOUNCE '" + message + "'");
         }
 
-        private void HandleRewardClaimed(Dictionary<string, object> m)
+        private void HandleGlitterReward(Dictionary<string, object> m)
         {
             double pearls = GetFloat(m, "pearls");
             double xp = GetFloat(m, "xp");
@@ -55,14 +55,14 @@ namespace LordeZa.Net
                 _hud?.ShowToast(string.Join(", ", parts), 3f, false);
         }
 
-        private void HandleNearEventMessage(Dictionary<string, object> m)
+        private void HandleDropAnnounce(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length > 0)
                 _hud?.ShowToast(message, 8f, true);
         }
 
-        private void HandleCombatBlockedMessage(Dictionary<string, object> m)
+        private void HandleDropPersonal(Dictionary<string, object> m)
         {
             string message = GetStr(m, "message");
             if (message.Length > 0)
@@ -434,7 +434,7 @@ namespace LordeZa.Net
             _hud?.ShowToast(ApplyTmpl(SeaI18n.T("party_invite_sent"), ("name", inviteeName)), 3f, false);
         }
 
-        private void HandlePartyInviteAccepted(object m)
+        private void HandlePartyJoined(object m)
         {
             _hud?.ShowToast(SeaI18n.T("party_joined"), 3f, false);
         }

@@ -248,13 +248,13 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("specialMap:bossDamaged", OnSmBossHpMsg);
             _room.OnMessage<Dictionary<string, object>>("specialMap:bossKilled", OnSmBossKilledMsg);
             _room.OnMessage<Dictionary<string, object>>("specialMap:rewardReceived", OnSmRewardMsg);
-            _room.OnMessage<Dictionary<string, object>>("specialMap:error", OnSmExitReadyMsg);
+            _room.OnMessage<Dictionary<string, object>>("specialMap:error", OnSmErrorMsg);
             _room.OnMessage<Dictionary<string, object>>("specialMap:exitCancelled", OnSmExitCancelledMsg);
             _room.OnMessage<Dictionary<string, object>>("event_state", HandleEventState);
             _room.OnMessage<Dictionary<string, object>>("event:boss:announce", HandleBossAnnounce);
-            _room.OnMessage<Dictionary<string, object>>("event:glitter:reward", HandleRewardClaimed);
-            _room.OnMessage<Dictionary<string, object>>("event:drop:announce", HandleNearEventMessage);
-            _room.OnMessage<Dictionary<string, object>>("event:drop:personal", HandleCombatBlockedMessage);
+            _room.OnMessage<Dictionary<string, object>>("event:glitter:reward", HandleGlitterReward);
+            _room.OnMessage<Dictionary<string, object>>("event:drop:announce", HandleDropAnnounce);
+            _room.OnMessage<Dictionary<string, object>>("event:drop:personal", HandleDropPersonal);
             _room.OnMessage<Dictionary<string, object>>("triton_blessing_used", d => OnTritonBlessingUsed(d));
             _room.OnMessage<Dictionary<string, object>>("boarding_result", d => OnBoardingResult(d));
             _room.OnMessage<Dictionary<string, object>>("quest_state", d => OnQuestState(d));
@@ -280,7 +280,7 @@ namespace LordeZa.Net
             _room.OnMessage<Dictionary<string, object>>("guild_siege_alert", d => OnGuildSiegeAlert(d));
             _room.OnMessage<Dictionary<string, object>>("party_invited", d => OnPartyInvited(d));
             _room.OnMessage<Dictionary<string, object>>("party_invite_sent", d => OnPartyInviteSent(d));
-            _room.OnMessage<object>("party_joined", _ => HandlePartyInviteAccepted(_));
+            _room.OnMessage<object>("party_joined", _ => HandlePartyJoined(_));
             _room.OnMessage<object>("party_invitation_rejected", _ => HandlePartyInviteRejected(_));
             _room.OnMessage<Dictionary<string, object>>("party_member_joined", d => OnPartyMemberJoined(d));
             _room.OnMessage<object>("party_member_left", _ => HandlePartyMemberLeft(_));
