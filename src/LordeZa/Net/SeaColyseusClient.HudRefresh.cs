@@ -168,7 +168,7 @@ namespace LordeZa.Net
                             _speedtonesFxEnd.Remove(_ownSessionId);
                             _speedtonesLastPos.Remove(_ownSessionId);
                             _speedtonesLastTrailAt.Remove(_ownSessionId);
-                            _speedtonesStationaryMs.Remove(_ownSessionId);
+                            _speedtonesStationarySec.Remove(_ownSessionId);
                             _speedtonesLastIdleSparkleAt.Remove(_ownSessionId);
                         }
 

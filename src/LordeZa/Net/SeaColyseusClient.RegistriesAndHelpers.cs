@@ -70,7 +70,7 @@ namespace LordeZa.Net
         private readonly Dictionary<string, float> _speedtonesFxEnd = new();
         private readonly Dictionary<string, Vector3> _speedtonesLastPos = new();
         private readonly Dictionary<string, float> _speedtonesLastTrailAt = new();
-        private readonly Dictionary<string, float> _speedtonesStationaryMs = new();
+        private readonly Dictionary<string, float> _speedtonesStationarySec = new();
         private readonly Dictionary<string, float> _speedtonesLastIdleSparkleAt = new();
         private readonly Dictionary<int, ShipData> _shipShapes = new();
         private readonly Dictionary<string, CombatRef> _incoming = new();

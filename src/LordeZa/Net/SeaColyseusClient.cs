@@ -613,7 +613,7 @@ namespace LordeZa.Net
                 // interpolation jitter from dropping trail puffs.
                 if (Vector3.Distance(cur, last) > SPEEDTONES_MOVE_THRESHOLD)
                 {
-                    _speedtonesStationaryMs[sid] = 0f;
+                    _speedtonesStationarySec[sid] = 0f;
                     float lastTrail = _speedtonesLastTrailAt.GetValueOrDefault(sid, 0f);
                     if (_now - lastTrail >= SPEEDTONES_TRAIL_INTERVAL)
                     {
@@ -635,8 +635,8 @@ namespace LordeZa.Net
                 {
                     // The stationary time is summed in seconds from deltaTime, so sparkles start
                     // after 0.12 s without movement.
-                    float stationary = _speedtonesStationaryMs.GetValueOrDefault(sid, 0f) + dt;
-                    _speedtonesStationaryMs[sid] = stationary;
+                    float stationary = _speedtonesStationarySec.GetValueOrDefault(sid, 0f) + dt;
+                    _speedtonesStationarySec[sid] = stationary;
                     if (stationary >= SPEEDTONES_IDLE_STATIONARY_SEC)
                     {
                         float lastIdle = _speedtonesLastIdleSparkleAt.GetValueOrDefault(sid, 0f);
@@ -663,7 +663,7 @@ namespace LordeZa.Net
                     _speedtonesFxEnd.Remove(sid);
                     _speedtonesLastPos.Remove(sid);
                     _speedtonesLastTrailAt.Remove(sid);
-                    _speedtonesStationaryMs.Remove(sid);
+                    _speedtonesStationarySec.Remove(sid);
                     _speedtonesLastIdleSparkleAt.Remove(sid);
                 }
                 // When any boost expires, every looping speedtones follow effect is stopped,
@@ -712,7 +712,7 @@ namespace LordeZa.Net
             // The last trail time is set one interval back, so the first movement drops a puff at
             // once.
             _speedtonesLastTrailAt[shipId] = _now - SPEEDTONES_TRAIL_INTERVAL;
-            _speedtonesStationaryMs[shipId] = 0f;
+            _speedtonesStationarySec[shipId] = 0f;
             _speedtonesLastIdleSparkleAt.Remove(shipId);
         }
 
