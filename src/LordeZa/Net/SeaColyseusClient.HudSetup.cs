@@ -103,7 +103,7 @@ namespace LordeZa.Net
                 // Without a HUD the whole screen counts as sea (fraction 1).
                 float seaTop = _hud != null ? _hud.SeaTopFraction() : 1f;
                 // Minimap input is normalised; clamping to 0..1 keeps the camera target inside the
-                // world, e.g. nx 0.5 with WORLD_W 4000 gives wx 2000.
+                // world, e.g. nx 0.5 gives wx 6355, half of WORLD_W.
                 float wx = Mathf.Clamp01(nx) * WORLD_W;
                 float wy = Mathf.Clamp01(ny) * WORLD_H;
                 _cameraCtrl.SetCameraWorldPosition(wx, wy, WORLD_W, WORLD_H, seaTop);
