@@ -87,7 +87,8 @@ namespace LordeZa.Net
             if (_fogLayer != null) { var c = _fogLayer.color; c.a = fogA; _fogLayer.color = c; }
             // The rain layer and its streaks show only in rain and storm; its tint alpha is 0.12
             // for storm and 0.08 for rain.
-            if (_rainLayer != null) { _rainLayer.gameObject.SetActive(_mode == "rain" || _mode == "storm"); var c = _rainLayer.color; c.a = (_mode == "rain" || _mode == "storm") ? (_mode == "storm" ? 0.12f : 0.08f) : 0f; _rainLayer.color = c; }
+            bool rainy = _mode == "rain" || _mode == "storm";
+            if (_rainLayer != null) { _rainLayer.gameObject.SetActive(rainy); var c = _rainLayer.color; c.a = rainy ? (_mode == "storm" ? 0.12f : 0.08f) : 0f; _rainLayer.color = c; }
         }
 
         public void Tick(float dt)
